@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace NorvoRo.Cx_Emulator
+{
+    public class SnapData
+    {
+        public const ushort SN_MARKER = 0x1234;
+        public const uint NumChannels = 15;
+        public ushort SN_VERSION = 0;
+
+        public List<List<float>> Data = new List<List<float>>();
+
+        public SnapData()
+        {
+            ClearOut();
+        }
+
+        private void ClearOut()
+        {
+            SN_VERSION = 0;
+            for (int x = 0; x < Data.Count; x++) { Data[x].Clear(); }
+            Data.Clear();
+            const uint NumChannels = 15;
+            for (int i = 0; i < NumChannels; i++) { Data.Add(new List<float>()); }
+        }
+
+        public bool ParseBytes(byte[] FullSnap)
+        {
+            bool retval = false;
+            ClearOut();
+
+            if (FullSnap.Length >= (80 + 4))
+            {
+                SN_VERSION = BitConverter.ToUInt16(FullSnap, 82);
+
+                if (SN_VERSION == 2)
+                {
+                    int index = 84;
+                    int fullsampleIdx = 0;
+                    int ivSampleIdx = 0;
+                    while (index + 4 <= FullSnap.Length && fullsampleIdx < 768)
+                    {
+                        float fp = BitConverter.ToSingle(FullSnap, index);
+                        index += 4;
+
+                        if (fullsampleIdx < 384 || ivSampleIdx < 10)
+                        {
+                            Data[ivSampleIdx].Add(fp); // AC Voltage/Current
+
+                            if (ivSampleIdx >= 10)
+                            {
+                                Data[ivSampleIdx].Add(fp);
+                            }
+                        }
+
+                        ivSampleIdx++;
+                        if (ivSampleIdx >= 15)
+                        {
+                            fullsampleIdx++;
+                            ivSampleIdx = 0;
+                        }
+                    }
+                }
+            }
+            return retval;
+        }
+
+
+
+
+        public int ParseBytesNoHeader(byte[] dataSnap, int DataStartIDX)
+        {
+            int retval = -1;
+            ClearOut();
+
+            if (dataSnap.Length > DataStartIDX + 4)
+            {
+                int index = DataStartIDX;
+                int fullsampleIdx = 0;
+                int ivSampleIdx = 0;
+                while (index + 4 <= dataSnap.Length && fullsampleIdx < 768)
+                {
+                    float fp = BitConverter.ToSingle(dataSnap, index);
+                    index += 4;
+
+                    if (fullsampleIdx < 384 || ivSampleIdx < 10)
+                    {
+                        Data[ivSampleIdx].Add(fp); // AC Voltage/Current
+
+                        if (ivSampleIdx >= 10)
+                        {
+                            Data[ivSampleIdx].Add(fp);
+                        }
+                    }
+
+                    ivSampleIdx++;
+                    if (ivSampleIdx >= 15)
+                    {
+                        fullsampleIdx++;
+                        ivSampleIdx = 0;
+                    }
+                }
+
+
+                retval = index;
+            }
+            return retval;
+        }
+
+        /// <summary>
+        /// Only creates the sample data - there is no header (no marker, no version).
+        /// </summary>
+        /// <returns></returns>
+        public byte[] ToBytesNoHeader()
+        {
+            List<byte> retval = new List<byte>();
+
+            int numchannels = 15;
+            for (int nsample = 0; nsample < Data[0].Count; nsample++)
+            {
+                for (int channel = 0; channel < numchannels; channel++)
+                {
+                    if ((nsample > 384) && (channel > 9))
+                    {
+                        retval.AddRange(new byte[] { 0xFF, 0XFF, 0XFF, 0X7F });
+                    }
+                    else
+                    {
+                        List<float> lst = Data[channel];
+                        float f = lst[nsample];
+                        retval.AddRange(BitConverter.GetBytes(f));
+                    }
+                }
+            }
+
+            return retval.ToArray();
+        }
+
+
+        public static SnapData AdjustForMediumVoltage(SnapData start, float mv_voltsmult, float mv_ampsmult)
+        {
+            SnapData retval = new SnapData();
+            retval.SN_VERSION = start.SN_VERSION;
+
+            int numchannels = 15;
+            for (int channel = 0; channel < numchannels; channel++)
+            {
+                List<float> data = start.Data[channel];
+                for (int nsample = 0; nsample < data.Count; nsample++)
+                {
+                    float f = data[nsample];
+                    if (channel < 9) { f *= mv_voltsmult; }
+                    else if ((channel >= 10) && (channel < 14)) { f *= mv_ampsmult; }
+                    retval.Data[channel].Add(f);
+                }
+            }
+            return retval;
+        }
+
+        /// <summary>
+        /// Reads the file and parses its contents.
+        /// Returns an empty SnapData if the file does not exist.
+        /// </summary>
+        /// <returns></returns>
+        public static SnapData FromFile(string FullFilename)
+        {
+            SnapData snap = new SnapData();
+
+            FileInfo fi = new FileInfo(FullFilename);
+            if (fi.Exists)
+            {
+                FileStream fs = fi.OpenRead();
+                byte[] buf = new byte[fs.Length];
+                int cnt = fs.Read(buf, 0, buf.Length);
+                snap.ParseBytes(buf);
+
+                fs.Close();
+                fs.Dispose();
+            }
+            return snap;
+        }
+    }
+}

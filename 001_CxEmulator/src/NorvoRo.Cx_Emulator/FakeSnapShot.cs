@@ -1,0 +1,119 @@
+using NorvoRo.Helpers;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace NorvoRo.Cx_Emulator
+{
+        public static class FakeSnapShot
+        {
+
+            private static T[] ShiftLeft<T>(T[] vals, int ShiftPoint)
+            {
+                T[] T2 = new T[vals.Length];
+                Array.Copy(vals, ShiftPoint, T2, 0, T2.Length - ShiftPoint);
+                Array.Copy(vals, 0, T2, T2.Length - ShiftPoint, ShiftPoint);
+
+                return T2;
+            }
+            private static T[] ShiftLeftDegrees<T>(T[] vals, double DegreesToShift)
+            {
+                var ShiftAmount = Helpers.ConvertScales(DegreesToShift,0, 360, 0, vals.Length/3);
+                int step1 = (int)(ShiftAmount);
+                return ShiftLeft<T>(vals, step1);
+            }
+        private static float[] CreateDataPoints(
+                  float Amplitude,
+                  float FreqHz, float NumSamples)
+            {
+                IList<float> retvals = new List<float>();
+                float Omega = 0;
+                float Period = 0;
+
+                float Y = 0;
+                float Amp = 0;
+                float Freq = 0;
+                float Time = 0;
+
+                double ApproxPI = Math.PI;
+
+                Amp = Amplitude;
+                Period = 1 / ((1 / FreqHz) / NumSamples);
+                Freq = FreqHz;
+                Time = NumSamples;
+
+               Omega = (float)(2 * ApproxPI * Freq  / Period);
+
+               for (int i = 0; i < Time; i++)
+               {
+                   var OmegaT = Omega * i;
+                   float yValue = 0;
+                   Y = (float)(Amp * Math.Sin(OmegaT));
+                   yValue = Y;
+                   retvals.Add(yValue);
+               }
+
+               return retvals.ToArray();
+            }
+            private static float[] CreateSineWaves(float Amplitude, float FreqHz, float NumSamplesPerSine, uint NumWaves)
+            {
+                IList<float> retvals = new List<float>();
+                var data = CreateDataPoints(Amplitude, FreqHz, NumSamplesPerSine);
+                for (uint Count = 0; Count < NumWaves; Count++)
+                {
+                    retvals.AddRange(data);
+                }
+
+                return retvals.ToArray();
+            }
+            public static byte[] FakeASnapShot(string FullFilename)
+            {
+                //Create data set
+                IList<float[]> CreatedData = new List<float[]>();
+                double[] PeakAmplitudes = new double[15] { 294.156, 294.156, 169.705, 169.705, 294.156, 169.705, 169.705, 169.705, 169.705, 0, 10, 8, 7, 3, 0 };
+                double[] Phases = new double[15] { 0, 240, 0, 0, 120, 120, 120, 240, 240, 0, 0, 120, 240, 0, 0 };
+
+                for (int x = 0; x < 15; x++)
+                {
+                    float[] data = CreateSineWaves((float)PeakAmplitudes[x], 60, 256, 3);
+                    data = ShiftLeftDegrees(data, Phases[x]);
+
+                    CreatedData.Add(data);
+                }
+
+                List<byte> datetimeBytes = new List<byte>();
+                datetimeBytes.AddRange(BitConverter.GetBytes((UInt16)0x1234));
+                datetimeBytes.AddRange(BitConverter.GetBytes((UInt16)0x0002));
+                //convert to file format for writing
+                for (int dp = 0; dp < 256 * 3; dp++)
+                {
+                    for (int ch = 0; ch < 15; ch++)
+                    {
+                        float fVal = (float)1.0f;
+                        fVal = (float)CreatedData[ch][dp];
+                        
+                        datetimeBytes.AddRange(BitConverter.GetBytes(fVal));
+                    }
+                }
+                
+                //convert file format to raw binary
+                var stream = new FileStream(FullFilename, FileMode.Create, FileAccess.Write);
+                var writer = new BinaryWriter(stream);
+                writer.Write(Helpers.StringToFixedSizeByteArray("EPA00100", 20,true));
+                writer.Write(Helpers.StringToFixedSizeByteArray("Test_0708", 20,true));
+                writer.Write(Helpers.StringToFixedSizeByteArray("1.40 06-14-11", 20,true));
+                writer.Write(Helpers.StringToFixedSizeByteArray("Cx", 20,true));
+                writer.Flush();
+               
+                writer.Write(datetimeBytes.ToArray());
+               
+                writer.Flush();
+                writer.Close();
+                stream.Dispose();
+
+                return datetimeBytes.ToArray();
+            }
+        }
+    }

@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace NorvoRo.Logs.Entries
+{
+    public class PerTHEntry : RxEntryType
+    {
+        public const int NumDecimals = 1;
+        public const int NumASCIIPieces = 3;
+
+        public UInt32 LogDate = 0;
+        public DateTime EntryDateTime
+        {
+            get
+            {
+                return Helpers.ConvertToNET(LogDate);
+            }
+            set
+            {
+                LogDate = Helpers.ConvertFromNET(value)[0];
+            }
+        }
+        public bool isLogInterval
+        {
+            get
+            {
+                return LogDate == uint.MaxValue - 1 || LogDate == uint.MaxValue;
+            }
+        }
+        public float temp = 0;
+        public float hum = 0;
+
+        public int MinimumSize
+        {
+            get
+            {
+                return 3 * 4; //UInt32 + float + float;
+            }
+        }
+
+        public PerTHEntry()
+        {
+        }
+
+        public PerTHEntry(byte[] data, int StartingIDX)
+        {
+            ParseByteData(data, StartingIDX);
+        }
+
+        public PerTHEntry(UInt32 TheLogDate, float TheTemperature, float TheHumidity)
+        {
+            LogDate = TheLogDate;
+            temp = TheTemperature;
+            hum = TheHumidity;
+        }
+
+        public PerTHEntry(DateTime TheLogDate, float TheTemperature, float TheHumidity)
+        {
+            EntryDateTime = TheLogDate;
+            temp = TheTemperature;
+            hum = TheHumidity;
+        }
+
+        public int ParseByteData(byte[] data, int startingIDX)
+        {
+            int NumBytes = 0;
+            if (data.Length >= startingIDX + MinimumSize)
+            {
+                int idx = startingIDX;
+
+                LogDate = BitConverter.ToUInt32(data, idx);
+                idx += 4;
+
+
+                temp = BitConverter.ToSingle(data, idx);
+                idx += 4;
+
+
+                hum = BitConverter.ToSingle(data, idx);
+                idx += 4;
+
+                NumBytes = idx - startingIDX;
+            }
+            return NumBytes;
+        }
+
+        public int ParseASCIIData(string data, int startingIDX)
+        {
+            int NumBytes = 0;
+            if (data.Length >= startingIDX + 15)
+            {
+
+                string TempData = data.Substring(startingIDX);
+
+                string[] datafixed = TempData.Split("\n".ToCharArray());
+                TempData = datafixed[0];
+                if (TempData.StartsWith(",,LogInterval:"))
+                {
+                    LogDate = UInt32.MaxValue;
+                    temp = LogHelpers.LogIntervalFromString(TempData);
+                    NumBytes = TempData.Length + 1;
+                }
+                else
+                {
+                    string[] array = TempData.Split("\t".ToCharArray());
+                    if (array.Length == 3)
+                    {
+                        DateTime dt;
+                        bool parsesOk = DateTime.TryParse(array[0], out dt);
+                        if (parsesOk)
+                            EntryDateTime = dt;
+                        LogHelpers.GetFloatFromStringArray(array, 1, ref temp);
+                        LogHelpers.GetFloatFromStringArray(array, 2, ref hum);
+
+                        if (parsesOk)
+                            NumBytes = TempData.Length + 1;
+                    }
+                }
+            }
+            return NumBytes;
+        }
+
+
+        public byte[] ToBytes()
+        {
+            List<byte> bytes = new List<byte>();
+            bytes.AddRange(BitConverter.GetBytes(LogDate));
+            bytes.AddRange(BitConverter.GetBytes(temp));
+            bytes.AddRange(BitConverter.GetBytes(hum));
+            return bytes.ToArray();
+        }
+
+        public string ToASCII()
+        {
+            string data = "";
+            if (isLogInterval)
+            {
+                data = LogHelpers.LogIntervalString(temp);
+            }
+            else
+            {
+                data += EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+                data += LogHelpers.StringFromFloat((Math.Abs(temp) > 0.001 ? temp : 0.0f), NumDecimals) + "\t";
+                data += LogHelpers.StringFromFloat((Math.Abs(hum) > 0.001 ? hum : 0.0f), NumDecimals);
+            }
+            return data;
+        }
+
+        public override string ToString()
+        {
+            return this.ToASCII();
+        }
+    }
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace NorvoRo.Logs.Entries
+{
+    public class HFEHEntry : RxEntryType
+    {
+        public Int32 EventID = 0;
+        public UInt16 ChanNum = 0;
+        public Int16[] HFData = new Int16[500];
+
+        private Int16 m_ver = 1;
+
+        public int MinimumSize { get { return ((m_ver == 2 ? 4 : 2) + 2 + (HFData.Length * 2)); } }
+
+        public HFEHEntry() { }
+
+        public int ParseByteData(byte[] data, int startingIDX)
+        {
+            int retValue = 0;
+
+            if (data.Length >= (startingIDX + MinimumSize))
+            {
+                int idx = startingIDX;
+
+                // start with the filename itself
+                string Filename = Encoding.ASCII.GetString(data, 0, 60);
+                m_ver = (Int16)BitConverter.ToInt16(data, 60);
+
+                if (m_ver == 1)
+                {
+                    EventID = BitConverter.ToInt16(data, idx); idx += 2;
+                }
+                else
+                {
+                    EventID = BitConverter.ToInt32(data, idx); idx += 4;
+                }
+                ChanNum = BitConverter.ToUInt16(data, idx); idx += 2;
+
+                for (int i = 0; i < HFData.Length; i++)
+                {
+                    HFData[i] = BitConverter.ToInt16(data, idx);
+                    idx += 2;
+                }
+
+                retValue = idx - startingIDX;
+            }
+
+            return retValue;
+        }
+
+        public int ParseASCIIData(string data, int startingIDX)
+        {
+            int retValue = 0;
+            if (data.Length >= (startingIDX + 15))
+            {
+            }
+            return retValue;
+        }
+
+        public byte[] ToBytes()
+        {
+            List<byte> retValue = new List<byte>();
+
+            if (m_ver == 1)
+            {
+                retValue.AddRange(BitConverter.GetBytes((UInt16)EventID));
+            }
+            else
+            {
+                retValue.AddRange(BitConverter.GetBytes(EventID));
+            }
+            retValue.AddRange(BitConverter.GetBytes(ChanNum));
+
+            for (int i = 0; i < HFData.Length; i++)
+            {
+                retValue.AddRange(BitConverter.GetBytes(HFData[i]));
+            }
+
+            return retValue.ToArray();
+        }
+
+        public string ToASCII()
+        {
+            string retValue = "";
+
+            retValue = "[EventID: " + EventID + "]\t[Chan: " + ChanNum + "]";
+
+            return retValue;
+        }
+
+        public override string ToString() { return ToASCII(); }
+    }
+}

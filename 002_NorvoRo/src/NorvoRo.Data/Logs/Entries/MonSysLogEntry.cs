@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+
+namespace NorvoRo.Logs.Entries
+{
+    public class MonSysLogEntry : RxEntryType
+    {
+        public string Line = "";
+
+        public int MinimumSize { get { return 3; } }
+        public int ParseByteData(byte[] data, int startingIDX)
+        {
+            if (data.Length < startingIDX + MinimumSize)
+                return 0;
+            int idx = startingIDX;
+
+            return idx - startingIDX;
+        }
+
+        public const int NumASCIIPieces = 1;
+        public const int MinimumASCIISize = 3;
+        public int ParseASCIIData(string data, int startingIDX)
+        {
+            if (data.Length < startingIDX + MinimumASCIISize)
+                return 0;
+
+            string line = data.Substring(startingIDX).Split("\n".ToCharArray())[0];
+            Line = line.Trim();
+
+            return line.Length + 1;
+        }
+
+        public byte[] ToBytes()
+        {
+            List<byte> lb = new List<byte>();
+            lb.AddRange(System.Text.ASCIIEncoding.ASCII.GetBytes(Line));
+            return lb.ToArray();
+        }
+
+        public string ToASCII()
+        {
+            string ret = this.Line;
+            return ret;
+        }
+
+        public override string ToString()
+        {
+            return ToASCII();
+        }
+    }
+
+}

@@ -1,0 +1,7 @@
+namespace NorvoRo.Logs.Entries
+{
+    public class PhaseAngleEntry : PerDCEntry
+    {
+        public PhaseAngleEntry() { }
+    }
+}

@@ -1,0 +1,8 @@
+namespace NorvoRo.Logs.Entries
+{
+    public struct FundVectType
+    {
+        public float mag;
+        public float angle;
+    }
+}

@@ -1,0 +1,6 @@
+namespace NorvoRo.Logs.Entries
+{
+    public class PerDAEntry : PerDCEntry
+    {
+    }
+}

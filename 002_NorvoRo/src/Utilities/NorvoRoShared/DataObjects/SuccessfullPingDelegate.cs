@@ -1,0 +1,4 @@
+namespace NorvoRo
+{
+    public delegate void SuccessfullPingDelegate(System.Net.IPAddress ipa);
+}

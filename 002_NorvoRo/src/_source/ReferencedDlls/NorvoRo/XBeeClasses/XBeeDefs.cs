@@ -1,0 +1,4 @@
+namespace NorvoRo.XBee
+{
+    public delegate void XBeeTxStatusDelegate(object sender, XBeeTxStatusEventArgs args);
+}

@@ -1,0 +1,8 @@
+namespace NorvoRo.Cx
+{
+	public enum LogsFreeEnum: int
+	{
+		NAND = 0,
+		SD,
+	}
+}
