@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 
 
-using SolvonoEXSS;
 
 
 namespace NorvoRo.Solvono
@@ -41,7 +40,7 @@ namespace NorvoRo.Solvono
         {
             return ((chan >= 1) && (chan <= 5)) ? CShortChanLabels[chan] : CShortChanLabels[0];
         }
-        private static DateTime Time_T2DateTime(uint time_t)
+        internal static DateTime Time_T2DateTime(uint time_t)
         {
             DateTime returner = new DateTime(1970, 1, 1);
 
