@@ -294,7 +294,7 @@ namespace NorvoRo
             }
             else
             {
-                Helpers.SomethingWentWrong("Pinger.ps_PingCompleted", "payload="+(e.UserState!=null?e.UserState.GetType().Name.ToString():"null"));
+                Helpers.Helpers.SomethingWentWrong("Pinger.ps_PingCompleted", "payload="+(e.UserState!=null?e.UserState.GetType().Name.ToString():"null"));
             }
         } //ps_pingCompleted
     }

@@ -5,6 +5,7 @@ using System.Text;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class PerTHEntry : RxEntryType
     {
         public const int NumDecimals = 1;

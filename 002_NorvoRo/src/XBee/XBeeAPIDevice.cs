@@ -14,6 +14,7 @@ using NorvoRo.XBee.API;
 
 namespace NorvoRo.XBee
     {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class XBeeAPIDevice
         {
         #region public members

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using NorvoRo.Helpers;
+using static NorvoRo.Helpers.Helpers;
 using System.Runtime.InteropServices;
 
 namespace NorvoRo.Cx

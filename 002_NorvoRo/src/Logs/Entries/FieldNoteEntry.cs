@@ -4,6 +4,7 @@ using System.Text;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class FieldNoteEntry : RxEntryType
     {
         public UInt32 notedate = 0;

@@ -5,6 +5,7 @@ using System.IO;
 
 namespace NorvoRo.Data.CyneRia
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class AllEvents
     {
         public TealHeader Header = new TealHeader();

@@ -6,6 +6,7 @@ using NorvoRo.Cx;
 
 namespace NorvoRo.Data.CyneRia
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class TealSite
     {
 

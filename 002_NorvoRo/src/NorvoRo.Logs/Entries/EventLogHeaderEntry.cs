@@ -8,6 +8,7 @@ using C1.C1Zip;
 
 namespace NorvoRo.Logs.Entries
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
 	public class EventLogHeaderEntry : RxEntryType
 	{
 		public string m_EPAID;

@@ -7,6 +7,7 @@ using NorvoRo;
 
 namespace NorvoRo.Logs.Entries
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
 	public class LogHeaderEntry : RxEntryType
 	{
 		private Type myType = typeof(EventLogEntry);

@@ -6,6 +6,7 @@ using Helpers;
 
 namespace NorvoRo.EXSS
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class EXSSConnectionCached : EXSS.EXSSTCPIP, IComparable<EXSSConnectionCached>
     {
         #region CONSTANTS

@@ -9,6 +9,7 @@ using Helpers;
 
 namespace NorvoRo.EXSS
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class EXSSTCPIP
     {
         #region CONSTANTS

@@ -16,6 +16,7 @@ using System.Runtime.CompilerServices;
 
 namespace NorvoRo.Mixed
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class MonitorExtendedFunctions : IDisposable
     {
         public const int NUM_LF_CHANNELS = 16;

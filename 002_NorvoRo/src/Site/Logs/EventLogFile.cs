@@ -5,6 +5,7 @@ using NorvoRo.Logs;
 
 namespace NorvoRo.Logs
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
 	/// <summary>
 	/// Single entry type representation for event logs.
 	/// </summary>

@@ -6,6 +6,7 @@ using NorvoRo.Logs.Entries;
 
 namespace NorvoRo.Logs
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
 	/// <summary>
 	/// RxFiles are composed of entries, which are logged at a set
 	/// interval.  This is the generic definition.  Different members

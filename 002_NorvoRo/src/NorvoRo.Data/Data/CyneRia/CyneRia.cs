@@ -6,6 +6,7 @@ using System.Globalization;
 
 namespace NorvoRo.Data.CyneRia
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class MMA
     {
         public double Min = Double.MaxValue;

@@ -4,6 +4,7 @@ using NorvoRo.Logs;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class AlarmEntry : RxEntryType
     {
         public uint LogDate;

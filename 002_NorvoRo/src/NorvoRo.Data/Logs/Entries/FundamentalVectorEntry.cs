@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     using FundVectType = NorvoRo.Logs.FundVectLog.VectType;
 
     public class FundamentalVectorEntry : RxEntryType

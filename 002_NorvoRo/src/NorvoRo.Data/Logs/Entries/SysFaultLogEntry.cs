@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class SysFaultLogEntry : RxEntryType
     {
         public uint LogDate;

@@ -113,7 +113,7 @@ namespace NorvoRo.Logs.Entries
     {
       string txt = "";
 
-      DateTime mydate = NorvoRo.Helpers.ConvertToNET(logdate, 0);
+      DateTime mydate = NorvoRo.Helpers.Helpers.ConvertToNET(logdate, 0);
       txt += mydate.ToString("MMM dd, yy HH:mm:ss") + "\t";
 
       txt += this.eventid + "\t";
@@ -152,7 +152,7 @@ namespace NorvoRo.Logs.Entries
         }
 
         EventType evtype = (EventType)eventtype;        
-        DateTime mydate = NorvoRo.Helpers.ConvertToNET(logdate, 0);
+        DateTime mydate = NorvoRo.Helpers.Helpers.ConvertToNET(logdate, 0);
         string formattime = LogHelpers.GetASCIIDateFormatFromEventType(evtype);
         txt.Append(mydate.ToString(formattime) + "\t");
 

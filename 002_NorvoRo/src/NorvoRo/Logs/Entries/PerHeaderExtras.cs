@@ -7,11 +7,11 @@ using System.Text;
 using System.Windows.Forms;
 using C1.C1Zip;
 using System.Xml.Serialization;
-using Helpers = NorvoRo.Helpers.Helpers;
 using Zipcx = NorvoRo.Cx.Zipcx;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class PerHeaderExtras : RxEntryType
     {
         #region Constructors

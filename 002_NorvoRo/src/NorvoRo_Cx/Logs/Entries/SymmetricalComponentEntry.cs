@@ -4,6 +4,7 @@ using System;
 
 namespace NorvoRo.Logs.Entries
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
     // Symmetrical Component Collector Log: 28 bytes
     public class SymmetricalComponentEntry : RxEntryType
     {

@@ -10,6 +10,7 @@ using System.Data.SqlClient;
 
 namespace NorvoRo.Logs.Entries
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
 	/// <summary>
 	/// Logging of temperature sensor values.  Each entry is a date and a
 	/// single temperature reading.

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 
 namespace NorvoRo.Logs.Entries
 {
+	using Helpers = global::NorvoRo.Helpers.Helpers;
 	/// <summary>
 	/// Entries standard to the THD logs.  This mixin (fp comment stole term)
 	/// should be reusable.

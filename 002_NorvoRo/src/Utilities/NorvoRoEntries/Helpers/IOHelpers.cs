@@ -56,7 +56,7 @@ namespace NorvoRo
                     int readdlength = fs.Read(wholefile, 0, wholefile.Length);
                     if (readdlength != wholefile.Length)
                     {
-                        Helpers.SomethingWentWrong("IOHelpers.ReadWholeFile", "Didn't read in the desired length");
+                        Helpers.Helpers.SomethingWentWrong("IOHelpers.ReadWholeFile", "Didn't read in the desired length");
                     }
                 }
             }

@@ -5,6 +5,7 @@ using System.Text;
 
 namespace NorvoRo.Logs.Entries
 {
+    using Helpers = global::NorvoRo.Helpers.Helpers;
     public class PerDUEntry : RxEntryType
     {
         public const int NumDecimals = 0;
@@ -16,7 +17,7 @@ namespace NorvoRo.Logs.Entries
         public System.DateTime EntryDateTime
         {
             get { return Helpers.ConvertToNET(LogDate); }
-            set { LogDate = NorvoRo.Helpers.ConvertFromNET(value)[0]; }
+            set { LogDate = NorvoRo.Helpers.Helpers.ConvertFromNET(value)[0]; }
         }
         public bool isLogInterval
         {
