@@ -7,7 +7,6 @@ using NorvoRo.Cx;
 using NorvoRo.Logs.Entries;
 using System.IO;
 using NorvoRo.Common;
-using NorvoRo.Common.Enums;
 using NorvoRo.Helpers;
 
 namespace NorvoRo.Logs
@@ -673,7 +672,7 @@ namespace NorvoRo.Logs
         }
         #endregion
 
-        public static void WriteRxFile<T>(RxFile<T> RxF, string FullFileNameAndPath, bool Overwrite) where T : NorvoRoCommon.RxEntryType
+        public static void WriteRxFile<T>(RxFile<T> RxF, string FullFileNameAndPath, bool Overwrite) where T : RxEntryType
         {
             FileMode fm = Overwrite ? FileMode.Create : FileMode.CreateNew;
             FileStream outLogFile = new FileStream(FullFileNameAndPath, fm, FileAccess.Write);
@@ -737,18 +736,18 @@ namespace NorvoRo.Logs
             return (retVal);
         }
 
-        public static int GetNumberofDecimals<T>() where T : NorvoRoCommon.RxEntryType
+        public static int GetNumberofDecimals<T>() where T : RxEntryType
         {
             int retVal = 2;
             return (retVal);
         }
 
-        public static int GetHeaderSize<T>() where T : NorvoRoCommon.RxEntryType
+        public static int GetHeaderSize<T>() where T : RxEntryType
         {
             return (GetHeaderSizeWithVersion<T>(1));
         }
 
-        public static int GetHeaderSizeWithVersion<T>(int PeripheralVersion) where T : NorvoRoCommon.RxEntryType
+        public static int GetHeaderSizeWithVersion<T>(int PeripheralVersion) where T : RxEntryType
         {
             int retVal = 80;
             Type tGetType = typeof(T);
@@ -773,7 +772,7 @@ namespace NorvoRo.Logs
             return (retVal);
         }
 
-        public static T CreateLogInterval<T>(uint LogInterval) where T : NorvoRoCommon.RxEntryType,new()
+        public static T CreateLogInterval<T>(uint LogInterval) where T : RxEntryType,new()
         {
             T t = new T();
             List<byte> loggerValues = new List<byte>();

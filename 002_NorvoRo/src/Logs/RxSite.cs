@@ -7,7 +7,6 @@ using C1.C1Zip;
 using NorvoRo.Cx;
 using System.Reflection;
 using NorvoRo.Logs.Entries;
-using NorvoRo.Logs.Summaries;
 using NorvoRo.Helpers;
 
 namespace NorvoRo.Logs

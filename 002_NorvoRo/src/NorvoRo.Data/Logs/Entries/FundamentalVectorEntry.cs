@@ -4,7 +4,6 @@ using System.Collections.Generic;
 namespace NorvoRo.Logs.Entries
 {
     using Helpers = global::NorvoRo.Helpers.Helpers;
-    using FundVectType = NorvoRo.Logs.FundVectLog.VectType;
 
     public class FundamentalVectorEntry : RxEntryType
     {

@@ -13,6 +13,10 @@ namespace NorvoRo.Logs.Entries
     /// Event Id (4bytes)
     /// </summary>
     public UInt32 eventid;
+    /// <summary>
+    /// Milliseconds of logdate (kept by EventLogEntry, 0 here)
+    /// </summary>
+    public UInt32 millis;
     [BrowsableAsTotal]
     /// <summary>
     /// Event type (4bytes)
@@ -133,11 +137,11 @@ namespace NorvoRo.Logs.Entries
     /// <summary>
     /// Detect if we need special logic for some rows
     /// </summary>
-    private int isComment = 0;
+    protected int isComment = 0;
     /// <summary>
     /// detect if this corrupt or comment row is-what-it-is
     /// </summary>
-    private bool isBlankLine = false;
+    protected bool isBlankLine = false;
 
     private string ToASCII2()
     {
@@ -152,7 +156,7 @@ namespace NorvoRo.Logs.Entries
         }
 
         EventType evtype = (EventType)eventtype;        
-        DateTime mydate = NorvoRo.Helpers.Helpers.ConvertToNET(logdate, 0);
+        DateTime mydate = NorvoRo.Helpers.Helpers.ConvertToNET(logdate, millis);
         string formattime = LogHelpers.GetASCIIDateFormatFromEventType(evtype);
         txt.Append(mydate.ToString(formattime) + "\t");
 
@@ -208,4 +212,9 @@ namespace NorvoRo.Logs.Entries
       return strippedtsv;
     }
   }
+
+  /// <summary>
+  /// Marks the fields that may be summed up as totals
+  /// </summary>
+  public class BrowsableAsTotalAttribute : Attribute { }
 }

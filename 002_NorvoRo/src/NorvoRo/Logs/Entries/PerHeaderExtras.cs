@@ -7,7 +7,6 @@ using System.Text;
 using System.Windows.Forms;
 using C1.C1Zip;
 using System.Xml.Serialization;
-using Zipcx = NorvoRo.Cx.Zipcx;
 
 namespace NorvoRo.Logs.Entries
 {
