@@ -32,6 +32,7 @@ namespace NorvoRo.Cx
         ALWAYS = 4,
         NONE = 5,
         CANCEL = 2,
+        AskUser = 0,
     }
 
     /// <summary>
@@ -153,6 +154,7 @@ namespace NorvoRo.Cx
         Snapshot = 0,
         SnapshotAndEvent,
         Event,
+        FromTimer,
     }
 
     // used for multimsgtype 7490
@@ -211,6 +213,7 @@ namespace NorvoRo.Cx
     /// </summary>
     public enum MsgCmds : ushort
     {
+        INVALID_CMD = 0,            // the emulator's reply id to a command it does not know
         CMD_TEST_CONNECT = 1000,
         CMD_G3MON_COMM_TEST = 1002,
         CMD_GET_REVS = 1006,

@@ -76,7 +76,7 @@ namespace NorvoRo.Cx_Emulator
         #endregion
         #region Display And Config Variables
         private float Master_ACFreq = 60;
-        private MonitorSampleState _SampleState = MonitorSampleState.On;
+        private MonitorSampleState _SampleState = MonitorSampleState.Logging;
         private SysConfigType _SysConfig = new SysConfigType();
         private HFLFChanCalType _AnalogConfig;
         private AlarmConfigType _AlarmConfig = new AlarmConfigType();
@@ -149,11 +149,11 @@ namespace NorvoRo.Cx_Emulator
             var lst = new List<PeriphNoteType2>();
             for (int x = 1; Enum.IsDefined(typeof(PeriphType), x) && Enum.IsDefined(typeof(PeriphType), x + 1); x++) {
                 var idx = x; var pid = (uint)x; var ptype = (PeriphType)(x + 1);
-                if (ptype == PeriphType.RS485_disp8) { pid = 50000; }
+                if (ptype == PeriphType.PTYPE_DXVOLTS) { pid = 50000; }
                 _PeriphConfig[x - 1].pid = (uint)pid; _PeriphConfig[x - 1].ptype = (uint)(int)ptype;
-                if (ptype == PeriphType.RS485_disp8) {
+                if (ptype == PeriphType.PTYPE_DXVOLTS) {
                     for (int y = 0; y < 10; y++) { var p = new PeriphNoteType2() { pid = pid, chan = y, note = new string('\0', 32).ToCharArray(), }; lst.Add(p); }
-                } else { var p = new PeriphNoteType2() { pid = pid, chan = 0, note = "".ToCharArray(), }; lst.Add(p); }
+                } else { var p = new PeriphNoteType2() { pid = pid, chan = 0, note = new string('\0', 32).ToCharArray(), }; lst.Add(p); }
             }
             for (int x = 0; x < lst.Count && x < 100; x++) { PeriphNotes[x] = new PeriphNoteType() { pid = lst[x].pid, note = lst[x].note }; }
             PeriphNotes2 = lst.ToArray();
@@ -587,18 +587,18 @@ namespace NorvoRo.Cx_Emulator
             var tt = true;
             if (Program.isDebug & tt)
             {
-                if (inCMD != MsgCmds.READ_PERIPH_DATA2 && inCMD != MsgCmds.READ_SAMPLESTATE && inCMD != MsgCmds.READ_POLLEDBUF && inCMD != MsgCmds.READ_POLLEDBUF2 && inCMD != MsgCmds.READ_POLLEDBUF3 && inCMD != MsgCmds.READ_FUNDVALS && inCMD != MsgCmds.READ_ACTIVE_STORAGE_DEVICE && inCMD != MsgCmds.READ_WIRELESS_ENABLED && inCMD != MsgCmds.READ_PERIPH_DUST2 && inCMD != MsgCmds.READ_PERIPH_APRES2 && inCMD != MsgCmds.READ_PERIPH_DCVOLT2 && inCMD != MsgCmds.READ_PERIPH_HIGHTEMP2 && inCMD != MsgCmds.READ_PERIPH_DCA2 && inCMD != MsgCmds.READ_PERIPH_DATA_DW && inCMD != MsgCmds.READ_PERIPH_DCV2 && inCMD != MsgCmds.READ_PERIPH_DCV3 && inCMD != MsgCmds.READ_PERIPH_CONFIG2 && inCMD != MsgCmds.READ_PERIPH_NOTES2 && inCMD != MsgCmds.GET_LOGS_SIZE && inCMD != MsgCmds.READ_INPROGRESS)
+                if (inCMD != MsgCmds.CMD_GET_TEMPHUM_CACHE && inCMD != MsgCmds.CMD_GET_SAMPLE_STATE && inCMD != MsgCmds.CMD_GET_DISP_VALS && inCMD != MsgCmds.CMD_GET_POWER_DISP_VALS && inCMD != MsgCmds.CMD_GET_POWER_DISP_VALS2 && inCMD != MsgCmds.CMD_GET_PHASE_ROT && inCMD != MsgCmds.CMD_GET_CURRLOGDIR && inCMD != MsgCmds.CMD_GET_SAT_TYPE && inCMD != MsgCmds.CMD_GET_DUST_CACHE && inCMD != MsgCmds.CMD_GET_AIRP_CACHE && inCMD != MsgCmds.CMD_GET_DCV_CACHE && inCMD != MsgCmds.CMD_GET_HIGHTEMP_CACHE && inCMD != MsgCmds.CMD_GET_DCAMPS_CACHE && inCMD != MsgCmds.CMD_GET_DCVX_CACHE && inCMD != MsgCmds.CMD_GET_DCW_CACHE && inCMD != MsgCmds.CMD_GET_DCV_CACHE2 && inCMD != MsgCmds.CMD_GET_PERIPHCONFIG2 && inCMD != MsgCmds.CMD_GET_PERIPHNOTES2 && inCMD != MsgCmds.CMD_GET_LOGSFREE && inCMD != MsgCmds.CMD_GET_SWELL_STATE)
                 {
                     System.Console.WriteLine(inCMD.ToString() + ", " + inPayload.Length.ToString());
                 }
             }
             if (inCMD == MsgCmds.INVALID_CMD) { Message = new byte[0]; }
             //-------------------- V1 ------------------------
-            else if (inCMD == MsgCmds.BOOTLOADER_DATA)
+            else if (inCMD == MsgCmds.CMD_TEST_CONNECT)
             {
                 Message = inPayload;
             }
-            else if (inCMD == MsgCmds.GET_VERSIONINFO)
+            else if (inCMD == MsgCmds.CMD_GET_REVS)
             {
                 List<byte> ret = new List<byte>();
                 var dt = Program.LinkerTimeStamp;
@@ -610,11 +610,11 @@ namespace NorvoRo.Cx_Emulator
                 ret.AddRange(Helpers.Helpers.StringToFixedSizeByteArray("PAL" + dt.ToShortDateString(), 17));
                 Message = ret.ToArray();
             }
-            else if (inCMD == MsgCmds.SETUP_SYSTEM_CLOCK)
+            else if (inCMD == MsgCmds.CMD_REBOOT)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.GET_SYSTEM_CLOCK)
+            else if (inCMD == MsgCmds.CMD_GET_TIME)
             {
                 var dt = DateTime.Now;
                 var x = Helpers.Helpers.ConvertFromNET(dt); List<byte> lst = new List<byte>();
@@ -622,22 +622,22 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(x[1])); lst.AddRange(BitConverter.GetBytes(x[1]));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_WAN_IDMODE)
+            else if (inCMD == MsgCmds.CMD_SET_TIME)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.GET_TIMEZONE_DATA)
+            else if (inCMD == MsgCmds.CMD_GET_TIME_ZONE)
             {
                 Message = TIME_ZONE_INFORMATION.ToBytesH(tzi);
             }
-            else if (inCMD == MsgCmds.GET_LOGS_DIRS)
+            else if (inCMD == MsgCmds.CMD_GET_SITELIST)
             {
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 int sitenamelength = 20;
                 m.AddRange(Get_SiteList(sitenamelength));
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.GET_LOGS_FILES)
+            else if (inCMD == MsgCmds.CMD_GET_FILELIST)
             {
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 if (inPayload.Length >= 52)
@@ -664,7 +664,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_LOGFILE)
+            else if (inCMD == MsgCmds.CMD_GET_LOGFILE)
             {
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>(); int headersize = 4;
                 if (inPayload.Length >= (20 + 20 + headersize))
@@ -679,35 +679,35 @@ namespace NorvoRo.Cx_Emulator
                 } else { m.AddRange(BitConverter.GetBytes(-1)); }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_V1VERSION)
+            else if (inCMD == MsgCmds.CMD_DELETE_SITE)
             {
                 int n = 1;// "This version of monitor is not V1 compatible";
                 Message = BitConverter.GetBytes(n);
             }
-            else if (inCMD == MsgCmds.READ_SD_CARD_DATA)
+            else if (inCMD == MsgCmds.CMD_SITE_EXISTS)
             {
                 uint n = 1;// "SD_Card fail";
                 if (Program.isDebug) n = 0;
                 Message = BitConverter.GetBytes(n);
             }
-            else if (inCMD == MsgCmds.READ_SD_V_PLUS_DATA)
+            else if (inCMD == MsgCmds.CMD_SET_SITEID)
             {
                 uint n = 0;
                 Message = BitConverter.GetBytes(n);
             }
             //----------------end of V1 stuff
-            else if (inCMD == MsgCmds.GET_SITE_ID)
+            else if (inCMD == MsgCmds.CMD_GET_SITEID)
             {
                 Message = Helpers.Helpers.StringToFixedSizeByteArray(_SysConfig.SiteID, _SysConfig.SiteID.Length + 1, true);
             }
-            else if (inCMD == MsgCmds.GET_SITE_LIST)
+            else if (inCMD == MsgCmds.CMD_GET_EXTSITELIST)
             {
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 int sitenamelength = 50;
                 m.AddRange(Get_SiteList(sitenamelength));
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_LOGFILE2)
+            else if (inCMD == MsgCmds.CMD_GET_EXTLOGFILE)
             {
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 if (inPayload.Length >= 76)
@@ -722,21 +722,21 @@ namespace NorvoRo.Cx_Emulator
                 } else { m.AddRange(BitConverter.GetBytes(-1)); }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_ACTIVE_STORAGE_DEVICE)
+            else if (inCMD == MsgCmds.CMD_GET_CURRLOGDIR)
             {
                 string path = AlwaysUseStartupSiteID ? StartupSiteID : _SysConfig.SiteID;
                 Message = Helpers.Helpers.StringToFixedSizeByteArray(path, 50, true);
             }
-            else if (inCMD == MsgCmds.SCAN_STORAGE_DEVICE)
+            else if (inCMD == MsgCmds.CMD_SET_DLOAD_DEVICE)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.CHECK_BUILD_PLATFORM)
+            else if (inCMD == MsgCmds.CMD_GET_OS_VERSION)
             {
                 string v = Environment.Version.ToString(2);
                 Message = Encoding.ASCII.GetBytes("C# .NET" + v + " \0");
             }
-            else if (inCMD == MsgCmds.SIZE_OF_LOGFILE)
+            else if (inCMD == MsgCmds.CMD_GET_FILE_SIZE)
             {
                 int ret = -1;
                 if (inPayload.Length >= 70)
@@ -751,18 +751,18 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = BitConverter.GetBytes(ret);
             }
-            else if (inCMD == MsgCmds.READ_AHB3781_CHECKSUM)
+            else if (inCMD == MsgCmds.CMD_SETUPFIXTURE_ENABLE)
             {
                 Message = BitConverter.GetBytes((uint)0);
             }
-            else if (inCMD == MsgCmds.GET_LOGS_SIZE)
+            else if (inCMD == MsgCmds.CMD_GET_LOGSFREE)
             {
                 ulong tot = SettingsHandler.Settings.NAND_Size_Bytes;
                 ulong free = tot - this.LogsSize;
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 m.AddRange(BitConverter.GetBytes(free)); m.AddRange(BitConverter.GetBytes(tot)); Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_FILE_CHUNK)
+            else if (inCMD == MsgCmds.CMD_WRITE_LOGFILE)
             {
                 int headersize = 70;
                 int ret = -1;
@@ -786,50 +786,50 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = BitConverter.GetBytes(ret);
             }
-            else if (inCMD == MsgCmds.READ_MANUACTURE_HEADER)
+            else if (inCMD == MsgCmds.CMD_GET_HEADERINFO)
             {
                 var him = GetHeaderInfo();
                 Message = Helpers.Helpers.GetBytesFromStructure(him);
             }
-            else if (inCMD == MsgCmds.READ_MONITOR_NETCFG)
+            else if (inCMD == MsgCmds.CMD_GET_NETCONFIG)
             {
                 Message = _NetConfig.ToBytes();
             }
-            else if (inCMD == MsgCmds.WRITE_MONITOR_NETCFG)
+            else if (inCMD == MsgCmds.CMD_SET_NETCONFIG)
             {
                 var NCfg = new NetConfigType(inPayload);
                 _NetConfig = NCfg;
                 if (SettingsHandler.Settings.PersistentConfigs) SaveNetConfig();
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_MONITOR_WIFICFG)
+            else if (inCMD == MsgCmds.CMD_GET_WIFICONFIG)
             {
                 Message = _WifiConfig.ToBytes();
             }
-            else if (inCMD == MsgCmds.WRITE_MONITOR_WIFICFG)
+            else if (inCMD == MsgCmds.CMD_SET_WIFICONFIG)
             {
                 var WCfg = new WifiConfigType(inPayload);
                 _WifiConfig = WCfg;
                 if (SettingsHandler.Settings.PersistentConfigs) SaveWifiConfig();
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.RESET_SETTINGS_TO_DEFAULT)
+            else if (inCMD == MsgCmds.CMD_RESET_NETCONFIG)
             {
                 Message = BitConverter.GetBytes(0);
                 DefaultNetConfig(); DefaultWifiConfig();
             }
-            else if (inCMD == MsgCmds.READ_WIFI_STATUS)
+            else if (inCMD == MsgCmds.CMD_SEND_TESTEMAIL)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_SCANNER_INIT)
+            else if (inCMD == MsgCmds.CMD_GET_TESTEMAIL_STAT)
             {
                 var lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(1));
                 lst.AddRange(Helpers.Helpers.StringToFixedSizeByteArray("Not currently available in Emulator", 128, true));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_STORAGE_DEVICE_ENABLED)
+            else if (inCMD == MsgCmds.CMD_GET_SD_STATUS)
             {
                 uint emjunk = (uint)(SettingsHandler.Settings.SD_Size_Bytes == 0 ? 0 : 1);
                 uint emjunk2 = (uint)this.WhichStorageDevice;
@@ -838,13 +838,13 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(emjunk)); lst.AddRange(BitConverter.GetBytes(emjunk2));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_STORAGE_DEVICE)
+            else if (inCMD == MsgCmds.CMD_SET_LOGSDIR)
             {
-                uint value = BitConverter.ToUInt32(inPayload, 0);
+                uint value = BitConverter.ToUInt16(inPayload, 0);
                 if (value == 0) { this.WhichStorageDevice = LogsFreeEnum.NAND; } else if (value == 1) { this.WhichStorageDevice = LogsFreeEnum.SD; }
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.READ_STORAGE_SIZE)
+            else if (inCMD == MsgCmds.CMD_GET_LOGSFREE2)
             {
                 int whichstoragedevice = inPayload.Length >= 4 ? BitConverter.ToInt32(inPayload, 0) : 0;
                 ulong tot = SettingsHandler.Settings.NAND_Size_Bytes; if (whichstoragedevice == 1) { tot = SettingsHandler.Settings.SD_Size_Bytes; }
@@ -852,7 +852,7 @@ namespace NorvoRo.Cx_Emulator
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 m.AddRange(BitConverter.GetBytes(free)); m.AddRange(BitConverter.GetBytes(tot)); Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_SITE_INFO)
+            else if (inCMD == MsgCmds.CMD_GET_SITEINFO)
             {
                 DateTime now = DateTime.Now;
                 var gs = new GetSiteInfoMessType(); gs.startdate = Helpers.Helpers.ConvertFromNET(now.AddDays(-1))[0]; gs.enddate = Helpers.Helpers.ConvertFromNET(now)[0]; gs.sitesize = 0;
@@ -867,7 +867,7 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(gs.sitesize));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_SITE_INFO2)
+            else if (inCMD == MsgCmds.CMD_GET_SITEINFO2)
             {
                 DateTime now = DateTime.Now;
                 var gs = new GetSiteInfoMessType(); gs.startdate = Helpers.Helpers.ConvertFromNET(now.AddDays(-1))[0]; gs.enddate = Helpers.Helpers.ConvertFromNET(now)[0]; gs.sitesize = 0;
@@ -882,55 +882,55 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(gs.sitesize));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_STREAMING_FILE)
+            else if (inCMD == MsgCmds.CMD_UPLOAD_FILE)
             {
                 int timing = BitConverter.ToInt32(inPayload, 0); string address = Helpers.Helpers.ByteArrayToChoppedString(inPayload, 4, 128);
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.CLEAR_STREAMING_IPADDR)
+            else if (inCMD == MsgCmds.CMD_DOWNLOAD_FILE)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.WRITE_POWERDOWN)
+            else if (inCMD == MsgCmds.CMD_RESET_AUTOSTART)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.READ_BATTERY_MILLIVOLTS)
+            else if (inCMD == MsgCmds.CMD_START_CLOCKTEST)
             {
                 Message = BitConverter.GetBytes(-1);
             }
-            else if (inCMD == MsgCmds.READ_MANUAL_POWERDOWN)
+            else if (inCMD == MsgCmds.CMD_GET_CLOCKTEST_STATE)
             {
                 Message = BitConverter.GetBytes(1);
             }
-            else if (inCMD == MsgCmds.READ_DSP_TEMP)
+            else if (inCMD == MsgCmds.CMD_NTP_SYNC_TEST)
             {
                 float f = 0;
                 Message = BitConverter.GetBytes(f);
             }
-            else if (inCMD == MsgCmds.READ_DSP_HUM)
+            else if (inCMD == MsgCmds.CMD_NTP_SYNC_CANCEL)
             {
                 int n = 0;
                 Message = BitConverter.GetBytes(n);
             }
-            else if (inCMD == MsgCmds.READ_MONITOR_WIFILST)
+            else if (inCMD == MsgCmds.CMD_GET_NTP_SYNC_STATE)
             {
                 int num = 0;
                 Message = BitConverter.GetBytes(num);
             }
-            else if (inCMD == MsgCmds.READ_DSP_WB_TEMP)
+            else if (inCMD == MsgCmds.CMD_GET_NTP_OFFSET)
             {
                 int status = 0; float f = 0;
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(status)); lst.AddRange(BitConverter.GetBytes(f));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_INDEX)
+            else if (inCMD == MsgCmds.CMD_NTP_START)
             {
                 int ret = 0;
                 Message = BitConverter.GetBytes(ret);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_INDEXTYPE || inCMD == MsgCmds.READ_PERIPH_INDEXTYPE2)
+            else if (inCMD == MsgCmds.CMD_GET_PTYPE || inCMD == MsgCmds.CMD_GET_PTYPE_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
                 int pidtype = 0;
@@ -938,27 +938,27 @@ namespace NorvoRo.Cx_Emulator
                 else { for (int x = 0; x < _PeriphConfig.Length; x++) { if (_PeriphConfig[x].pid == pid) { pidtype = (int)_PeriphConfig[x].ptype; break; } } }
                 Message = BitConverter.GetBytes(pidtype);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DATA || inCMD == MsgCmds.READ_PERIPH_DATA2)
+            else if (inCMD == MsgCmds.CMD_READ_TEMP_HUM || inCMD == MsgCmds.CMD_GET_TEMPHUM_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_tempandhum, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_TEMPHUM, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DUST || inCMD == MsgCmds.READ_PERIPH_DUST2)
+            else if (inCMD == MsgCmds.CMD_READ_DUST || inCMD == MsgCmds.CMD_GET_DUST_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_dust, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DUST, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_APRES || inCMD == MsgCmds.READ_PERIPH_APRES2)
+            else if (inCMD == MsgCmds.CMD_READ_AIRP || inCMD == MsgCmds.CMD_GET_AIRP_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_AirPressure, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_AIRPRESS, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DCV || inCMD == MsgCmds.READ_PERIPH_DCVOLT2)
+            else if (inCMD == MsgCmds.CMD_READ_DCV || inCMD == MsgCmds.CMD_GET_DCV_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_DCVoltage, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DCVOLTS, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_NOTES)
+            else if (inCMD == MsgCmds.CMD_GET_PERIPHNOTES)
             {
                 List<byte> m = new List<byte>();
                 int status = 0;
@@ -971,7 +971,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_PERIPH_NOTES)
+            else if (inCMD == MsgCmds.CMD_SET_PERIPHNOTES)
             {
                 int cmditemsize = (32 + 4/*char + int matrix*/) * PeriphNotes.Length;
                 if (inPayload.Length >= cmditemsize)
@@ -986,7 +986,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_CONFIG)
+            else if (inCMD == MsgCmds.CMD_GET_PERIPHCONFIG)
             {
                 List<byte> m = new List<byte>();
                 int status = 0;
@@ -998,7 +998,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_PERIPH_CONFIG)
+            else if (inCMD == MsgCmds.CMD_SET_PERIPHCONFIG)
             {
                 int cmditemsize = (4 + 4) * _PeriphConfig.Length;
                 if (inPayload.Length >= cmditemsize)
@@ -1013,21 +1013,21 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_HIGHTEMP || inCMD == MsgCmds.READ_PERIPH_HIGHTEMP2)
+            else if (inCMD == MsgCmds.CMD_READ_HIGHTEMP || inCMD == MsgCmds.CMD_GET_HIGHTEMP_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_HighTemp, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_HIGHTEMP, false);
             }
-            else if (inCMD == MsgCmds.READ_WIRELESS_ENABLED)
+            else if (inCMD == MsgCmds.CMD_GET_SAT_TYPE)
             {
                 Message = BitConverter.GetBytes(_SysConfig.enablewireless);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DCA || inCMD == MsgCmds.READ_PERIPH_DCA2)
+            else if (inCMD == MsgCmds.CMD_READ_DCAMPS || inCMD == MsgCmds.CMD_GET_DCAMPS_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_DCAmps, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DCAMPS, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_NOTES2)
+            else if (inCMD == MsgCmds.CMD_GET_PERIPHNOTES2)
             {
                 List<byte> m = new List<byte>();
                 int status = 0;
@@ -1039,7 +1039,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_PERIPH_NOTES2)
+            else if (inCMD == MsgCmds.CMD_SET_PERIPHNOTES2)
             {
                 var lst = new List<PeriphNoteType2>();
                 if (inPayload.Length >= 4)
@@ -1067,7 +1067,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_CONFIG2)
+            else if (inCMD == MsgCmds.CMD_GET_PERIPHCONFIG2)
             {
                 List<byte> m = new List<byte>();
                 int status = 0;
@@ -1082,41 +1082,41 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_PERIPH_CONFIG2)
+            else if (inCMD == MsgCmds.CMD_SET_PERIPHCONFIG2)
             {
                 if (inPayload.Length >= 8)
                 {
                     _PeriphConfig = new PeriphConfigStruct[100];
-                    for (int x = 0, y = 0; y < _PeriphConfig.Length && x <= inPayload.Length - 8; y++)
+                    for (int x = 4, y = 0; y < _PeriphConfig.Length && x <= inPayload.Length - 8; y++)
                     {
                         _PeriphConfig[y].pid = BitConverter.ToUInt32(inPayload, x); x += 4;
                         _PeriphConfig[y].ptype = BitConverter.ToUInt32(inPayload, x); x += 4;
 
                         if (_PeriphConfig[y].ptype == 0 && Enum.IsDefined(typeof(PeriphType), (int)_PeriphConfig[y].pid + 1))
                         {
-                            if (_PeriphConfig[y].pid + 1 != (uint)PeriphType.RS485_disp8) _PeriphConfig[y].ptype = _PeriphConfig[y].pid + 1;
+                            if (_PeriphConfig[y].pid + 1 != (uint)PeriphType.PTYPE_DXVOLTS) _PeriphConfig[y].ptype = _PeriphConfig[y].pid + 1;
                         }
                     }
                     if (SettingsHandler.Settings.PersistentConfigs) SavePeriphConfig();
                 }
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DATA_DW)
+            else if (inCMD == MsgCmds.CMD_GET_DCVX_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_disp8, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DXVOLTS, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DCV2)
+            else if (inCMD == MsgCmds.CMD_GET_DCW_CACHE)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_DigWatts, false);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DCWATTS, false);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DCV3)
+            else if (inCMD == MsgCmds.CMD_GET_DCV_CACHE2)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.RS485_DigWatts, true);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DCWATTS, true);
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_ERROR)
+            else if (inCMD == MsgCmds.CMD_GET_PER_IPADDR)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
                 int retval = -1;
@@ -1125,7 +1125,7 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(retval)); lst.AddRange(BitConverter.GetBytes(retval2));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_PERIPH_DEVICE1SETUP)
+            else if (inCMD == MsgCmds.CMD_GET_DCWSNAPSHOT)
             {
                 int retval = -1;
                 float rate = 100.0f; float scal = 1.50f;
@@ -1135,11 +1135,11 @@ namespace NorvoRo.Cx_Emulator
                 for (int x = 0; x < 768; x++) { lst.AddRange(baRate); lst.AddRange(baScal); }
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_V2_FIRMWARE)
+            else if (inCMD == MsgCmds.CMD_DSP_COMM_TEST)
             {
                 Message = inPayload;
             }
-            else if (inCMD == MsgCmds.GET_VERSIONINFO2)
+            else if (inCMD == MsgCmds.CMD_GET_DSP_REVS)
             {
                 var lst = new List<byte>();
                 lst.AddRange(Helpers.Helpers.StringToFixedSizeByteArray("DSP", 17));
@@ -1148,49 +1148,49 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(Helpers.Helpers.StringToFixedSizeByteArray("PAL", 17));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_UDPDATA_SITE_CHAN)
+            else if (inCMD == MsgCmds.CMD_WRITE_FPGA_PROG)
             {
                 uint sitenum = BitConverter.ToUInt32(inPayload, 0), chan = BitConverter.ToUInt32(inPayload, 4);
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.WRITE_UDPDATA_SETUP)
+            else if (inCMD == MsgCmds.CMD_WRITE_DSP_PROG)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.SET_WIFI_SERVICE_BITS)
+            else if (inCMD == MsgCmds.CMD_GET_LOG_DATA)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.WRITE_UDPDATA_CHAN)
+            else if (inCMD == MsgCmds.CMD_WRITE_DSP_PROG_NEW)
             {
                 uint chan = BitConverter.ToUInt32(inPayload, 0);
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_UDPDATA_NEXT_CHAN)
+            else if (inCMD == MsgCmds.CMD_ERASE_DSP_PROG)
             {
                 uint chan = BitConverter.ToUInt32(inPayload, 0);
                 int nextchan = chan < 6 ? (int)chan + 1 : 0;
                 Message = BitConverter.GetBytes(nextchan);
             }
-            else if (inCMD == MsgCmds.WRITE_SAMPLE_SETUP)
+            else if (inCMD == MsgCmds.CMD_PC_BOOT_COMPLETE)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.WRITE_SAMPLESTATE)
+            else if (inCMD == MsgCmds.CMD_SET_SAMPLE_STATE)
             {
                 var state = (MonitorSampleState)BitConverter.ToUInt16(inPayload, 0);
                 _SampleState = state;
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.READ_SAMPLESTATE)
+            else if (inCMD == MsgCmds.CMD_GET_SAMPLE_STATE)
             {
                 Message = BitConverter.GetBytes((ushort)_SampleState);
             }
-            else if (inCMD == MsgCmds.WRITE_ANALOG_SETUP)
+            else if (inCMD == MsgCmds.CMD_ADD_SYSLOG)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.READ_ANALOG_RAW)
+            else if (inCMD == MsgCmds.CMD_READ_ADS)
             {
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes((ushort)0));
@@ -1201,11 +1201,11 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes((ulong)0));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_ANALOG_SETUP)
+            else if (inCMD == MsgCmds.CMD_READ_CAL)
             {
                 Message = Helpers.Helpers.GetBytesFromStructure(_AnalogConfig);
             }
-            else if (inCMD == MsgCmds.WRITE_ANALOG_SETUP2)
+            else if (inCMD == MsgCmds.CMD_WRITE_CAL)
             {
                 int ctsize = Marshal.SizeOf(_AnalogConfig);
                 if (inPayload.Length >= ctsize)
@@ -1215,29 +1215,29 @@ namespace NorvoRo.Cx_Emulator
                 if (SettingsHandler.Settings.PersistentConfigs) SaveAnalogConfig();
                 Message = BitConverter.GetBytes((short)0);
             }
-            else if (inCMD == MsgCmds.READ_SYSTEM_CONFIG)
+            else if (inCMD == MsgCmds.CMD_READ_CONFIG)
             {
                 Message = _SysConfig.ToBytes();
             }
-            else if (inCMD == MsgCmds.WRITE_SYSTEM_CONFIG)
+            else if (inCMD == MsgCmds.CMD_WRITE_CONFIG)
             {
                 SysConfigType sct = new SysConfigType(inPayload);
                 if (sct.IsValid) _SysConfig = sct;
                 if (SettingsHandler.Settings.PersistentConfigs) SaveSysConfig();
                 Message = BitConverter.GetBytes(sct.IsValid ? 0 : -1);
             }
-            else if (inCMD == MsgCmds.READ_CONFIG_STATUS)
+            else if (inCMD == MsgCmds.CMD_READ_SYSLOG)
             {
                 int result = 0;
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(result));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_CONFIG_STATUS)
+            else if (inCMD == MsgCmds.CMD_RESET_SYSLOG)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_INTERNAL_AC_DATA)
+            else if (inCMD == MsgCmds.CMD_LOGS_PFULL)
             {
                 float acOffset = 0, acPH1 = 0, acPH2 = 0;
                 List<byte> lst = new List<byte>();
@@ -1246,22 +1246,22 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(acPH2));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_INTERNAL_GAIN_DATA)
+            else if (inCMD == MsgCmds.CMD_READ_SYSFLOG)
             {
                 int result = 0;
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(result));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_INTERNAL_GAIN_DATA)
+            else if (inCMD == MsgCmds.CMD_RESET_SYSFLOG)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.WRITE_INTERNAL_AC_DATA)
+            else if (inCMD == MsgCmds.CMD_GAINTEST)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_SCOPE_BUFFER)
+            else if (inCMD == MsgCmds.CMD_GET_GAINTEST)
             {
                 int offset = BitConverter.ToInt32(inPayload, 0);
                 List<byte> lst = new List<byte>();
@@ -1277,7 +1277,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_DSP_WIFILST)
+            else if (inCMD == MsgCmds.CMD_READ_CAL_ADS)
             {
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes((ushort)0));//this is the start of chunk
@@ -1287,32 +1287,32 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_SCOPE_SETUP)
+            else if (inCMD == MsgCmds.CMD_RESET_EVENTID)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.READ_DSPERROR_FLAGS)
+            else if (inCMD == MsgCmds.CMD_GET_MONSYSLOG)
             {
                 int flags = 0;
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(flags));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.CLEAR_DSPERROR_FLAGS)
+            else if (inCMD == MsgCmds.CMD_RESET_MONSYSLOG)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_POLLEDBUF)
+            else if (inCMD == MsgCmds.CMD_GET_DISP_VALS)
             {
-                DispVals.stat = this._SampleState == MonitorSampleState.Off ? -1 : 0;
+                DispVals.stat = this._SampleState == MonitorSampleState.Halted ? -1 : 0;
                 Message = DispVals.ToBytes();
             }
-            else if (inCMD == MsgCmds.READ_HARMONICS_STATUS)
+            else if (inCMD == MsgCmds.CMD_DO_LINE_IMPED)
             {
                 int status = 0;
                 Message = BitConverter.GetBytes(status);
             }
-            else if (inCMD == MsgCmds.READ_IUVBUF)
+            else if (inCMD == MsgCmds.CMD_GET_LINE_IMPED)
             {
                 int return_code = 0;
                 List<byte> lst = new List<byte>();
@@ -1321,33 +1321,33 @@ namespace NorvoRo.Cx_Emulator
                     lst.AddRange(Helpers.Helpers.GetBytesFromStructure(new LineImpedValsType()));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_ALARMCONFIGS)
+            else if (inCMD == MsgCmds.CMD_READ_ALARMCFG)
             {
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(0));
                 lst.AddRange(_AlarmConfig.ToBytes());
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_ALARMCONFIGS)
+            else if (inCMD == MsgCmds.CMD_WRITE_ALARMCFG)
             {
                 var New = new AlarmConfigType(inPayload);
                 if (New.IsValid) _AlarmConfig = New;
                 if (SettingsHandler.Settings.PersistentConfigs) SaveAlarmConfig();
                 Message = BitConverter.GetBytes(New.IsValid ? 0 : -1);
             }
-            else if (inCMD == MsgCmds.READ_EMUSTATE)
+            else if (inCMD == MsgCmds.CMD_GET_SYSTYPE)
             {// 0 = "Disabled", 1 = "Silent", 2 = "Active"
                 Message = BitConverter.GetBytes((uint)1);
             }
-            else if (inCMD == MsgCmds.WRITE_EMUSTATE)
+            else if (inCMD == MsgCmds.CMD_USB_DOWNLOAD)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.WRITE_MANUALMODE)
+            else if (inCMD == MsgCmds.CMD_SYNC)
             {
                 Message = new byte[0];
             }
-            else if (inCMD == MsgCmds.READ_SNAPDATA)
+            else if (inCMD == MsgCmds.CMD_TAKE_SNAPSHOT)
             {
                 List<byte> m = new List<byte>();
                 uint status = 0; uint snapnum = 37; uint snaptime = 0;
@@ -1367,17 +1367,17 @@ namespace NorvoRo.Cx_Emulator
                 m.AddRange(BitConverter.GetBytes(snaptime));
                 Message = m.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_POLLEDBUF2)
+            else if (inCMD == MsgCmds.CMD_GET_POWER_DISP_VALS)
             {
-                PowerDispVals.stat = this._SampleState == MonitorSampleState.Off ? -1 : 0;
+                PowerDispVals.stat = this._SampleState == MonitorSampleState.Halted ? -1 : 0;
                 Message = PowerDispVals.ToBytes();
             }
-            else if (inCMD == MsgCmds.RESET_MINMAXSTATS)
+            else if (inCMD == MsgCmds.CMD_RESET_MINMAX)
             {
                 ResetMinMaxVals();
                 Message = BitConverter.GetBytes(1);
             }
-            else if (inCMD == MsgCmds.READ_INVERTING_CTS)
+            else if (inCMD == MsgCmds.CMD_GET_INVERTCURR)
             {
                 List<byte> lst = new List<byte>();
                 for (int x = 0; x < _SysConfig.invertcurr.Length; x++)
@@ -1386,7 +1386,7 @@ namespace NorvoRo.Cx_Emulator
                 }
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.SET_INVERTING_CTS)
+            else if (inCMD == MsgCmds.CMD_SET_INVERTCURR)
             {
                 int ctsz = _SysConfig.invertcurr.Length;
                 if (inPayload.Length >= (ctsz * 4))
@@ -1397,40 +1397,40 @@ namespace NorvoRo.Cx_Emulator
                     }
                 }
                 if (SettingsHandler.Settings.PersistentConfigs) { SaveSysConfig(); }
-                Message = BitConverter.GetBytes(1);
+                Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_LOGMODE_WEEKLYLIMIT)
+            else if (inCMD == MsgCmds.CMD_SET_RAWDATA_MODE)
             {
                 int retval = 0;
                 Message = BitConverter.GetBytes(retval);
             }
-            else if (inCMD == MsgCmds.WRITE_LOGMODE_WEEKLYLIMIT)
+            else if (inCMD == MsgCmds.CMD_SET_UPDATE_MODE)
             {
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.WRITE_HOURLYWP_SETUP)
+            else if (inCMD == MsgCmds.CMD_SET_ZBRICKCAL)
             {
                 float value = BitConverter.ToSingle(inPayload, 0);
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_HOURLYWP_LOG)
+            else if (inCMD == MsgCmds.CMD_GET_ZBRICKCAL)
             {
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(0));
                 for (int x = 0; x < 6; x++) { lst.AddRange(BitConverter.GetBytes(0f)); }
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_POLLEDBUF3)
+            else if (inCMD == MsgCmds.CMD_GET_POWER_DISP_VALS2)
             {
-                PowerDispVals2.stat = this._SampleState == MonitorSampleState.Off ? -1 : 0;
+                PowerDispVals2.stat = this._SampleState == MonitorSampleState.Halted ? -1 : 0;
                 Message = PowerDispVals2.ToBytes();
             }
-            else if (inCMD == MsgCmds.READ_FUNDVALS)
+            else if (inCMD == MsgCmds.CMD_GET_PHASE_ROT)
             {
-                FundDispVals.stat = this._SampleState == MonitorSampleState.Off ? -1 : 0;
+                FundDispVals.stat = this._SampleState == MonitorSampleState.Halted ? -1 : 0;
                 Message = FundDispVals.ToBytes();
             }
-            else if (inCMD == MsgCmds.WRITE_FIRMWARE_BUFFER)
+            else if (inCMD == MsgCmds.CMD_READ_HFVALS)
             {
                 int grpidx = BitConverter.ToInt32(inPayload, 0);
                 List<byte> lst = new List<byte>();
@@ -1439,19 +1439,19 @@ namespace NorvoRo.Cx_Emulator
                     lst.AddRange(BitConverter.GetBytes((ushort)2048));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_FIRMWARE_INFO)
+            else if (inCMD == MsgCmds.CMD_SET_HF_TRIG)
             {
-                ushort firmwareversion = BitConverter.ToUInt16(inPayload, 1);
+                ushort firmwareversion = BitConverter.ToUInt16(inPayload, 0);
                 ushort blockssize = BitConverter.ToUInt16(inPayload, 2);
                 ushort paramsize = BitConverter.ToUInt16(inPayload, 4);
-                Message = BitConverter.GetBytes(0);
+                Message = BitConverter.GetBytes(1);
             }
-            else if (inCMD == MsgCmds.PROCESS_FIRMWARE)
+            else if (inCMD == MsgCmds.CMD_HFRESET)
             {
                 int data = BitConverter.ToInt32(inPayload, 0);
                 Message = BitConverter.GetBytes(0);
             }
-            else if (inCMD == MsgCmds.READ_INPROGRESS)
+            else if (inCMD == MsgCmds.CMD_GET_SWELL_STATE)
             {
                 var elapsed = DateTime.Now - LastWaveFormCaptureTime;
                 List<byte> lst = new List<byte>();
@@ -1459,14 +1459,14 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes((int)elapsed.TotalSeconds));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_WAVEFORM_CAPTURE)
+            else if (inCMD == MsgCmds.CMD_SET_SWELL_STATE)
             {
                 int capture = BitConverter.ToInt32(inPayload, 0);
                 uint cycles = BitConverter.ToUInt32(inPayload, 4);
                 int status = -1;
                 uint reserved = 0;
                 uint[] nowsecs = Helpers.Helpers.ConvertFromNET(DateTime.Now);
-                if (SampleState == MonitorSampleState.On)
+                if (SampleState == MonitorSampleState.Logging)
                 {
                     WaveFormCaptureState = capture == 1;
                     if (capture == 1)
@@ -1482,19 +1482,19 @@ namespace NorvoRo.Cx_Emulator
                 lst.AddRange(BitConverter.GetBytes(nowsecs[0]));
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.READ_WAVEFORM_STATUS)
+            else if (inCMD == MsgCmds.CMD_FLUSH_CACHE)
             {
                 int status = 0;
                 Message = BitConverter.GetBytes(status);
             }
-            else if (inCMD == MsgCmds.READ_ANALOG_OUTPUTS)
+            else if (inCMD == MsgCmds.CMD_DEBUG_GET)
             {
                 float[] outputs = new float[10];
                 List<byte> lst = new List<byte>();
                 for (int x = 0; x < outputs.Length; x++) { lst.AddRange(BitConverter.GetBytes(outputs[x])); }
                 Message = lst.ToArray();
             }
-            else if (inCMD == MsgCmds.WRITE_ANALOG_OUTPUTS)
+            else if (inCMD == MsgCmds.CMD_DEBUG_SET)
             {
                 float[] outputs = new float[10];
                 for (int x = 0; x < outputs.Length; x++) { outputs[x] = BitConverter.ToSingle(inPayload, x * 4); }

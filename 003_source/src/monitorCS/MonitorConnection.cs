@@ -318,7 +318,7 @@ namespace NorvoRo.Cx
             byte[] siteidbytes = Helpers.Helpers.StringToFixedSizeByteArray("", 50, true);
             byte[] filenamebytes = Helpers.Helpers.StringToFixedSizeByteArray("ESX.lgd", 20, true);
 
-            ushort Command = (ushort)MsgCmds.CMD_READ_SYSFILEEX;
+            ushort Command = (ushort)MsgCmds.CMD_GET_EXTLOGFILE;
             byte[] cmd = new byte[76];
             Array.Copy(siteidbytes, 0, cmd, 0, siteidbytes.Length);
             Array.Copy(filenamebytes, 0, cmd, 50, filenamebytes.Length);
@@ -387,7 +387,7 @@ namespace NorvoRo.Cx
             MonitorSiteIDBytes = Encoding.ASCII.GetBytes(LogDir);
             FileNameByteArray = Encoding.ASCII.GetBytes(Filename);
 
-            ushort Command = (ushort)MsgCmds.CMD_READ_SYSFILEEX;
+            ushort Command = (ushort)MsgCmds.CMD_GET_EXTLOGFILE;
             byte[] cmd = new byte[76]; //4 + 2 + 4 + 4 + 50 + 20
             uint StartingPos = StartingIDX;
             Array.Copy(MonitorSiteIDBytes, 0, cmd, 0, Math.Min(50, MonitorSiteIDBytes.Length));
@@ -454,7 +454,7 @@ namespace NorvoRo.Cx
             }
             else
             {
-                ushort Command = (ushort)MsgCmds.CMD_READ_SYSFILEEX;
+                ushort Command = (ushort)MsgCmds.CMD_GET_EXTLOGFILE;
                 byte[] cmd = new byte[76]; //4 + 2 + 4 + 4 + 50 + 20
                 uint StartingPos = StartingIDX;
                 Array.Copy(MonitorSiteIDBytes, 0, cmd, 0, Math.Min(50, MonitorSiteIDBytes.Length));
@@ -501,7 +501,7 @@ namespace NorvoRo.Cx
             byte[] MonitorSiteIDBytes = new byte[0];
             byte[] FileNameByteArray = new byte[0];
 
-            ushort Command = (ushort)MsgCmds.CMD_WRITE_SYSFILE;
+            ushort Command = (ushort)MsgCmds.CMD_WRITE_LOGFILE;
             //special value in the lowest 4 bytes of the file name can be used to denote a offset
             MonitorSiteIDBytes = Encoding.ASCII.GetBytes(LogDir);
             FileNameByteArray = Encoding.ASCII.GetBytes(Filename);
@@ -585,7 +585,7 @@ namespace NorvoRo.Cx
                 db.Add((byte)(j % 256));
             }
 
-            ushort Command = (ushort)MsgCmds.CMD_COMM_TEST;
+            ushort Command = (ushort)MsgCmds.CMD_G3MON_COMM_TEST;
             byte[] cmd = db.ToArray();
             byte[] data = this.SendForBytes(this._sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -608,7 +608,7 @@ namespace NorvoRo.Cx
         public string[] GetVersions()
         {
             List<string> retlist = new List<string>();
-            ushort Command = (ushort)MsgCmds.CMD_GET_VERSION;
+            ushort Command = (ushort)MsgCmds.CMD_GET_REVS;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -651,7 +651,7 @@ namespace NorvoRo.Cx
         public DateTime[] GetDateTime()
         {
             List<DateTime> retlist = new List<DateTime>();
-            ushort Command = (ushort)MsgCmds.CMD_GET_DATETIME;
+            ushort Command = (ushort)MsgCmds.CMD_GET_TIME;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -697,7 +697,7 @@ namespace NorvoRo.Cx
             newtype.tme = Helpers.Helpers.ConvertFromNET(newtime);
             newtype.millis = 0;
 
-            ushort Command = (ushort)MsgCmds.CMD_SET_DATETIME;
+            ushort Command = (ushort)MsgCmds.CMD_SET_TIME;
             byte[] cmd = Helpers.Helpers.GetBytesFromStructure(newtype);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             
@@ -725,7 +725,7 @@ namespace NorvoRo.Cx
         public TIME_ZONE_INFORMATION GetTimeZone()
         {
             TIME_ZONE_INFORMATION retval = new TIME_ZONE_INFORMATION();
-            ushort Command = (ushort)MsgCmds.CMD_GET_TIMEZONE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_TIME_ZONE;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             
@@ -753,7 +753,7 @@ namespace NorvoRo.Cx
         {
             List<string> retlist = new List<string>();
             int count = 20; //the entries are only 20 bytes long
-            ushort Command = (ushort)MsgCmds.CMD_FETCHSITES20;
+            ushort Command = (ushort)MsgCmds.CMD_GET_SITELIST;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -783,7 +783,7 @@ namespace NorvoRo.Cx
             if (string.IsNullOrEmpty(LogDir))
                 LogDir = GetCurrentLogDir();
             byte[] dir = Helpers.Helpers.StringToFixedSizeByteArray(LogDir, count, true);
-            ushort Command = (ushort)MsgCmds.CMD_FETCHSITES50;
+            ushort Command = (ushort)MsgCmds.CMD_GET_FILELIST;
             byte[] cmd = new byte[2 + 50];
             ushort StartingPos = 0;
             Array.Copy(dir, 0, cmd, 2, dir.Length);
@@ -832,7 +832,7 @@ namespace NorvoRo.Cx
             }
             else
             {
-                ushort Command = (ushort)MsgCmds.CMD_GETFILE20;
+                ushort Command = (ushort)MsgCmds.CMD_GET_LOGFILE;
                 byte[] cmd = new byte[strlen * 2 + 4 + 2];
                 uint StartingPos = 0;
 
@@ -881,7 +881,7 @@ namespace NorvoRo.Cx
             bool retval = false;
             byte[] SiteBytes = System.Text.Encoding.ASCII.GetBytes(SiteID);
 
-            ushort Command = (ushort)MsgCmds.CMD_ERASESITE;
+            ushort Command = (ushort)MsgCmds.CMD_DELETE_SITE;
             byte[] cmd = new byte[SiteBytes.Length + 1];
             Array.Copy(SiteBytes, 0, cmd, 0, SiteBytes.Length);
             if (cmd.Length < ushort.MaxValue)
@@ -917,7 +917,7 @@ namespace NorvoRo.Cx
             {
                 byte[] SiteBytes = System.Text.Encoding.ASCII.GetBytes(SiteID);
 
-                ushort Command = (ushort)MsgCmds.CMD_SITEEXISTS;
+                ushort Command = (ushort)MsgCmds.CMD_SITE_EXISTS;
                 byte[] cmd = new byte[SiteBytes.Length + 1];
                 Array.Copy(SiteBytes, 0, cmd, 0, SiteBytes.Length);
 
@@ -949,7 +949,7 @@ namespace NorvoRo.Cx
         private bool SetSiteID(string SiteID)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_SETSITEID;
+            ushort Command = (ushort)MsgCmds.CMD_SET_SITEID;
             byte[] siteidbuff = Helpers.Helpers.StringToFixedSizeByteArray(SiteID, 50, true);
             byte[] data = this.SendForBytes(_sock,Command, siteidbuff);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -972,7 +972,7 @@ namespace NorvoRo.Cx
         public string GetSiteID()
         {
             string retval = "test";
-            ushort Command = (ushort)MsgCmds.CMD_GETSITEID;
+            ushort Command = (ushort)MsgCmds.CMD_GET_SITEID;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command,cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -995,7 +995,7 @@ namespace NorvoRo.Cx
         {
             List<string> retlist = new List<string>();
             int MONITOR_SITE_NAME_LEN = 50;
-            ushort Command = (ushort)MsgCmds.CMD_GET_SITES;
+            ushort Command = (ushort)MsgCmds.CMD_GET_EXTSITELIST;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1054,7 +1054,7 @@ namespace NorvoRo.Cx
         public string GetCurrentLogDir()
         {
             string retval = "test";
-            ushort Command = (ushort)MsgCmds.CMD_GETLOGDIR;
+            ushort Command = (ushort)MsgCmds.CMD_GET_CURRLOGDIR;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1081,7 +1081,7 @@ namespace NorvoRo.Cx
         {
             bool retval = false;
             string dir = useSD ? "SDCard" : "NAND_Flash";
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READ_SITE_ID;
+            ushort Command = (ushort)MsgCmds.CMD_SET_DLOAD_DEVICE;
             byte[] cmd = Helpers.Helpers.StringToFixedSizeByteArray(dir, 20, true);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1104,7 +1104,7 @@ namespace NorvoRo.Cx
         public string GetOSVersion()
         {
             string str = "";
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_OSVERSION;
+            ushort Command = (ushort)MsgCmds.CMD_GET_OS_VERSION;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1137,7 +1137,7 @@ namespace NorvoRo.Cx
             byte[] siteidbyte = Helpers.Helpers.StringToFixedSizeByteArray(LogDir, namelen,true);
             byte[] filenamechars = Helpers.Helpers.StringToFixedSizeByteArray(Filename, Filenamelen,true);
 
-            ushort Command = (ushort)MsgCmds.CMD_FILESIZE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_FILE_SIZE;
             byte[] cmd = new byte[50+20];
 
             Array.Copy(siteidbyte,0,cmd,0,siteidbyte.Length);
@@ -1166,7 +1166,7 @@ namespace NorvoRo.Cx
         public int FixtureGainEnable(int state)
         {
             int retval = -1;
-            ushort CMD_SET_G6FIXTURE = 1126;
+            ushort CMD_SET_G6FIXTURE = (ushort)MsgCmds.CMD_SETUPFIXTURE_ENABLE;
 
             byte[] cmd = BitConverter.GetBytes(state);
             byte[] data = this.SendForBytes(this._sock, CMD_SET_G6FIXTURE, cmd);
@@ -1192,7 +1192,7 @@ namespace NorvoRo.Cx
         public ulong[] GetLogsFree()
         {
             ulong[] retlist = new ulong[2];
-            ushort Command = (ushort)MsgCmds.CMD_GET_LOG_FREE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_LOGSFREE;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1234,7 +1234,7 @@ namespace NorvoRo.Cx
             byte[] siteidbyte = Helpers.Helpers.StringToFixedSizeByteArray(LogDir, namelen,true);
             byte[] filenamechars = Helpers.Helpers.StringToFixedSizeByteArray(Filename, Filenamelen,true);
 
-            ushort Command = (ushort)MsgCmds.CMD_READ_FILE_HEADER;
+            ushort Command = (ushort)MsgCmds.CMD_GET_HEADERINFO;
             byte[] cmd = new byte[50+20];
 
             Array.Copy(siteidbyte,0,cmd,0,siteidbyte.Length);
@@ -1277,7 +1277,7 @@ namespace NorvoRo.Cx
         public NetConfigType GetNetConfig()
         {
             NetConfigType retvalin = new NetConfigType();
-            ushort Command = (ushort)MsgCmds.CMD_G6_GETNETCFG;
+            ushort Command = (ushort)MsgCmds.CMD_GET_NETCONFIG;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1306,7 +1306,7 @@ namespace NorvoRo.Cx
             MonitorSampleState mss = this.GetSampleState();
             if (mss == MonitorSampleState.Halted)
             {
-                ushort Command = (ushort)MsgCmds.CMD_G6_SETNETCFG;
+                ushort Command = (ushort)MsgCmds.CMD_SET_NETCONFIG;
                 byte[] cmd = NewConfig.ToBytes();
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1331,7 +1331,7 @@ namespace NorvoRo.Cx
         public WifiConfigType GetWifiConfig()
         {
             WifiConfigType retvalin = new WifiConfigType();
-            ushort Command = (ushort)MsgCmds.CMD_GET_WIFICFG;
+            ushort Command = (ushort)MsgCmds.CMD_GET_WIFICONFIG;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1361,7 +1361,7 @@ namespace NorvoRo.Cx
             MonitorSampleState mss = this.GetSampleState();
             if (mss == MonitorSampleState.Halted)
             {
-                ushort Command = (ushort)MsgCmds.CMD_SET_WIFICFG;
+                ushort Command = (ushort)MsgCmds.CMD_SET_WIFICONFIG;
                 byte[] cmd = NewConfig.ToBytes();
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1387,7 +1387,7 @@ namespace NorvoRo.Cx
         public bool ResetNetConfig()
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_G6_RESETNETCFG;
+            ushort Command = (ushort)MsgCmds.CMD_RESET_NETCONFIG;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1415,7 +1415,7 @@ namespace NorvoRo.Cx
         public bool SendTestEmail()
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SEND_EMAIL;
+            ushort Command = (ushort)MsgCmds.CMD_SEND_TESTEMAIL;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1443,7 +1443,7 @@ namespace NorvoRo.Cx
         {
             int retval = -1;
             Status = "";
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_EMAIL_STATUS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_TESTEMAIL_STAT;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1465,7 +1465,7 @@ namespace NorvoRo.Cx
         public NorvoRo.Cx.SD_STATUS GetSD_Status()
         {
             SD_STATUS retval = new SD_STATUS();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SD_STATUS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_SD_STATUS;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1492,7 +1492,7 @@ namespace NorvoRo.Cx
         public bool SetLogsDir(LogsDirEnum ldtype)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SET_LOGS_DIR;  
+            ushort Command = (ushort)MsgCmds.CMD_SET_LOGSDIR;  
             byte[] cmd = BitConverter.GetBytes((ushort)ldtype);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1515,7 +1515,7 @@ namespace NorvoRo.Cx
         public ulong[] GetLogsFree(LogsFreeEnum LogLocationNumber)
         {
             ulong[] retlist = new ulong[2];
-            ushort command = (ushort)MsgCmds.BASE_FNS_EPA_LOG_MEM_FREEEX;
+            ushort command = (ushort)MsgCmds.CMD_GET_LOGSFREE2;
             byte[] cmd = BitConverter.GetBytes((int)LogLocationNumber);
             byte[] data = this.SendForBytes(_sock, command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1540,7 +1540,7 @@ namespace NorvoRo.Cx
         {
             GetSiteInfoMessType retval = new GetSiteInfoMessType();
             byte[] strbytes = System.Text.Encoding.ASCII.GetBytes(SiteID);
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GET_SITE_INFO;  
+            ushort Command = (ushort)MsgCmds.CMD_GET_SITEINFO;  
             byte[] cmd = Helpers.Helpers.StringToFixedSizeByteArray(SiteID,50,true);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1565,7 +1565,7 @@ namespace NorvoRo.Cx
         public GetSiteInfoMessType GetSiteInfo2(string SiteID)
         {
             GetSiteInfoMessType retval = new GetSiteInfoMessType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_UNKNOWN_7;  
+            ushort Command = (ushort)MsgCmds.CMD_GET_SITEINFO2;  
             byte[] cmd = Helpers.Helpers.StringToFixedSizeByteArray(SiteID,50,true);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1612,7 +1612,7 @@ namespace NorvoRo.Cx
                         UInt32 read = (uint)fs.Read(data, 0, data.Length);
                         dt.AddRange(data);
                         Pos += read;
-                        ushort Command = (ushort)NorvoRo.Cx.MsgCmds.CMD_RECV_IN_FILE;
+                        ushort Command = (ushort)NorvoRo.Cx.MsgCmds.CMD_UPLOAD_FILE;
                         byte[] cmd = dt.ToArray();
                         byte[] response = this.SendForBytes(_sock, Command, cmd);
                         ushort Response = BitConverter.ToUInt16(response, 0);
@@ -1656,7 +1656,7 @@ namespace NorvoRo.Cx
                         List<byte> dt = new List<byte>();
                         dt.AddRange(BitConverter.GetBytes(readcnt));
                         dt.AddRange(NorvoRo.Helpers.Helpers.StringToFixedSizeByteArray(RemoteFileName, 128, true));
-                        ushort Command = (ushort)NorvoRo.Cx.MsgCmds.BASE_FNS_EPA_SEND_OUT_FILE;
+                        ushort Command = (ushort)NorvoRo.Cx.MsgCmds.CMD_DOWNLOAD_FILE;
                         byte[] cmd = dt.ToArray();
                         byte[] Fetchreturn = this.SendForBytes(this._sock, Command, cmd);
                         ushort Response = BitConverter.ToUInt16(Fetchreturn, 0);
@@ -1709,7 +1709,7 @@ namespace NorvoRo.Cx
         /// </summary>
         public void ResetAutoStart()
         {
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_RESET_AUTOSTART;
+            ushort Command = (ushort)MsgCmds.CMD_RESET_AUTOSTART;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1734,7 +1734,7 @@ namespace NorvoRo.Cx
             payload.AddRange(BitConverter.GetBytes(ClockTestDuration));
             payload.AddRange(BitConverter.GetBytes(ClockCorrect ? 1 : 0));
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_STARTCLOCKTEST;
+            ushort Command = (ushort)MsgCmds.CMD_START_CLOCKTEST;
             byte[] cmd = payload.ToArray();
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1758,7 +1758,7 @@ namespace NorvoRo.Cx
         {
             int retval = 0;
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCLOCKTEST;
+            ushort Command = (ushort)MsgCmds.CMD_GET_CLOCKTEST_STATE;
             byte[] cmd = new byte[0];
             
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -1784,7 +1784,7 @@ namespace NorvoRo.Cx
         {
             int retval = 0;
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_NTP_SYNC;
+            ushort Command = (ushort)MsgCmds.CMD_NTP_SYNC_TEST;
 
             byte[] cmd = System.Text.Encoding.ASCII.GetBytes(ServerName);
             
@@ -1810,7 +1810,7 @@ namespace NorvoRo.Cx
         {
             int retval = 0;
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_NTP_CANCEL;
+            ushort Command = (ushort)MsgCmds.CMD_NTP_SYNC_CANCEL;
             byte[] cmd = new byte[0];
             
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -1835,7 +1835,7 @@ namespace NorvoRo.Cx
         {
             int retval = 0;
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_NTP_QUERY;
+            ushort Command = (ushort)MsgCmds.CMD_GET_NTP_SYNC_STATE;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -1862,7 +1862,7 @@ namespace NorvoRo.Cx
         {
             int retval = 0;
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_NTP_GET_OFFSET;
+            ushort Command = (ushort)MsgCmds.CMD_GET_NTP_OFFSET;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -1893,7 +1893,7 @@ namespace NorvoRo.Cx
             List<byte> payload = new List<byte>();
             payload.AddRange(BitConverter.GetBytes(NTPState ? 1 : 0));
             payload.AddRange(System.Text.Encoding.ASCII.GetBytes(NTPServer));
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SET_NTP_STATE;
+            ushort Command = (ushort)MsgCmds.CMD_NTP_START;
             byte[] cmd = payload.ToArray();
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1941,7 +1941,7 @@ namespace NorvoRo.Cx
             {
                 List<byte> payload = new List<byte>();
                 payload.AddRange(fn.ToBytes());
-                ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SET_FIELD_NOTE;
+                ushort Command = (ushort)MsgCmds.CMD_WRITE_FIELD_NOTE;
                 byte[] cmd = payload.ToArray();
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -1968,7 +1968,7 @@ namespace NorvoRo.Cx
 
             List<byte> payload = new List<byte>();
             payload.AddRange(BitConverter.GetBytes(SpecificIndex));
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_UPDATE_FIELD_NOTES;
+            ushort Command = (ushort)MsgCmds.CMD_READ_FIELD_NOTE;
             byte[] cmd = payload.ToArray();
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2005,7 +2005,7 @@ namespace NorvoRo.Cx
 
             List<byte> payload = new List<byte>();
             payload.AddRange(BitConverter.GetBytes(FieldNoteID));
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_DELETE_FIELD_NOTE;
+            ushort Command = (ushort)MsgCmds.CMD_DELETE_FIELD_NOTE;
             byte[] cmd = payload.ToArray();
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2027,7 +2027,7 @@ namespace NorvoRo.Cx
         public DateTime GetFieldNoteUpdateTime()
         {
             DateTime retval = new DateTime(1970,1,1);
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_LAST_UPD_NOTE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_FIELD_NOTE_STATUS;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2050,7 +2050,7 @@ namespace NorvoRo.Cx
         public int ForceShutDown()
         {
             int retval = -10;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_FORCE_REBOOT;
+            ushort Command = (ushort)MsgCmds.CMD_SHUTDOWN_NOW;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2072,7 +2072,7 @@ namespace NorvoRo.Cx
         public float GetNTPDailyCorrrection()
         {
             float retval = float.NaN;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_UNKNOWN_12;
+            ushort Command = (ushort)MsgCmds.CMD_GET_NTPDAILYCORR;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2105,7 +2105,7 @@ namespace NorvoRo.Cx
             byte[] siteidbyte = Helpers.Helpers.StringToFixedSizeByteArray(LogDir, namelen, true);
             byte[] filenamechars = Helpers.Helpers.StringToFixedSizeByteArray(Filename, Filenamelen, true);
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READ_FILE_SIZE_64BIT;
+            ushort Command = (ushort)MsgCmds.CMD_GET_FILE_SIZE2;
             byte[] cmd = new byte[50 + 20];
 
             Array.Copy(siteidbyte, 0, cmd, 0, siteidbyte.Length);
@@ -2132,7 +2132,7 @@ namespace NorvoRo.Cx
         public PeriphType GetPeripheralType(ushort SerialNumber)
         {
             PeriphType retval = PeriphType.PTYPE_NONE;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETPERIPHERALTYPE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PTYPE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2159,7 +2159,7 @@ namespace NorvoRo.Cx
         public PeriphTempHumType ReadTemperatureHumidity(ushort SerialNumber)
         {
             PeriphTempHumType retval = new PeriphTempHumType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READTEMPHUM;
+            ushort Command = (ushort)MsgCmds.CMD_READ_TEMP_HUM;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2182,7 +2182,7 @@ namespace NorvoRo.Cx
         public PeriphDustType ReadDust(ushort SerialNumber)
         {
             PeriphDustType retval = new PeriphDustType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETDUST;
+            ushort Command = (ushort)MsgCmds.CMD_READ_DUST;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2205,7 +2205,7 @@ namespace NorvoRo.Cx
         public PeriphAirPresType ReadAirPressure(ushort SerialNumber)
         {
             PeriphAirPresType retval = new PeriphAirPresType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETAIRPRESSURE;
+            ushort Command = (ushort)MsgCmds.CMD_READ_AIRP;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2228,7 +2228,7 @@ namespace NorvoRo.Cx
         public PeriphDCType ReadDCVolts(ushort SerialNumber)
         {
             PeriphDCType retval = new PeriphDCType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETDCVOLTS;
+            ushort Command = (ushort)MsgCmds.CMD_READ_DCV;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2251,7 +2251,7 @@ namespace NorvoRo.Cx
         public PeriphNoteType[] GetPeripheralNotes()
         {
             PeriphNoteType[] retval = new PeriphNoteType[GEN2_MAX_PERIPHS];
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETPERIPHERALNOTES;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PERIPHNOTES;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2295,7 +2295,7 @@ namespace NorvoRo.Cx
                     payload.AddRange(Helpers.Helpers.GetBytesFromStructure(pnt));
                 }
 
-                ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SETPERIPHERALNOTES;
+                ushort Command = (ushort)MsgCmds.CMD_SET_PERIPHNOTES;
                 byte[] cmd = payload.ToArray();
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2322,7 +2322,7 @@ namespace NorvoRo.Cx
         {
             GEN2PeriphConfig retval = new GEN2PeriphConfig();
             retval.pconfig = new PeriphConfigStruct[GEN2_MAX_PERIPHS];
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETPERIPHERALCONFIG;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PERIPHCONFIG;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2355,7 +2355,7 @@ namespace NorvoRo.Cx
                     List<byte> payload = new List<byte>();
                     payload.AddRange(Helpers.Helpers.GetBytesFromStructure(PeriphConfig));
 
-                    ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SETPERIPHERALCONFIG;
+                    ushort Command = (ushort)MsgCmds.CMD_SET_PERIPHCONFIG;
                     byte[] cmd = payload.ToArray();
                     byte[] data = this.SendForBytes(_sock, Command, cmd);
                     ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2383,7 +2383,7 @@ namespace NorvoRo.Cx
         public PeriphType GetCachedPeripheralType(UInt16 SerialNumber)
         {
             PeriphType retval = PeriphType.PTYPE_NONE;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCACHEDPERIPHERALTYPE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PTYPE_CACHE;
             byte[] cmd = BitConverter.GetBytes((UInt32)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2410,7 +2410,7 @@ namespace NorvoRo.Cx
         public PeriphTempHumType ReadCachedTemperatureHumidity(ushort SerialNumber)
         {
             PeriphTempHumType retval = new PeriphTempHumType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCACHEDTEMPHUM;
+            ushort Command = (ushort)MsgCmds.CMD_GET_TEMPHUM_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2434,7 +2434,7 @@ namespace NorvoRo.Cx
         public PeriphDustType ReadCachedDust(ushort SerialNumber)
         {
             PeriphDustType retval = new PeriphDustType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCACHEDDUST;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DUST_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2458,7 +2458,7 @@ namespace NorvoRo.Cx
         public PeriphAirPresType ReadCachedAirPressure(ushort SerialNumber)
         {
             PeriphAirPresType retval = new PeriphAirPresType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCACHEDAIRPRESSURE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_AIRP_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2482,7 +2482,7 @@ namespace NorvoRo.Cx
         public PeriphDCType ReadCachedDCVolts(ushort SerialNumber)
         {
             PeriphDCType retval = new PeriphDCType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCACHEDDCVOLTS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DCV_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2505,7 +2505,7 @@ namespace NorvoRo.Cx
         public PeriphHighTempType ReadHighTemperature(ushort SerialNumber)
         {
             PeriphHighTempType retval = new PeriphHighTempType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETHIGHTEMP;
+            ushort Command = (ushort)MsgCmds.CMD_READ_HIGHTEMP;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2529,7 +2529,7 @@ namespace NorvoRo.Cx
         public PeriphHighTempType ReadCachedHighTemperature(ushort SerialNumber)
         {
             PeriphHighTempType retval = new PeriphHighTempType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETCACHEDHIGHTEMP;
+            ushort Command = (ushort)MsgCmds.CMD_GET_HIGHTEMP_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2552,7 +2552,7 @@ namespace NorvoRo.Cx
         public SatelliteType GetSatelliteType()
         {
             SatelliteType retval = SatelliteType.SATTYPE_WIRED;
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_UNKNOWN_33;
+            ushort Command = (ushort)MsgCmds.CMD_GET_SAT_TYPE;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2580,7 +2580,7 @@ namespace NorvoRo.Cx
         public PeriphDAType ReadDCAmps(ushort SerialNumber)
         {
             PeriphDAType retval = new PeriphDAType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GET_DC_AMPS;
+            ushort Command = (ushort)MsgCmds.CMD_READ_DCAMPS;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2604,7 +2604,7 @@ namespace NorvoRo.Cx
         public PeriphDAType ReadCachedDCAmps(ushort SerialNumber)
         {
             PeriphDAType retval = new PeriphDAType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READ_CACHED_AMPS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DCAMPS_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2627,7 +2627,7 @@ namespace NorvoRo.Cx
         public PeriphNoteType2[] GetPeripheralNotes2()
         {
             List<PeriphNoteType2> retval = new List<PeriphNoteType2>();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETPERIPHERALNOTES2;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PERIPHNOTES2;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2693,10 +2693,10 @@ namespace NorvoRo.Cx
             foreach (PeriphNoteType2 pnt in Notes)
             {
                 payload.AddRange(BitConverter.GetBytes(pnt.pid));
-                payload.AddRange(Encoding.ASCII.GetBytes(pnt.note));
+                payload.AddRange(Helpers.Helpers.StringToFixedSizeByteArray(new string(pnt.note), PERIPH_NOTE_LEN));
             }
 
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SETPERIPHERALNOTES2;
+            ushort Command = (ushort)MsgCmds.CMD_SET_PERIPHNOTES2;
             byte[] cmd = payload.ToArray();
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2723,7 +2723,7 @@ namespace NorvoRo.Cx
         {
             GEN2PeriphConfig retval = new GEN2PeriphConfig();
             retval.pconfig = new PeriphConfigStruct[GEN2_MAX_PERIPHS];
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GETPERIPHERALCONFIG2;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PERIPHCONFIG2;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2771,7 +2771,7 @@ namespace NorvoRo.Cx
                     payload.AddRange(Helpers.Helpers.GetBytesFromStructure(pc));
                 }
 
-                ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SETPERIPHERALCONFIG2;
+                ushort Command = (ushort)MsgCmds.CMD_SET_PERIPHCONFIG2;
                 byte[] cmd = payload.ToArray();
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2798,7 +2798,7 @@ namespace NorvoRo.Cx
         public PeriphDXType ReadCachedDX(ushort SerialNumber)
         {
             PeriphDXType retval = new PeriphDXType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READ_CACHED_DX;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DCVX_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2822,7 +2822,7 @@ namespace NorvoRo.Cx
         public PeriphDWType ReadCachedDW(ushort SerialNumber)
         {
             PeriphDWType retval = new PeriphDWType();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READ_CACHED_DW;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DCW_CACHE;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2846,7 +2846,7 @@ namespace NorvoRo.Cx
         public PeriphDCType2 ReadCachedDCVolts2(ushort SerialNumber)
         {
             PeriphDCType2 retval = new PeriphDCType2();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_READ_CACHED_DC2;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DCV_CACHE2;
             byte[] cmd = BitConverter.GetBytes((uint)SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2871,7 +2871,7 @@ namespace NorvoRo.Cx
         public PeripheralIP GetPeripheralIPAddress(UInt32 SerialNumber)
         {
             PeripheralIP retstruct = new PeripheralIP();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GET_DOT_IP;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PER_IPADDR;
             byte[] cmd = BitConverter.GetBytes(SerialNumber);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2897,7 +2897,7 @@ namespace NorvoRo.Cx
         private bool PCBootComplete()
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_ACK_BOOT;
+            ushort Command = (ushort)MsgCmds.CMD_PC_BOOT_COMPLETE;
             byte[] cmd = new byte[30];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -2938,7 +2938,7 @@ namespace NorvoRo.Cx
         public bool SetSampleState(Socket sock, MonitorSampleState state, QuerySampleStateType QuerySampleState)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_SET_G6SMPSTATE;
+            ushort Command = (ushort)MsgCmds.CMD_SET_SAMPLE_STATE;
             byte[] cmd = BitConverter.GetBytes((short)state);
             if((short)state == 0 || state == MonitorSampleState.Logging)
             {
@@ -2988,7 +2988,7 @@ namespace NorvoRo.Cx
         public MonitorSampleState GetSampleState(Socket sock)
         {
             MonitorSampleState retval = MonitorSampleState.Invalid;
-            ushort Command = (ushort)MsgCmds.CMD_GET_G6SMPSTATE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_SAMPLE_STATE;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3047,7 +3047,7 @@ namespace NorvoRo.Cx
         public ADSValues ReadADS()
         {
             ADSValues retval = new ADSValues();
-            ushort Command = (ushort)MsgCmds.CMD_READADS;
+            ushort Command = (ushort)MsgCmds.CMD_READ_ADS;
             byte[] cmd = new byte[0];
             byte[] dataresponse = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(dataresponse, 0);
@@ -3069,7 +3069,7 @@ namespace NorvoRo.Cx
         public ADSValues32 ReadADS2()
         {
             ADSValues32 retval = new ADSValues32();
-            ushort Command = (ushort)MsgCmds.CMD_READADS2;
+            ushort Command = (ushort)MsgCmds.CMD_READ_ADS_2;
             byte[] cmd = new byte[0];
             byte[] dataresponse = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(dataresponse, 0);
@@ -3094,7 +3094,7 @@ namespace NorvoRo.Cx
             HFLFChanCalType retval = new HFLFChanCalType();
             retval.lfcal = new ChanCalType[16];
             retval.hfcal = new ChanCalType[10];
-            ushort Command = (ushort)MsgCmds.CMD_READCAL;
+            ushort Command = (ushort)MsgCmds.CMD_READ_CAL;
             byte[] cmd = new byte[0];
             byte[] dataresponse = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(dataresponse, 0);
@@ -3119,7 +3119,7 @@ namespace NorvoRo.Cx
         public bool SetAnalogConfig(HFLFChanCalType config)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_WRITECAL;
+            ushort Command = (ushort)MsgCmds.CMD_WRITE_CAL;
             byte[] cmd = Helpers.Helpers.GetBytesFromStructure(config);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3162,7 +3162,7 @@ namespace NorvoRo.Cx
         public SysConfigType GetSysConfig()
         {
             SysConfigType newsyscfg = new SysConfigType();
-            ushort Command = (ushort)MsgCmds.CMD_READSYSCFG;
+            ushort Command = (ushort)MsgCmds.CMD_READ_CONFIG;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3194,7 +3194,7 @@ namespace NorvoRo.Cx
         public bool SetSysConfig(SysConfigType NewConfig)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_WRITESYSCFG;
+            ushort Command = (ushort)MsgCmds.CMD_WRITE_CONFIG;
             byte[] cmd = NewConfig.ToBytes();
             MonitorSampleState mss = this.GetSampleState();
             if (mss == MonitorSampleState.Halted)
@@ -3268,7 +3268,7 @@ namespace NorvoRo.Cx
         public LogsPercentFull GetSingleLogsPercentFull()
         {
             LogsPercentFull retval = new LogsPercentFull();
-            ushort Command = (ushort)MsgCmds.CMD_READ_LOGDISK_PERCENTAGE;
+            ushort Command = (ushort)MsgCmds.CMD_LOGS_PFULL;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3337,7 +3337,7 @@ namespace NorvoRo.Cx
         public bool TriggerGainTest()
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_TRIGGER_GAIN_TEST;
+            ushort Command = (ushort)MsgCmds.CMD_GAINTEST;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3363,7 +3363,7 @@ namespace NorvoRo.Cx
         public float[] GetGainTestResults()
         {
             List<float> retval = new List<float>();
-            ushort Command = (ushort)MsgCmds.CMD_GET_GAIN_TEST_RESULTS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_GAINTEST;
             byte[] cmd = BitConverter.GetBytes((int)0);
 
             byte[] data = this.SendForBytes(_sock,Command, cmd);
@@ -3407,7 +3407,7 @@ namespace NorvoRo.Cx
         public ADSValues ReadCalADS()
         {
             ADSValues retval = new ADSValues();
-            ushort Command = (ushort)MsgCmds.CMD_READCALADS;
+            ushort Command = (ushort)MsgCmds.CMD_READ_CAL_ADS;
             byte[] cmd = new byte[0];
             byte[] dataresponse = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(dataresponse, 0);
@@ -3431,7 +3431,7 @@ namespace NorvoRo.Cx
         public ADSValues32 ReadCalADS2()
         {
             ADSValues32 retval = new ADSValues32();
-            ushort Command = (ushort)MsgCmds.CMD_READCALADS2;
+            ushort Command = (ushort)MsgCmds.CMD_READ_CAL_ADS_2;
             byte[] cmd = new byte[0];
             byte[] dataresponse = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(dataresponse, 0);
@@ -3457,7 +3457,7 @@ namespace NorvoRo.Cx
         public bool ResetEventID()
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_RESET_EPA_ID;
+            ushort Command = (ushort)MsgCmds.CMD_RESET_EVENTID;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3514,7 +3514,7 @@ namespace NorvoRo.Cx
         public DispValsType GetDisplayValues()
         {
             DispValsType retval = new DispValsType();
-            ushort Command = (ushort)MsgCmds.CMD_G6_GETDEVVALS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_DISP_VALS;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3542,7 +3542,7 @@ namespace NorvoRo.Cx
         private LineImpedanceEnum TriggerLineImped()
         {
             LineImpedanceEnum retval = LineImpedanceEnum.Unknown;
-            ushort Command = (ushort)MsgCmds.CMD_TRIGGER_LINE_IMPED;
+            ushort Command = (ushort)MsgCmds.CMD_DO_LINE_IMPED;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3565,7 +3565,7 @@ namespace NorvoRo.Cx
         private float[] GetLineImpedResults()
         {
             List<float> results = new List<float>();
-            ushort Command = (ushort)MsgCmds.CMD_GET_LINE_IMPED_VALS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_LINE_IMPED;
             byte[] cmd = BitConverter.GetBytes((int)0);
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -3589,7 +3589,7 @@ namespace NorvoRo.Cx
         public AlarmConfigType GetAlarmConfig()
         {
             AlarmConfigType retval = new AlarmConfigType();
-            ushort Command = (ushort)MsgCmds.CMD_G6_GET_ALARM_CFG;
+            ushort Command = (ushort)MsgCmds.CMD_READ_ALARMCFG;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3618,7 +3618,7 @@ namespace NorvoRo.Cx
         public bool SetAlarmConfig(AlarmConfigType NewConfig)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_G6_SET_ALARM_CFG;
+            ushort Command = (ushort)MsgCmds.CMD_WRITE_ALARMCFG;
             byte[] cmd = NewConfig.ToBytes();
             MonitorSampleState mss = this.GetSampleState();
             if (mss == MonitorSampleState.Halted)
@@ -3647,7 +3647,7 @@ namespace NorvoRo.Cx
         public MonitorSystemType GetSystemType()
         {
             MonitorSystemType result = MonitorSystemType.Invalid;
-            ushort Command = (ushort)MsgCmds.CMD_SYS_TYPE;
+            ushort Command = (ushort)MsgCmds.CMD_GET_SYSTYPE;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3744,7 +3744,7 @@ namespace NorvoRo.Cx
         public bool TriggerSync()
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_G6_SYNC;
+            ushort Command = (ushort)MsgCmds.CMD_SYNC;
             byte[] cmd = new byte[0];
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3773,7 +3773,7 @@ namespace NorvoRo.Cx
         public UInt32[] TriggerSnapShot(Socket sock, SnapshotMode mode)
         {
             UInt32[] retval =  {UInt32.MaxValue, 0, 0 };
-            ushort Command = (ushort)MsgCmds.CMD_G6_SNAPSHOT;
+            ushort Command = (ushort)MsgCmds.CMD_TAKE_SNAPSHOT;
             byte[] cmd = BitConverter.GetBytes((UInt32)mode);
             byte[] data = this.SendForBytes(sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3801,7 +3801,7 @@ namespace NorvoRo.Cx
         public PowerDispValsType GetPowerDisplayValues()
         {
             PowerDispValsType retval = new PowerDispValsType();
-            ushort Command = (ushort)MsgCmds.CMD_G6_GETPWRINFO;
+            ushort Command = (ushort)MsgCmds.CMD_GET_POWER_DISP_VALS;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -3828,7 +3828,7 @@ namespace NorvoRo.Cx
         public bool ResetMinMax( MinMaxResetType mmrt)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_G6_RESETMINMAX;
+            ushort Command = (ushort)MsgCmds.CMD_RESET_MINMAX;
             byte[] cmd = BitConverter.GetBytes((int)mmrt);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3853,7 +3853,7 @@ namespace NorvoRo.Cx
         public float[] GetInvertCurrent()
         {
             List<float> retval = new List<float>();
-            ushort Command = (ushort)MsgCmds.CMD_GET_INVERT_CURRENT;
+            ushort Command = (ushort)MsgCmds.CMD_GET_INVERTCURR;
             byte[] cmd = BitConverter.GetBytes((int)0);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3887,7 +3887,7 @@ namespace NorvoRo.Cx
                 {
                     snds.AddRange(BitConverter.GetBytes(invc[i]));
                 }
-                ushort Command = (ushort)MsgCmds.CMD_SET_INVERT_CURRENT;
+                ushort Command = (ushort)MsgCmds.CMD_SET_INVERTCURR;
                 byte[] cmd = snds.ToArray();
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3911,7 +3911,7 @@ namespace NorvoRo.Cx
         public GainTestCurrent GetGainTestCurrent(int Chan)
         {
             GainTestCurrent retval = new GainTestCurrent(Chan);
-            ushort Command = (ushort)MsgCmds.CMD_GET_GAIN_TEST_CURRENT;
+            ushort Command = (ushort)MsgCmds.CMD_GAINTEST_CURR;
             byte[] cmd = BitConverter.GetBytes(Chan);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3943,7 +3943,7 @@ namespace NorvoRo.Cx
         public bool SetupZBrickTrigger(float CurrTrigger)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_SETUP_ZBRICK_TRIGGER;
+            ushort Command = (ushort)MsgCmds.CMD_SET_ZBRICKCAL;
             byte[] cmd = BitConverter.GetBytes((float)CurrTrigger);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3966,7 +3966,7 @@ namespace NorvoRo.Cx
         public ZBCxTriggerResults GetZBrickTriggerResults()
         {
             ZBCxTriggerResults retval = new ZBCxTriggerResults();
-            ushort Command = (ushort)MsgCmds.CMD_GET_ZBCX_TRIGGER_RESULTS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_ZBRICKCAL;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -3998,7 +3998,7 @@ namespace NorvoRo.Cx
         public PowerDispVals2Type GetPowerDisplayValues2()
         {
             PowerDispVals2Type retval = new PowerDispVals2Type();
-            ushort Command = (ushort)MsgCmds.CMD_G6_GETPWRINFO2;
+            ushort Command = (ushort)MsgCmds.CMD_GET_POWER_DISP_VALS2;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -4023,7 +4023,7 @@ namespace NorvoRo.Cx
         public FundDispValsType GetPhaseRotations()
         {
             FundDispValsType retval = new FundDispValsType();
-            ushort Command = (ushort)MsgCmds.CMD_G6_GETPHASEROTATIONS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_PHASE_ROT;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -4051,7 +4051,7 @@ namespace NorvoRo.Cx
             int retval = -2;
             List<UInt16> vals = new List<UInt16>();
 
-            ushort Command = (ushort)MsgCmds.CMD_GET_LEVEL_VALUES;
+            ushort Command = (ushort)MsgCmds.CMD_READ_HFVALS;
             byte[] cmd = BitConverter.GetBytes(Channel);
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -4090,7 +4090,7 @@ namespace NorvoRo.Cx
             snds.AddRange(BitConverter.GetBytes(LowValue));
             snds.AddRange(BitConverter.GetBytes(HighValue));
 
-            ushort Command = (ushort)MsgCmds.CMD_SEND_LEVEL_TRIGSTART;
+            ushort Command = (ushort)MsgCmds.CMD_SET_HF_TRIG;
             byte[] cmd = snds.ToArray();
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -4115,7 +4115,7 @@ namespace NorvoRo.Cx
         public bool ResetHFTrigger(int Channel)
         {
             bool retval = false;
-            ushort Command = (ushort)MsgCmds.CMD_CANCEL_LEVEL_TRIGSTART;
+            ushort Command = (ushort)MsgCmds.CMD_HFRESET;
             byte[] cmd = BitConverter.GetBytes(Channel);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -4194,7 +4194,7 @@ namespace NorvoRo.Cx
         public float[] GetDebug()
         {
             List<float> retval = new List<float>();
-            ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_GET_DEBUG;
+            ushort Command = (ushort)MsgCmds.CMD_DEBUG_GET;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
@@ -4203,7 +4203,7 @@ namespace NorvoRo.Cx
             {
                 for (int i = 0; i < 10; i++)
                 {
-                    retval.Add(BitConverter.ToSingle(data, 2 + (i * 4)));
+                    retval.Add(BitConverter.ToSingle(data, 4 + (i * 4)));
                 }
             }
             else
@@ -4222,7 +4222,7 @@ namespace NorvoRo.Cx
             bool retval = false;
             if (TenFloats.Length == 10)
             {
-                ushort Command = (ushort)MsgCmds.BASE_FNS_EPA_SET_DEBUG;
+                ushort Command = (ushort)MsgCmds.CMD_DEBUG_SET;
                 List<byte> cmd = new List<byte>();
                 for (int i = 0; i < TenFloats.Length; i++)
                 {
@@ -4272,7 +4272,7 @@ namespace NorvoRo.Cx
         public RaidStatusResponse GetRaidStatus()
         {
             RaidStatusResponse retval = new RaidStatusResponse();
-            ushort Command = (ushort)MsgCmds.CMD_GET_RAID_STATUS;
+            ushort Command = (ushort)MsgCmds.CMD_GET_G6RAIDSTATUS;
             byte[] cmd = new byte[0];
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);

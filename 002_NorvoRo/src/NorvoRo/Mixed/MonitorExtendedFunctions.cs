@@ -239,7 +239,7 @@ namespace NorvoRo.Mixed
 
                 // Test.
                 MonitorSystemType mytype = _mc.GetSystemType();
-                if (mytype == MonitorSystemType.Normal)
+                if (mytype == MonitorSystemType.Compulab)
                 {
                     NormalOffset = NORMAL_OFFSET;
                     MaxOffsetDiff = MAX_OFFSET_DIFF;
@@ -408,7 +408,7 @@ namespace NorvoRo.Mixed
             int MaxOffsetRange = 0;
 
             // Test.
-            if (mytype == MonitorSystemType.Normal)
+            if (mytype == MonitorSystemType.Compulab)
             {
                 NormalOffset = NORMAL_OFFSET;
                 MaxOffsetDiff = MAX_OFFSET_DIFF;
@@ -476,7 +476,7 @@ namespace NorvoRo.Mixed
 
             // Test.
             MonitorSystemType mytype = _mc.GetSystemType();
-            if (mytype == MonitorSystemType.Normal)
+            if (mytype == MonitorSystemType.Compulab)
             {
                 NormalOffset = NORMAL_OFFSET;
                 MaxOffsetDiff = MAX_OFFSET_DIFF;
@@ -600,7 +600,7 @@ namespace NorvoRo.Mixed
             //Select platform based destination name
             MonitorSystemType platform = _mc.GetSystemType();
             string REMOTEFILENAME = @"/mnt/NAND/NorvoRo/RxCalCert.pdf";
-            if (platform == MonitorSystemType.Normal)
+            if (platform == MonitorSystemType.Compulab)
                 REMOTEFILENAME = @"\NAND_Flash\NorvoRo\RxCalCert.pdf";
 
             if (platform != MonitorSystemType.Invalid)
@@ -766,7 +766,7 @@ namespace NorvoRo.Mixed
         /// <returns></returns>
         public bool DownloadSite(string SiteOnMonitor, string LocalDirectory)
         {
-            OverWriteStatus OWS = OverWriteStatus.NotSet;
+            OverWriteStatus OWS = OverWriteStatus.Prompt;
             return DownloadSite(SiteOnMonitor, LocalDirectory, ref OWS);
         }
 
@@ -785,7 +785,7 @@ namespace NorvoRo.Mixed
                 string[] SiteNames = _mc.GetSiteList();
 
                 // Keeping track of user responses.
-                OverWriteStatus OWS = OverWriteStatus.NotSet;
+                OverWriteStatus OWS = OverWriteStatus.Prompt;
 
                 // List all the files available.
                 for (int i = 0; i < SiteNames.Length; i++)
@@ -822,7 +822,7 @@ namespace NorvoRo.Mixed
                     }
 
                     // Check if user has selected cancel.
-                    if (OWS == OverWriteStatus.Cancel)
+                    if (OWS == OverWriteStatus.BREAK)
                     {
                         break;
                     }
@@ -865,7 +865,7 @@ namespace NorvoRo.Mixed
                     IsOkToWrite = DetermineOkToWriteFile(fname, ref OWS);
 
                     // Abort
-                    if (OWS == OverWriteStatus.Cancel)
+                    if (OWS == OverWriteStatus.BREAK)
                     {
                         break;
                     }
@@ -914,9 +914,9 @@ namespace NorvoRo.Mixed
 
             if (File.Exists(EndingFileName))
             {
-                if (OWS == OverWriteStatus.YesA)
+                if (OWS == OverWriteStatus.YesToAll)
                     retok = true;
-                else if (OWS == OverWriteStatus.NotSet)
+                else if (OWS == OverWriteStatus.Prompt)
                 {
                     // Ask the user 
                     OverwriteFileStates ow = OverwriteFileStates.AskUser;
@@ -926,30 +926,30 @@ namespace NorvoRo.Mixed
                     ow = e.OverwriteFileState;
 
                     ReportStatus("Result [" + ow + "]");
-                    if (ow == OverwriteFileStates.Yes)
+                    if (ow == OverwriteFileStates.YES)
                     {
                         retok = true;
-                        OWS = OverWriteStatus.NotSet;
+                        OWS = OverWriteStatus.Prompt;
                     }
-                    else if (ow == OverwriteFileStates.No)
+                    else if (ow == OverwriteFileStates.NO)
                     {
                         retok = false;
-                        OWS = OverWriteStatus.NotSet;
+                        OWS = OverWriteStatus.Prompt;
                     }
-                    else if (ow == OverwriteFileStates.YesToAll)
+                    else if (ow == OverwriteFileStates.ALWAYS)
                     {
                         retok = true;
-                        OWS = OverWriteStatus.YesA;
+                        OWS = OverWriteStatus.YesToAll;
                     }
-                    else if (ow == OverwriteFileStates.NoToAll)
+                    else if (ow == OverwriteFileStates.NONE)
                     {
                         retok = false;
-                        OWS = OverWriteStatus.NoA;
+                        OWS = OverWriteStatus.NoToAll;
                     }
-                    else if (ow == OverwriteFileStates.Cancel)
+                    else if (ow == OverwriteFileStates.CANCEL)
                     {
                         retok = false;
-                        OWS = OverWriteStatus.Cancel;
+                        OWS = OverWriteStatus.BREAK;
                     }
                     else
                     {
@@ -976,7 +976,7 @@ namespace NorvoRo.Mixed
             // Cannot trigger if this is currently in use.
             if (bgwSnapshot == null || !bgwSnapshot.IsBusy)
             {
-                SnapshotMode mode = SnapshotMode.OnAllChannelsBeyondAtLeastOne;
+                SnapshotMode mode = SnapshotMode.SnapshotAndEvent;
 
                 // Trigger the snapshot.
                 uint[] PatchTimeSecs = _mc.TriggerSnapShot(mode);
@@ -1037,9 +1037,9 @@ namespace NorvoRo.Mixed
                 SnapshotMode mode = (SnapshotMode)ParamColl[2];
                 if (s != null && s.Connected && snapargs != null)
                 {
-                    string SnapshotLocation = "ES" + ((mode == SnapshotMode.OnDemand) ? "X" : snapargs.EventID.ToString()) + ".lgd";
+                    string SnapshotLocation = "ES" + ((mode == SnapshotMode.Snapshot) ? "X" : snapargs.EventID.ToString()) + ".lgd";
 
-                    ushort CMDvalue = 1116;
+                    ushort CMDvalue = (ushort)MsgCmds.CMD_GET_EXTLOGFILE;
                     byte[] payload = new byte[76];// Max file path with "/CF_Card/".length + "N/".length + time-stamp + ".lgd".length
                     string CurrentDir = _mc.GetCurrentLogDir();
                     byte[] currdir = Encoding.ASCII.GetBytes(CurrentDir);

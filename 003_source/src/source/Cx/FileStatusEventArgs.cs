@@ -8,6 +8,8 @@ namespace NorvoRo.Cx
 		FilePercentage,
 		SitePercentage,
 		MonitorPercentage,
+		StartedProcessing,
+		Finished,
 	}
 
 	public class FileStatusEventArgs :EventArgs
