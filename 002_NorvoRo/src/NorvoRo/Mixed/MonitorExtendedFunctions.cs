@@ -685,9 +685,9 @@ namespace NorvoRo.Mixed
         /// Obtain the active/current event log contents.
         /// </summary>
         /// <returns></returns>
-        public RxFile<EventLogEntry> GetActiveEventLog()
+        public RxFile<NorvoRo.Logs.Entries.EventLogEntry> GetActiveEventLog()
         {
-            RxFile<EventLogEntry> eventlog = new RxFile<EventLogEntry>();
+            RxFile<NorvoRo.Logs.Entries.EventLogEntry> eventlog = new RxFile<NorvoRo.Logs.Entries.EventLogEntry>();
             string CurrentLogDir = _mc.GetCurrentLogDir();
             byte[] mybytes = _mc.GetActiveEventLog();
 
