@@ -182,7 +182,6 @@ namespace NorvoRo.Logs
 		public int ParseZipFile(ParsedRxSiteTypes prst)
 		{
 			int ret = 0;
-            prst = ParsedRxSiteTypes.Frequency | ParsedRxSiteTypes.PerTH;
 
 			if (!System.IO.File.Exists(ZipFilename))
 				return ret;
@@ -235,11 +234,11 @@ namespace NorvoRo.Logs
 				{
 					Power.Add(CreateFileFromZip<PowerEntry>(ze));
 				}
-				else if (ze.FileName.EndsWith("SnapShots.lgd") && !ze.FileName.EndsWith("SwellSnapShots.lgd") && BitTest(prst, ParsedRxSiteTypes.SnapShots))
+				else if (ze.FileName.EndsWith("SnapShots.lgd", StringComparison.OrdinalIgnoreCase) && !ze.FileName.EndsWith("SwellSnapShots.lgd", StringComparison.OrdinalIgnoreCase) && BitTest(prst, ParsedRxSiteTypes.SnapShots))
 				{
 					Snapshots = CreateFileFromZip<SnapshotIDEntry>(ze);
 				}
-				else if (ze.FileName.EndsWith("SwellSnapShots.lgd") && BitTest(prst, ParsedRxSiteTypes.SnapShots))
+				else if (ze.FileName.EndsWith("SwellSnapShots.lgd", StringComparison.OrdinalIgnoreCase) && BitTest(prst, ParsedRxSiteTypes.SnapShots))
 				{
 					SwellSnapshots = CreateFileFromZip<SnapshotIDEntry>(ze);
 				}

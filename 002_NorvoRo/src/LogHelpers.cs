@@ -638,6 +638,12 @@ namespace NorvoRo.Logs
             if (Int32.TryParse(pieces[1], out outVal)) value = outVal;
             return (value);
         }
+
+        // binary entries hold the interval's int bits in a float field
+        public static float LogIntervalFloatFromString(string line)
+        {
+            return (BitConverter.ToSingle(BitConverter.GetBytes(LogIntervalFromString(line)), 0));
+        }
         #endregion
 
         #region GetFloatFromStringArray And StringFromFloat
@@ -776,7 +782,7 @@ namespace NorvoRo.Logs
         {
             T t = new T();
             List<byte> loggerValues = new List<byte>();
-            loggerValues.AddRange(BitConverter.GetBytes((float)uint.MaxValue)); 
+            loggerValues.AddRange(BitConverter.GetBytes(uint.MaxValue)); 
             loggerValues.AddRange(BitConverter.GetBytes(LogInterval));
             while (loggerValues.Count < t.MinimumSize)
             {

@@ -100,7 +100,7 @@ namespace NorvoRo.Logs.Entries
                 if (TempData.StartsWith(",,LogInterval:"))
                 {
                     LogDate = UInt32.MaxValue;
-                    temp = LogHelpers.LogIntervalFromString(TempData);
+                    temp = LogHelpers.LogIntervalFloatFromString(TempData);
                     NumBytes = TempData.Length + 1;
                 }
                 else

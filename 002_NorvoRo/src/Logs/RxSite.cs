@@ -397,8 +397,8 @@ namespace NorvoRo.Logs
                     Array.Copy(EventHeader, NewHeader, Math.Min(EventHeader.Length, NewHeader.Length));
                     rs.Snapshots = new RxFile<SnapshotIDEntry>();
                     rs.SwellSnapshots = new RxFile<SnapshotIDEntry>();
-                    rs.Snapshots.OriginalFilename = "SnapShots.lgd";
-                    rs.SwellSnapshots.OriginalFilename = "SwellSnapShots.lgd";
+                    rs.Snapshots.OriginalFilename = "Snapshots.lgd";
+                    rs.SwellSnapshots.OriginalFilename = "SwellSnapshots.lgd";
                     rs.Snapshots.Header = NewHeader;
                     rs.SwellSnapshots.Header = NewHeader;
 

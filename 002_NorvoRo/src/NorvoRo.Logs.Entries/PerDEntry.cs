@@ -96,7 +96,8 @@ namespace NorvoRo.Logs.Entries
 				{
 					this.LogDate = uint.MaxValue;
 					if (_mmavals[0] == null) _mmavals[0] = new fMMAType();
-					_mmavals[0].minval = LogHelpers.LogIntervalFromString(header);
+					_mmavals[0].minval = LogHelpers.LogIntervalFloatFromString(header);
+					used = header.Length + 1;
 				}
 				string[] parts = header.Split('\t');
 				if (parts.Length == NumASCIIPieces)
@@ -118,7 +119,7 @@ namespace NorvoRo.Logs.Entries
 					}
 
 					if (handled)
-						used = header.Length;
+						used = header.Length + 1;
 				}
 			}
 			return used;

@@ -55,11 +55,7 @@ namespace NorvoRo.Solvono
 
         public static int ExtractHFDataFiles(string fpath)
         {
-            string hdfzip = fpath;
-            if (!fpath.EndsWith("\\"))
-                hdfzip += "\\";
-
-            hdfzip += "HFDataFiles.zip";
+            string hdfzip = Path.Combine(fpath, "HFDataFiles.zip");
 
             if (!File.Exists(hdfzip)) return(-1);
 
@@ -80,10 +76,7 @@ namespace NorvoRo.Solvono
 
         public int OpenWrite()
         {
-            string fname = m_fpath;
-            if (!m_fpath.EndsWith("\\"))
-                fname += "\\";
-            fname += m_fname;
+            string fname = Path.Combine(m_fpath, m_fname);
 
             try
             {
@@ -106,10 +99,7 @@ namespace NorvoRo.Solvono
             m_ValidData = true;
 
             // Does the HFData File Exist?
-            string fname = m_fpath;
-            if (!m_fpath.EndsWith("\\"))
-                fname += "\\";
-            fname += m_fname;
+            string fname = Path.Combine(m_fpath, m_fname);
             
             if (!System.IO.File.Exists(fname))
             {

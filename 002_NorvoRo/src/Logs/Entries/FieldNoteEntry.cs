@@ -67,7 +67,7 @@ namespace NorvoRo.Logs.Entries
                     bool isDate = DateTime.TryParse(items[0], out dtTest); if (isDate) NoteDate = dtTest;
                     if (!string.IsNullOrEmpty(items[1])) Int32.TryParse(items[1], out EventID);
                     if (!string.IsNullOrEmpty(items[2])) Note = items[2].TrimStart('\"').TrimEnd('\"');
-                    if (isDate) retValue = line.Length;
+                    if (isDate) retValue = line.Length + 1;
                 }
             }
 

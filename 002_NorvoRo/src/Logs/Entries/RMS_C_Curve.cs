@@ -95,7 +95,7 @@ namespace NorvoRo.Logs.Entries
                 if( firstLine.StartsWith(",,LogInterval:") )  //this adds some restrictions on the min & max values for an RMS-C, perhaps we should add a bool flag
                 {
                     this.LogDate = uint.MaxValue;
-                    this.Min = LogHelpers.LogIntervalFromString(firstLine);
+                    this.Min = LogHelpers.LogIntervalFloatFromString(firstLine);
 
                     rvalue = firstLine.Length + 1;
                 }

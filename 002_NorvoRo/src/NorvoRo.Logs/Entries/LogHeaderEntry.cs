@@ -157,6 +157,10 @@ namespace NorvoRo.Logs.Entries
 				{
 					SpareBytes.Add(Convert.ToByte(row.Split(new char[] { ':' }, 2)[1].Trim()));
 				}
+				else if (row.StartsWith(",,LogInterval:", comp)) //first entry
+				{
+					break;
+				}
 				else if (row.StartsWith(",,")) //end of header
 				{ //make sure it can be parsed as a date before exiting though... GIGO
 					DateTime dt = DateTime.MinValue;

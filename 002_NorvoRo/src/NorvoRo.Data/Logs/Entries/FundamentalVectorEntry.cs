@@ -47,7 +47,8 @@ namespace NorvoRo.Logs.Entries
             if (line.StartsWith(",,LogInterval:"))
             {
                 LogDate = uint.MaxValue;
-                fundvects[0].mag = LogHelpers.LogIntervalFromString(line);
+                fundvects[0].mag = LogHelpers.LogIntervalFloatFromString(line);
+                ret = line.Length + 1;
             }
 
             string[] pieces = line.Split("\t".ToCharArray());
@@ -69,7 +70,7 @@ namespace NorvoRo.Logs.Entries
                     }
                 }
                 if (success)
-                    ret = line.Length;
+                    ret = line.Length + 1;
             }
             return ret;
         }

@@ -12,9 +12,11 @@ namespace NorvoRo.Logs.Entries
         {
             if (data.Length < startingIDX + MinimumSize)
                 return 0;
-            int idx = startingIDX;
+            int idx = Array.IndexOf(data, (byte)'\n', startingIDX);
+            if (idx == -1) idx = data.Length - 1;
+            Line = System.Text.Encoding.ASCII.GetString(data, startingIDX, idx - startingIDX + 1).Trim();
 
-            return idx - startingIDX;
+            return idx + 1 - startingIDX;
         }
 
         public const int NumASCIIPieces = 1;
@@ -33,7 +35,7 @@ namespace NorvoRo.Logs.Entries
         public byte[] ToBytes()
         {
             List<byte> lb = new List<byte>();
-            lb.AddRange(System.Text.ASCIIEncoding.ASCII.GetBytes(Line));
+            lb.AddRange(System.Text.ASCIIEncoding.ASCII.GetBytes(Line + "\n"));
             return lb.ToArray();
         }
 

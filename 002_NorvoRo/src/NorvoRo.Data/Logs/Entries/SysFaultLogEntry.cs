@@ -23,6 +23,7 @@ namespace NorvoRo.Logs.Entries
 
             byte[] txtBytes = new byte[SysFaultLogEntry.Txt_Length];
             Array.Copy(data, idx, txtBytes, 0, txtBytes.Length);
+            Txt = Helpers.ByteArrayToChoppedString(txtBytes, 0, txtBytes.Length);
             idx += txtBytes.Length;
 
             return idx - startingIDX;

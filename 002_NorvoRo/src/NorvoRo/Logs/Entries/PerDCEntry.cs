@@ -77,7 +77,8 @@ namespace NorvoRo.Logs.Entries
                 if (TheFirstLine.StartsWith(",,LogInterval:"))
                 {
                     LogDate = uint.MaxValue;
-                    minval = LogHelpers.LogIntervalFromString(TheFirstLine);
+                    minval = LogHelpers.LogIntervalFloatFromString(TheFirstLine);
+                    bytesParsed = TheFirstLine.Length + 1;
                 }
                 string[] items = TheFirstLine.Split("\t".ToCharArray());
                 if (items.Length == NumASCIIPieces)
@@ -88,7 +89,7 @@ namespace NorvoRo.Logs.Entries
                     LogHelpers.GetFloatFromStringArray(items, 1, ref minval);
                     LogHelpers.GetFloatFromStringArray(items, 2, ref maxval);
                     LogHelpers.GetFloatFromStringArray(items, 3, ref avgval);
-                    if (worked) bytesParsed = TheFirstLine.Length;
+                    if (worked) bytesParsed = TheFirstLine.Length + 1;
                 }
             }
             return bytesParsed;

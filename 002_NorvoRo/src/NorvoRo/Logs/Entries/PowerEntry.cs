@@ -92,7 +92,7 @@ namespace NorvoRo.Logs.Entries
                 if (TheFirstLine.StartsWith(",,LogInterval:"))
                 {
                     LogDate = uint.MaxValue;
-                    appmin = LogHelpers.LogIntervalFromString(TheFirstLine);
+                    appmin = LogHelpers.LogIntervalFloatFromString(TheFirstLine);
                     bytesParsed = TheFirstLine.Length + 1;
                 }
                 else

@@ -73,7 +73,8 @@ namespace NorvoRo.Logs.Entries
 				if (line.StartsWith(",,LogInterval:"))
 				{
 					LogDate = UInt32.MaxValue;
-					vimbalance_min = LogHelpers.LogIntervalFromString(line);
+					vimbalance_min = LogHelpers.LogIntervalFloatFromString(line);
+					Processed = line.Length + 1;
 				}
 
 				string[] pieces = line.Split("\t".ToCharArray());
@@ -95,7 +96,7 @@ namespace NorvoRo.Logs.Entries
                     LogHelpers.GetFloatFromStringArray(pieces, 5, ref iimbalance_max);
 					LogHelpers.GetFloatFromStringArray(pieces, 6, ref iimbalance_avg);
 
-					if (bParsedDate) Processed = line.Length;
+					if (bParsedDate) Processed = line.Length + 1;
                 }
             }
 

@@ -179,7 +179,8 @@ namespace NorvoRo.Logs.Entries
 				if (tmpline.StartsWith(",,LogInterval:"))
 				{
 					this.LogDate = 0xffffffff;
-					this.temp = LogHelpers.LogIntervalFromString(tmpline);
+					this.temp = LogHelpers.LogIntervalFloatFromString(tmpline);
+					numSent = tmpline.Length + 1;
 				}
 
 				String[] tmparr = tmpline.Split("\t".ToCharArray(), NumASCIIPieces);
@@ -193,7 +194,7 @@ namespace NorvoRo.Logs.Entries
 					LogHelpers.GetFloatFromStringArray(tmparr, 1, ref temp);
 
 					if (parseres)
-						numSent = tmpline.Length;
+						numSent = tmpline.Length + 1;
 				}
 			}
 			return numSent;

@@ -110,7 +110,8 @@ namespace NorvoRo.Logs.Entries
 				if (tmpline.StartsWith(",,LogInterval:"))
 				{
 					this.LogDate = 0xffffffff;
-					this.fundrms = LogHelpers.LogIntervalFromString(tmpline);
+					this.fundrms = LogHelpers.LogIntervalFloatFromString(tmpline);
+					numSent = tmpline.Length + 1;
 				}
 
 				String[] tmparr = tmpline.Split("\t".ToCharArray());
@@ -129,7 +130,7 @@ namespace NorvoRo.Logs.Entries
 					LogHelpers.GetFloatFromStringArray(tmparr, 6, ref maxperc);
 
 					if (parseres)
-						numSent = tmpline.Length;
+						numSent = tmpline.Length + 1;
 				}
 			}
 			return numSent;

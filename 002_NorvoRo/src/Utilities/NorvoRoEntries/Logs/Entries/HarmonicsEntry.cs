@@ -51,7 +51,8 @@ namespace NorvoRo.Logs.Entries
                 if (entry.StartsWith(",,LogInterval:"))
                 {
                     LogDate = UInt32.MaxValue;
-                    harmval[0] = LogHelpers.LogIntervalFromString(entry);
+                    harmval[0] = LogHelpers.LogIntervalFloatFromString(entry);
+                    dataparsed = entry.Length + 1;
                 }
 
                 //format is  "time, mag1, mag2, etc.
@@ -74,7 +75,7 @@ namespace NorvoRo.Logs.Entries
                             LogHelpers.GetFloatFromStringArray(components, 1 + i, ref harmval[i]);
                         }
                     }
-                    if (sucessParse) dataparsed = entry.Length;
+                    if (sucessParse) dataparsed = entry.Length + 1;
                 }
             }
             return dataparsed;

@@ -54,6 +54,7 @@ namespace NorvoRo.Logs.Entries
                 {
                     LogDate = UInt32.MaxValue;
                     dust = LogHelpers.LogIntervalFromString(entry);
+                    dataparsed = entry.Length + 1;
                 }
 
                 //format is  "time, value"
@@ -74,7 +75,7 @@ namespace NorvoRo.Logs.Entries
                     val = 0.0f; LogHelpers.GetFloatFromStringArray(components, 1, ref val);
                     dust = (int)val;
 
-                    if (sucessParse) dataparsed = entry.Length;
+                    if (sucessParse) dataparsed = entry.Length + 1;
                 }
             }
             return dataparsed;
