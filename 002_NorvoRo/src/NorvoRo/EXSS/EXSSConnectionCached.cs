@@ -2,7 +2,6 @@ using System;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
-using Helpers;
 
 namespace NorvoRo.EXSS
 {

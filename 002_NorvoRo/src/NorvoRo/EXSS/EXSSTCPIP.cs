@@ -4,8 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.IO.Ports;
-using Cx;
-using Helpers;
+using static NorvoRo.Helpers.Helpers;
 
 namespace NorvoRo.EXSS
 {
@@ -242,7 +241,7 @@ namespace NorvoRo.EXSS
                 string ss = System.Text.Encoding.ASCII.GetString(pBuf);
             }
 
-            if (isConnected(_sock))
+            if (Helpers.isConnected(_sock))
             {
                 this.SockConnectState = (int)Helpers.SockConnectStates.Connected;
                 byte[] buffer = new byte[0];
@@ -270,7 +269,7 @@ namespace NorvoRo.EXSS
                 string ss = System.Text.Encoding.ASCII.GetString(pBuf);
             }
 
-            if (isConnected(_sock))
+            if (Helpers.isConnected(_sock))
             {
                 this.SockConnectState = (int)Helpers.SockConnectStates.Connected;
                 byte[] buffer = new byte[0];
@@ -322,16 +321,6 @@ namespace NorvoRo.EXSS
             return ret;
         }
 
-        private static Boolean isConnected(Socket s)
-        {
-            Boolean ret = true;
-            bool readable = s.Poll(1000, SelectMode.SelectRead);
-            bool nothingAvailable = s.Available == 0;
-            if (readable & nothingAvailable)
-                ret = false;
-
-            return ret;
-        }
         #endregion
         #region EXSS
         public string GetVersion()
@@ -657,7 +646,7 @@ namespace NorvoRo.EXSS
             return deltatemp;
         }
 
-        public Boolean SetDeltaTSetting(double deltatemp, Helpers.DeltaTFanSetting fs, double CustomFanPercent)
+        public Boolean SetDeltaTSetting(double deltatemp, NorvoRo.EXSS.DeltaTFanSetting fs, double CustomFanPercent)
         {
             Boolean ret = false;
             string cmdString = "DELTAT " + deltatemp + ",";
