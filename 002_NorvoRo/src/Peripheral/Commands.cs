@@ -7,7 +7,7 @@ using NorvoRo.XBee;
 
 namespace NorvoRo.Peripheral
 {
-    public class RxXBeeDeviceV3
+    public class RxXBeeDevice
     {
         // Disconnected epoch
         public static DateTime myEpoch = new DateTime(2000, 1, 1, 0, 0, 0);
@@ -40,8 +40,38 @@ namespace NorvoRo.Peripheral
         // Linux epoch
         public static DateTime LinuxEpoch = new DateTime(1970, 1, 1, 0, 0, 0);
 
-        public RxXBeeDeviceV3()
+        public RxXBeeDevice()
         {
+        }
+
+        public ushort SerialNumber { get { return _SerialNumber; } set { _SerialNumber = value; } }
+
+        public static string GetString(byte[] value, int startIndex, int length)
+        {
+            return Encoding.ASCII.GetString(value, startIndex, length).Split('\0')[0];
+        }
+
+        public static DateTime GetDateTimeFromRxSeconds(UInt32 Seconds, UInt32 Milliseconds)
+        {
+            return myEpoch.AddSeconds(Seconds).AddMilliseconds(Milliseconds);
+        }
+
+        public static double pow(int b, int e)
+        {
+            return Math.Pow(b, e);
+        }
+
+        public static int BitConverterToInt32(byte[] value, int startIndex)
+        {
+            return IPAddress.HostToNetworkOrder(BitConverter.ToInt32(value, startIndex));
+        }
+
+        // Microchip PIC-C float: exponent byte, then sign bit + 23-bit mantissa (high byte first)
+        public static float ConvertFromPICCToIEEE(byte[] value, int startIndex)
+        {
+            UInt32 ieee = ((UInt32)(value[startIndex + 1] & 0x80) << 24) | ((UInt32)value[startIndex] << 23)
+                | ((UInt32)(value[startIndex + 1] & 0x7F) << 16) | ((UInt32)value[startIndex + 2] << 8) | value[startIndex + 3];
+            return BitConverter.ToSingle(BitConverter.GetBytes(ieee), 0);
         }
 
         public static string GetBatteryInfo(bool HasBinaryBatteryLife, bool HasFloatBatteryLife, int BatteryBinary, float BatteryVolts)
@@ -251,7 +281,7 @@ namespace NorvoRo.Peripheral
 
             if (probe != null && probe.SerialNumber != 0 && xbad != null)
             {
-                retValue = SendCharacterBinary(xbad, probe.SerialNumber, (byte)'O', WhichChannel);
+                retValue = SendCharacterBinary(xbad, probe.SerialNumber, (byte)'G', WhichChannel);
             }
 
             return retValue;
