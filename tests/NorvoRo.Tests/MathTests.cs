@@ -37,5 +37,21 @@ namespace NorvoRo.Tests
             Assert.Equal(120f, seq[0].mag, 0);
             Assert.True(seq[1].mag < 0.5f && seq[2].mag < 0.5f);
         }
+
+        [Fact]
+        public void PowersAndPowerFactorOfALaggingLoad()
+        {
+            float[] v = Sine(256, 1, 120 * Math.Sqrt(2), 0);
+            float[] i = Sine(256, 1, 10 * Math.Sqrt(2), -Math.PI / 3);     // current 60 degrees behind
+            float peak = 0;
+            Assert.Equal(120f, Power.CalcRMS(v, ref peak), 2);
+            Assert.Equal(169.7f, peak, 1);
+            float s = Power.CalcApparentPower(v, i), p = Power.CalcRealPower(v, i);
+            Assert.Equal(1200f, s, 0);
+            Assert.Equal(600f, p, 0);
+            Assert.Equal(1039f, Power.CalcReactivePower(s, p), 0);
+            Assert.Equal(60f, Power.RAD2DEG(Power.CalcVIAngle(v, i, 256)), 1);
+            Assert.Equal(0.5f, Power.CalcTruePowerFactor(v, i), 3);
+        }
     }
 }

@@ -215,6 +215,7 @@ namespace NorvoRo.Solvono
                 m_bw.Write((byte)0);
             
             m_bw.Write((UInt16)filever);
+            m_FileVer = filever;
 
             return(0);
         }
