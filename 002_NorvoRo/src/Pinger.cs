@@ -281,7 +281,7 @@ namespace NorvoRo
             if(pp != null)
             {
                 int pidx = pp.pidx;
-                if (e.Reply.Status == IPStatus.Success)
+                if (e.Reply != null && e.Reply.Status == IPStatus.Success)
                 {
                     pp.ips.Add(e.Reply.Address);
                     if (pp.RunOnSuccess != null)
