@@ -201,7 +201,7 @@ namespace NorvoRo.Logs
 				bool Useful = true;
 
 
-                if (ze.FileName.EndsWith("Event.lgd") && BitTest(prst, ParsedRxSiteTypes.EventLog))
+                if ((ze.FileName.EndsWith("Event.lgd") || ze.FileName.EndsWith("Event.log")) && BitTest(prst, ParsedRxSiteTypes.EventLog))
                 {
                     EventLog = ParseEventLogFromZip(ze);
 

@@ -20,6 +20,7 @@ namespace NorvoRo.Logs
         public const int NUM_HFT_LFC_SAMPLES = 256;
         public const int MinimumASCIILine = 15;
         public const string RxDateFormat = "MMM dd, yy HH:mm:ss";
+        public static readonly System.Globalization.CultureInfo RxCulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
         #endregion
 
         #region static variables
@@ -651,7 +652,7 @@ namespace NorvoRo.Logs
         {
             if (pieces.Length > idx)
             {
-                if (!String.IsNullOrEmpty(pieces[idx])) Single.TryParse(pieces[idx], out val);
+                if (!String.IsNullOrEmpty(pieces[idx])) Single.TryParse(pieces[idx], System.Globalization.NumberStyles.Float, RxCulture, out val);
             }
         }
 
@@ -671,7 +672,7 @@ namespace NorvoRo.Logs
             if (!Single.IsNaN(val))
             {
                 string format = Identifier.ToString() + ((NumDecimals == null)?"":NumDecimals.Value.ToString());
-                retVal = val.ToString(format);
+                retVal = val.ToString(format, RxCulture);
                 if (FixedSize != null) retVal = retVal.PadLeft(FixedSize.Value);
             }
             return (retVal);

@@ -59,6 +59,13 @@ namespace NorvoRo.Tests
             return sb.ToString();
         }
 
+        public static string EventLog()
+        {
+            return AsciiHeader("Event.log") + ",,NewPeakDur: 1\n"
+                + Date(0) + "\t1\tStart\n" + Date(10) + ".250\t2\tRMS Sag\t3\t90\t100\t3\t0\n" + Date(20) + "\t3\tSnapshot\n"
+                + ",," + Date(90) + "\t4\tStop\n";     // a commented row does not count
+        }
+
         public static byte[] EventLgd()
         {
             List<byte> f = Header(83);

@@ -62,6 +62,13 @@ namespace NorvoRo.Tests
             Assert.Single(site.RMSV);
             Assert.Null(site.EventLog);
             Assert.Empty(site.PerTH);
+            string ascii = Path.Combine(TempDir(), "ascii.zip");
+            using (ZipArchive z = ZipFile.Open(ascii, ZipArchiveMode.Create))
+                using (StreamWriter w = new StreamWriter(z.CreateEntry("Event.log").Open()))
+                    w.Write(EventLog());
+            site = new RxZipSite(ascii);
+            site.ParseZipFile();
+            Assert.Equal(Start.AddMinutes(20), site.EventLog.MaxDate);
             site = new RxZipSite(Path.Combine(dir, "RMSV1.lgd"));
             site.ParseZipFile();
             Assert.Empty(site.RMSV);
@@ -79,7 +86,11 @@ namespace NorvoRo.Tests
             Assert.Equal("Site7", v.HeaderObject.m_SiteID);
             Assert.Empty(RxSite.CreateFileFromBinary<RMSVEntry>(Path.Combine(dir, "missing.lgd")).Entries);
 
-            RxFile<PerDCEntry> dc = RxSite.CreateFileFromASCII<PerDCEntry>(Path.Combine(dir, "PerDC1.log"));
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // en-US files on a German PC
+            RxFile<PerDCEntry> dc;
+            try { dc = RxSite.CreateFileFromASCII<PerDCEntry>(Path.Combine(dir, "PerDC1.log")); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(new[] { 1.5f, 11.5f, 21.5f }, dc.Entries.Select(e => e.minval).ToArray());
             Assert.Equal("EPA7", dc.HeaderObject.m_EPAID);
 
@@ -109,9 +120,7 @@ namespace NorvoRo.Tests
         public void EventLogGivesTheSiteDateRange()
         {
             string dir = TempDir();
-            File.WriteAllText(Path.Combine(dir, "Event.log"), AsciiHeader("Event.log") + ",,NewPeakDur: 1\n"
-                + Date(0) + "\t1\tStart\n" + Date(10) + ".250\t2\tRMS Sag\t3\t90\t100\t3\t0\n" + Date(20) + "\t3\tSnapshot\n"
-                + ",," + Date(90) + "\t4\tStop\n");     // a commented row does not count
+            File.WriteAllText(Path.Combine(dir, "Event.log"), EventLog());
             RxSite site = new RxSite(dir);
             site.ParseDirectory(ParsedRxSiteTypes.EventLog);
             Assert.Equal(4, site.EventLog.Entries.Count);

@@ -109,7 +109,7 @@ namespace NorvoRo.Logs.Entries
                     if (array.Length == 3)
                     {
                         DateTime dt;
-                        bool parsesOk = DateTime.TryParse(array[0], out dt);
+                        bool parsesOk = DateTime.TryParse(array[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt);
                         if (parsesOk)
                             EntryDateTime = dt;
                         LogHelpers.GetFloatFromStringArray(array, 1, ref temp);
@@ -142,7 +142,7 @@ namespace NorvoRo.Logs.Entries
             }
             else
             {
-                data += EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+                data += EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
                 data += LogHelpers.StringFromFloat((Math.Abs(temp) > 0.001 ? temp : 0.0f), NumDecimals) + "\t";
                 data += LogHelpers.StringFromFloat((Math.Abs(hum) > 0.001 ? hum : 0.0f), NumDecimals);
             }

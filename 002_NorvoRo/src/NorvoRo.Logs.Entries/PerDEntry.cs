@@ -103,7 +103,7 @@ namespace NorvoRo.Logs.Entries
 				if (parts.Length == NumASCIIPieces)
 				{
 					DateTime dtLogDate;
-                    bool handled = DateTime.TryParse(parts[0], out dtLogDate);
+                    bool handled = DateTime.TryParse(parts[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dtLogDate);
 					if (handled)                        this.EntryDateTime = dtLogDate;
 
 					int starting = 1;
@@ -149,7 +149,7 @@ namespace NorvoRo.Logs.Entries
 			}
 			else
 			{
-				retStr += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+				retStr += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
 				for (int ix = 0; ix < _mmavals.Length; ix++)
 				{
 					if (_mmavals[ix] == null) _mmavals[ix] = new fMMAType();

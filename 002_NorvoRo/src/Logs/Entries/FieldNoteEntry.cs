@@ -64,7 +64,7 @@ namespace NorvoRo.Logs.Entries
                 if (items.Length == NumASCIIPieces)
                 {
                     DateTime dtTest;
-                    bool isDate = DateTime.TryParse(items[0], out dtTest); if (isDate) NoteDate = dtTest;
+                    bool isDate = DateTime.TryParse(items[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dtTest); if (isDate) NoteDate = dtTest;
                     if (!string.IsNullOrEmpty(items[1])) Int32.TryParse(items[1], out EventID);
                     if (!string.IsNullOrEmpty(items[2])) Note = items[2].TrimStart('\"').TrimEnd('\"');
                     if (isDate) retValue = line.Length + 1;
@@ -88,7 +88,7 @@ namespace NorvoRo.Logs.Entries
         {
             string retValue = "";
 
-            retValue = NoteDate.ToString("MMM dd, yy HH:mm:ss") + "\t"
+            retValue = NoteDate.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t"
                 + ((EventID == -1) ? "\t" : EventID + "\t")
                 + "\"" + Note + "\"";
 

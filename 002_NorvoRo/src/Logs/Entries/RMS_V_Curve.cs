@@ -100,7 +100,7 @@ namespace NorvoRo.Logs.Entries
                     if (pieces.Length == RMSVEntry.NumASCIIPieces)
                     {
                         DateTime d;
-                        bool dparse = DateTime.TryParse(pieces[0], out d);
+                        bool dparse = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out d);
                         if (dparse) { this.EntryDateTime = d; }
 
                         LogHelpers.GetFloatFromStringArray(pieces, 1, ref this.Min);
@@ -139,7 +139,7 @@ namespace NorvoRo.Logs.Entries
             else
             {
                 rvalue = string.Format("{0}\t{1}\t{2}\t{3}",
-                                            this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss"),
+                                            this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture),
                                             LogHelpers.StringFromFloat(this.Min, NumDecimals),
                                             LogHelpers.StringFromFloat(this.Max, NumDecimals),
                                             LogHelpers.StringFromFloat(this.Avg, NumDecimals)

@@ -180,7 +180,7 @@ namespace NorvoRo.Logs.Entries
 						
 					//need to make sure the actual element parses as a date time....
 					str = parts[0];
-					if (DateTime.TryParseExact(str, "MMM dd, yy HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out dt))
+					if (DateTime.TryParseExact(str, "MMM dd, yy HH:mm:ss", LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt))
 					{ //end of header is reached
 						break;
 					}

@@ -62,7 +62,7 @@ namespace NorvoRo.Logs.Entries
             if (pieces.Length >= AlarmEntry.NumASCIIPieces)
             {
                 DateTime dttm;
-                bool success = DateTime.TryParse(pieces[0], out dttm);
+                bool success = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dttm);
                 if (success)
                     this.EntryDateTime = dttm;
 
@@ -107,7 +107,7 @@ namespace NorvoRo.Logs.Entries
             }
             else
             {
-                ret += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+                ret += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
                 ret += LogHelpers.GetStringFromAlarmType(this.AlarmType) + "\t";
                 ret += LogHelpers.GetLabelFromAlarmChannel(channel) + "\t";
                 int appendArgs = LogHelpers.Number2AppendFromAlarmType(this.AlarmType);

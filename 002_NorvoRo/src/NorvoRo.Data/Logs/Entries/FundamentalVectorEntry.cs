@@ -55,7 +55,7 @@ namespace NorvoRo.Logs.Entries
             if (pieces.Length >= FundamentalVectorEntry.NumASCIIPieces)
             {
                 DateTime dttm;
-                bool success = DateTime.TryParse(pieces[0], out dttm);
+                bool success = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dttm);
                 if (success)
                     this.EntryDateTime = dttm;
 
@@ -96,7 +96,7 @@ namespace NorvoRo.Logs.Entries
             }
             else
             {
-                ret += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t"; ;
+                ret += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t"; ;
                 for (int i = 0; i < fundvects.Length; i++)
                 {
                     ret += LogHelpers.StringFromFloat(fundvects[i].mag, 'F', FundamentalVectorEntry.NumDecimals, 8) + "\t";

@@ -41,7 +41,7 @@ namespace NorvoRo.Logs.Entries
             if (pieces.Length == 2)
             {
                 DateTime dttm;
-                bool success = DateTime.TryParse(pieces[0], out dttm);
+                bool success = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dttm);
                 if (success)
                     this.EntryDateTime = dttm;
                 this.Txt = pieces[1].Trim();
@@ -63,7 +63,7 @@ namespace NorvoRo.Logs.Entries
         public string ToASCII()
         {
             string ret = "";
-            ret += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+            ret += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
             ret += this.Txt;
 
             return ret;

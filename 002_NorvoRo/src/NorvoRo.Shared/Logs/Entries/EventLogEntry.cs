@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace NorvoRo.Logs.Entries
 {
@@ -44,7 +43,7 @@ namespace NorvoRo.Logs.Entries
       string[] pieces = line.Split('\t');
       DateTime d;
       string[] formats = { LogHelpers.RxDateFormat, LogHelpers.RxDateFormat + ".fff" };
-      isBlankLine = !DateTime.TryParseExact(pieces[0], formats, CultureInfo.GetCultureInfo("en-US"), DateTimeStyles.None, out d);
+      isBlankLine = !DateTime.TryParseExact(pieces[0], formats, LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out d);
       if (!isBlankLine)
       {
         uint[] secsAndMillis = NorvoRo.Helpers.Helpers.ConvertFromNET(d);

@@ -118,7 +118,7 @@ namespace NorvoRo.Logs.Entries
       string txt = "";
 
       DateTime mydate = NorvoRo.Helpers.Helpers.ConvertToNET(logdate, 0);
-      txt += mydate.ToString("MMM dd, yy HH:mm:ss") + "\t";
+      txt += mydate.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
 
       txt += this.eventid + "\t";
 
@@ -158,7 +158,7 @@ namespace NorvoRo.Logs.Entries
         EventType evtype = (EventType)eventtype;        
         DateTime mydate = NorvoRo.Helpers.Helpers.ConvertToNET(logdate, millis);
         string formattime = LogHelpers.GetASCIIDateFormatFromEventType(evtype);
-        txt.Append(mydate.ToString(formattime) + "\t");
+        txt.Append(mydate.ToString(formattime, LogHelpers.RxCulture) + "\t");
 
         txt.Append(eventid + "\t");
         txt.Append(LogHelpers.GetStringFromEvent(evtype, args[0]) + "\t");

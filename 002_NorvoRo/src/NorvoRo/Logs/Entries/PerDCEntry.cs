@@ -84,7 +84,7 @@ namespace NorvoRo.Logs.Entries
                 if (items.Length == NumASCIIPieces)
                 {
                     DateTime tdt;
-                    bool worked = DateTime.TryParse(items[0], out tdt);
+                    bool worked = DateTime.TryParse(items[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out tdt);
                     if (worked) EntryDateTime = tdt;
                     LogHelpers.GetFloatFromStringArray(items, 1, ref minval);
                     LogHelpers.GetFloatFromStringArray(items, 2, ref maxval);
@@ -114,7 +114,7 @@ namespace NorvoRo.Logs.Entries
             }
             else
             {
-                strRet += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+                strRet += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
                 strRet += LogHelpers.StringFromFloat(Math.Abs(minval) > 0.001 ? minval : 0.0F, PerDCEntry.NumDecimals) + "\t";
                 strRet += LogHelpers.StringFromFloat(Math.Abs(maxval) > 0.001 ? maxval : 0.0F, PerDCEntry.NumDecimals) + "\t";
                 strRet += LogHelpers.StringFromFloat(Math.Abs(avgval) > 0.001 ? avgval : 0.0F, PerDCEntry.NumDecimals);

@@ -101,7 +101,7 @@ namespace NorvoRo.Logs.Entries
                     if (tab_delimeted_items.Length == NumASCIIPieces)
                     {
                         DateTime tdt;
-                        bool worked = DateTime.TryParse(tab_delimeted_items[0], out tdt);
+                        bool worked = DateTime.TryParse(tab_delimeted_items[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out tdt);
                         if (worked) EntryDateTime = tdt;
                         LogHelpers.GetFloatFromStringArray(tab_delimeted_items, 1, ref appmin);
                         LogHelpers.GetFloatFromStringArray(tab_delimeted_items, 2, ref appmax);
@@ -151,7 +151,7 @@ namespace NorvoRo.Logs.Entries
             else
             {
                 strRet = String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}\t{9}\t{10}\t{11}\t{12}",
-                    this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss"),
+                    this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture),
                     LogHelpers.StringFromFloat(appmin, 0), LogHelpers.StringFromFloat(appmax, 0), LogHelpers.StringFromFloat(appavg, 0),
                     LogHelpers.StringFromFloat(realmin, 0), LogHelpers.StringFromFloat(realmax, 0), LogHelpers.StringFromFloat(realavg, 0),
                     LogHelpers.StringFromFloat(reacmin, 0), LogHelpers.StringFromFloat(reacmax, 0), LogHelpers.StringFromFloat(reacavg, 0),

@@ -83,7 +83,7 @@ namespace NorvoRo.Logs.Entries
                 {
                     //Parse Log Date
                     DateTime dtTemp;
-                    Boolean bParsedDate = DateTime.TryParse(pieces[0], out dtTemp);
+                    Boolean bParsedDate = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dtTemp);
                     if (bParsedDate) EntryDateTime = dtTemp;
 
                     //Parse voltage imbalance min, max
@@ -134,7 +134,7 @@ namespace NorvoRo.Logs.Entries
             else
             {
 				//Min,Max,Avg columns
-                output += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+                output += this.EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
                 output += LogHelpers.StringFromFloat(vimbalance_min, 'F', NumDecimals, 8) + "\t";
                 output += LogHelpers.StringFromFloat(vimbalance_max, 'F', NumDecimals, 8) + "\t";
                 output += LogHelpers.StringFromFloat(vimbalance_avg, 'F', NumDecimals, 8) + "\t";

@@ -187,7 +187,7 @@ namespace NorvoRo.Logs.Entries
 				if (tmparr.Length == NumASCIIPieces)
 				{
 					DateTime dateres;
-					bool parseres = DateTime.TryParse(tmparr[0], out dateres);
+					bool parseres = DateTime.TryParse(tmparr[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dateres);
 					if (parseres)
 						EntryDateTime = dateres;
 
@@ -229,7 +229,7 @@ namespace NorvoRo.Logs.Entries
 			else
 			{
 				// log interval has a ,,LogInterval: tag
-				tmp += EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+				tmp += EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
 				tmp += LogHelpers.StringFromFloat(Math.Abs(temp) > 0.001 ? temp : 0.0F, NumDecimals);
 			}
 

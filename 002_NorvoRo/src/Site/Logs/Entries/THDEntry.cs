@@ -118,7 +118,7 @@ namespace NorvoRo.Logs.Entries
 				if (tmparr.Length == NumASCIIPieces)
 				{
 					DateTime dateres;
-					bool parseres = DateTime.TryParse(tmparr[0], out dateres);
+					bool parseres = DateTime.TryParse(tmparr[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dateres);
 					if (parseres)
 						EntryDateTime = dateres;
 
@@ -167,7 +167,7 @@ namespace NorvoRo.Logs.Entries
 			}
 			else
 			{
-				tmp = String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}", EntryDateTime.ToString("MMM dd, yy HH:mm:ss"), LogHelpers.StringFromFloat(fundrms, NumDecimals),
+				tmp = String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}", EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture), LogHelpers.StringFromFloat(fundrms, NumDecimals),
 					LogHelpers.StringFromFloat(evenrms, NumDecimals), LogHelpers.StringFromFloat(oddrms, NumDecimals),
 					LogHelpers.StringFromFloat(totalrms, NumDecimals), LogHelpers.StringFromFloat(maxrms, NumDecimals),
 					LogHelpers.StringFromFloat(maxperc, NumDecimals));

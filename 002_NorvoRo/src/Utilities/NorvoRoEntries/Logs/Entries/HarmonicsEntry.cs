@@ -63,7 +63,7 @@ namespace NorvoRo.Logs.Entries
                     bool sucessParse = false;
                     //parse datetime
                     System.DateTime dt;
-                    sucessParse = System.DateTime.TryParse(components[0], out dt);
+                    sucessParse = System.DateTime.TryParse(components[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt);
                     if (sucessParse)
                         EntryDateTime = dt;
                     //parse values
@@ -104,7 +104,7 @@ namespace NorvoRo.Logs.Entries
             else
             {
 
-                retstr += EntryDateTime.ToString("MMM dd, yy HH:mm:ss") + "\t";
+                retstr += EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture) + "\t";
                 for (int harmcnt = 0; harmcnt < harmval.Length; harmcnt++)
                 {
                     retstr += LogHelpers.StringFromFloat(harmval[harmcnt], NumDecimals) + "\t";

@@ -65,7 +65,7 @@ namespace NorvoRo.Logs.Entries
                     bool sucessParse = false;
                     //parse datetime
                     System.DateTime dt;
-                    sucessParse = System.DateTime.TryParse(components[0], out dt);
+                    sucessParse = System.DateTime.TryParse(components[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt);
                     if (sucessParse)
                         EntryDateTime = dt;
                     //parse value
@@ -94,7 +94,7 @@ namespace NorvoRo.Logs.Entries
             string retstr = "";
             if (!isLogInterval)
             {
-                retstr +=EntryDateTime.ToString("MMM dd, yy HH:mm:ss")+"\t";
+                retstr +=EntryDateTime.ToString("MMM dd, yy HH:mm:ss", LogHelpers.RxCulture)+"\t";
                 retstr += LogHelpers.StringFromFloat( (Math.Abs(dust)>1)? (float) dust:0.0f , NumDecimals);
             }
             else
