@@ -1725,7 +1725,7 @@ namespace NorvoRo.Cx_Emulator
                 var RealPower = PowerMath.ComputeRealPower(snap, channel);
                 var FundRealPower = 0.0f;
                 var PhaseAngle = this.PowerDispVals2.phaseangle[channel];
-                var FundPowerFactor = (float)Math.Cos(PhaseAngle);
+                var FundPowerFactor = (float)Math.Cos(Math.PI * PhaseAngle / 180);
                 var PowerFactor = PowerMath.ComputePowerFactor(AppPower, RealPower, PhaseAngle);
                 var ReactPower = PowerMath.ComputeReactivePower(AppPower, RealPower, PhaseAngle);
                 PowerDispVals2.apppower[x] = (float)AppPower; PowerDispVals2.fundapppower[x] = (float)FundAppPower;

@@ -20,7 +20,7 @@ namespace NorvoRo.Cx_Emulator
             }
             private static T[] ShiftLeftDegrees<T>(T[] vals, double DegreesToShift)
             {
-                var ShiftAmount = Helpers.ConvertScales(DegreesToShift,0, 360, 0, vals.Length/3);
+                var ShiftAmount = EmulatorHelpers.ConvertScales(DegreesToShift,0, 360, 0, vals.Length/3);
                 int step1 = (int)(ShiftAmount);
                 return ShiftLeft<T>(vals, step1);
             }
@@ -59,7 +59,7 @@ namespace NorvoRo.Cx_Emulator
             }
             private static float[] CreateSineWaves(float Amplitude, float FreqHz, float NumSamplesPerSine, uint NumWaves)
             {
-                IList<float> retvals = new List<float>();
+                List<float> retvals = new List<float>();
                 var data = CreateDataPoints(Amplitude, FreqHz, NumSamplesPerSine);
                 for (uint Count = 0; Count < NumWaves; Count++)
                 {
@@ -77,7 +77,7 @@ namespace NorvoRo.Cx_Emulator
 
                 for (int x = 0; x < 15; x++)
                 {
-                    float[] data = CreateSineWaves((float)PeakAmplitudes[x], 60, 256, 3);
+                    float[] data = CreateSineWaves((float)PeakAmplitudes[x], 60, x < 10 ? 256 : 128, 3);
                     data = ShiftLeftDegrees(data, Phases[x]);
 
                     CreatedData.Add(data);
@@ -92,7 +92,7 @@ namespace NorvoRo.Cx_Emulator
                     for (int ch = 0; ch < 15; ch++)
                     {
                         float fVal = (float)1.0f;
-                        fVal = (float)CreatedData[ch][dp];
+                        fVal = dp < CreatedData[ch].Length ? (float)CreatedData[ch][dp] : float.NaN;
                         
                         datetimeBytes.AddRange(BitConverter.GetBytes(fVal));
                     }
@@ -101,10 +101,10 @@ namespace NorvoRo.Cx_Emulator
                 //convert file format to raw binary
                 var stream = new FileStream(FullFilename, FileMode.Create, FileAccess.Write);
                 var writer = new BinaryWriter(stream);
-                writer.Write(Helpers.StringToFixedSizeByteArray("EPA00100", 20,true));
-                writer.Write(Helpers.StringToFixedSizeByteArray("Test_0708", 20,true));
-                writer.Write(Helpers.StringToFixedSizeByteArray("1.40 06-14-11", 20,true));
-                writer.Write(Helpers.StringToFixedSizeByteArray("Cx", 20,true));
+                writer.Write(Helpers.Helpers.StringToFixedSizeByteArray("EPA00100", 20,true));
+                writer.Write(Helpers.Helpers.StringToFixedSizeByteArray("Test_0708", 20,true));
+                writer.Write(Helpers.Helpers.StringToFixedSizeByteArray("1.40 06-14-11", 20,true));
+                writer.Write(Helpers.Helpers.StringToFixedSizeByteArray("Cx", 20,true));
                 writer.Flush();
                
                 writer.Write(datetimeBytes.ToArray());

@@ -165,6 +165,7 @@ namespace NorvoRo.Helpers
         public static Boolean isConnected(Socket s)
         {
             Boolean ret = true;
+            if (!s.Connected) return false; // a listening socket has no Available (it throws)
             bool readable = s.Poll(1000, SelectMode.SelectRead);
             bool nothingAvailable = s.Available == 0;
             if (readable & nothingAvailable)
