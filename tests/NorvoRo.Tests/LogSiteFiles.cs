@@ -13,11 +13,25 @@ namespace NorvoRo.Tests
         public static uint Secs(int minutes) { return (uint)(Start.AddMinutes(minutes) - new DateTime(1970, 1, 1)).TotalSeconds; }
         public static string Date(int minutes) { return Start.AddMinutes(minutes).ToString("MMM dd, yy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); }
 
+        static readonly List<string> made = new List<string>();
+
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "norvoro-logs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            lock (made) made.Add(dir);
             return dir;
+        }
+
+        /// <summary>Removes the folders of the finished test (the log test classes share one collection, so run one at a time)</summary>
+        public static void Cleanup()
+        {
+            lock (made)
+            {
+                foreach (string dir in made)
+                    try { Directory.Delete(dir, true); } catch (IOException) { }
+                made.Clear();
+            }
         }
 
         static byte[] Text(string s, int size) { byte[] b = new byte[size]; Encoding.ASCII.GetBytes(s, 0, s.Length, b, 0); return b; }

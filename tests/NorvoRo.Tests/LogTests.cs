@@ -9,8 +9,11 @@ using static NorvoRo.Tests.LogSiteFiles;
 
 namespace NorvoRo.Tests
 {
-    public class LogTests
+    [Collection("Log files")]
+    public class LogTests : IDisposable
     {
+        public void Dispose() { Cleanup(); }
+
         [Fact]
         public void ParseDirectoryLoadsEveryLogType()
         {

@@ -9,8 +9,11 @@ using static NorvoRo.Tests.LogSiteFiles;
 
 namespace NorvoRo.Tests
 {
-    public class LogWaveformTests
+    [Collection("Log files")]
+    public class LogWaveformTests : IDisposable
     {
+        public void Dispose() { Cleanup(); }
+
         static float[] Wave(int n, double peak, int spikeAt)
         {
             return Enumerable.Range(0, n).Select(i => (float)(peak * Math.Sin(2 * Math.PI * i / 256.0) + (i >= spikeAt && i < spikeAt + 6 ? 400 : 0))).ToArray();
@@ -108,6 +111,7 @@ namespace NorvoRo.Tests
             ZipFile.CreateFromDirectory(dir, noEvents);
             Assert.False(IOHelpers.ExtractZipFileToTemp(noEvents));
             Assert.False(IOHelpers.ExtractZipFileToTemp(Path.Combine(dir, "RMSV1.lgd")));
+            Directory.Delete(temp, true);
         }
 
         [Fact]
