@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,27 +47,7 @@ namespace NorvoRo.Data.CyneRia
 
 			if (Directory.Exists(OutDirectory))
 			{
-				NorvoRo.Logs.Entries.EventLogHeaderEntry S = new NorvoRo.Logs.Entries.EventLogHeaderEntry();
-
-				//Create Trending Logs RMSC1-5
-				for (int i = 1; i < 6; i++)
-				{
-					String FileN = "RMSC" + i + ".log";
-					String FullFile = Path.Combine(OutDirectory, FileN);
-
-					NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry> R = new NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>();
-					R.OriginalFilename = FileN;
-					
-					S = Teal2NorvoRo.CreateRxHeader(FullFile, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
-					R.Header = S.ToBytes();
-
-					float adjSampPer = (float)(LogSample * 60);
-					R.Entries.Add(new NorvoRo.Logs.Entries.RMSCEntry(0xFFFFFFFE, adjSampPer, 0f, 0f, 0f));
-
-					T.Add(R);
-				}
-
-
+				AddRMSFiles(T, V);
 
                 var RMSC_files = from TLogs in T select TLogs;
                 foreach (var RxF in RMSC_files)
@@ -79,46 +60,6 @@ namespace NorvoRo.Data.CyneRia
 						sw.Write(R.ToASCIIWithHeader());
 						sw.Flush();
 					}
-				}
-
-				S = new NorvoRo.Logs.Entries.EventLogHeaderEntry();
-
-				//Create 3-axis Logs RMSV1-10
-				for (int i = 1; i < 11; i++)
-				{
-					String FileN = "RMSV" + i + ".log";
-					String FullFile = Path.Combine(OutDirectory, FileN);
-
-
-					NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry> R = new NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>();
-					R.OriginalFilename = FileN;
-
-					S = Teal2NorvoRo.CreateRxHeader(FullFile, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
-					R.Header = S.ToBytes();
-
-					float adjSampPer = (float)(LogSample * 60);
-					R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(0xFFFFFFFE, adjSampPer, 0f, 0f));
-
-
-
-					foreach (DateTime d in A.Keys)
-					{
-						try
-						{
-							MMA T_ = new MMA(0, 0, 0);
-
-							if (i == 3 && A.ContainsKey(d)) T_ = A[d];
-							if (i == 6 && B.ContainsKey(d)) T_ = B[d];
-							if (i == 8 && C.ContainsKey(d)) T_ = C[d];
-
-							R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(d, (float)T_.Min, (float)T_.Max, (float)T_.Avg));
-						}
-						catch (Exception)
-						{
-						}
-					}
-
-					V.Add(R);
 				}
 
 				var RMSV_files = from RMSV in V select RMSV;
@@ -136,6 +77,72 @@ namespace NorvoRo.Data.CyneRia
 			}
 
 			return Reval;
+		}
+
+		/// <summary>
+		/// Creates the RMSC1-5 and RMSV1-10 logs of the trend into the lists (files or an RxSite)
+		/// </summary>
+		private void AddRMSFiles(List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>> T, List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>> V)
+		{
+			NorvoRo.Logs.Entries.EventLogHeaderEntry S = new NorvoRo.Logs.Entries.EventLogHeaderEntry();
+
+			//Create Trending Logs RMSC1-5
+			for (int i = 1; i < 6; i++)
+			{
+				String FileN = "RMSC" + i + ".log";
+				String FullFile = FileN;
+
+				NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry> R = new NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>();
+				R.OriginalFilename = FileN;
+				
+				S = Teal2NorvoRo.CreateRxHeader(FullFile, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
+				R.Header = S.ToBytes();
+
+				float adjSampPer = (float)(LogSample * 60);
+				R.Entries.Add(new NorvoRo.Logs.Entries.RMSCEntry(0xFFFFFFFE, adjSampPer, 0f, 0f, 0f));
+
+				T.Add(R);
+			}
+
+			S = new NorvoRo.Logs.Entries.EventLogHeaderEntry();
+
+			//Create 3-axis Logs RMSV1-10
+			for (int i = 1; i < 11; i++)
+			{
+				String FileN = "RMSV" + i + ".log";
+				String FullFile = FileN;
+
+
+				NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry> R = new NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>();
+				R.OriginalFilename = FileN;
+
+				S = Teal2NorvoRo.CreateRxHeader(FullFile, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
+				R.Header = S.ToBytes();
+
+				float adjSampPer = (float)(LogSample * 60);
+				R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(0xFFFFFFFE, adjSampPer, 0f, 0f));
+
+
+
+				foreach (DateTime d in A.Keys)
+				{
+					try
+					{
+						MMA T_ = new MMA(0, 0, 0);
+
+						if (i == 3 && A.ContainsKey(d)) T_ = A[d];
+						if (i == 6 && B.ContainsKey(d)) T_ = B[d];
+						if (i == 8 && C.ContainsKey(d)) T_ = C[d];
+
+						R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(d, (float)T_.Min, (float)T_.Max, (float)T_.Avg));
+					}
+					catch (Exception)
+					{
+					}
+				}
+
+				V.Add(R);
+			}
 		}
 
 		public void ParseTrend(StreamReader sr)
@@ -156,12 +163,12 @@ namespace NorvoRo.Data.CyneRia
 					else if (Data.StartsWith("Trend Log Sample Period (Minutes):\t"))
 					{
 						String[] X = Data.Split(new char[] { '\t' }, 2);
-						Double.TryParse(X[1], out LogSample);
+						Double.TryParse(X[1], NumberStyles.Any, CultureInfo.InvariantCulture, out LogSample);
 					}
 					else if (Data.StartsWith("Current Date:\t"))
 					{
 						String[] X = Data.Split(new char[] { '\t' }, 2);
-						DateTime.TryParse(X[1], out CurrentDate);
+						DateTime.TryParse(X[1], CultureInfo.InvariantCulture, DateTimeStyles.None, out CurrentDate);
 					}
 					else if (Data.StartsWith("Time Stamp\t"))
 					{
@@ -173,7 +180,7 @@ namespace NorvoRo.Data.CyneRia
 					String[] row = Data.Split('\t');
 					DateTime timestamp = DateTime.MinValue;
 
-					if (DateTime.TryParseExact(row[0], Trending.DateTimeFormat, null, System.Globalization.DateTimeStyles.AssumeLocal, out timestamp))
+					if (DateTime.TryParseExact(row[0], Trending.DateTimeFormat, CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out timestamp))
 					{
 						if (timestamp > MaxDate) MaxDate = timestamp;
 						if (timestamp < MinDate) MinDate = timestamp;
@@ -183,9 +190,9 @@ namespace NorvoRo.Data.CyneRia
 						{
 							double a = 0, b = 0, c = 0;
 
-							Double.TryParse(row[1], out a);
-							Double.TryParse(row[2], out b);
-							Double.TryParse(row[3], out c);
+							Double.TryParse(row[1], NumberStyles.Any, CultureInfo.InvariantCulture, out a);
+							Double.TryParse(row[2], NumberStyles.Any, CultureInfo.InvariantCulture, out b);
+							Double.TryParse(row[3], NumberStyles.Any, CultureInfo.InvariantCulture, out c);
 
 							A.Add(timestamp, new MMA(a, a, a));
 							B.Add(timestamp, new MMA(b, b, b));
@@ -198,19 +205,19 @@ namespace NorvoRo.Data.CyneRia
 							MMA Y = new MMA();
 							MMA Z = new MMA();
 
-							Double.TryParse(row[1], out X.Min);
-							Double.TryParse(row[2], out X.Avg);
-							Double.TryParse(row[3], out X.Max);
+							Double.TryParse(row[1], NumberStyles.Any, CultureInfo.InvariantCulture, out X.Min);
+							Double.TryParse(row[2], NumberStyles.Any, CultureInfo.InvariantCulture, out X.Avg);
+							Double.TryParse(row[3], NumberStyles.Any, CultureInfo.InvariantCulture, out X.Max);
 							A.Add(timestamp, X);
 
-							Double.TryParse(row[4], out Y.Min);
-							Double.TryParse(row[5], out Y.Avg);
-							Double.TryParse(row[6], out Y.Max);
+							Double.TryParse(row[4], NumberStyles.Any, CultureInfo.InvariantCulture, out Y.Min);
+							Double.TryParse(row[5], NumberStyles.Any, CultureInfo.InvariantCulture, out Y.Avg);
+							Double.TryParse(row[6], NumberStyles.Any, CultureInfo.InvariantCulture, out Y.Max);
 							B.Add(timestamp, Y);
 
-							Double.TryParse(row[7], out Z.Min);
-							Double.TryParse(row[8], out Z.Avg);
-							Double.TryParse(row[9], out Z.Max);
+							Double.TryParse(row[7], NumberStyles.Any, CultureInfo.InvariantCulture, out Z.Min);
+							Double.TryParse(row[8], NumberStyles.Any, CultureInfo.InvariantCulture, out Z.Avg);
+							Double.TryParse(row[9], NumberStyles.Any, CultureInfo.InvariantCulture, out Z.Max);
 							C.Add(timestamp, Z);
 						}
 
@@ -224,11 +231,11 @@ namespace NorvoRo.Data.CyneRia
 		/// Convert to R x S i t e
 		/// </summary>
 		/// <returns>R x S i t e</returns>
-		[Obsolete("This function is not completed at all", false)]
-		private NorvoRo.Logs.RxSite ToRxSite(NorvoRo.Logs.RxSite OptionalBase)
+		internal NorvoRo.Logs.RxSite ToRxSite(NorvoRo.Logs.RxSite OptionalBase)
 		{
 			NorvoRo.Logs.RxSite Rs = OptionalBase;
 			if (Rs == null) Rs = new NorvoRo.Logs.RxSite();
+			AddRMSFiles(Rs.RMSC, Rs.RMSV);
 
 			return Rs;
 		}

@@ -17,8 +17,8 @@ namespace NorvoRo.Data.CyneRia
 
         public void Parse(StreamReader sr)
         {
-            this.Header.ParseFrom(sr);
             this.ResetAllEvents();
+            this.Header.ParseFrom(sr);
 
             EventEntry currentee = new EventEntry();
             currentee.ParseEventHeaderFrom(sr, "");     // parse the initial just in case the setup cfg is there

@@ -91,14 +91,14 @@ namespace NorvoRo.Data.CyneRia
                         EventDate = tsplit[1];
 
                         if (EventDate != "" && EventTime != "")
-                            DateTime.TryParseExact(EventDate + " " + EventTime, TimeFormat, null, DateTimeStyles.AssumeLocal, out EventDateTime);
+                            DateTime.TryParseExact(EventDate + " " + EventTime, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out EventDateTime);
                     }
                     else if (line.StartsWith("Event Time\t"))
                     {
                         EventTime = tsplit[1];
 
                         if (EventDate != "" && EventTime != "")
-                            DateTime.TryParseExact(EventDate + " " + EventTime, TimeFormat, null, DateTimeStyles.AssumeLocal, out EventDateTime);
+                            DateTime.TryParseExact(EventDate + " " + EventTime, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out EventDateTime);
                     }
                     else if (line.StartsWith("Event Trigger\t"))
                     {
@@ -111,75 +111,75 @@ namespace NorvoRo.Data.CyneRia
                     else if (line.StartsWith("Min. Frequency\t"))
                     {
                         string key = tsplit[1].Split(new char[] { '\t' }, 2)[0];
-                        Double.TryParse(key, out MinFrequency);
+                        Double.TryParse(key, NumberStyles.Any, CultureInfo.InvariantCulture, out MinFrequency);
                     }
                     else if (line.StartsWith("Max. Frequency\t"))
                     {
                         string key = tsplit[1].Split(new char[] { '\t' }, 2)[0];
-                        Double.TryParse(key, out MaxFrequency);
+                        Double.TryParse(key, NumberStyles.Any, CultureInfo.InvariantCulture, out MaxFrequency);
                     }
                     else if (line.StartsWith("RMS Voltage\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out AVolts.Avg);
-                        Double.TryParse(VVals[1], out BVolts.Avg);
-                        Double.TryParse(VVals[2], out CVolts.Avg);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out AVolts.Avg);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out BVolts.Avg);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out CVolts.Avg);
                     }
                     else if (line.StartsWith("Min. Voltage\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out AVolts.Min);
-                        Double.TryParse(VVals[1], out BVolts.Min);
-                        Double.TryParse(VVals[2], out CVolts.Min);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out AVolts.Min);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out BVolts.Min);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out CVolts.Min);
                     }
                     else if (line.StartsWith("Max. Voltage\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out AVolts.Max);
-                        Double.TryParse(VVals[1], out BVolts.Max);
-                        Double.TryParse(VVals[2], out CVolts.Max);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out AVolts.Max);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out BVolts.Max);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out CVolts.Max);
                     }
                     else if (line.StartsWith("RMS Current\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out ACurrent.Avg);
-                        Double.TryParse(VVals[1], out BCurrent.Avg);
-                        Double.TryParse(VVals[2], out CCurrent.Avg);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out ACurrent.Avg);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out BCurrent.Avg);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out CCurrent.Avg);
                     }
                     else if (line.StartsWith("Min. Current\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out ACurrent.Min);
-                        Double.TryParse(VVals[1], out BCurrent.Min);
-                        Double.TryParse(VVals[2], out CCurrent.Min);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out ACurrent.Min);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out BCurrent.Min);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out CCurrent.Min);
                     }
                     else if (line.StartsWith("Max. Current\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out ACurrent.Max);
-                        Double.TryParse(VVals[1], out BCurrent.Max);
-                        Double.TryParse(VVals[2], out CCurrent.Max);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out ACurrent.Max);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out BCurrent.Max);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out CCurrent.Max);
                     }
                     else if (line.StartsWith("Max. Delta\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out Delta[0]);
-                        Double.TryParse(VVals[1], out Delta[1]);
-                        Double.TryParse(VVals[2], out Delta[2]);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out Delta[0]);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out Delta[1]);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out Delta[2]);
                     }
                     else if (line.StartsWith("Min. Phase\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out MinPhase[0]);
-                        Double.TryParse(VVals[1], out MinPhase[1]);
-                        Double.TryParse(VVals[2], out MinPhase[2]);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out MinPhase[0]);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out MinPhase[1]);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out MinPhase[2]);
                     }
                     else if (line.StartsWith("Max. Phase\t"))
                     {
                         string[] VVals = tsplit[1].Split(new char[] { '\t' });
-                        Double.TryParse(VVals[0], out MaxPhase[0]);
-                        Double.TryParse(VVals[1], out MaxPhase[1]);
-                        Double.TryParse(VVals[2], out MaxPhase[2]);
+                        Double.TryParse(VVals[0], NumberStyles.Any, CultureInfo.InvariantCulture, out MaxPhase[0]);
+                        Double.TryParse(VVals[1], NumberStyles.Any, CultureInfo.InvariantCulture, out MaxPhase[1]);
+                        Double.TryParse(VVals[2], NumberStyles.Any, CultureInfo.InvariantCulture, out MaxPhase[2]);
                     }
 
                     LastLine = line;

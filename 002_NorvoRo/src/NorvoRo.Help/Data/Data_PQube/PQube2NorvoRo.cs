@@ -376,7 +376,7 @@ namespace NorvoRo.Data.PQube
         /// <param name="Name"></param>
         /// <param name="defaultValue"></param>
         /// <returns></returns>
-        private static string GetHeaderValue(DataTable dtHeaders, string Name, string defaultValue)
+        internal static string GetHeaderValue(DataTable dtHeaders, string Name, string defaultValue)
         {
             string HeaderValue = defaultValue;
             DataRow[] drs = dtHeaders.Select("Name='" + Name + "'");
@@ -435,7 +435,7 @@ namespace NorvoRo.Data.PQube
                 DataTable dtData = dsTempPQubeCapNormal.Tables["Data"];
                 if (dtData.Rows.Count > 0)
                 {
-                    FirstTimeStampMS = double.Parse(dtData.Rows[0]["Milliseconds"].ToString());
+                    FirstTimeStampMS = double.Parse(dtData.Rows[0]["Milliseconds"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 int TrigIndex = GetHeaderIntValue(dtHeader, "Trigger_Sample_Number", 0);
                 int SampPerCyc = GetHeaderIntValue(dtHeader, "Samples_Per_Cycle", 256);
@@ -465,7 +465,7 @@ namespace NorvoRo.Data.PQube
                         {
                             string colName = NewColNames[j];
                             bool hasCol = dtData.Columns.Contains(colName);
-                            double drVal = hasCol ? double.Parse(ndr[colName].ToString()) : Double.NaN;
+                            double drVal = hasCol ? double.Parse(ndr[colName].ToString(), System.Globalization.CultureInfo.InvariantCulture) : Double.NaN;
                             ValueSums[j] += drVal;
                         }
                         Factor++;
@@ -534,7 +534,7 @@ namespace NorvoRo.Data.PQube
                 DataTable dtHeader = dsTemp.Tables["Header"];
                 if (dtData.Rows.Count > 0)
                 {
-                    FirstTimeStampMS = double.Parse(dtData.Rows[0]["Milliseconds"].ToString());
+                    FirstTimeStampMS = double.Parse(dtData.Rows[0]["Milliseconds"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 int RescaleFactor = 1;
                 int StretchFactor = 1;
@@ -553,7 +553,7 @@ namespace NorvoRo.Data.PQube
                     for (int i = 0; i < 15; i ++)
                     {
                         string colName = NewColNames[i];
-                        double pqubeValue = dtData.Columns.Contains(colName) ? double.Parse(pqubeRow[colName].ToString()) : Double.NaN;
+                        double pqubeValue = dtData.Columns.Contains(colName) ? double.Parse(pqubeRow[colName].ToString(), System.Globalization.CultureInfo.InvariantCulture) : Double.NaN;
                         for (int sf = 0; sf < StretchFactor; sf++)
                         {
                             RetVal.Rows[destPos][i] = pqubeValue;
@@ -947,7 +947,7 @@ namespace NorvoRo.Data.PQube
                 drPQubeData["LoggingBin"] = CurrentLoggingBin;
             }
             int ExpectedLogBin = (int)(double)_RxTable.Rows[0]["LoggingBin"];
-            for (int i = 0; i < _RxTable.Rows.Count; i++)
+            for (int i = 0; i <= _RxTable.Rows.Count; i++) // one pass past the last row writes the last bin
             {
                 if (bwFullBuild.CancellationPending)
                 {
@@ -957,11 +957,11 @@ namespace NorvoRo.Data.PQube
                     FlushCloseSW(PowerTable);
                     return RetVal;
                 }
-                DataRow drPQubeData = _RxTable.Rows[i];
+                DataRow drPQubeData = (i < _RxTable.Rows.Count) ? _RxTable.Rows[i] : null;
 
                 if (i % 5 == 0) bwFullBuild.ReportProgress(0, "Writing entry: " + (i + 1).ToString() + " of " + _RxTable.Rows.Count.ToString() + "");
 
-                int CurrentBin = (int)(double)drPQubeData["LoggingBin"];
+                int CurrentBin = (drPQubeData == null) ? -1 : (int)(double)drPQubeData["LoggingBin"];
                 if (ExpectedLogBin == CurrentBin)
                 {
                     // Add line of data to running Min, Max and Avg table
@@ -1014,6 +1014,7 @@ namespace NorvoRo.Data.PQube
                     ClearPeriphAvgData(PeriphTable);
                     ClearPowerAvgData(PowerTable);
                     ExpectedLogBin = CurrentBin;
+                    if (drPQubeData == null) break;
                     UpdateMinMaxAvgData(drPQubeData, MMATable);
                     UpdatePeriphAvgData(drPQubeData, PeriphTable);
                     UpdatePowerAvgData(drPQubeData, PowerTable);

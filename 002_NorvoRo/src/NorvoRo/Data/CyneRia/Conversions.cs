@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Data.OleDb;
 using System.Linq;
 using NorvoRo.Logs;
@@ -7,11 +8,37 @@ namespace NorvoRo.Data.CyneRia
 {
     public static class Teal2NorvoRo
     {
+        /// <summary>
+        /// The same conversion into the RMSC, RMSV and EventLog of the site (no ES files: the site keeps no waveforms)
+        /// </summary>
         public static void ConvertToNorvoRo(TealSite ts, RxSite rs)
         {
+            Trending td = ts.TrendDat;
+            td.ToRxSite(rs);
+            System.IO.StringWriter eventLog = new System.IO.StringWriter();
+            WriteRxHeader(eventLog, "Event.log", td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, "CyneRia", "" + (int)(td.LogSample * 60));
+            WriteEventLog(ts, eventLog, null);
+            rs.EventLog = new EventLogFile();
+            rs.EventLog.OriginalFilename = "Event.log";
+            rs.EventLog.ParseASCIIData(eventLog.ToString(), new Logs.Entries.LogHeaderEntry(typeof(Logs.Entries.EventLogEntry)), 0);
         }
 
         public static void ConvertAndOutputToNorvoRo(TealSite ts, string OutDirectory)
+        {
+            Trending td = ts.TrendDat;
+            td.WriteToRMSLogs(OutDirectory);
+            // write to the event.log begining
+            System.IO.StreamWriter eventLog = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, "Event.log"), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, "CyneRia", "" + (int)(td.LogSample * 60));
+            WriteEventLog(ts, eventLog, OutDirectory);
+            eventLog.Flush();
+            eventLog.Close();
+            eventLog.Dispose();
+        }
+
+        /// <summary>
+        /// Writes the Event.log lines after its header, and the ES files into OutDirectory unless it is null
+        /// </summary>
+        private static void WriteEventLog(TealSite ts, System.IO.TextWriter eventLog, string OutDirectory)
         {
             bool useSwellDat = true;
             bool usePLDat = true;
@@ -19,9 +46,6 @@ namespace NorvoRo.Data.CyneRia
 
             Trending td = ts.TrendDat;
             AllEvents ae = ts.AllEventsDat;
-            td.WriteToRMSLogs(OutDirectory);
-            // write to the event.log begining
-            System.IO.StreamWriter eventLog = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, "Event.log"), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, "CyneRia", "" + (int)(td.LogSample * 60));
             eventLog.WriteLine(",,NewPeakDur: {0}", 0);
             DateTime[] minMaxDates = TealSite.GetMinMaxDates(ts, true);
             DateTime minDate = minMaxDates[0];
@@ -39,7 +63,7 @@ namespace NorvoRo.Data.CyneRia
                     double duration = 1.0;
                     string[] temp = e.Duration.Split('\t');
                     string csDur = temp[0];
-                    if (Double.TryParse(csDur, out duration))
+                    if (Double.TryParse(csDur, NumberStyles.Any, CultureInfo.InvariantCulture, out duration))
                     {
                         duration = duration / 60.0 * 1000 * 1000;
                     }
@@ -59,7 +83,7 @@ namespace NorvoRo.Data.CyneRia
                     double duration = 50.0;
                     string[] temp = e.Duration.Split('\t');
                     string dString = temp[0];
-                    if (Double.TryParse(dString, out duration)) duration *= 1000;
+                    if (Double.TryParse(dString, NumberStyles.Any, CultureInfo.InvariantCulture, out duration)) duration *= 1000;
 
                     eventLog.WriteLine("{0}\t{1}\tRMS Sag\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), duration, Math.Round(e.AVolts.Avg, 0));
                     lastLogEventIDX++;
@@ -74,7 +98,7 @@ namespace NorvoRo.Data.CyneRia
                     double duration = 50.0;
                     string[] temp = e.Duration.Split('\t');
                     string dString = temp[0];
-                    if (Double.TryParse(dString, out duration)) duration *= 1000;
+                    if (Double.TryParse(dString, NumberStyles.Any, CultureInfo.InvariantCulture, out duration)) duration *= 1000;
 
                     eventLog.WriteLine("{0}\t{1}\tRMS Surge\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), duration, Math.Round(e.AVolts.Avg, 0));
                     lastLogEventIDX++;
@@ -108,6 +132,7 @@ namespace NorvoRo.Data.CyneRia
                      string id = "CyneRia";
                      if (e.FirstSet.Count != 0)
                      {
+                         if (OutDirectory != null)
                          using (System.IO.StreamWriter useSnapshot = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, ("ES" + lastLogEventIDX + ".dat")), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, id))
                          {
                              e.WriteToRxESFile(useSnapshot, true, !useSwellDat);
@@ -119,6 +144,7 @@ namespace NorvoRo.Data.CyneRia
                      }
                      if (useSwellDat && (e.SecondSet.Count != 0))
                      {
+                         if (OutDirectory != null)
                          using (System.IO.StreamWriter useSnapshot = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, ("ES" + lastLogEventIDX + ".dat")), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, id))
                          {
                              e.WriteToRxESFile(useSnapshot, false, true);
@@ -141,7 +167,7 @@ namespace NorvoRo.Data.CyneRia
                           int pos = 0;
                           string [] temp = durString.Split('\t');
                           string dString = temp[0];
-                          bool success = Double.TryParse(dString, out duration);
+                          bool success = Double.TryParse(dString, NumberStyles.Any, CultureInfo.InvariantCulture, out duration);
                           if ((temp.Length > 1) && (temp[1].Equals ("seconds")))
                           {// time is seconds, convert to ms
                               duration = duration * 1000;
@@ -170,10 +196,6 @@ namespace NorvoRo.Data.CyneRia
             lastLogEventIDX++;
             eventLog.WriteLine("{0}\t{1}\tSystem ShutDown", maxDate.ToString("MMM dd, yy HH:mm:ss"), lastLogEventIDX);
             lastLogEventIDX++;
-
-            eventLog.Flush();
-            eventLog.Close();
-            eventLog.Dispose();
         }
 
         private static void CreateRxSite(string outpath)
@@ -184,11 +206,15 @@ namespace NorvoRo.Data.CyneRia
         {
             System.IO.StreamWriter sw = new System.IO.StreamWriter(FullFilename);
             sw.AutoFlush = true;
+            WriteRxHeader(sw, FullFilename, EPAID, SiteID, Version, Model, LogInterval);
+            return sw;
+        }
+        private static void WriteRxHeader(System.IO.TextWriter sw, string FullFilename, string EPAID, string SiteID, string Version, string Model, string LogInterval)
+        {
             var theHeader = CreateRxHeader(FullFilename, EPAID, SiteID, Version, Model);
             sw.Write(theHeader.ToASCII());
             if(!String.IsNullOrEmpty(LogInterval))
                 sw.WriteLine( ",,LogInterval: {0}",LogInterval);
-            return sw;
         }
         public static Logs.Entries.EventLogHeaderEntry CreateRxHeader(string FullFilename, string EPAID, string SiteID, string Version, string Model)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace NorvoRo.Data.CyneRia
 {
@@ -18,12 +19,12 @@ namespace NorvoRo.Data.CyneRia
             if (pieces.Length == 5)
             {
                 bool success = true;
-                success &= int.TryParse(pieces[0], out this.Number);
-                success &= double.TryParse(pieces[1], out this.TimeOffset);
+                success &= int.TryParse(pieces[0], NumberStyles.Any, CultureInfo.InvariantCulture, out this.Number);
+                success &= double.TryParse(pieces[1], NumberStyles.Any, CultureInfo.InvariantCulture, out this.TimeOffset);
 
-                success &= double.TryParse(pieces[2], out this.A);
-                success &= double.TryParse(pieces[3], out this.B);
-                success &= double.TryParse(pieces[4], out this.C);
+                success &= double.TryParse(pieces[2], NumberStyles.Any, CultureInfo.InvariantCulture, out this.A);
+                success &= double.TryParse(pieces[3], NumberStyles.Any, CultureInfo.InvariantCulture, out this.B);
+                success &= double.TryParse(pieces[4], NumberStyles.Any, CultureInfo.InvariantCulture, out this.C);
 
                 rvalue = success;
             }

@@ -373,13 +373,13 @@ namespace NorvoRo.Data.PQube
 					else if (drTo[strToColumn].GetType() == typeof(DateTime))
 					{
 						DateTime dtParsed = DateTime.MinValue;
-						DateTime.TryParseExact(drFrom[strFromColumn].ToString(), PQubeDateFormat, null, DateTimeStyles.None, out dtParsed);
+						DateTime.TryParseExact(drFrom[strFromColumn].ToString(), PQubeDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dtParsed);
 						drTo[strToColumn] = dtParsed;
 					}
 					else if (drTo[strToColumn].GetType() == typeof(double))
 					{
 						double dVal = 0;
-						if (double.TryParse(drFrom[strFromColumn].ToString(), out dVal))
+						if (double.TryParse(drFrom[strFromColumn].ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out dVal))
 						{
 							//	Check if this is a Temperature (needs converting)
 							if (strFromColumn.IndexOf("°C", StringComparison.InvariantCultureIgnoreCase) != -1
