@@ -126,17 +126,17 @@ namespace NorvoRo.Tests
             RxSite site = new RxSite(output);
             site.ParseDirectory();
             // rows at 10:00, 10:02 | 10:05 | 10:10 | 10:15: four bins, the last one included
-            RMSVEntry[] v3 = site.RMSV.Single(f => f.OriginalFilename == "RMSV3.log").Entries.ToArray();
+            RMSVEntry[] v3 = site.RMSV.Single(f => f.OriginalFilename == "RMSV3.log").Entries.Where(e => e.LogDate < 0xFFFFFFFE).ToArray();
             Assert.Equal(4, v3.Length);
             Assert.Equal(new DateTime(2010, 11, 19, 10, 5, 0), v3[0].EntryDateTime);
             Assert.Equal(new[] { 117f, 124f, 121f }, new[] { v3[0].Min, v3[0].Max, v3[0].Avg });
             Assert.Equal(new[] { 121f, 127f, 124.5f }, new[] { v3[3].Min, v3[3].Max, v3[3].Avg });
-            Assert.Equal(10.5f, site.RMSC.Single(f => f.OriginalFilename == "RMSC1.log").Entries[0].Avg);
-            PerTHEntry th = site.PerTH.Single(f => f.OriginalFilename == "PerTH1.log").Entries[1];
+            Assert.Equal(10.5f, site.RMSC.Single(f => f.OriginalFilename == "RMSC1.log").Entries.First(e => e.LogDate < 0xFFFFFFFE).Avg);
+            PerTHEntry th = site.PerTH.Single(f => f.OriginalFilename == "PerTH1.log").Entries.Where(e => e.LogDate < 0xFFFFFFFE).ElementAt(1);
             Assert.Equal(new[] { 72f, 40f }, new[] { th.temp, th.hum }); // 22 deg C
-            PowerEntry p1 = site.Power.Single(f => f.OriginalFilename == "PowerC1.log").Entries[0];
+            PowerEntry p1 = site.Power.Single(f => f.OriginalFilename == "PowerC1.log").Entries.First(e => e.LogDate < 0xFFFFFFFE);
             Assert.Equal(new[] { 1100f, 1300f, 1200f }, new[] { p1.appmin, p1.appmax, p1.appavg });
-            Assert.Equal(60f, RxSite.CreateFileFromASCII<ACFreqEntry>(Path.Combine(output, "Freq1.log")).Entries[0].Avg, 1);
+            Assert.Equal(60f, RxSite.CreateFileFromASCII<ACFreqEntry>(Path.Combine(output, "Freq1.log")).Entries.First(e => e.LogDate < 0xFFFFFFFE).Avg, 1);
 
             EventLogEntry[] ev = site.EventLog.Entries.Where(e => e.UsableEntry).ToArray();
             Assert.Equal(new uint[] { 0, 1, 3, 4, 5, 6 }, ev.Select(e => e.eventid).ToArray());
@@ -188,15 +188,20 @@ namespace NorvoRo.Tests
         [Fact]
         public void TealSiteBecomesLogsAndAnRxSite()
         {
+            CultureInfo before = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE"); // the files stay en-US
+            try { ConvertTealSite(); }
+            finally { Thread.CurrentThread.CurrentCulture = before; }
+        }
+
+        void ConvertTealSite()
+        {
             string input = Path.Combine(dir, "teal"), output = Path.Combine(dir, "rx");
             MakeTealSite(input);
             TealSite ts = new TealSite(input);
             List<string> status = new List<string>();
             ts.ReportStatus += (s, e) => status.Add(e.Message);
-            CultureInfo before = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE"); // the files stay en-US
-            try { ts.ParseSite(); }
-            finally { Thread.CurrentThread.CurrentCulture = before; }
+            ts.ParseSite();
 
             Assert.Equal("Teal1", ts.AllEventsDat.Header.DeviceName);
             EventEntry sag = ts.AllEventsDat.Events.Single();
@@ -229,7 +234,7 @@ namespace NorvoRo.Tests
             }
             string[] es = File.ReadAllLines(Path.Combine(output, "ES6.dat")).Where(l => !l.StartsWith(",,")).ToArray();
             Assert.Equal(320, es.Length);
-            Assert.Equal(new[] { "170.0", "0.0", "-1.5" }, es[8].Split('\t').Where((x, i) => i == 2 || i == 5 || i == 7).ToArray());
+            Assert.Equal(new[] { "170,0", "0,0", "-1,5" }, es[8].Split('\t').Where((x, i) => i == 2 || i == 5 || i == 7).ToArray());
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace NorvoRo.Data.PQube
 
         public void ParseEventTxt(FileInfo eventTxt, ref int EventID)
         {
-            CultureInfo en = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo en = LogHelpers.RxCulture;
             DataTable dtHeaders = PQubeFunctions.ParsePQubeFile(eventTxt.FullName, "\"").Tables["Headers"];
             string type = PQube2NorvoRo.GetHeaderValue(dtHeaders, "Event Type", "");
             for (int i = 0; i < EventTypeNames.Length; i++)

@@ -622,7 +622,7 @@ namespace NorvoRo.Data.PQube
                                         DataTable dtCurL = ESTable;
                                         ESOutFile = Path.Combine(_outputNorvoRoDirectory, "ES" + EventID + ".dat");
                                         wroteAFile = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, dtCurL);
-                                        string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss.fff") + "\t" + EventID + "\tSwell Snapshot";
+                                        string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture) + "\t" + EventID + "\tSwell Snapshot";
                                         RetVals.Add(eventinfo);
                                         EventID++;
                                     }
@@ -632,7 +632,7 @@ namespace NorvoRo.Data.PQube
                                     SagTable = CreateAnESDataTable(f, out Samp1Offset);
                                     ESOutFile = Path.Combine(_outputNorvoRoDirectory, "ES" + EventID + ".dat");
                                     FoundSagTable = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, SagTable);
-                                    string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss.fff") + "\t" + EventID + "\tSwell Snapshot";
+                                    string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture) + "\t" + EventID + "\tSwell Snapshot";
                                     RetVals.Add(eventinfo);
                                     EventID++;
                                 }
@@ -642,7 +642,7 @@ namespace NorvoRo.Data.PQube
                                     SaveTimeForSampEnd = SaveTimeForSampEnd.AddMilliseconds(Samp1Offset);
                                     ESOutFile = Path.Combine(_outputNorvoRoDirectory, "ES" + EventID + ".dat");
                                     FoundSagSampEnd = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, SagTableSampEnd);
-                                    string eventinfo = SaveTimeForSampEnd.ToString("MMM dd, yy HH:mm:ss.fff") + "\t" + EventID + "\tSwell Snapshot";
+                                    string eventinfo = SaveTimeForSampEnd.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture) + "\t" + EventID + "\tSwell Snapshot";
                                     RetVals.Add(eventinfo);
                                     EventID++;
                                 }
@@ -664,7 +664,7 @@ namespace NorvoRo.Data.PQube
                                 DataTable dtCurL = ESTable;
                                 ESOutFile = Path.Combine(_outputNorvoRoDirectory, "ES" + EventID + ".dat");
                                 bool FoundSnapshot = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, dtCurL);
-                                string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss") + "\t" + EventID + "\tSnapshot";
+                                string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture) + "\t" + EventID + "\tSnapshot";
                                 RetVals.Add(eventinfo);
                                 EventID++;
                             }
@@ -689,15 +689,15 @@ namespace NorvoRo.Data.PQube
                 fs = File.Open(SaveFN, FileMode.Create, FileAccess.Write, FileShare.Read);
                 sw = new StreamWriter(fs);
                 sw.Write(Header);
-                sw.WriteLine(_minDate.ToString("MMM dd, yy HH:mm:ss") + "\t0\tSystem Power-Up");
-                sw.WriteLine(_minDate.ToString("MMM dd, yy HH:mm:ss") + "\t1\tStart");
-                sw.WriteLine(",,,," + _minDate.ToString("MMM dd, yy HH:mm:ss") + "\t2\tMaster AC Freq\t60.000");
+                sw.WriteLine(_minDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture) + "\t0\tSystem Power-Up");
+                sw.WriteLine(_minDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture) + "\t1\tStart");
+                sw.WriteLine(",,,," + _minDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture) + "\t2\tMaster AC Freq\t60.000");
                 foreach (string s in OtherEvents)
                 {
                     sw.WriteLine(s);
                 }
-                sw.WriteLine(_maxDate.ToString("MMM dd, yy HH:mm:ss")  + "\t" + (3 + OtherEvents.Length) + "\tStop");
-                sw.WriteLine(_maxDate.ToString("MMM dd, yy HH:mm:ss")  + "\t" + (4 + OtherEvents.Length) + "\tSystem ShutDown");
+                sw.WriteLine(_maxDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture)  + "\t" + (3 + OtherEvents.Length) + "\tStop");
+                sw.WriteLine(_maxDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture)  + "\t" + (4 + OtherEvents.Length) + "\tSystem ShutDown");
                 RetVal = true;
             }
             catch (Exception ee)
@@ -841,19 +841,19 @@ namespace NorvoRo.Data.PQube
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder("");
             string[] TableSets = new string[] { "VA ", "W ", "Var " };
-            sb.Append(dtLogEntry.ToString("MMM dd, yy HH:mm:ss"));
+            sb.Append(dtLogEntry.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture));
             double Count = (double)drPower["Count"];
             foreach (string item in TableSets)
             {
                 double val = (double)drPower[item + "Sum"] / Count;
-                sb.AppendFormat("\t{0:F0}", drPower[item + "Min"]);
-                sb.AppendFormat("\t{0:F0}", drPower[item + "Max"]);
-                sb.AppendFormat("\t{0:F0}", val);
+                sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", drPower[item + "Min"]);
+                sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", drPower[item + "Max"]);
+                sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", val);
             }
             double PF = (double)drPower["PF Sum"] / Count;
-            sb.AppendFormat("\t{0:F0}", drPower["PF Min"]);
-            sb.AppendFormat("\t{0:F0}", drPower["PF Max"]);
-            sb.AppendFormat("\t{0:F0}", PF);
+            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", drPower["PF Min"]);
+            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", drPower["PF Max"]);
+            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", PF);
             return sb.ToString();
         }
 
@@ -983,11 +983,11 @@ namespace NorvoRo.Data.PQube
                         double SumIn = (double)MMATable.Rows[j]["Sum"];
                         double CountIn = (double)MMATable.Rows[j]["Count"];
                         string ToSave = "";
-                        ToSave += dtToSave.ToString("MMM dd, yy HH:mm:ss");
-                        ToSave += "\t" + MinIn.ToString("F3");
-                        ToSave += "\t" + MaxIn.ToString("F3");
-                        ToSave += "\t" + (SumIn / CountIn).ToString("F3");
-                        if (FileName.StartsWith("RMSC")) ToSave += "\t" + (0).ToString("F3");
+                        ToSave += dtToSave.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture);
+                        ToSave += "\t" + MinIn.ToString("F3", NorvoRo.Logs.LogHelpers.RxCulture);
+                        ToSave += "\t" + MaxIn.ToString("F3", NorvoRo.Logs.LogHelpers.RxCulture);
+                        ToSave += "\t" + (SumIn / CountIn).ToString("F3", NorvoRo.Logs.LogHelpers.RxCulture);
+                        if (FileName.StartsWith("RMSC")) ToSave += "\t" + (0).ToString("F3", NorvoRo.Logs.LogHelpers.RxCulture);
                         ((StreamWriter)MMATable.Rows[j]["sw"]).WriteLine(ToSave);
                         ((StreamWriter)MMATable.Rows[j]["sw"]).Flush();
                     }
@@ -998,9 +998,9 @@ namespace NorvoRo.Data.PQube
                         double SumH = (double)PeriphTable.Rows[j]["SumH"];
                         double CountH = (double)PeriphTable.Rows[j]["CountH"];
                         string ToSave = "";
-                        ToSave += dtToSave.ToString("MMM dd, yy HH:mm:ss");
-                        ToSave += "\t" + (SumT / CountT).ToString("F0");
-                        ToSave += "\t" + (SumH / CountH).ToString("F0");
+                        ToSave += dtToSave.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture);
+                        ToSave += "\t" + (SumT / CountT).ToString("F0", NorvoRo.Logs.LogHelpers.RxCulture);
+                        ToSave += "\t" + (SumH / CountH).ToString("F0", NorvoRo.Logs.LogHelpers.RxCulture);
                         ((StreamWriter)PeriphTable.Rows[j]["sw"]).WriteLine(ToSave);
                         ((StreamWriter)PeriphTable.Rows[j]["sw"]).Flush();
                     }

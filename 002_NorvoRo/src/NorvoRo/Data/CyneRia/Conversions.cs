@@ -51,9 +51,9 @@ namespace NorvoRo.Data.CyneRia
             DateTime minDate = minMaxDates[0];
             DateTime maxDate = minMaxDates[1];
             
-            eventLog.WriteLine("{0}\t{1}\tSystem Power-Up", minDate.ToString("MMM dd, yy HH:mm:ss"), 0); 
-            eventLog.WriteLine("{0}\t{1}\tStart", minDate.ToString("MMM dd, yy HH:mm:ss"),1);
-            eventLog.WriteLine(",,,,{0}\t{1}\tMaster AC Freq\t{2}", minDate.ToString("MMM dd, yy HH:mm:ss"), 2, "60.000");
+            eventLog.WriteLine("{0}\t{1}\tSystem Power-Up", minDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture), 0); 
+            eventLog.WriteLine("{0}\t{1}\tStart", minDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture),1);
+            eventLog.WriteLine(",,,,{0}\t{1}\tMaster AC Freq\t{2}", minDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture), 2, "60.000");
             int lastLogEventIDX = 3;
             for (int i = 0; i < ae.Events.Count; i++) // go through each one and determine if it is an add to event.log, or an event snapshot
             {
@@ -70,11 +70,11 @@ namespace NorvoRo.Data.CyneRia
 
                     if (usePriCycleDur)
                     {
-                        eventLog.WriteLine("{0}\t{1}\tTransient\t3\t{2}\t{3}\t{4}\t0\t0", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.MinPhase[0], 0), Math.Round(e.AVolts.Avg, 0));
+                        eventLog.WriteLine("{0}\t{1}\tTransient\t3\t{2}\t{3}\t{4}\t0\t0", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.MinPhase[0], 0), Math.Round(e.AVolts.Avg, 0));
                         lastLogEventIDX++;
-                        eventLog.WriteLine("{0}\t{1}\tTransient\t6\t{2}\t{3}\t{4}\t0\t0", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.MinPhase[1], 0), Math.Round(e.BVolts.Avg, 0));
+                        eventLog.WriteLine("{0}\t{1}\tTransient\t6\t{2}\t{3}\t{4}\t0\t0", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.MinPhase[1], 0), Math.Round(e.BVolts.Avg, 0));
                         lastLogEventIDX++;
-                        eventLog.WriteLine("{0}\t{1}\tTransient\t8\t{2}\t{3}\t{4}\t0\t0", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.MinPhase[2], 0), Math.Round(e.CVolts.Avg, 0));
+                        eventLog.WriteLine("{0}\t{1}\tTransient\t8\t{2}\t{3}\t{4}\t0\t0", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.MinPhase[2], 0), Math.Round(e.CVolts.Avg, 0));
                         lastLogEventIDX++;
                     }
                 }
@@ -85,11 +85,11 @@ namespace NorvoRo.Data.CyneRia
                     string dString = temp[0];
                     if (Double.TryParse(dString, NumberStyles.Any, CultureInfo.InvariantCulture, out duration)) duration *= 1000;
 
-                    eventLog.WriteLine("{0}\t{1}\tRMS Sag\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), duration, Math.Round(e.AVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Sag\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), duration, Math.Round(e.AVolts.Avg, 0));
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tRMS Sag\t6\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), duration, Math.Round(e.BVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Sag\t6\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), duration, Math.Round(e.BVolts.Avg, 0));
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tRMS Sag\t8\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), duration, Math.Round(e.CVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Sag\t8\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), duration, Math.Round(e.CVolts.Avg, 0));
                     lastLogEventIDX++;
 
                 }
@@ -100,11 +100,11 @@ namespace NorvoRo.Data.CyneRia
                     string dString = temp[0];
                     if (Double.TryParse(dString, NumberStyles.Any, CultureInfo.InvariantCulture, out duration)) duration *= 1000;
 
-                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), duration, Math.Round(e.AVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), duration, Math.Round(e.AVolts.Avg, 0));
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t6\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), duration, Math.Round(e.BVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t6\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), duration, Math.Round(e.BVolts.Avg, 0));
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t8\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), duration, Math.Round(e.CVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t8\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), duration, Math.Round(e.CVolts.Avg, 0));
                     lastLogEventIDX++;
 
                 }
@@ -113,11 +113,11 @@ namespace NorvoRo.Data.CyneRia
                 {
                     // add entrys to the event.log
                     DateTime eventStart = e.EventDateTime;
-                    eventLog.WriteLine("{0}\t{1}\tPower Failure\t3", eventStart.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                    eventLog.WriteLine("{0}\t{1}\tPower Failure\t3", eventStart.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tPower Failure\t6", eventStart.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                    eventLog.WriteLine("{0}\t{1}\tPower Failure\t6", eventStart.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tPower Failure\t8", eventStart.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                    eventLog.WriteLine("{0}\t{1}\tPower Failure\t8", eventStart.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                     lastLogEventIDX++;
                     // finish out the power failure event the next time we know the power has been restored. 
                 }
@@ -139,7 +139,7 @@ namespace NorvoRo.Data.CyneRia
                              useSnapshot.Flush();
                          }
                          // write an event log entry for this snapshot
-                         eventLog.WriteLine("{0}\t{1}\tSwell Snapshot", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                         eventLog.WriteLine("{0}\t{1}\tSwell Snapshot", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                          lastLogEventIDX++;
                      }
                      if (useSwellDat && (e.SecondSet.Count != 0))
@@ -151,7 +151,7 @@ namespace NorvoRo.Data.CyneRia
                              useSnapshot.Flush();
                          }
                          // write an event log entry for this snapshot
-                         eventLog.WriteLine("{0}\t{1}\tSwell Snapshot", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                         eventLog.WriteLine("{0}\t{1}\tSwell Snapshot", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                          lastLogEventIDX++;
                      }
                  }
@@ -182,19 +182,19 @@ namespace NorvoRo.Data.CyneRia
                           DateTime eventStart = e.EventDateTime;
                           DateTime eventEnd = e.EventDateTime.AddMilliseconds(duration);
                          
-                          eventLog.WriteLine("{0}\t{1}\tPower Restore\t3", eventEnd.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                          eventLog.WriteLine("{0}\t{1}\tPower Restore\t3", eventEnd.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                           lastLogEventIDX++;
-                          eventLog.WriteLine("{0}\t{1}\tPower Restore\t6", eventEnd.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                          eventLog.WriteLine("{0}\t{1}\tPower Restore\t6", eventEnd.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                           lastLogEventIDX++;
-                          eventLog.WriteLine("{0}\t{1}\tPower Restore\t8", eventEnd.ToString("MMM dd, yy HH:mm:ss.fff"), lastLogEventIDX);
+                          eventLog.WriteLine("{0}\t{1}\tPower Restore\t8", eventEnd.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
                           lastLogEventIDX++;
                 
                       }
                   }
             }
-            eventLog.WriteLine("{0}\t{1}\tStop", maxDate.ToString("MMM dd, yy HH:mm:ss"), lastLogEventIDX);
+            eventLog.WriteLine("{0}\t{1}\tStop", maxDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
             lastLogEventIDX++;
-            eventLog.WriteLine("{0}\t{1}\tSystem ShutDown", maxDate.ToString("MMM dd, yy HH:mm:ss"), lastLogEventIDX);
+            eventLog.WriteLine("{0}\t{1}\tSystem ShutDown", maxDate.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
             lastLogEventIDX++;
         }
 

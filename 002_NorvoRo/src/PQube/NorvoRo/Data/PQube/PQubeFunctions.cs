@@ -511,7 +511,7 @@ namespace NorvoRo.Data.PQube
 						if (ESData.Rows[iRow][iCol] != System.DBNull.Value)
 						{
 							// Add the column and the tabber for every non-null column...
-							strRow += ((double)ESData.Rows[iRow][iCol]).ToString("F1") + "\t";
+							strRow += ((double)ESData.Rows[iRow][iCol]).ToString("F1", NorvoRo.Logs.LogHelpers.RxCulture) + "\t";
 						}
 
 						//	Check if we are at the empty time Cells, and if there is already one or more tabs in the row...
