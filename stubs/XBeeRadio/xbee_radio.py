@@ -4,7 +4,7 @@ an "Rx probe" (4 channels). NorvoRo's XBeeAPIDevice drives the radio through a s
 end of a socat pty pair and this program opens the other end.
 
 The local radio answers AT commands (0x08 -> 0x88: HV VR MY SH SL ID CH NI BD SM D1..., ND with the one node, AS
-with its network) and relays transmits: TX16 0x01 / TX64 0x00 get a 0x89 TX status, DigiMesh TX 0x10 a 0x8B;
+with its network, FR followed by a 0x8A modem status) and relays transmits: TX16 0x01 / TX64 0x00 get a 0x89 TX status, DigiMesh TX 0x10 a 0x8B;
 remote AT 0x17 gets 0x97 from the node. The node answers what it is sent: ASCII probe commands (V C M B O G E,
 optional channel digits) with the lower-case letter and the value as text; binary ones ([cmd][0xA5][channel])
 the same way, except B, the payload, which comes in the probe's data layout (--layout a5 old, a6 new, v3).
@@ -163,6 +163,9 @@ class Radio:
             elif cmd == "AS":
                 self.send(bytes([0x88, fid]) + b"AS\x00" + pan_descriptor(NODE))
                 self.send(bytes([0x88, fid]) + b"AS\x00")
+            elif cmd == "FR":                                  # software reset: the radio restarts
+                self.send(bytes([0x88, fid]) + b"FR\x00")
+                self.send(bytes([0x8A, 0x01]))                 # modem status: watchdog timer reset
             elif arg:
                 at_set(LOCAL, cmd, arg)
                 self.send(bytes([0x88, fid]) + cmd.encode() + b"\x00")

@@ -33,6 +33,8 @@ namespace NorvoRo.Tests
                 x.Rx64Handler += (s, e) => { lock (rx64) rx64.Add(e); };
                 x.DigiMeshTxStatus += (s, e) => { lock (dmTx) dmTx.Add(e); };
                 x.DigiMeshRx64 += (s, e) => { lock (dmRx) dmRx.Add(e); };
+                var modem = new List<ModemStatus>();
+                x.ModemStatus += (s, e) => { lock (modem) modem.Add(e.ModemStatus); };
                 Func<string, XBeeATResponseEventArgs[]> answers = c => { lock (at) return at.Where(e => e.ATCommand == c).ToArray(); };
 
                 x.Init();
@@ -51,7 +53,8 @@ namespace NorvoRo.Tests
                 x.Send64(Probe64, Encoding.ASCII.GetBytes("C1"));
                 x.SendDigiMesh64(Probe64, Encoding.ASCII.GetBytes("E2"));
                 Assert.True(x.TriggerNodeDiscover());
-                Assert.True(r.WaitFor(() => answers("ND").Length == 4 && tx.Count == 4 && dmRx.Count == 1 && answers("NI").Length == 2));
+                x.SendAT('F', 'R', new byte[0]);
+                Assert.True(r.WaitFor(() => answers("ND").Length == 4 && tx.Count == 4 && dmRx.Count == 1 && answers("NI").Length == 2 && modem.Count == 1));
 
                 Assert.Equal("{OK} NI BASE2", answers("NI")[1].ToString());
                 Assert.Equal("{OK} 4660 VR 4332 {0x10EC}", remote.Single().ToString());
@@ -59,10 +62,42 @@ namespace NorvoRo.Tests
                 Assert.Equal(0x01, tx[0].OutboundMessage[0]);                    // the TX16 that frame id belongs to
                 Assert.Equal("c121.50", Encoding.ASCII.GetString(rx64.Single().Message));
                 Assert.Equal(DigiDeliveryStatus.OK, dmTx.Single().DeliveryStatus);
+                Assert.Equal(ModemStatus.Watchdog_Timer_Reset, modem.Single());
                 Assert.Equal("e4098", Encoding.ASCII.GetString(dmRx.Single().Message));
                 Assert.Empty(r.Faults);
             }
         }
+
+        [Fact]
+        public void BrokenFramesAreReportedAndSkipped()
+        {
+            using (var r = new XBeeRadioOnPty())
+            {
+                var x = r.XBee;
+                var hv = new List<XBeeATResponseEventArgs>();
+                x.AutoToggleLED = false;
+                x.ATResponse += (s, e) => { if (e.ATCommand == "HV") lock (hv) hv.Add(e); };
+                x.Init();
+                Assert.True(r.WaitFor(() => hv.Count == 1));
+
+                r.InjectFromRadio(new byte[] { 0x7E, 0x00, 0x07, 0x88, 0x01, (byte)'H', (byte)'V', 0x00, 0x18, 0x0B, 0x00 });   // bad checksum
+                Assert.True(r.WaitFor(() => r.Faults.Count >= 1));
+                r.InjectFromRadio(new byte[] { 0x7E, 0x00, 0xC8, 0x81, 0x00 });                                             // 200 bytes announced
+                Assert.True(r.WaitFor(() => { lock (r.Faults) return r.Faults.Any(f => f.Contains("larger then maxsize[128]")); }));
+                x.SendAT('H', 'V', new byte[0]);
+                Assert.True(r.WaitFor(() => hv.Count == 2));
+
+                Assert.Contains("Chksum failure [API: 0x88]", r.Faults[0]);
+                Assert.Contains("msgsize(200)", string.Join("\n", r.Faults));
+                Assert.Equal("{OK} HV 6155 {0x180B}", hv[1].ToString());
+            }
+        }
+    }
+
+    /// <summary>Probe replies (RX16) reach handlers only through GUIParent, a form: run under Xvfb</summary>
+    public class XBeeProbeTests
+    {
+        const ushort Probe = 0x1234;
 
         [Fact]
         public void XBeeEntryShowsTheDiscoveredProbe()
@@ -130,29 +165,5 @@ namespace NorvoRo.Tests
             }
         }
 
-        [Fact]
-        public void BrokenFramesAreReportedAndSkipped()
-        {
-            using (var r = new XBeeRadioOnPty())
-            {
-                var x = r.XBee;
-                var hv = new List<XBeeATResponseEventArgs>();
-                x.AutoToggleLED = false;
-                x.ATResponse += (s, e) => { if (e.ATCommand == "HV") lock (hv) hv.Add(e); };
-                x.Init();
-                Assert.True(r.WaitFor(() => hv.Count == 1));
-
-                r.InjectFromRadio(new byte[] { 0x7E, 0x00, 0x07, 0x88, 0x01, (byte)'H', (byte)'V', 0x00, 0x18, 0x0B, 0x00 });   // bad checksum
-                Assert.True(r.WaitFor(() => r.Faults.Count >= 1));
-                r.InjectFromRadio(new byte[] { 0x7E, 0x00, 0xC8, 0x81, 0x00 });                                             // 200 bytes announced
-                Assert.True(r.WaitFor(() => r.Faults.Any(f => f.Contains("larger then maxsize[128]"))));
-                x.SendAT('H', 'V', new byte[0]);
-                Assert.True(r.WaitFor(() => hv.Count == 2));
-
-                Assert.Contains("Chksum failure [API: 0x88]", r.Faults[0]);
-                Assert.Contains("msgsize(200)", string.Join("\n", r.Faults));
-                Assert.Equal("{OK} HV 6155 {0x180B}", hv[1].ToString());
-            }
-        }
     }
 }
