@@ -92,10 +92,11 @@ namespace NorvoRo.Tests
             }
             if (Gui != null)
                 Gui.Dispose();
+            started.Reverse();                          // the radio, then socat
             foreach (Process p in started)
             {
-                if (!p.HasExited)
-                    p.Kill();
+                try { p.Kill(); }
+                catch (Exception) { }                   // it had already quit
                 p.WaitForExit();
                 p.Dispose();
             }
