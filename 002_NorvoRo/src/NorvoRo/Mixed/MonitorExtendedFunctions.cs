@@ -174,13 +174,13 @@ namespace NorvoRo.Mixed
                 else
                 {
                     // Trigger Error.
-                    m_MonitorError(this, new MonitorErrorEventArgs(null, "SiteID: '" + SiteID + "' already exsists"));
+                    Helpers.InvokeEvent<MonitorErrorEventArgs>(m_MonitorError, this, new MonitorErrorEventArgs(null, "SiteID: '" + SiteID + "' already exsists"));
                 }
             }
             else
             {
                 // Trigger Error.
-                m_MonitorError(this, new MonitorErrorEventArgs(null, "SiteID: '" + SiteID + "' is too long or contains invalid characters."));
+                Helpers.InvokeEvent<MonitorErrorEventArgs>(m_MonitorError, this, new MonitorErrorEventArgs(null, "SiteID: '" + SiteID + "' is too long or contains invalid characters."));
             }
             return ret;
         }
@@ -255,7 +255,7 @@ namespace NorvoRo.Mixed
 
                 // Test the range to see if all the values are out of spec.
                 string mymsg = "";
-                for (int i = 0; i < OffsetValues.Length; i++)
+                for (int i = 0; i < 15; i++)
                 {
                     // Error only if resulting offset high or low.
                     if (Math.Abs(OffsetValues[i].Avg - NormalOffset) > MaxOffsetDiff)
@@ -720,6 +720,7 @@ namespace NorvoRo.Mixed
                 if (currentlogdirfiles.Contains("Event.lgd"))
                 {// Grab and copy the event.lgd header into the new file.
                     byte[] header = _mc.GetFileHeaderBytes(currentlogdir, "Event.lgd");
+                    fnfile.Header = new byte[fnfile.ExpectedHeaderSize];
                     Array.Copy(header, 0, fnfile.Header, 0, Math.Min(header.Length, fnfile.Header.Length));
                 }
             }
@@ -828,6 +829,7 @@ namespace NorvoRo.Mixed
                     }
                 }
                 // Done...
+                ret = true;
             }
             else
             {
@@ -1079,7 +1081,8 @@ namespace NorvoRo.Mixed
                                 FileFoundandisNow = true;
                                 // Grr and read the file.
 
-                                snapargs.SnapshotData = Helpers.ReadExact(s, nExtraBytes, new TimeSpan(0, 0, 0, 5, nExtraBytes));
+                                Helpers.ReadExact(s, 4, new TimeSpan(0, 0, 0, 5)); // Knock off the next offset.
+                                snapargs.SnapshotData = Helpers.ReadExact(s, nExtraBytes - 4, new TimeSpan(0, 0, 0, 5, nExtraBytes));
                                 e.Result = snapargs;
                             }
                         }
