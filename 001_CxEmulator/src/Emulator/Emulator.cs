@@ -686,8 +686,8 @@ namespace NorvoRo.Cx_Emulator
             }
             else if (inCMD == MsgCmds.CMD_SITE_EXISTS)
             {
-                uint n = 1;// "SD_Card fail";
-                if (Program.isDebug) n = 0;
+                string sitename = Helpers.Helpers.ByteArrayToChoppedString(inPayload, 0, inPayload.Length);
+                uint n = Directory.Exists(Path.Combine(baseLOGSDIR, sitename)) ? 1u : 0u;// 1 = the site folder exists
                 Message = BitConverter.GetBytes(n);
             }
             else if (inCMD == MsgCmds.CMD_SET_SITEID)
@@ -1114,7 +1114,7 @@ namespace NorvoRo.Cx_Emulator
             else if (inCMD == MsgCmds.CMD_GET_DCV_CACHE2)
             {
                 uint pid = inPayload.Length >= 4 ? BitConverter.ToUInt32(inPayload, 0) : 0;
-                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DCWATTS, true);
+                Message = this.GetPeriphValue(pid, PeriphType.PTYPE_DCVOLTS, true);
             }
             else if (inCMD == MsgCmds.CMD_GET_PER_IPADDR)
             {

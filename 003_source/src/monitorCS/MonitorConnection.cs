@@ -585,7 +585,7 @@ namespace NorvoRo.Cx
                 db.Add((byte)(j % 256));
             }
 
-            ushort Command = (ushort)MsgCmds.CMD_G3MON_COMM_TEST;
+            ushort Command = (ushort)MsgCmds.CMD_DSP_COMM_TEST;
             byte[] cmd = db.ToArray();
             byte[] data = this.SendForBytes(this._sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
