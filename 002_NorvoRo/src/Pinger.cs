@@ -283,7 +283,7 @@ namespace NorvoRo
                 int pidx = pp.pidx;
                 if (e.Reply != null && e.Reply.Status == IPStatus.Success)
                 {
-                    pp.ips.Add(e.Reply.Address);
+                    lock (pp.ips) pp.ips.Add(e.Reply.Address);
                     if (pp.RunOnSuccess != null)
                     {
                         pp.RunOnSuccess.DynamicInvoke(e.Reply.Address);

@@ -135,8 +135,8 @@ namespace NorvoRo.Tests
 
                 int boxes = 0;
                 System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
-                List<Form> others = Application.OpenForms.Cast<Form>().ToList();          // forms other tests left open
-                closer.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Except(others)) { boxes++; f.Close(); break; } };
+                List<Form> others = Application.OpenForms.Cast<Form>().ToList();          // forms other tests left open or open meanwhile
+                closer.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Except(others).Where(f => f.GetType().Name.Contains("MessageBox"))) { boxes++; f.Close(); break; } };
                 closer.Start();
                 mef.OffsetTest();                                         // shows the comparison in a message box
                 closer.Dispose();
