@@ -136,7 +136,7 @@ namespace NorvoRo.Tests
             Assert.Equal(new[] { 72f, 40f }, new[] { th.temp, th.hum }); // 22 deg C
             PowerEntry p1 = site.Power.Single(f => f.OriginalFilename == "PowerC1.log").Entries.First(e => e.LogDate < 0xFFFFFFFE);
             Assert.Equal(new[] { 1100f, 1300f, 1200f }, new[] { p1.appmin, p1.appmax, p1.appavg });
-            Assert.Equal(60f, RxSite.CreateFileFromASCII<ACFreqEntry>(Path.Combine(output, "Freq1.log")).Entries.First(e => e.LogDate < 0xFFFFFFFE).Avg, 1);
+            Assert.Equal(60f, site.Frequency.Single(f => f.OriginalFilename == "FREQ1.log").Entries.First(e => e.LogDate < 0xFFFFFFFE).Avg, 1);
 
             EventLogEntry[] ev = site.EventLog.Entries.Where(e => e.UsableEntry).ToArray();
             Assert.Equal(new uint[] { 0, 1, 3, 4, 5, 6 }, ev.Select(e => e.eventid).ToArray());

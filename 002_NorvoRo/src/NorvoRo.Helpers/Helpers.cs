@@ -231,5 +231,3 @@ namespace NorvoRo.Helpers
         #endregion
     }
 }
-
-namespace NorvoRo.Helpers.NetworkHandlers { }

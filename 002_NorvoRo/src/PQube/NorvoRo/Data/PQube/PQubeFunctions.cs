@@ -260,7 +260,7 @@ namespace NorvoRo.Data.PQube
 				mmaTable.Rows.Add(SetMMARow(mmaTable.NewRow(), "L3C", "RMSC3.log"));
 				mmaTable.Rows.Add(SetMMARow(mmaTable.NewRow(), "NC", "RMSC4.log"));
 				mmaTable.Rows.Add(SetMMARow(mmaTable.NewRow(), "GC", "RMSC5.log"));
-				mmaTable.Rows.Add(SetMMARow(mmaTable.NewRow(), "Freq", "Freq1.log"));
+				mmaTable.Rows.Add(SetMMARow(mmaTable.NewRow(), "Freq", "FREQ1.log"));
 			}
 
 			return mmaTable;
