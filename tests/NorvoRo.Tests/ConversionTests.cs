@@ -16,6 +16,9 @@ using Xunit;
 
 namespace NorvoRo.Tests
 {
+    /// <summary>TealSite reports its status through Invoke on Application.OpenForms[0]: a form another test shows on a thread
+    /// that pumps no messages (XBee GUI, RxIntegration host, the offset test's message box) would block it for good, so alone</summary>
+    [Collection("Conversions")]
     public class ConversionTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "norvoro-conv-" + Guid.NewGuid().ToString("N"));
@@ -251,4 +254,7 @@ namespace NorvoRo.Tests
             Assert.Empty(ts.TrendDat.A);
         }
     }
+
+    [CollectionDefinition("Conversions", DisableParallelization = true)]
+    public class ConversionsCollection { }
 }

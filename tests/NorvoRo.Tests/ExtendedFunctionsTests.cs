@@ -21,7 +21,7 @@ namespace NorvoRo.Tests
     {
         readonly EmulatorFixture emu;
         readonly string[] before;
-        readonly string local = LogSiteFiles.TempDir();
+        readonly string local = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvoro-ext-" + Guid.NewGuid().ToString("N"))).FullName;   // not TempDir: the log tests' Cleanup, run in parallel, deletes those
 
         public ExtendedFunctionsTests(EmulatorFixture emu)
         {
