@@ -246,6 +246,7 @@ namespace NorvoRo.Tests
                 AssertSameFiles(Path.Combine(local, "EmulatorTest"));
                 FileStatusEventArgs finished = status.Single(e => e.EventType == FileStatusEvents.Finished);
                 Assert.Equal(1u, finished.TotalIndex);
+                Assert.Equal("EmulatorTest", finished.Name);
                 Assert.False(mef.DownloadSite("EmulatorTest", Path.Combine(local, "missing")));
                 Assert.Empty(errors);
             });

@@ -52,6 +52,9 @@ namespace NorvoRo.Tests
             Assert.Equal(1039f, Power.CalcReactivePower(s, p), 0);
             Assert.Equal(60f, Power.RAD2DEG(Power.CalcVIAngle(v, i, 256)), 1);
             Assert.Equal(0.5f, Power.CalcTruePowerFactor(v, i), 3);
+            Assert.Equal(-0.5f, Power.CalcTruePowerFactor(v, Sine(256, 1, 10 * Math.Sqrt(2), Math.PI / 3)), 3);   // leading
+            Assert.Equal(1f, Power.CalcTruePowerFactor(s, s, 0));                 // in phase
+            Assert.Equal(0f, Power.CalcReactivePower(s, s * 1.0001f));           // real power rounded a hair above apparent
         }
     }
 }

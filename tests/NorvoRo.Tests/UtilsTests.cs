@@ -41,6 +41,9 @@ namespace NorvoRo.Tests
             string power = Printed(() => Utils.ComputePower(0, v, i));
             foreach (string line in new[] { "RMS V: 120", "RMS I: 10", "CF V: 1.41", "KVA: 1.2", "KW: 0.6", "KVAR: 1.039", "PF: 0.5" })
                 Assert.Contains(line, power);
+            power = Printed(() => Utils.ComputePower(0, v, new[] { Wave(10, 0) }));    // a resistive load
+            foreach (string line in new[] { "KW: 1.2", "KVAR: 0", "PF: 1" })
+                Assert.Contains(line + Environment.NewLine, power);
 
             float[] a = Wave(120, 0), b = Wave(120, -120), c = Wave(120, 120);
             Assert.Equal(120f, Utils.ComputeVoltsAngle(a, b, c), 2);

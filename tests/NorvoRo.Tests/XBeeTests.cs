@@ -64,6 +64,7 @@ namespace NorvoRo.Tests
                 Assert.Equal(DigiDeliveryStatus.OK, dmTx.Single().DeliveryStatus);
                 Assert.Equal(ModemStatus.Watchdog_Timer_Reset, modem.Single());
                 Assert.Equal("e4098", Encoding.ASCII.GetString(dmRx.Single().Message));
+                Assert.Equal(BitConverter.ToUInt64(BitConverter.GetBytes(Probe64).Reverse().ToArray(), 0), dmRx.Single().Address64);   // big-endian on the wire
                 Assert.Empty(r.Faults);
             }
         }

@@ -86,7 +86,7 @@ namespace NorvoRo.Cx_Emulator
 
         public static float ComputeReactivePower(float app, float real, float angle)
         {
-            return Power.CalcReactivePower(app, Math.Min(Math.Abs(real), app)) * Math.Sign(angle);
+            return Power.CalcReactivePower(app, real) * Math.Sign(angle);
         }
 
         public static float ComputePowerDispValsTHD(List<HarmData> lst, uint x)

@@ -809,7 +809,7 @@ namespace NorvoRo.Mixed
                         ReportStatus("Downloading site: " + SiteOnMonitor);
 
                         // Update a progress bar with the site name.
-                        FileStatusEventArgs fsea = new FileStatusEventArgs("EPANAME", (uint)(i + 1), (uint)SiteNames.Length, FileStatusEvents.Finished);
+                        FileStatusEventArgs fsea = new FileStatusEventArgs(SiteOnMonitor, (uint)(i + 1), (uint)SiteNames.Length, FileStatusEvents.Finished);
                         Helpers.InvokeEvent<FileStatusEventArgs>(m_DownloadStatusChanged, this, fsea);
 
                         // Download all files in the monitor's site.

@@ -99,7 +99,7 @@ namespace NorvoRo.XBee
 		{
 		    get
 		    {
-		        return (ulong)(MessageData.Length >= 0x0d ? BitConverter.ToUInt64(MessageData, 0x05) : 0);
+		        return (ulong)(MessageData.Length >= 0x0c ? BitConverter.ToUInt64(MessageData, 0x04) : 0);
 		    }
 		}
 

@@ -176,7 +176,7 @@ namespace NorvoRo.Solvono
 
 		public static float CalcReactivePower(float apparentpower, float realpower)
 		{
-			return (float)Math.Sqrt(apparentpower * apparentpower - realpower * realpower);
+			return (float)Math.Sqrt(Math.Max(0, apparentpower * apparentpower - realpower * realpower));
 		}
 
 		public static float CalcTruePowerFactor(float[] vvals, float[] cvals)
@@ -187,7 +187,7 @@ namespace NorvoRo.Solvono
 
 		public static float CalcTruePowerFactor(float apppower, float realpower, float viangle)
 		{
-			return (apppower > 0) ? (float)(Math.Abs(realpower / apppower) * Math.Sign(viangle)) : 1;
+			return (apppower > 0) ? (float)(Math.Abs(realpower / apppower) * (viangle < 0 ? -1 : 1)) : 1;
 		}
 
 		public static float CalcVIAngle(float[] vvals, float[] cvals, int sz)
