@@ -222,7 +222,7 @@ namespace NorvoRo.Logs
 				{
 					Harmonics.Add(CreateFileFromZip<HarmonicsEntry>(ze));
 				}
-				else if (ze.FileName.StartsWith("PhaseAngle") && BitTest(prst, ParsedRxSiteTypes.PhaseAngle))
+				else if (ze.FileName.StartsWith("PA") && BitTest(prst, ParsedRxSiteTypes.PhaseAngle))
 				{
 					PhaseAngle.Add(CreateFileFromZip<PhaseAngleEntry>(ze));
 				}

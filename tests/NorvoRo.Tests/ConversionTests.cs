@@ -78,10 +78,11 @@ namespace NorvoRo.Tests
             List<string> trend = new List<string> { "PQube Serial Number: P1234", "Firmware: 2.1", "",
                 "\"Start Date and Time\",\"L1-N RMS 1/2 (1-cyc) Min(V)\",\"L1-N RMS 1/2 (1-cyc) Max(V)\",\"L1-N RMS 1/2 (1-cyc) Avg(V)\"," +
                 "\"L1 Current RMS 1/2 (1-cyc) Avg(A)\",\"Frequency (1-cyc) Avg(Hz)\",\"Probe 1 Temperature Avg(deg C)\",\"Probe 1 Humidity Avg(% RH)\"," +
-                "\"Apparent Power L1 1/2-Cycle Min(kVA)\",\"Apparent Power L1 1/2-Cycle Max(kVA)\",\"Apparent Power L1 1/2-Cycle Avg(kVA)\"" };
+                "\"Apparent Power L1 1/2-Cycle Min(kVA)\",\"Apparent Power L1 1/2-Cycle Max(kVA)\",\"Apparent Power L1 1/2-Cycle Avg(kVA)\"," +
+                "\"tPF L1 1/2-Cycle Min\",\"tPF L1 1/2-Cycle Max\",\"tPF L1 1/2-Cycle Avg\"" };
             int[] minutes = { 0, 2, 5, 10, 15 };
             for (int i = 0; i < minutes.Length; i++)
-                trend.Add(string.Format(en, "2010/11/19 10:{0:00}:00,{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}",
+                trend.Add(string.Format(en, "2010/11/19 10:{0:00}:00,{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},0.88,0.94,0.91",
                     minutes[i], 117 + i, 123 + i, 120.5 + i, 10 + i, 60.01, 20 + i, 40, 1.1, 1.3, 1.2));
             Write(Path.Combine(input, "2010-11-19 Trends.csv"), trend);
             Write(Path.Combine(input, "Evt0001", "Text", "Evt0001 Event.txt"), new[] { "PQube Event Report", "Event Type: Voltage Sag",
@@ -139,6 +140,7 @@ namespace NorvoRo.Tests
             Assert.Equal(new[] { 72f, 40f }, new[] { th.temp, th.hum }); // 22 deg C
             PowerEntry p1 = site.Power.Single(f => f.OriginalFilename == "PowerC1.log").Entries.First(e => e.LogDate < 0xFFFFFFFE);
             Assert.Equal(new[] { 1100f, 1300f, 1200f }, new[] { p1.appmin, p1.appmax, p1.appavg });
+            Assert.Equal(new[] { 0.88f, 0.94f, 0.91f }, new[] { p1.pfmin, p1.pfmax, p1.pfavg });
             Assert.Equal(60f, site.Frequency.Single(f => f.OriginalFilename == "FREQ1.log").Entries.First(e => e.LogDate < 0xFFFFFFFE).Avg, 1);
 
             EventLogEntry[] ev = site.EventLog.Entries.Where(e => e.UsableEntry).ToArray();
@@ -180,7 +182,7 @@ namespace NorvoRo.Tests
                 trend.Add(string.Format(en, "11/19/10 10:{0:00}:00\t{1}\t{2}\t{3}\t118\t119\t120\t121\t122\t123", 5 * i, 117.5 + i, 120.25, 123.5));
             Write(Path.Combine(input, "Trend.dat"), trend);
             List<string> events = new List<string>(TealHeader) { "", "Event Capture Start\t11/19/2010 10:07:30 AM", "Event Date\t11/19/2010",
-                "Event Time\t10:07:30 AM", "Event Trigger\tVoltage Sag", "Duration\t0.12\tseconds", "RMS Voltage\t110.4\t119.5\t121",
+                "Event Time\t10:07:30 AM", "Event Trigger\tVoltage Sag", "Duration\t0.0833\tseconds", "RMS Voltage\t110.4\t119.5\t121",
                 "Min. Voltage\t84.4\t118\t119", "Max. Voltage\t121\t121.5\t122", "RMS Current\t10\t11\t12", "Min. Current\t9\t10\t11",
                 "Max. Current\t11\t12\t13", "Max. Delta\t1\t2\t3", "Min. Phase\t0\t120\t240", "Max. Phase\t1\t121\t241", "", "Start Sample\t0" };
             for (int r = 0; r < 640; r++)
@@ -232,7 +234,9 @@ namespace NorvoRo.Tests
                 EventLogEntry[] ev = site.EventLog.Entries.Where(e => e.UsableEntry).ToArray();
                 Assert.Equal(new[] { "EVT_POWER_UP", "EVT_START", "EVT_RMS_VOLT_SAG", "EVT_RMS_VOLT_SAG", "EVT_RMS_VOLT_SAG", "EVT_SWELL_SNAPSHOT", "EVT_STOP", "EVT_SHUTDOWN" },
                     ev.Select(e => e.EventType.ToString()).ToArray());
-                Assert.Equal(new[] { 3, 84, 120, 110 }, new[] { ev[2].channel, ev[2].args[0], ev[2].args[1], ev[2].args[2] });
+                Assert.Equal(new[] { 3, 84, 83, 110 }, new[] { ev[2].channel, ev[2].args[0], ev[2].args[1], ev[2].args[2] });   // 0.0833 s: 83 ms
+                Assert.Equal(",,LogInterval: 300", site.RMSC[0].Entries[0].ToASCII());
+                Assert.Equal(",,LogInterval: 300", site.RMSV[0].Entries[0].ToASCII());
                 Assert.Equal(6u, ev[5].eventid);
             }
             string[] es = File.ReadAllLines(Path.Combine(output, "ES6.dat")).Where(l => !l.StartsWith(",,")).ToArray();

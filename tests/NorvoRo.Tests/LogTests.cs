@@ -50,14 +50,14 @@ namespace NorvoRo.Tests
             site.ParseZipFile();
 
             Assert.Equal(3, site.EventLog.Entries.Count);
-            Assert.Equal(new[] { 3, 3, 2, 2, 4, 2 }, new[] { site.RMSV[0].Entries.Count, site.RMSC[0].Entries.Count, site.Frequency[0].Entries.Count,
-                site.Harmonics[0].Entries.Count, site.THD[0].Entries.Count, site.Power[0].Entries.Count });
+            Assert.Equal(new[] { 3, 3, 2, 2, 2, 4, 2 }, new[] { site.RMSV[0].Entries.Count, site.RMSC[0].Entries.Count, site.Frequency[0].Entries.Count,
+                site.Harmonics[0].Entries.Count, site.PhaseAngle[0].Entries.Count, site.THD[0].Entries.Count, site.Power[0].Entries.Count });
             Assert.Equal(new[] { 2, 3, 2 }, new[] { site.PerTH[0].Entries.Count, site.PerDC[0].Entries.Count, site.PerHT[0].Entries.Count });
             Assert.Equal(new[] { 2, 1, 2, 2, 2 }, new[] { site.Snapshots.Entries.Count, site.SwellSnapshots.Entries.Count, site.FundamentalVector.Entries.Count,
                 site.FieldNotes.Entries.Count, site.Alarm.Entries.Count });
             Assert.Equal(new[] { 2, 2, 2, 3, 3 }, new[] { site.HFEC.Entries.Count, site.HFEH.Entries.Count, site.HFEL.Entries.Count,
                 site.MonSysLog.Entries.Count, site.DSPLog.Entries.Count });
-            Assert.Equal(24, site.UsefullFileCount);   // PA1.lgd (zip looks for PhaseAngle*) and SymmComp.log (only .lgd) are not taken
+            Assert.Equal(25, site.UsefullFileCount);   // SymmComp.log (only .lgd) is not taken
 
             // only the selected types, and a file that is no zip loads nothing
             site = new RxZipSite(zip);
@@ -159,7 +159,7 @@ namespace NorvoRo.Tests
             Assert.Equal(100f, wave.VoltageValues[0][192], 3);
             Assert.Equal(768, wave.CurrentValues[5].Length);       // Z = I1 + I2 + I3 - I4
             Assert.Equal(10 + 11 + 12 - 13 + 200f, wave.CurrentValues[5][192 * 2], 2);
-            SnapshotEntry esx = SnapshotEntry.ParseESXFile(es2, 0);
+            SnapshotEntry esx = SnapshotEntry.ParseESXFile(new byte[16].Concat(es2).ToArray(), 16);   // an ES image inside a larger buffer
             Assert.Equal(wave.VoltageValues[3], esx.VoltageValues[3]);
 
             // version 3: samples per cycle and frequency, floats with their 16-bit words swapped
@@ -177,7 +177,11 @@ namespace NorvoRo.Tests
             Assert.Equal(wave3.CurrentValues[4], SnapshotEntry.ParseESXFile(es3.ToArray(), 0).CurrentValues[4]);
 
             File.WriteAllBytes(Path.Combine(dir, "ES3.lgd"), es2);
-            Assert.True(RxSite.ConsolidateESFiles(dir));
+            Assert.True(RxSite.ConsolidateESFiles(dir));              // Snapshots.lgd rebuilt from Event.lgd (Start 1, Snapshot 3) and ES3.lgd
+            site = new RxSite(dir);
+            site.ParseDirectory(ParsedRxSiteTypes.SnapShots);
+            Assert.Equal(new[] { 1u, 3u }, site.Snapshots.Entries.Select(e => e.EventID).ToArray());
+            Assert.Equal(wave.VoltageValues[0], site.GetSnapShot(site.Snapshots.Entries[1]).VoltageValues[0]);
             Assert.False(RxSite.ConsolidateESFiles(Path.Combine(dir, "missing")));
         }
 
@@ -212,6 +216,13 @@ namespace NorvoRo.Tests
             Assert.Equal(site.THD[0].ToASCII(), copy.THD[0].ToASCII());
             Assert.Equal(site.PerDC[0].ToASCII(), copy.PerDC[0].ToASCII());
             Assert.Equal(2, copy.HFEL.Entries.Count);
+            site.HFEC = null; site.HFEH = null; site.HFEL = null;    // a site with no HF files: the logs after them are still written
+            site.ToBinary(outDir = Path.Combine(TempDir(), "noHF"));
+            Assert.True(File.Exists(Path.Combine(outDir, "PerDU1.lgd")));
+
+            AlarmEntry alarm = new AlarmEntry();                      // an alarm written back reads back with its args
+            alarm.ParseASCIIData(site.Alarm.Entries[0].ToASCII() + "\n", 0);
+            Assert.Equal(new[] { 90, 100, 3, 0 }, alarm.args);
 
             RMSVEntry interval = LogHelpers.CreateLogInterval<RMSVEntry>(600);
             Assert.Equal(uint.MaxValue, interval.LogDate);

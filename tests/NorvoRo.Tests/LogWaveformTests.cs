@@ -74,6 +74,17 @@ namespace NorvoRo.Tests
             hfel.Close();
             hfeh.Close();
 
+            w = new HFELDataFile(dir);                              // written over with one event: nothing of the old file stays
+            w.OpenWrite();
+            w.WriteHeader("EPA7", "Site7", "3.1", 1);
+            w.WriteHFData(new HFDataFile.HFELDataType { EventID = 2, ChanNum = 1, HFData = Wave(512, 170, 9999) });
+            w.Close();
+            hfel = new HFELDataFile(dir);
+            hfel.Catalog();
+            hfel.Open();
+            Assert.Equal(-1, hfel.ReadHFData(3, ref d));
+            hfel.Close();
+
             // HFEC and HFEH packed in HFDataFiles.zip are taken out on Open
             string zipped = TempDir();
             File.WriteAllBytes(Path.Combine(dir, "HFEC.dat"), HF("HFEC"));

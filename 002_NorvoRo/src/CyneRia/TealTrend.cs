@@ -99,7 +99,7 @@ namespace NorvoRo.Data.CyneRia
 				R.Header = S.ToBytes();
 
 				float adjSampPer = (float)(LogSample * 60);
-				R.Entries.Add(new NorvoRo.Logs.Entries.RMSCEntry(0xFFFFFFFE, adjSampPer, 0f, 0f, 0f));
+				R.Entries.Add(NorvoRo.Logs.LogHelpers.CreateLogInterval<NorvoRo.Logs.Entries.RMSCEntry>((uint)adjSampPer));
 
 				T.Add(R);
 			}
@@ -120,7 +120,7 @@ namespace NorvoRo.Data.CyneRia
 				R.Header = S.ToBytes();
 
 				float adjSampPer = (float)(LogSample * 60);
-				R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(0xFFFFFFFE, adjSampPer, 0f, 0f));
+				R.Entries.Add(NorvoRo.Logs.LogHelpers.CreateLogInterval<NorvoRo.Logs.Entries.RMSVEntry>((uint)adjSampPer));
 
 
 

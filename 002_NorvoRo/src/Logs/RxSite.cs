@@ -436,11 +436,30 @@ namespace NorvoRo.Logs
                             rs.SwellSnapshots.Entries.Add(sid);
                         }
                     }
+                    WriteSnapshotsFile(rs.Snapshots, rs.FromDirectory);
+                    WriteSnapshotsFile(rs.SwellSnapshots, rs.FromDirectory);
 
                     rtr = true;
                 }
             }
             return rtr;
+        }
+
+        /// <summary>
+        /// Writes the index in the Snapshots.lgd layout: header, then for each entry its EventID, DataSize
+        /// and the data of ES[EventID].lgd after its 80-byte header.
+        /// </summary>
+        private static void WriteSnapshotsFile(RxFile<SnapshotIDEntry> rFile, string OutDirectory)
+        {
+            List<byte> data = new List<byte>(rFile.Header);
+            foreach (SnapshotIDEntry sid in rFile.Entries)
+            {
+                data.AddRange(BitConverter.GetBytes(sid.EventID));
+                data.AddRange(BitConverter.GetBytes(sid.DataSize));
+                if (sid.DataSize > 0)
+                    data.AddRange(FileToBytes(Path.Combine(OutDirectory, "ES" + sid.EventID + ".lgd")).Skip(80));
+            }
+            WriteFileBytes(Path.Combine(OutDirectory, rFile.OriginalFilename), data.ToArray());
         }
 
         private static bool BitTest(ParsedRxSiteTypes prst, ParsedRxSiteTypes Desired)
@@ -680,9 +699,9 @@ namespace NorvoRo.Logs
             WriteRxFileBytes(PhaseAngle, OutDirectory, "");
             WriteRxFileBytes(THD, OutDirectory, "");
             WriteRxFileBytes(Power, OutDirectory, "");
-            WriteFileBytes(Path.Combine(OutDirectory, "HFEC.dat"), HFEC.ToBytes());
-            WriteFileBytes(Path.Combine(OutDirectory, "HFEH.dat"), HFEH.ToBytes());
-            WriteFileBytes(Path.Combine(OutDirectory, "HFEL.dat"), HFEL.ToBytes());
+            if (HFEC != null) WriteFileBytes(Path.Combine(OutDirectory, "HFEC.dat"), HFEC.ToBytes());
+            if (HFEH != null) WriteFileBytes(Path.Combine(OutDirectory, "HFEH.dat"), HFEH.ToBytes());
+            if (HFEL != null) WriteFileBytes(Path.Combine(OutDirectory, "HFEL.dat"), HFEL.ToBytes());
             WriteRxFileBytes(PerTH, OutDirectory, "");
             WriteRxFileBytes(PerDC, OutDirectory, "");
             WriteRxFileBytes(PerHT, OutDirectory, "");

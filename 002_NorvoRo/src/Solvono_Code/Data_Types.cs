@@ -80,7 +80,7 @@ namespace NorvoRo.Solvono
 
             try
             {
-                m_stream = System.IO.File.Open(fname, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write);
+                m_stream = System.IO.File.Open(fname, FileMode.Create, FileAccess.Write, FileShare.Write);
                 m_bw = new BinaryWriter(m_stream);
             }
             catch (System.IO.IOException ex)

@@ -114,7 +114,7 @@ namespace NorvoRo.Logs.Entries
                 for (int j = 0; j < args.Length; j++)
                 {
                     if (appendArgs > j)
-                        ret += args[j] + "\t";
+                        ret += (j > 0 ? "/" : "") + args[j];
                 }
                 if (ret.EndsWith("\t"))
                     ret = ret.TrimEnd('\t');

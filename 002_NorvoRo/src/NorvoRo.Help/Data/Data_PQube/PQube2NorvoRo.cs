@@ -851,9 +851,9 @@ namespace NorvoRo.Data.PQube
                 sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", val);
             }
             double PF = (double)drPower["PF Sum"] / Count;
-            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", drPower["PF Min"]);
-            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", drPower["PF Max"]);
-            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F0}", PF);
+            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F3}", drPower["PF Min"]);
+            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F3}", drPower["PF Max"]);
+            sb.AppendFormat(NorvoRo.Logs.LogHelpers.RxCulture, "\t{0:F3}", PF);
             return sb.ToString();
         }
 

@@ -363,8 +363,8 @@ namespace NorvoRo.Logs.Entries
 
             if (data.Length > myIDX)
             {
-                returner.SN_MARKER = BitConverter.ToUInt16(data, 80);
-                returner.SN_VERSION = BitConverter.ToUInt16(data, 80 + sizeof(ushort));
+                returner.SN_MARKER = BitConverter.ToUInt16(data, myIDX);
+                returner.SN_VERSION = BitConverter.ToUInt16(data, myIDX + sizeof(ushort));
 
                 bool goodVer = false;
                 UInt16 VoltsSPCloc = 256;
@@ -382,7 +382,7 @@ namespace NorvoRo.Logs.Entries
                 }
                 else if (returner.SN_VERSION == 3)
                 {
-                    returner.SnapshotSPC = BitConverter.ToUInt16(data, 80 + 4);
+                    returner.SnapshotSPC = BitConverter.ToUInt16(data, myIDX + 4);
 
                     VoltsSPCloc = returner.SnapshotSPC;
                     AmpsSPCloc = returner.SnapshotSPC;
@@ -400,7 +400,7 @@ namespace NorvoRo.Logs.Entries
 
                 if (goodVer)
                 {
-                    int IDX = 80 + DataStart;
+                    int IDX = myIDX + DataStart;
                     returner.VoltsSPC = VoltsSPCloc;
                     returner.AmpsSPC = AmpsSPCloc;
                     returner.PopulateChannels(data, WantSPC, DoubleMahCurrent, IDX);
