@@ -245,6 +245,49 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void TealTrendWithARepeatedTimeStampIsReadAndWrittenOut()
+        {
+            string input = Path.Combine(dir, "teal"), output = Path.Combine(dir, "rx");
+            Write(Path.Combine(input, "Trend.dat"), new List<string>(TealHeader) { "", "Time Stamp\tA\tB\tC",   // the clock set back repeats 01:30
+                "11/06/11 01:30:00\t120\t121\t122", "11/06/11 01:30:00\t119\t120\t121", "11/06/11 01:35:00\t118\t120\t121" });
+            TealSite ts = new TealSite(input);
+            ts.ParseSite();
+            Assert.Equal(new[] { 119.0, 118 }, ts.TrendDat.A.Values.Select(v => v.Avg));
+            Assert.True(ts.TrendDat.WriteToRMSLogs(output));
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(output, "RMSV3.log")).Count(l => l.StartsWith("Nov 06, 11")));
+        }
+
+        [Fact]
+        public void TealSwellIsLoggedAtItsPeakVoltage()
+        {
+            string input = Path.Combine(dir, "teal");
+            Write(Path.Combine(input, "AllEvents.dat"), new List<string>(TealHeader) { "", "Event Capture Start\t11/19/2010 10:07:30 AM", "Event Date\t11/19/2010",
+                "Event Time\t10:07:30 AM", "Event Trigger\tVoltage Swell", "Duration\t0.1\tseconds", "RMS Voltage\t130\t121\t122",
+                "Min. Voltage\t119\t120\t121", "Max. Voltage\t141\t125\t126", "" });
+            TealSite ts = new TealSite(input);
+            ts.ParseSite();
+            RxSite site = new RxSite();
+            Teal2NorvoRo.ConvertToNorvoRo(ts, site);
+            EventLogEntry[] surges = site.EventLog.Entries.Where(e => e.UsableEntry && e.EventType.ToString() == "EVT_RMS_VOLT_SURGE").ToArray();
+            Assert.Equal(new[] { 141, 125, 126 }, surges.Select(e => (int)e.args[0]));
+        }
+
+        [Fact]
+        public void TealSampleLineReadsBackUnderACommaCulture()
+        {
+            CultureInfo before = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                EventDataEntry sample = new EventDataEntry(), back = new EventDataEntry();
+                Assert.True(sample.ParseLine("7\t0.5\t170.25\t0\t-1.5"));
+                Assert.True(back.ParseLine(sample.ToString()));
+                Assert.Equal(new[] { 0.5, 170.25, 0, -1.5 }, new[] { back.TimeOffset, back.A, back.B, back.C });
+            }
+            finally { Thread.CurrentThread.CurrentCulture = before; }
+        }
+
+        [Fact]
         public void TealFolderWithoutFilesParsesToNothing()
         {
             TealSite ts = new TealSite(Path.Combine(dir, "missing"));

@@ -74,6 +74,7 @@ namespace NorvoRo.Data.CyneRia
 						sw.Flush();
 					}
 				}
+				Reval = true;
 			}
 
 			return Reval;
@@ -194,9 +195,9 @@ namespace NorvoRo.Data.CyneRia
 							Double.TryParse(row[2], NumberStyles.Any, CultureInfo.InvariantCulture, out b);
 							Double.TryParse(row[3], NumberStyles.Any, CultureInfo.InvariantCulture, out c);
 
-							A.Add(timestamp, new MMA(a, a, a));
-							B.Add(timestamp, new MMA(b, b, b));
-							C.Add(timestamp, new MMA(c, c, c));
+							A[timestamp] = new MMA(a, a, a);
+							B[timestamp] = new MMA(b, b, b);
+							C[timestamp] = new MMA(c, c, c);
 						}
 						//New Format.
 						else if (row.Length == 10)
@@ -208,17 +209,17 @@ namespace NorvoRo.Data.CyneRia
 							Double.TryParse(row[1], NumberStyles.Any, CultureInfo.InvariantCulture, out X.Min);
 							Double.TryParse(row[2], NumberStyles.Any, CultureInfo.InvariantCulture, out X.Avg);
 							Double.TryParse(row[3], NumberStyles.Any, CultureInfo.InvariantCulture, out X.Max);
-							A.Add(timestamp, X);
+							A[timestamp] = X;
 
 							Double.TryParse(row[4], NumberStyles.Any, CultureInfo.InvariantCulture, out Y.Min);
 							Double.TryParse(row[5], NumberStyles.Any, CultureInfo.InvariantCulture, out Y.Avg);
 							Double.TryParse(row[6], NumberStyles.Any, CultureInfo.InvariantCulture, out Y.Max);
-							B.Add(timestamp, Y);
+							B[timestamp] = Y;
 
 							Double.TryParse(row[7], NumberStyles.Any, CultureInfo.InvariantCulture, out Z.Min);
 							Double.TryParse(row[8], NumberStyles.Any, CultureInfo.InvariantCulture, out Z.Avg);
 							Double.TryParse(row[9], NumberStyles.Any, CultureInfo.InvariantCulture, out Z.Max);
-							C.Add(timestamp, Z);
+							C[timestamp] = Z;
 						}
 
 					}

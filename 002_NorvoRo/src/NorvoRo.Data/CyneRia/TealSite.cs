@@ -97,6 +97,7 @@ namespace NorvoRo.Data.CyneRia
                 }
 
                 bwParse.RunWorkerAsync();
+                ret = true;
             }
 
             return ret;
@@ -104,6 +105,8 @@ namespace NorvoRo.Data.CyneRia
 
         void bwParse_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                _ReportStatus(e.Error.Message, TealSiteStatusType.Error);
             _ReportStatus("", TealSiteStatusType.ParseCompleted);
         }
 

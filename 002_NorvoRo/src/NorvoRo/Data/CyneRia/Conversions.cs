@@ -100,11 +100,11 @@ namespace NorvoRo.Data.CyneRia
                     string dString = temp[0];
                     if (Double.TryParse(dString, NumberStyles.Any, CultureInfo.InvariantCulture, out duration)) duration *= 1000;
 
-                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.AVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.AVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t3\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.AVolts.Max, 0), Math.Round(duration, 0), Math.Round(e.AVolts.Avg, 0));
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t6\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.BVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.BVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t6\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.BVolts.Max, 0), Math.Round(duration, 0), Math.Round(e.BVolts.Avg, 0));
                     lastLogEventIDX++;
-                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t8\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.CVolts.Min, 0), Math.Round(duration, 0), Math.Round(e.CVolts.Avg, 0));
+                    eventLog.WriteLine("{0}\t{1}\tRMS Surge\t8\t{2}\t{3}\t{4}", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX, Math.Round(e.CVolts.Max, 0), Math.Round(duration, 0), Math.Round(e.CVolts.Avg, 0));
                     lastLogEventIDX++;
 
                 }

@@ -34,9 +34,9 @@ namespace NorvoRo.Data.CyneRia
 
         public override string ToString()
         {
-            return string.Format("{0}\t{1}\t{2}\t{3}\t{4}", 
+            return string.Format(CultureInfo.InvariantCulture, "{0}\t{1}\t{2}\t{3}\t{4}", 
                 this.Number, 
-                this.TimeOffset.ToString("N5"), 
+                this.TimeOffset.ToString("N5", CultureInfo.InvariantCulture), 
                 this.A, this.B, this.C);
         }
     }
