@@ -229,6 +229,8 @@ namespace NorvoRo
                 catch (Exception xcp)
                 {
                     Console.WriteLine("Pinger: " + xcp.GetType().Name + "(" + xcp.Message + ")");
+                    poolinuse[Ps_Index] = false;
+                    IP_Index++;
                 }
 
 
