@@ -45,7 +45,9 @@ namespace NorvoRo.Database
                     case ConnectionState.Connecting: //The connection object is connecting to the data source.
                     case ConnectionState.Executing: //The connection object is executing a command. (This value is reserved for future versions of the product.)
                     case ConnectionState.Fetching: //The connection object is retrieving data. (This value is reserved for future versions of the product.)
+                        break;
                     case ConnectionState.Broken: //The connection to the data source is broken.
+                        dbcon.Close();
                         break;
                     case ConnectionState.Open: //The connection is open.
                         retval = 1;
