@@ -70,12 +70,12 @@ namespace NorvoRo
             {
                 int waittime = IdleTime.HasValue ? IdleTime.Value : 3000;
                 Process p = Process.Start(cmd, arguments);
+                sucessfulopen = true;
                 bool idled = p.WaitForInputIdle(waittime);
                 if (idled)
                 {
                     //something happended
                 }
-                sucessfulopen = true;
             }
             catch (Exception ee)
             {
