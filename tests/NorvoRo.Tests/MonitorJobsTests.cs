@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using NorvoRo.Cx;
 using Xunit;
 
@@ -227,6 +229,49 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public async Task AFileChunkReplyShorterThanItsOffsetEndsTheDownload()
+        {
+            using (StandInMonitor monitor = new StandInMonitor(cmd => cmd == (ushort)MsgCmds.CMD_GET_FILE_SIZE ? BitConverter.GetBytes(10) : new byte[0]))
+            {
+                MonitorConnection mc = new MonitorConnection("127.0.0.1", monitor.Port);
+                List<MonitorErrorEventArgs> errors = new List<MonitorErrorEventArgs>();
+                mc.MonitorError += (s, e) => errors.Add(e);
+                Assert.True(mc.Connect());
+                Task<byte[]> get = Task.Run(() => mc.GetFileBytes("EmulatorTest", "Big.lgd"));
+                Assert.Same(get, await Task.WhenAny(get, Task.Delay(5000)));   // not asked for again and again
+                Assert.Empty(await get);
+                Assert.Equal("GetFile(EmulatorTest, Big.lgd) data size less then 4", errors.Single().CustomMessage);
+            }
+        }
+
+        [Fact]
+        public void AWholeFileTheMonitorKeepsRefusingIsNotFetched()
+        {
+            string fetched = Path.Combine(emu.LogsDir, "refused.bin");
+            using (StandInMonitor monitor = new StandInMonitor(cmd => BitConverter.GetBytes(-1)))   // no data for this file
+            {
+                MonitorConnection mc = new MonitorConnection("127.0.0.1", monitor.Port);
+                Assert.True(mc.Connect());
+                try { Assert.False(mc.DownloadFile(fetched, "upload.bin", true)); }
+                finally { File.Delete(fetched); }
+            }
+        }
+
+        [Fact]
+        public void FileAndLogJobsOnALostConnectionReportErrors()
+        {
+            Using((mc, errors) =>
+            {
+                mc.Disconnect();
+                Assert.Empty(mc.GetFileList("EmulatorTest"));
+                Assert.False(mc.WriteFileBytes("EmulatorTest", "Notes.txt", Encoding.ASCII.GetBytes("panel 4")));
+                Assert.Equal("", mc.GetDSPLog());
+                Assert.Equal(new[] { "GetFileList() returned 0, expected 1103", "WriteFile() returned 0, expected 1131", "GetBinLog(2214) data size less then 4" },
+                    errors.Where(e => e.TheException == null).Select(e => e.CustomMessage));
+            });
+        }
+
+        [Fact]
         public void ConfigurationIsWrittenOnlyWhenHalted()
         {
             Using((mc, errors) =>
@@ -444,6 +489,55 @@ namespace NorvoRo.Tests
                 Assert.All(errors, e => Assert.Contains("() returned 0, expected", e.CustomMessage));
                 Assert.True(mc.TestConnect());
             });
+        }
+    }
+
+    /// <summary>A monitor on a free loopback port for replies the emulator never gives: each request [u16 cmd][u16 len][payload] gets
+    /// [cmd+1][len][answer(cmd)], or no reply when answer returns null. Dispose closes the port and every connection.</summary>
+    sealed class StandInMonitor : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly List<Socket> accepted = new List<Socket>();
+        public ushort Port { get { return (ushort)((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+        public StandInMonitor(Func<ushort, byte[]> answer)
+        {
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        Socket s = listener.AcceptSocket();
+                        lock (accepted) accepted.Add(s);
+                        new Thread(() => Serve(s, answer)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception) { }                                           // stopped
+            }) { IsBackground = true }.Start();
+        }
+
+        static void Serve(Socket s, Func<ushort, byte[]> answer)
+        {
+            try
+            {
+                byte[] head;
+                while ((head = NorvoRo.Helpers.Helpers.ReadExact(s, 4, TimeSpan.FromSeconds(60))).Length == 4)
+                {
+                    NorvoRo.Helpers.Helpers.ReadExact(s, BitConverter.ToUInt16(head, 2), TimeSpan.FromSeconds(5));
+                    ushort cmd = BitConverter.ToUInt16(head, 0);
+                    byte[] reply = answer(cmd);
+                    if (reply != null) s.Send(BitConverter.GetBytes((ushort)(cmd + 1)).Concat(BitConverter.GetBytes((ushort)reply.Length)).Concat(reply).ToArray());
+                }
+            }
+            catch (Exception) { }                                               // closed
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            lock (accepted) foreach (Socket s in accepted) s.Close();
         }
     }
 }

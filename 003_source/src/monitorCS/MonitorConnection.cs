@@ -487,6 +487,7 @@ namespace NorvoRo.Cx
                     else
                     {
                         this._MonitorError(this, new MonitorErrorEventArgs(null, "GetFile(" + LogDir + ", " + Filename + ") data size less then 4"));
+                        break;
                     }
                     this._DownloadStatusChanged(this, new FileStatusEventArgs(Filename, (uint)temp.Count, FileSize, FileStatusEvents.FilePercentage));
                 }
@@ -513,8 +514,16 @@ namespace NorvoRo.Cx
                 Array.Copy(FileNameByteArray, 0, cmd, 50, Math.Min(20, FileNameByteArray.Length));
                 Array.Copy(data, 0, cmd, 70, data.Length);
                 byte[] Response = this.SendForBytes(_sock, Command, cmd);
-                int DateWritten = BitConverter.ToInt32(Response, 4);
-                retval = (DateWritten == 0);
+                ushort ResponseCmd = BitConverter.ToUInt16(Response, 0);
+                if (ResponseCmd == Command + 1)
+                {
+                    int DateWritten = BitConverter.ToInt32(Response, 4);
+                    retval = (DateWritten == 0);
+                }
+                else
+                {
+                    this._MonitorError(this, MonitorErrorEventArgs.CreateWrongCmd(MethodBase.GetCurrentMethod().Name + "()", (ushort)(Command+1),ResponseCmd));
+                }
             }
             else
             {
@@ -536,7 +545,11 @@ namespace NorvoRo.Cx
             {
                 cmd = BitConverter.GetBytes(StartingPos);
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
-                
+                if (data.Length < 8)
+                {
+                    this._MonitorError(this, new MonitorErrorEventArgs(null, "GetBinLog(" + Command + ") data size less then 4"));
+                    break;
+                }
                 NextAddress = BitConverter.ToUInt32(data, 4);
                 StartingPos = NextAddress;
                 byte[] Data = new byte[data.Length - 8];
@@ -794,6 +807,12 @@ namespace NorvoRo.Cx
             {
                 Array.Copy(BitConverter.GetBytes(StartingPos), 0, cmd, 0, 2);
                 byte[] data = this.SendForBytes(_sock,Command, cmd);
+                ushort Response = BitConverter.ToUInt16(data, 0);
+                if (Response != Command + 1)
+                {
+                    this._MonitorError(this, MonitorErrorEventArgs.CreateWrongCmd(MethodBase.GetCurrentMethod().Name + "()", (ushort)(Command+1),Response));
+                    break;
+                }
                 NextAddress = BitConverter.ToUInt16(data, 4);
                 StartingPos = NextAddress;
                 retlist.AddRange(Helpers.Helpers.ByteArrayToStrings(data, 6, thereturned));
@@ -1685,7 +1704,7 @@ namespace NorvoRo.Cx
                                 fs.Write(Fetchreturn, 8, Fetchreturn.Length - 8);
                                 fs.Flush();
                             }
-                            if (startpos == 0)
+                            if (retstat >= 0 && startpos == 0)
                                 completed = true;
                             readcnt = startpos;
                         }
