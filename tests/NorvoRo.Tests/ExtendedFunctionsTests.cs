@@ -194,6 +194,27 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void ASnapshotTheMonitorStopsAnsweringForFreesTheWorker()
+        {
+            byte[] taken = new byte[12];                                        // status 0, snapshot ES0.lgd, time 0
+            using (StandInMonitor monitor = new StandInMonitor(cmd => cmd == (ushort)MsgCmds.CMD_GET_EXTLOGFILE ? null : cmd == (ushort)MsgCmds.CMD_TAKE_SNAPSHOT ? taken : new byte[0]))
+            {
+                MonitorConnection mc = new MonitorConnection("127.0.0.1", monitor.Port);
+                Assert.True(mc.Connect());
+                MonitorExtendedFunctions mef = new MonitorExtendedFunctions(mc);
+                bool completed = false;
+                mef.SnapShotComplete += (s, e) => completed = true;
+                Assert.True(mef.TriggerSnapShot(null));
+                Assert.False(mef.TriggerSnapShot(null));                        // the first one is waiting
+                int waited = 0;
+                while (!mef.TriggerSnapShot(null) && waited++ < 100) Thread.Sleep(100);
+                Assert.True(waited < 100);                                      // free again once no reply came within 5 s
+                Assert.False(completed);
+                mef.Dispose();
+            }
+        }
+
+        [Fact]
         public void EventLogAndFieldNotesOfTheActiveSite()
         {
             Using((mef, errors) =>

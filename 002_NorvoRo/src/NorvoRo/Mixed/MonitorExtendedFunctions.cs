@@ -1086,6 +1086,10 @@ namespace NorvoRo.Mixed
                                 e.Result = snapargs;
                             }
                         }
+                        else
+                        {
+                            throw new IOException("Incomplete header?");
+                        }
                         ///////////////////////////////////////////////////////
 
                         System.Threading.Thread.Sleep(100);
