@@ -102,7 +102,7 @@ namespace NorvoRo.Cx
                     }
                 }
             }
-            bSuccess = true;
+            bSuccess = (data.Length >= 220);
             return bSuccess;
         }
         public void Parse(byte[] data)

@@ -450,6 +450,7 @@ namespace NorvoRo.Cx
 				seemsValid = true;
 			} catch (Exception) {
 				success = false;
+				seemsValid = false;
 			}
 
 			return success;

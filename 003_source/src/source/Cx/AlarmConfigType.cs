@@ -213,6 +213,7 @@ namespace NorvoRo.Cx
 				idx += 4;
 				useauth = BitConverter.ToUInt32(data, idx);
 				idx += 4;
+				extrabytes.Clear();
 				while (data.Length > idx)
 				{
 					extrabytes.Add(data[idx]);

@@ -35,7 +35,7 @@ namespace NorvoRo.Cx
             int p = 0;
             ClearNote();
 
-            if (data.Length >= startingIDX + 4)
+            if (data.Length >= startingIDX + 16)
             {
                 int update_index = startingIDX;
                 int id_check = BitConverter.ToInt32(data, update_index);
