@@ -53,7 +53,7 @@ namespace NorvoRo.Excel
             StringBuilder sb = new StringBuilder("");
             sb.AppendLine("<DocumentProperties xmlns=\"urn:schemas-microsoft-com:office:office\">");
             sb.AppendLine(string.Format("<Author>{0}</Author>", _UserName));
-            sb.AppendLine(string.Format("<LastAuthor>{0}</LastAuthor>", _LastAuthor));
+            sb.AppendLine(string.Format("<LastAuthor>{0}</LastAuthor>", System.Security.SecurityElement.Escape(_LastAuthor)));
             sb.AppendLine();
             sb.AppendLine(string.Format("<Created>{0}</Created>", _CreatedDate.ToUniversalTime().ToString(UniversalDateFormat)));
             sb.AppendLine();
@@ -113,7 +113,7 @@ namespace NorvoRo.Excel
             sb.AppendLine("<Worksheet ss:Name=\"TOC\">");
             sb.AppendLine("<Table x:FullColumns=\"1\" x:FullRows=\"1\" ss:DefaultRowHeight=\"15\">");
 
-            sb.AppendLine(string.Format("<Column ss:AutoFitWidth=\"0\" ss:Width=\"{0}\"/>", colA));
+            sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "<Column ss:AutoFitWidth=\"0\" ss:Width=\"{0}\"/>", colA));
             sb.AppendLine("<Column ss:AutoFitWidth=\"0\" ss:Width=\"76.5\"/>");
 
             sb.AppendLine("	<Row ss:AutoFitHeight=\"0\">");
@@ -126,7 +126,7 @@ namespace NorvoRo.Excel
             {
                 sb.AppendLine("	<Row ss:AutoFitHeight=\"0\">");
                 sb.AppendLine("		<Cell/>");
-                sb.AppendLine(string.Format("		<Cell ss:StyleID=\"sHyperLink\" ss:HRef=\"#'{0}'!A1\"><Data ss:Type=\"String\">{0}</Data></Cell>", es.SheetName));
+                sb.AppendLine(string.Format("		<Cell ss:StyleID=\"sHyperLink\" ss:HRef=\"#'{0}'!A1\"><Data ss:Type=\"String\">{0}</Data></Cell>", System.Security.SecurityElement.Escape(es.SheetName)));
                 totalEvents = 0;
                 foreach (System.Data.DataTable dt in es.Data) { totalEvents = totalEvents + dt.Rows.Count - 1; }
                 sb.AppendLine(string.Format("		<Cell><Data ss:Type=\"String\">{0}</Data></Cell>", totalEvents));

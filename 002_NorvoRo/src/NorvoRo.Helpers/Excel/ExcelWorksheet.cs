@@ -5,6 +5,7 @@ using System.Text;
 using System.IO;
 using System.Data;
 using System.Drawing;
+using System.Globalization;
 
 namespace NorvoRo.Excel
 {
@@ -116,7 +117,7 @@ namespace NorvoRo.Excel
             for (int x = 0; x < cwidths.Count; x++)
             {
                 string ttdl = ((hide.Count >= x) && hide[x]) ? " ss:Hidden=\"1\"" : "";
-                sb.AppendLine(string.Format("<Column{0} ss:AutoFitWidth=\"1\" ss:Width=\"{1}\"/>", ttdl, cwidths[x]));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<Column{0} ss:AutoFitWidth=\"1\" ss:Width=\"{1}\"/>", ttdl, cwidths[x]));
             }
             #endregion
 
@@ -130,7 +131,7 @@ namespace NorvoRo.Excel
                 foreach (DataColumn dc in table.Columns)
                 {
                     DataColumn col = dc;
-                    sb.AppendFormat("\t\t<Cell ss:StyleID=\"sHeader\"><Data ss:Type=\"String\">{0}</Data></Cell>", col.ColumnName);
+                    sb.AppendFormat("\t\t<Cell ss:StyleID=\"sHeader\"><Data ss:Type=\"String\">{0}</Data></Cell>", System.Security.SecurityElement.Escape(col.ColumnName));
                     sb.AppendLine();
                 }
                 sb.AppendLine("\t</Row>");
@@ -145,7 +146,7 @@ namespace NorvoRo.Excel
                         string towrite = dr[col].ToString();
                         if (dr[col].GetType() == typeof(DateTime))
                             towrite = ((DateTime)dr[col]).ToString(OutputDateFormat);
-                        sb.AppendFormat("\t\t<Cell><Data ss:Type=\"String\">{0}</Data></Cell>", towrite);
+                        sb.AppendFormat("\t\t<Cell><Data ss:Type=\"String\">{0}</Data></Cell>", System.Security.SecurityElement.Escape(towrite));
                         sb.AppendLine();
                     }
                     sb.AppendLine("\t</Row>");
@@ -175,11 +176,11 @@ namespace NorvoRo.Excel
 
             sb.AppendLine("<WorksheetOptions xmlns=\"urn:schemas-microsoft-com:office:excel\">");
             sb.AppendLine("<PageSetup>");
-            sb.AppendFormat("<Header x:Margin=\"{0}\"/>", marginheader);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "<Header x:Margin=\"{0}\"/>", marginheader);
             sb.AppendLine();
-            sb.AppendFormat("<Footer x:Margin=\"{0}\"/>", marginfooter);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "<Footer x:Margin=\"{0}\"/>", marginfooter);
             sb.AppendLine();
-            sb.AppendFormat("<PageMargins x:Bottom=\"{0}\" x:Left=\"{1}\" x:Right=\"{2}\" x:Top=\"{3}\"/>",
+            sb.AppendFormat(CultureInfo.InvariantCulture, "<PageMargins x:Bottom=\"{0}\" x:Left=\"{1}\" x:Right=\"{2}\" x:Top=\"{3}\"/>",
                 marginbottom,
                 marginleft,
                 marginright,
@@ -216,7 +217,7 @@ namespace NorvoRo.Excel
         public void WriteToStream(Stream s)
         {
             StreamWriter sw = new StreamWriter(s);
-            sw.WriteLine(string.Format("<Worksheet ss:Name=\"{0}\">", _SheetName));
+            sw.WriteLine(string.Format("<Worksheet ss:Name=\"{0}\">", System.Security.SecurityElement.Escape(_SheetName)));
 
             sw.Write(CreateTable());
 
