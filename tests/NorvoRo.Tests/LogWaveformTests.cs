@@ -46,10 +46,9 @@ namespace NorvoRo.Tests
             Assert.Equal(170 * Math.Sin(2 * Math.PI * 100 / 256.0) + 400, d.HFData[100], 2);
             Assert.Equal(-1, hfel.ReadHFData(7, ref d));
             hfel.ReadHFData(3, ref d);
-            string csv = Path.Combine(dir, "EL3.txt");
-            Assert.Equal(0, hfel.Export(csv, ref d, new float[512]));
-            Assert.Equal(512, File.ReadAllLines(csv).Length);
-            Assert.Equal(-1, hfel.Export(csv, ref d, new float[10]));
+            Assert.Equal(0, hfel.Export(dir, ref d, new float[512]));
+            Assert.Equal(512, File.ReadAllLines(Path.Combine(dir, "EL3C1.dat")).Length);
+            Assert.Equal(-1, hfel.Export(dir, ref d, new float[10]));
 
             float shape, peak;
             EventLogFileFunctions.ComputeShape(hfel, 2, 0, out shape, out peak);
@@ -96,10 +95,36 @@ namespace NorvoRo.Tests
             HFDataFile.HFECDataType c = new HFDataFile.HFECDataType();
             Assert.Equal(0, hfec.ReadHFData(3, ref c));
             Assert.Equal(256, c.HFData.Length);
-            Assert.Equal(0, hfec.Export(Path.Combine(zipped, "EC3.txt"), ref c));
+            Assert.Equal(0, hfec.Export(zipped, ref c));
+            Assert.Equal(256, File.ReadAllLines(Path.Combine(zipped, "EC3C" + c.ChanNum + ".dat")).Length);
             hfec.Close();
             Assert.Equal(-1, HFDataFile.ExtractHFDataFiles(dir));           // no HFDataFiles.zip there
             Assert.Equal(-1, new HFEHDataFile(Path.Combine(dir, "none")).Catalog());
+        }
+
+        [Fact]
+        public void HighFrequencyEventsExportToAFileEachInTheFolder()
+        {
+            string dir = TempDir();
+            HFEHDataFile w = new HFEHDataFile(dir);
+            w.OpenWrite();
+            w.WriteHeader("EPA7", "Site7", "3.1", 2);
+            foreach (int ev in new[] { 2, 3 })
+                w.WriteHFData(new HFDataFile.HFEHDataType { EventID = ev, ChanNum = 1, HFData = Enumerable.Repeat((short)(ev * 10), 500).ToArray() });
+            w.Close();
+            HFEHDataFile hfeh = new HFEHDataFile(dir);
+            hfeh.Catalog();
+            hfeh.Open();
+            HFDataFile.HFEHDataType d = new HFDataFile.HFEHDataType();
+            string outDir = TempDir();
+            foreach (int ev in new[] { 2, 3 })
+            {
+                hfeh.ReadHFData(ev, ref d);
+                Assert.Equal(0, hfeh.Export(outDir, ref d));
+            }
+            hfeh.Close();
+            Assert.Equal(Enumerable.Repeat("20", 500), File.ReadAllLines(Path.Combine(outDir, "EH2C1.dat")));
+            Assert.Equal(Enumerable.Repeat("30", 500), File.ReadAllLines(Path.Combine(outDir, "EH3C1.dat")));
         }
 
         [Fact]

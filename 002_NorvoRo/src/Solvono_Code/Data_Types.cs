@@ -369,7 +369,7 @@ namespace NorvoRo.Solvono
 
             try
             {
-                sw = new System.IO.StreamWriter(fpath, false);
+                sw = new System.IO.StreamWriter(Path.Combine(fpath, fname), false);
 
                 for (int idx=0; idx < hfdat.HFData.Length; idx++)
                     sw.WriteLine( hfdat.HFData[idx].ToString("0"));
@@ -536,7 +536,7 @@ namespace NorvoRo.Solvono
 
             try
             {
-                sw = new System.IO.StreamWriter(fpath, false);
+                sw = new System.IO.StreamWriter(Path.Combine(fpath, fname), false);
                 if (sinvals.Length < hfdat.HFData.Length)
                     return(-1);
 
@@ -697,7 +697,7 @@ namespace NorvoRo.Solvono
 
             try
             {
-                sw = new System.IO.StreamWriter(fpath, false);
+                sw = new System.IO.StreamWriter(Path.Combine(fpath, fname), false);
 
                 for (int idx=0; idx < hfdat.HFData.Length; idx++)
                     sw.WriteLine( hfdat.HFData[idx].ToString("0.0"));
