@@ -216,6 +216,16 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void PQubeHeaderWithARepeatedColumnNameParses()
+        {
+            string csv = Path.Combine(dir, "Probes.csv");
+            Write(csv, new[] { "PQube Serial Number: P1234", "\"Start Date and Time\",\"Probe 1 Temperature Avg(deg C)\",\"Probe 1 Temperature Avg(deg C)\"",
+                "2010/11/19 10:00:00,20,21" });
+            DataTable data = PQubeFunctions.ParsePQubeFile(csv, "\"Start Date and Time\"").Tables["Data"];
+            Assert.Equal(new object[] { "2010/11/19 10:00:00", "20", "21" }, data.Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void PQubeMissingOrEmptyInputFolderReportsAnError()
         {
             SynchronizationContext.SetSynchronizationContext(null);

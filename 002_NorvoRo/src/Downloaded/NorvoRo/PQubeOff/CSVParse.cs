@@ -159,7 +159,12 @@ namespace NorvoRo.Data.PQube
                     char cc = strLine[ix];
                     if (inQuotes)
                     {
-                        if (cc == quote)
+                        if (cc == quote && ix + 1 < strLine.Length && strLine[ix + 1] == quote)
+                        {
+                            sbField.Append(cc);
+                            ix++;
+                        }
+                        else if (cc == quote)
                         {
                             inQuotes = false;
                         }
@@ -206,7 +211,7 @@ namespace NorvoRo.Data.PQube
                 string[] srPieces = CSVParse.ParseLine(strHeaderLine, this.delim, this.quote, this._sc);
                 foreach (string seg in srPieces)
                 {
-                    dt.Columns.Add(seg);
+                    dt.Columns.Add(dt.Columns.Contains(seg) ? null : seg);
                     iRet++;
                 }
             }
@@ -216,7 +221,7 @@ namespace NorvoRo.Data.PQube
         private int AddRowFromCSVDataLine(DataTable dt, string strHeaderLine)
         {
             int iRet = -1;
-            if (dt != null && !string.IsNullOrEmpty(strHeaderLine))
+            if (dt != null && (!string.IsNullOrEmpty(strHeaderLine) || AllowEmptyRows))
             {
                 string[] srPieces = CSVParse.ParseLine(strHeaderLine, this.delim, this.quote, this._sc);
 

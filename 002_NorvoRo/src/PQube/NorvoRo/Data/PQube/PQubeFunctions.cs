@@ -639,10 +639,12 @@ namespace NorvoRo.Data.PQube
 		public static Boolean ___PrepPQubeFileForCSV(string PQubeFilename, string outputCSVName, string StartOfFirstKeepLine)
 		{
 			Boolean bSuccess = false;
+			FileStream fsInput = null;
+			FileStream fsOutput = null;
 			try
 			{
-				FileStream fsInput = File.Open(PQubeFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-				FileStream fsOutput = File.Open(outputCSVName, FileMode.Create, FileAccess.Write, FileShare.Read);
+				fsInput = File.Open(PQubeFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+				fsOutput = File.Open(outputCSVName, FileMode.Create, FileAccess.Write, FileShare.Read);
 
 				StreamReader sr = new StreamReader(fsInput);
 				StreamWriter sw = new StreamWriter(fsOutput);
@@ -665,6 +667,8 @@ namespace NorvoRo.Data.PQube
 			catch (Exception)
 			{
 			}
+			if (fsOutput != null) { fsOutput.Close(); }
+			if (fsInput != null) { fsInput.Close(); }
 
 
 			return bSuccess;
