@@ -216,6 +216,24 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void PQubeTrendsAfterAGapKeepTheirTimes()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            string input = Path.Combine(dir, "gap"), output = Path.Combine(dir, "rxgap");
+            List<string> trend = new List<string> { "PQube Serial Number: P1234", "",
+                "\"Start Date and Time\",\"L1-N RMS 1/2 (1-cyc) Min(V)\",\"L1-N RMS 1/2 (1-cyc) Max(V)\",\"L1-N RMS 1/2 (1-cyc) Avg(V)\"" };
+            foreach (string t in new[] { "10:00", "10:05", "13:00" })   // the meter was off from 10:10 to 13:00
+                trend.Add("2010/11/19 " + t + ":00,117,123,120");
+            Write(Path.Combine(input, "2010-11-19 Trends.csv"), trend);
+            Assert.Contains(RunToEnd(new PQube2NorvoRo(input, output, null), Ended), e => e.StatusType == StatusType.FinishedFullBuild);
+
+            RxSite site = new RxSite(output);
+            site.ParseDirectory();
+            DateTime[] times = site.RMSV.Single(f => f.OriginalFilename == "RMSV3.log").Entries.Where(e => e.LogDate < 0xFFFFFFFE).Select(e => e.EntryDateTime).ToArray();
+            Assert.Equal(new[] { new DateTime(2010, 11, 19, 10, 5, 0), new DateTime(2010, 11, 19, 10, 10, 0), new DateTime(2010, 11, 19, 13, 5, 0) }, times);
+        }
+
+        [Fact]
         public void PQubeHeaderWithARepeatedColumnNameParses()
         {
             string csv = Path.Combine(dir, "Probes.csv");

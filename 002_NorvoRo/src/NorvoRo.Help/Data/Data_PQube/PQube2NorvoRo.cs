@@ -940,7 +940,7 @@ namespace NorvoRo.Data.PQube
                 DateTime dtRow = (DateTime)drPQubeData["LogDate"];
                 if (dtRow >= WriteTime)
                 {
-                    CurrentLoggingBin++;
+                    CurrentLoggingBin = (int)((dtRow - StartTime).TotalSeconds / _LogIntervalSecs);
                     mindate = (DateTime)drPQubeData["LogDate"];
                     WriteTime = mindate.AddSeconds(_LogIntervalSecs);
                 }
