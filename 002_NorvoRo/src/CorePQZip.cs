@@ -312,11 +312,12 @@ namespace NorvoRo.Logs
 					
 				}
 
+				SiteFilenames.Add(ze.FileName);
+
 				//Save some data we could actually care about
 				if (Useful) {
 					UsefullFileCount += 1;
 					DirectorySize += (ulong)ze.SizeUncompressed;
-					SiteFilenames.Add(ze.FileName);
 				}
 			}
 			fn.Close();

@@ -78,6 +78,20 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void ZippedSiteReportsItsCalibrationCertificate()
+        {
+            string dir = TempDir();
+            File.WriteAllBytes(Path.Combine(dir, "RMSV1.lgd"), Floats(80, 1, 3));
+            File.WriteAllText(Path.Combine(dir, "RxCalCert.pdf"), "%PDF-1.4");
+            string zip = Path.Combine(TempDir(), "site.cxz");
+            ZipFile.CreateFromDirectory(dir, zip);
+            RxZipSite site = new RxZipSite(zip);
+            site.ParseZipFile();
+            Assert.True(site.CalibrationCertificateAvailable);
+            Assert.Equal(1, site.UsefullFileCount);
+        }
+
+        [Fact]
         public void ParseOneFileAndReadItsHeader()
         {
             string dir = MakeSite();
