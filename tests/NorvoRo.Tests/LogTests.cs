@@ -246,5 +246,15 @@ namespace NorvoRo.Tests
             Assert.Equal("sum of DX", new PerHeaderExtras(single.Header, 80).Notes[0]);
             Assert.Equal(Enumerable.Range(0, 10).Sum(k => 10f + 3 * k + 1), single.Entries[1].minval);
         }
+
+        [Fact]
+        public void AlarmLogIntervalLineIsKept()
+        {
+            string path = Path.Combine(TempDir(), "Alarms.log");
+            File.WriteAllText(path, AsciiHeader("Alarms.log") + Date(10) + "\tSag\tL1-N\t90/100/3\n,,LogInterval: 600\n" + Date(20) + "\tPower Failure\tL1-N\t1\n");
+            RxFile<AlarmEntry> alarms = RxSite.CreateFileFromASCII<AlarmEntry>(path);
+            Assert.Equal(3, alarms.Entries.Count);
+            Assert.Equal(",,LogInterval: 600", alarms.Entries[1].ToASCII());
+        }
     }
 }

@@ -53,6 +53,7 @@ namespace NorvoRo.Logs.Entries
             {
                 LogDate = uint.MaxValue;
                 this.altype = Logs.LogHelpers.LogIntervalFromString(line);
+                ret = line.Length + 1;
             }
 
             // Delimited by Tabs...
