@@ -200,6 +200,13 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void ShortSnapshotFileGivesNoWaveform()
+        {
+            SnapshotES wave = new SnapshotES(Header(80).Concat(SnapData(5, 100)).ToArray());   // 5 of the 768 sample sets
+            Assert.Null(wave.VoltageValues[0]);
+        }
+
+        [Fact]
         public void EntriesAreWrittenBack()
         {
             string dir = MakeSite();

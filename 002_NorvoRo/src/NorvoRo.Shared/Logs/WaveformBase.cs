@@ -345,7 +345,7 @@ namespace NorvoRo.Logs
           preparefirstsample = 88;
         }
 
-        if (foundsn)
+        if (foundsn && FullFileData.Length >= preparefirstsample + NumberOfCycles * NewSN_Volts_SPC * (SNAPSHOT_NUM_VOLT_CHANS + SNAPSHOT_NUM_CURRENT_CHANS) * sizeof(Single))
         {
           int readidx = preparefirstsample; // this is after the markers
 

@@ -361,7 +361,7 @@ namespace NorvoRo.Logs.Entries
             int myIDX = StartingIDX;
             myIDX += 80;
 
-            if (data.Length > myIDX)
+            if (data.Length >= myIDX + 8)
             {
                 returner.SN_MARKER = BitConverter.ToUInt16(data, myIDX);
                 returner.SN_VERSION = BitConverter.ToUInt16(data, myIDX + sizeof(ushort));
@@ -398,7 +398,7 @@ namespace NorvoRo.Logs.Entries
                     DataStart = 4 + sizeof ( uint );
                 }
 
-                if (goodVer)
+                if (goodVer && data.Length >= myIDX + DataStart + 3 * VoltsSPCloc * (SNAPSHOT_NUM_VOLT_CHANS + SNAPSHOT_NUM_CURRENT_CHANS) * sizeof(float))
                 {
                     int IDX = myIDX + DataStart;
                     returner.VoltsSPC = VoltsSPCloc;
