@@ -207,6 +207,15 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void SnapshotIndexIsWrittenBack()
+        {
+            string dir = MakeSite();
+            RxSite site = new RxSite(dir);
+            site.ParseDirectory(ParsedRxSiteTypes.SnapShots);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "Snapshots.lgd")), site.Snapshots.ToBytes());
+        }
+
+        [Fact]
         public void EntriesAreWrittenBack()
         {
             string dir = MakeSite();

@@ -36,6 +36,8 @@ namespace NorvoRo.Logs.Entries
                 //Is there enough data left?
                 if (this.DataSize <= (data.Length - myidx))
                 {
+                    this.SnapshotData = new byte[this.DataSize];
+                    Array.Copy(data, myidx, this.SnapshotData, 0, SnapshotData.Length);
                     myidx += this.DataSize;
 
                 }
@@ -55,7 +57,7 @@ namespace NorvoRo.Logs.Entries
 
             returner.AddRange(BitConverter.GetBytes(EventID));
             returner.AddRange(BitConverter.GetBytes(DataSize));
-            returner.AddRange(BitConverter.GetBytes(Offset));
+            returner.AddRange(this.SnapshotData);
 
             return returner.ToArray();
 
