@@ -19,6 +19,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseByteData(byte[] data, int startingIDX)
         {
             int retValue = 0;
+            m_ver = (Int16)BitConverter.ToInt16(data, 60);
 
             if (data.Length >= (startingIDX + MinimumSize))
             {
@@ -26,7 +27,6 @@ namespace NorvoRo.Logs.Entries
 
                 // The first 60 bytes are the file name
                 string Filename = Encoding.ASCII.GetString(data, 0, 60);
-                m_ver = (Int16)BitConverter.ToInt16(data, 60);
 
                 if (m_ver == 1)
                 {

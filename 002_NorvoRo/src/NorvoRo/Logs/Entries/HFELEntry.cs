@@ -28,12 +28,12 @@ namespace NorvoRo.Logs.Entries
         public int ParseByteData(byte[] data, int startingIDX)
         {
             int idx = 0;
+            m_ver = BitConverter.ToInt16(data, 60);
             // See if there is enough data to process
             if (data.Length >= (startingIDX + MinimumSize))
             {
                 int currIDX = startingIDX;
                 string ver = Encoding.ASCII.GetString(data, 0, 60);
-                m_ver = BitConverter.ToInt16(data, 60);
                 if(m_ver == 1)
                 {
                     EventID = BitConverter.ToInt16(data, currIDX);
