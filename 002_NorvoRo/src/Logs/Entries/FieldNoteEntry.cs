@@ -66,7 +66,8 @@ namespace NorvoRo.Logs.Entries
                     DateTime dtTest;
                     bool isDate = DateTime.TryParse(items[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dtTest); if (isDate) NoteDate = dtTest;
                     if (!string.IsNullOrEmpty(items[1])) Int32.TryParse(items[1], out EventID);
-                    if (!string.IsNullOrEmpty(items[2])) Note = items[2].TrimStart('\"').TrimEnd('\"');
+                    if (!string.IsNullOrEmpty(items[2])) Note = items[2].StartsWith("\"") ? items[2].Substring(1) : items[2];
+                    if (Note.EndsWith("\"")) Note = Note.Substring(0, Note.Length - 1);
                     if (isDate) retValue = line.Length + 1;
                 }
             }
