@@ -100,6 +100,7 @@ namespace NorvoRo.Logs
         {
             int newIdx = -1;
             newIdx = data.IndexOf('\n', startingIDX);
+            if (newIdx == -1 && startingIDX < data.Length) newIdx = data.Length;
             line = (newIdx != -1) ? data.Substring(startingIDX, newIdx - startingIDX) : "";
             isComment = 0;
             if (RemoveComments)
