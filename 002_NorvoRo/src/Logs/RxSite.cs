@@ -707,6 +707,8 @@ namespace NorvoRo.Logs
             WriteRxFileBytes(PerHT, OutDirectory, "");
             WriteRxFileBytes(PerAP, OutDirectory, "");
             WriteRxFileBytes(PerDU, OutDirectory, "");
+            WriteRxFileBytes(PerDA, OutDirectory, "");
+            WriteRxFileBytes(PerDX, OutDirectory, "");
         }
 
         private static void WriteRxFileBytes<T>(List<RxFile<T>> rFiles, string OutDirectory, string fnPattern) where T : RxEntryType
