@@ -193,134 +193,140 @@ namespace NorvoRo.Logs
 			ClearSite();
 
 			C1.C1Zip.C1ZipFile fn = new C1.C1Zip.C1ZipFile(ZipFilename);
-			for (int i = 0; i < fn.Entries.Count; i++)
+			try
 			{
-				C1.C1Zip.C1ZipEntry ze = fn.Entries[i];
+				for (int i = 0; i < fn.Entries.Count; i++)
+				{
+					C1.C1Zip.C1ZipEntry ze = fn.Entries[i];
 
-				bool CheckCRC = ze.CheckCRC32();
-				bool Useful = true;
+					bool CheckCRC = ze.CheckCRC32();
+					bool Useful = true;
 
 
-                if ((ze.FileName.EndsWith("Event.lgd") || ze.FileName.EndsWith("Event.log")) && BitTest(prst, ParsedRxSiteTypes.EventLog))
-                {
-                    EventLog = ParseEventLogFromZip(ze);
+	                if ((ze.FileName.EndsWith("Event.lgd") || ze.FileName.EndsWith("Event.log")) && BitTest(prst, ParsedRxSiteTypes.EventLog))
+	                {
+	                    EventLog = ParseEventLogFromZip(ze);
 
-                }
-				else if (ze.FileName.StartsWith("RMSV") && BitTest(prst, ParsedRxSiteTypes.RMSVolts))
-				{
-					RMSV.Add(CreateFileFromZip<RMSVEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("RMSC") && BitTest(prst, ParsedRxSiteTypes.RMSCurrent))
-				{
-					RMSC.Add(CreateFileFromZip<RMSCEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("FREQ") && BitTest(prst, ParsedRxSiteTypes.Frequency))
-				{
-					Frequency.Add(CreateFileFromZip<ACFreqEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("Harmonics") && BitTest(prst, ParsedRxSiteTypes.Harmonics))
-				{
-					Harmonics.Add(CreateFileFromZip<HarmonicsEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PA") && BitTest(prst, ParsedRxSiteTypes.PhaseAngle))
-				{
-					PhaseAngle.Add(CreateFileFromZip<PhaseAngleEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("THD") && BitTest(prst, ParsedRxSiteTypes.THD))
-				{
-					THD.Add(CreateFileFromZip<THDEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("Power") && BitTest(prst, ParsedRxSiteTypes.Power))
-				{
-					Power.Add(CreateFileFromZip<PowerEntry>(ze));
-				}
-				else if (ze.FileName.EndsWith("SnapShots.lgd", StringComparison.OrdinalIgnoreCase) && !ze.FileName.EndsWith("SwellSnapShots.lgd", StringComparison.OrdinalIgnoreCase) && BitTest(prst, ParsedRxSiteTypes.SnapShots))
-				{
-					Snapshots = CreateFileFromZip<SnapshotIDEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("SwellSnapShots.lgd", StringComparison.OrdinalIgnoreCase) && BitTest(prst, ParsedRxSiteTypes.SnapShots))
-				{
-					SwellSnapshots = CreateFileFromZip<SnapshotIDEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("SymmComp.lgd") && BitTest(prst, ParsedRxSiteTypes.SymmetricalComponent))
-				{
-					SymmetricalComponent = CreateFileFromZip<SymmetricalComponentEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("FundVect.lgd") && BitTest(prst, ParsedRxSiteTypes.FundamentalVector))
-				{
-					FundamentalVector = CreateFileFromZip<FundamentalVectorEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("FieldNotes.lgd") && BitTest(prst, ParsedRxSiteTypes.FieldNotes))
-				{
-					FieldNotes = CreateFileFromZip<FieldNoteEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("HFEC.dat") && BitTest(prst, ParsedRxSiteTypes.HighFrequency))
-				{
-					HFEC = CreateFileFromZip<HFECEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("HFEH.dat") && BitTest(prst, ParsedRxSiteTypes.HighFrequency))
-				{
-					HFEH = CreateFileFromZip<HFEHEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("HFEL.dat") && BitTest(prst, ParsedRxSiteTypes.HighFrequency))
-				{
-					HFEL = CreateFileFromZip<HFELEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("Alarms.log") && BitTest(prst, ParsedRxSiteTypes.Alarms))
-				{
-					Alarm = CreateFileFromZip<AlarmEntry>(ze);
-				}
-				else if (ze.FileName.StartsWith("PerTH") && BitTest(prst, ParsedRxSiteTypes.PerTH))
-				{
-					PerTH.Add(CreateFileFromZip<PerTHEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PerDC") && BitTest(prst, ParsedRxSiteTypes.PerDC))
-				{
-					PerDC.Add(CreateFileFromZip<PerDCEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PerHT") && BitTest(prst, ParsedRxSiteTypes.PerHT))
-				{
-					PerHT.Add(CreateFileFromZip<PerHTEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PerAP") && BitTest(prst, ParsedRxSiteTypes.PerAP))
-				{
-					PerAP.Add(CreateFileFromZip<PerAPEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PerDU") && BitTest(prst, ParsedRxSiteTypes.PerDU))
-				{
-					PerDU.Add(CreateFileFromZip<PerDUEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PerDA") && BitTest(prst, ParsedRxSiteTypes.PerDA))
-				{
-					PerDA.Add(CreateFileFromZip<PerDAEntry>(ze));
-				}
-				else if (ze.FileName.StartsWith("PerDX") && BitTest(prst, ParsedRxSiteTypes.PerDX))
-				{
-					PerDX.Add(CreateFileFromZip<PerDXEntry>(ze));
-				}
-				else if (ze.FileName.EndsWith("MonSys.log") && BitTest(prst, ParsedRxSiteTypes.SysLogs))
-				{
-					MonSysLog = CreateFileFromZip<MonSysLogEntry>(ze);
-				}
-				else if (ze.FileName.EndsWith("DSPSys.log") && BitTest(prst, ParsedRxSiteTypes.SysLogs))
-				{
-					DSPLog = CreateFileFromZip<SysFaultLogEntry>(ze);
-				}
-				else
-				{
-					Useful = false;
+	                }
+					else if (ze.FileName.StartsWith("RMSV") && BitTest(prst, ParsedRxSiteTypes.RMSVolts))
+					{
+						RMSV.Add(CreateFileFromZip<RMSVEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("RMSC") && BitTest(prst, ParsedRxSiteTypes.RMSCurrent))
+					{
+						RMSC.Add(CreateFileFromZip<RMSCEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("FREQ") && BitTest(prst, ParsedRxSiteTypes.Frequency))
+					{
+						Frequency.Add(CreateFileFromZip<ACFreqEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("Harmonics") && BitTest(prst, ParsedRxSiteTypes.Harmonics))
+					{
+						Harmonics.Add(CreateFileFromZip<HarmonicsEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PA") && BitTest(prst, ParsedRxSiteTypes.PhaseAngle))
+					{
+						PhaseAngle.Add(CreateFileFromZip<PhaseAngleEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("THD") && BitTest(prst, ParsedRxSiteTypes.THD))
+					{
+						THD.Add(CreateFileFromZip<THDEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("Power") && BitTest(prst, ParsedRxSiteTypes.Power))
+					{
+						Power.Add(CreateFileFromZip<PowerEntry>(ze));
+					}
+					else if (ze.FileName.EndsWith("SnapShots.lgd", StringComparison.OrdinalIgnoreCase) && !ze.FileName.EndsWith("SwellSnapShots.lgd", StringComparison.OrdinalIgnoreCase) && BitTest(prst, ParsedRxSiteTypes.SnapShots))
+					{
+						Snapshots = CreateFileFromZip<SnapshotIDEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("SwellSnapShots.lgd", StringComparison.OrdinalIgnoreCase) && BitTest(prst, ParsedRxSiteTypes.SnapShots))
+					{
+						SwellSnapshots = CreateFileFromZip<SnapshotIDEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("SymmComp.lgd") && BitTest(prst, ParsedRxSiteTypes.SymmetricalComponent))
+					{
+						SymmetricalComponent = CreateFileFromZip<SymmetricalComponentEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("FundVect.lgd") && BitTest(prst, ParsedRxSiteTypes.FundamentalVector))
+					{
+						FundamentalVector = CreateFileFromZip<FundamentalVectorEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("FieldNotes.lgd") && BitTest(prst, ParsedRxSiteTypes.FieldNotes))
+					{
+						FieldNotes = CreateFileFromZip<FieldNoteEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("HFEC.dat") && BitTest(prst, ParsedRxSiteTypes.HighFrequency))
+					{
+						HFEC = CreateFileFromZip<HFECEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("HFEH.dat") && BitTest(prst, ParsedRxSiteTypes.HighFrequency))
+					{
+						HFEH = CreateFileFromZip<HFEHEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("HFEL.dat") && BitTest(prst, ParsedRxSiteTypes.HighFrequency))
+					{
+						HFEL = CreateFileFromZip<HFELEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("Alarms.log") && BitTest(prst, ParsedRxSiteTypes.Alarms))
+					{
+						Alarm = CreateFileFromZip<AlarmEntry>(ze);
+					}
+					else if (ze.FileName.StartsWith("PerTH") && BitTest(prst, ParsedRxSiteTypes.PerTH))
+					{
+						PerTH.Add(CreateFileFromZip<PerTHEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PerDC") && BitTest(prst, ParsedRxSiteTypes.PerDC))
+					{
+						PerDC.Add(CreateFileFromZip<PerDCEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PerHT") && BitTest(prst, ParsedRxSiteTypes.PerHT))
+					{
+						PerHT.Add(CreateFileFromZip<PerHTEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PerAP") && BitTest(prst, ParsedRxSiteTypes.PerAP))
+					{
+						PerAP.Add(CreateFileFromZip<PerAPEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PerDU") && BitTest(prst, ParsedRxSiteTypes.PerDU))
+					{
+						PerDU.Add(CreateFileFromZip<PerDUEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PerDA") && BitTest(prst, ParsedRxSiteTypes.PerDA))
+					{
+						PerDA.Add(CreateFileFromZip<PerDAEntry>(ze));
+					}
+					else if (ze.FileName.StartsWith("PerDX") && BitTest(prst, ParsedRxSiteTypes.PerDX))
+					{
+						PerDX.Add(CreateFileFromZip<PerDXEntry>(ze));
+					}
+					else if (ze.FileName.EndsWith("MonSys.log") && BitTest(prst, ParsedRxSiteTypes.SysLogs))
+					{
+						MonSysLog = CreateFileFromZip<MonSysLogEntry>(ze);
+					}
+					else if (ze.FileName.EndsWith("DSPSys.log") && BitTest(prst, ParsedRxSiteTypes.SysLogs))
+					{
+						DSPLog = CreateFileFromZip<SysFaultLogEntry>(ze);
+					}
+					else
+					{
+						Useful = false;
 					
-				}
+					}
 
-				SiteFilenames.Add(ze.FileName);
+					SiteFilenames.Add(ze.FileName);
 
-				//Save some data we could actually care about
-				if (Useful) {
-					UsefullFileCount += 1;
-					DirectorySize += (ulong)ze.SizeUncompressed;
+					//Save some data we could actually care about
+					if (Useful) {
+						UsefullFileCount += 1;
+						DirectorySize += (ulong)ze.SizeUncompressed;
+					}
 				}
 			}
-			fn.Close();
+			finally
+			{
+				fn.Close();
+			}
 
 			return ret;
 		}

@@ -683,12 +683,14 @@ namespace NorvoRo.Logs
         public static void WriteRxFile<T>(RxFile<T> RxF, string FullFileNameAndPath, bool Overwrite) where T : RxEntryType
         {
             FileMode fm = Overwrite ? FileMode.Create : FileMode.CreateNew;
-            FileStream outLogFile = new FileStream(FullFileNameAndPath, fm, FileAccess.Write);
-            byte[] outData = RxF.ToBytes();
-            outLogFile.Write(outData, 0, outData.Length);
-            outLogFile.Flush();
-            outLogFile.Close();
-            outLogFile.Dispose();
+            using (FileStream outLogFile = new FileStream(FullFileNameAndPath, fm, FileAccess.Write))
+            {
+                byte[] outData = RxF.ToBytes();
+                outLogFile.Write(outData, 0, outData.Length);
+                outLogFile.Flush();
+                outLogFile.Close();
+                outLogFile.Dispose();
+            }
         }
 
         public static RxFile<PerDCEntry> CreateSingleDCFromDX(RxFile<PerDXEntry> pDX, string Note)

@@ -120,10 +120,12 @@ namespace NorvoRo
       try
       {
         fileName = "logs_" + logtime.ToString("yyyy-MM-dd") + ".txt";
-        FileStream fs = new FileStream(LogDirectory + "\\" + fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-        StreamWriter sw = new StreamWriter(fs);
-        sw.WriteLine(timeCompName);
-        sw.Close(); fs.Close();
+        using (FileStream fs = new FileStream(LogDirectory + "\\" + fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+        using (StreamWriter sw = new StreamWriter(fs))
+        {
+          sw.WriteLine(timeCompName);
+          sw.Close(); fs.Close();
+        }
       }
       catch (Exception e1)
       {
