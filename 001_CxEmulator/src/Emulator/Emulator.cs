@@ -675,7 +675,7 @@ namespace NorvoRo.Cx_Emulator
                     //----Filter Input from device
                     sitename = AlwaysUseStartupSiteID ? StartupSiteID : sitename;
                     string fname = Path.Combine(baseLOGSDIR, Path.Combine(sitename, logfilename));
-                    m.AddRange(Get_LogFile(fname, fileidx));
+                    m.AddRange(IsInLogsDirectory(fname) ? Get_LogFile(fname, fileidx) : BitConverter.GetBytes(-1));
                 } else { m.AddRange(BitConverter.GetBytes(-1)); }
                 Message = m.ToArray();
             }
@@ -687,7 +687,7 @@ namespace NorvoRo.Cx_Emulator
             else if (inCMD == MsgCmds.CMD_SITE_EXISTS)
             {
                 string sitename = Helpers.Helpers.ByteArrayToChoppedString(inPayload, 0, inPayload.Length);
-                uint n = Directory.Exists(Path.Combine(baseLOGSDIR, sitename)) ? 1u : 0u;// 1 = the site folder exists
+                uint n = IsInLogsDirectory(Path.Combine(baseLOGSDIR, sitename)) && Directory.Exists(Path.Combine(baseLOGSDIR, sitename)) ? 1u : 0u;// 1 = the site folder exists
                 Message = BitConverter.GetBytes(n);
             }
             else if (inCMD == MsgCmds.CMD_SET_SITEID)
@@ -718,7 +718,7 @@ namespace NorvoRo.Cx_Emulator
                     //----Filter Input from device
                     sitename = AlwaysUseStartupSiteID ? StartupSiteID : sitename;
                     string fname = Path.Combine(baseLOGSDIR, Path.Combine(sitename, logfilename));
-                    m.AddRange(Get_LogFile(fname, fileidx));
+                    m.AddRange(IsInLogsDirectory(fname) ? Get_LogFile(fname, fileidx) : BitConverter.GetBytes(-1));
                 } else { m.AddRange(BitConverter.GetBytes(-1)); }
                 Message = m.ToArray();
             }
@@ -747,7 +747,7 @@ namespace NorvoRo.Cx_Emulator
                     sitename = AlwaysUseStartupSiteID ? StartupSiteID : sitename;
                     string fname = Path.Combine(baseLOGSDIR, Path.Combine(sitename, logfilename));
                     var fileInfo = new FileInfo(fname);
-                    if (fileInfo.Exists) ret = (int)fileInfo.Length;
+                    if (IsInLogsDirectory(fname) && fileInfo.Exists) ret = (int)fileInfo.Length;
                 }
                 Message = BitConverter.GetBytes(ret);
             }
@@ -773,6 +773,7 @@ namespace NorvoRo.Cx_Emulator
                         string sitename = Helpers.Helpers.ByteArrayToChoppedString(inPayload, 0, 50);
                         string logfilename = Helpers.Helpers.ByteArrayToChoppedString(inPayload, 50, 20);
                         string fname = Path.Combine(baseLOGSDIR, Path.Combine(sitename, logfilename));
+                        if (!IsInLogsDirectory(fname)) throw new UnauthorizedAccessException("Outside the logs directory: " + fname);
                         if (!logfilename.StartsWith("ES"))//don't write snap files now, it interferes with the system
                         {
                             using (System.IO.FileStream fs = new FileStream(fname, FileMode.Create, FileAccess.Write))
@@ -1812,6 +1813,11 @@ namespace NorvoRo.Cx_Emulator
             lst.AddRange(Helpers.Helpers.StringToFixedSizeByteArray("Emulator Ver" + emVer.ToString(), 20, true));
             lst.AddRange(Helpers.Helpers.StringToFixedSizeByteArray("Emulator", 20, true));
             return Helpers.Helpers.GetStructureFromBytes<HeaderInfoMessType>(lst.ToArray());
+        }
+        private bool IsInLogsDirectory(string FullFilename)
+        {
+            string logsdir = Path.GetFullPath(baseLOGSDIR).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(FullFilename).StartsWith(logsdir, StringComparison.Ordinal);
         }
         private byte[] Get_LogFile(string FullFilename, int fidx)
         {
