@@ -7,7 +7,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using NorvoRo.Cx;
+using NorvoRo.Cx_Emulator;
 using Xunit;
 
 namespace NorvoRo.Tests
@@ -191,6 +193,32 @@ namespace NorvoRo.Tests
                 }
                 finally { File.Delete(written); }
             }));
+        }
+
+        [Fact]
+        public void SnapshotFileOfASiteWithoutSnapshotsIsEmpty()
+        {
+            // a second emulator, on its own port, started on a site folder that holds no snapshot
+            const string settings = @"HKEY_CURRENT_USER\SOFTWARE\Rx Monitoring Services\Cx_Emulator\Settings";
+            int port = FreePort();
+            string site = SettingsHandler.Settings.StartupSiteID;
+            Registry.SetValue(settings, "ServerPortNumber", port);
+            SettingsHandler.Settings.StartupSiteID = "NoSnapshots";
+            Emulator bare = new Emulator();
+            try { bare.Start(); }
+            finally
+            {
+                SettingsHandler.Settings.StartupSiteID = site;
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Rx Monitoring Services\Cx_Emulator\Settings", true)) k.DeleteValue("ServerPortNumber", false);
+            }
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => bare.ThreadRunning, 5000));   // listening
+                MonitorConnection mc = new MonitorConnection("127.0.0.1", (ushort)port) { ConnectTimeout = 5000 };
+                Assert.True(mc.Connect());
+                try { Assert.Empty(mc.GetESXFile()); } finally { mc.Disconnect(); }
+            }
+            finally { bare.Stop(); }
         }
 
         [Fact]

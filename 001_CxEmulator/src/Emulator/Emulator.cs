@@ -1830,24 +1830,27 @@ namespace NorvoRo.Cx_Emulator
             {
                 //adjust for medium voltage
                 SnapData snap = GetSnapFromSnapIndex(SnapDataIndex);
-                float ver29vvmult = 1, ver29vcmult = 1;
-                if (SysConfig.ver >= 29)
+                if (snap != null)//no snapshot loaded: an empty ESX.lgd
                 {
-                    if (SysConfig.enablemv > 0)
+                    float ver29vvmult = 1, ver29vcmult = 1;
+                    if (SysConfig.ver >= 29)
                     {
-                        if (SysConfig.mvvmult > 0) { ver29vvmult = SysConfig.mvvmult; }
-                        if (SysConfig.mvvmult > 0) { ver29vcmult = SysConfig.mvcmult; }
+                        if (SysConfig.enablemv > 0)
+                        {
+                            if (SysConfig.mvvmult > 0) { ver29vvmult = SysConfig.mvvmult; }
+                            if (SysConfig.mvvmult > 0) { ver29vcmult = SysConfig.mvcmult; }
+                        }
                     }
+                    snap = SnapData.AdjustForMediumVoltage(snap, ver29vvmult, ver29vcmult);
+
+
+                    byte[] tempbytear = snap.ToBytesNoHeader();
+                    List<byte> lst = new List<byte>();
+                    var him = GetHeaderInfo();
+                    byte[] hitba = Helpers.Helpers.GetBytesFromStructure(him);
+                    lst.AddRange(hitba); lst.AddRange(BitConverter.GetBytes((ushort)4660)); lst.AddRange(BitConverter.GetBytes((ushort)(2)));
+                    lst.AddRange(tempbytear); lst.AddRange(BitConverter.GetBytes((uint)0)); fileChunk = lst.ToArray();
                 }
-                snap = SnapData.AdjustForMediumVoltage(snap, ver29vvmult, ver29vcmult);
-
-
-                byte[] tempbytear = snap.ToBytesNoHeader();
-                List<byte> lst = new List<byte>();
-                var him = GetHeaderInfo();
-                byte[] hitba = Helpers.Helpers.GetBytesFromStructure(him);
-                lst.AddRange(hitba); lst.AddRange(BitConverter.GetBytes((ushort)4660)); lst.AddRange(BitConverter.GetBytes((ushort)(2)));
-                lst.AddRange(tempbytear); lst.AddRange(BitConverter.GetBytes((uint)0)); fileChunk = lst.ToArray();
 
                 FileExists = true;
             }
