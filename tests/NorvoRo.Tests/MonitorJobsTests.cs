@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using NorvoRo.Cx;
 using NorvoRo.Cx_Emulator;
+using NorvoRo.Logs.Entries;
 using Xunit;
 
 namespace NorvoRo.Tests
@@ -193,6 +194,19 @@ namespace NorvoRo.Tests
                 }
                 finally { File.Delete(written); }
             }));
+        }
+
+        [Fact]
+        public void SnapshotFileCarriesTheLoadedSnapshot()
+        {
+            Using((mc, errors) =>
+            {
+                SnapshotEntry esx = SnapshotEntry.ParseESXFile(mc.GetESXFile(), 0);    // built from ES1.lgd, the only snapshot
+                SnapshotEntry es1 = SnapshotEntry.ParseESXFile(File.ReadAllBytes(Path.Combine(emu.SiteDir, "ES1.lgd")), 0);
+                Assert.Equal(es1.VoltageValues[0], esx.VoltageValues[0]);
+                Assert.Equal(es1.CurrentValues[0], esx.CurrentValues[0]);
+                Assert.Empty(errors);
+            });
         }
 
         [Fact]

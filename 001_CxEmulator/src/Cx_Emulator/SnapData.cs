@@ -124,14 +124,14 @@ namespace NorvoRo.Cx_Emulator
             {
                 for (int channel = 0; channel < numchannels; channel++)
                 {
-                    if ((nsample > 384) && (channel > 9))
+                    if ((nsample >= 384) && (channel > 9))
                     {
                         retval.AddRange(new byte[] { 0xFF, 0XFF, 0XFF, 0X7F });
                     }
                     else
                     {
                         List<float> lst = Data[channel];
-                        float f = lst[nsample];
+                        float f = lst[channel > 9 ? nsample * 2 : nsample];// each current sample is held twice (ParseBytes)
                         retval.AddRange(BitConverter.GetBytes(f));
                     }
                 }
