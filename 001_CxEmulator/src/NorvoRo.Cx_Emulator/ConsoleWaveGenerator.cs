@@ -36,7 +36,7 @@ namespace NorvoRo.Cx_Emulator
         {
             double PhaseStep = ((Frequency) * TimeSpot + PhaseOffset);
 
-            double PhaseAdjusted = Amplitude * (Math.Sin(2 * Frequency * Math.PI * PhaseStep));
+            double PhaseAdjusted = Amplitude * (Math.Sin(2 * Math.PI * PhaseStep));
             double PointValue = Amplitude * Math.Sin(2 * Math.PI * Frequency * TimeSpot + PhaseOffset);
             return PhaseAdjusted;
         }

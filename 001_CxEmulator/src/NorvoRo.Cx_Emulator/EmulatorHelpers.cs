@@ -73,8 +73,8 @@ namespace NorvoRo.Cx_Emulator
         {
             IList<double> dataPoints = new List<double>();
             //Convert the amount that this wave is shifted right (in degrees) to decimal value
-            //Remember, a sine wave has a period of 2PI
-            double phaseShift = ConvertScales(DegreesOffset, 0, 360, 0, 2 * Math.PI);
+            //Remember, this wave has a period of 1
+            double phaseShift = ConvertScales(DegreesOffset, 0, 360, 0, 1);
 
             //Convert frequency to the samplepercycle
             double SamplesPerCycle = EmulatorHelpers.ConvertScales(60, 0, FreqHz, 0, 256);
@@ -238,10 +238,10 @@ namespace NorvoRo.Cx_Emulator
                     Amplitudes[0] = 277; Amplitudes[1] = 277;
                     break;
                 case VoltageSimulationType.ThreePhase208:
-                    Amplitudes[0] = 120; Amplitudes[1] = 120; Amplitudes[3] = 120;
+                    Amplitudes[0] = 120; Amplitudes[1] = 120; Amplitudes[2] = 120;
                     break;
                 case VoltageSimulationType.ThreePhase480:
-                    Amplitudes[0] = 277; Amplitudes[1] = 277; Amplitudes[3] = 277;
+                    Amplitudes[0] = 277; Amplitudes[1] = 277; Amplitudes[2] = 277;
                     break;
                 case VoltageSimulationType.Unplugged:
                     break;
