@@ -61,6 +61,7 @@ namespace NorvoRo.Cx_Emulator
           string[] filenames = f.GetFileNames( "*" );
           foreach( string s in filenames )
             f.DeleteFile( s );
+          res = true;
         }
       }
 
