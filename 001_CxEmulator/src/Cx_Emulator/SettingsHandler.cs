@@ -343,7 +343,7 @@ namespace NorvoRo.Cx_Emulator
             }
             catch (Exception ee)
             {
-                LogHandler.LogError("SetRegistryString<" + data.GetType().Name + ">('" + value + "','" + (data != null ? data.ToString() : null) + "')", ee);
+                LogHandler.LogError("SetRegistryString<" + typeof(T).Name + ">('" + value + "','" + (data != null ? data.ToString() : null) + "')", ee);
             }
             return retval;
         }
