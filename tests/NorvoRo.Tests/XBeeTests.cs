@@ -58,13 +58,15 @@ namespace NorvoRo.Tests
 
                 Assert.Equal("{OK} NI BASE2", answers("NI")[1].ToString());
                 Assert.Equal("{OK} 4660 VR 4332 {0x10EC}", remote.Single().ToString());
+                Assert.Equal(Probe64, remote.Single().Address64);                 // big-endian on the wire
                 Assert.Equal("OK No_ACK OK OK", string.Join(" ", tx.Select(e => e.Status)));
                 Assert.Equal(0x01, tx[0].OutboundMessage[0]);                    // the TX16 that frame id belongs to
                 Assert.Equal("c121.50", Encoding.ASCII.GetString(rx64.Single().Message));
+                Assert.Equal(Probe64, rx64.Single().Address64);
                 Assert.Equal(DigiDeliveryStatus.OK, dmTx.Single().DeliveryStatus);
                 Assert.Equal(ModemStatus.Watchdog_Timer_Reset, modem.Single());
                 Assert.Equal("e4098", Encoding.ASCII.GetString(dmRx.Single().Message));
-                Assert.Equal(BitConverter.ToUInt64(BitConverter.GetBytes(Probe64).Reverse().ToArray(), 0), dmRx.Single().Address64);   // big-endian on the wire
+                Assert.Equal(Probe64, dmRx.Single().Address64);
                 Assert.Empty(r.Faults);
             }
         }

@@ -351,7 +351,7 @@ namespace NorvoRo.XBee
 		{
 			ulong add = 0;
 			if (!(this.MessageData.Length < 19))
-				add = BitConverter.ToUInt64(this.MessageData, 5);			
+				add = (ulong)IPAddress.NetworkToHostOrder(BitConverter.ToInt64(this.MessageData, 5));
 			return add;
 		}
 
@@ -492,7 +492,7 @@ namespace NorvoRo.XBee
 		{
 			ulong add = 0;
 			if (!(this.MessageData.Length < 19))
-				add = BitConverter.ToUInt64(this.MessageData, 5);
+				add = (ulong)IPAddress.NetworkToHostOrder(BitConverter.ToInt64(this.MessageData, 5));
 			return add;
 		}
 
@@ -718,7 +718,7 @@ namespace NorvoRo.XBee
 		{
 			ulong add = 0;
 			if (!(this.MessageData.Length < 15))
-				add = BitConverter.ToUInt64(this.MessageData, 4);
+				add = (ulong)IPAddress.NetworkToHostOrder(BitConverter.ToInt64(this.MessageData, 4));
 			return add;
 		}
 

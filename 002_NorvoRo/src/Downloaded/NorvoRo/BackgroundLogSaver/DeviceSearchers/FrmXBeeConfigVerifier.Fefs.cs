@@ -99,7 +99,7 @@ namespace NorvoRo.XBee
 		{
 		    get
 		    {
-		        return (ulong)(MessageData.Length >= 0x0c ? BitConverter.ToUInt64(MessageData, 0x04) : 0);
+		        return (ulong)(MessageData.Length >= 0x0c ? System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt64(MessageData, 0x04)) : 0);
 		    }
 		}
 
@@ -152,7 +152,7 @@ namespace NorvoRo.XBee
 		{
 		    get
 		    {
-		        return (ulong)(MessageData.Length >= 0x0c ? BitConverter.ToUInt64(MessageData, 0x04) : 0);
+		        return (ulong)(MessageData.Length >= 0x0c ? System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt64(MessageData, 0x04)) : 0);
 		    }
 		}
 
