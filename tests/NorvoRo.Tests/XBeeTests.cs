@@ -128,7 +128,7 @@ namespace NorvoRo.Tests
                 Assert.Equal("120.00 121.50 123.00 124.50", d.CurrentValue);
                 Assert.Equal("119.50,120.50,120.00 121.00,122.00,121.50 122.50,123.50,123.00 124.00,125.00,124.50", d.MMAValue);
                 Assert.Equal(new[] { "3.30 120.00 121.50 123.00 124.50", "7", "1.000", "4096" }, new[] { d.PayloadValue, d.OffsetValue, d.GainValue, d.CountsValue });
-                Assert.Equal("MY:4660, SH:0x13A200, SL:0x40ABCDEF, RSSI:0x28\r\nNI: PROBE1\r\nVR: 4332\r\nHV: 6212\r\nBD: 3\r\nSM: 0\r\n", entry.ToString());
+                Assert.Equal("MY:4660, SH:0x13A200, SL:0x40ABCDEF, RSSI:0x28\r\nNI: PROBE1\r\nVR: 4332\r\nHV: 6212\r\nBD: 3\r\nSM: 1\r\n", entry.ToString());
             }
         }
 

@@ -159,9 +159,9 @@ namespace NorvoRo.XBee {
             } else if ( cmd.Equals( "SL" ) && status == ATResponseStatus.OK ) {
                 SL = unit32Value;
             } else if ( cmd.Equals( "BD" ) && status == ATResponseStatus.OK ) {
-                BD = ( byte )unit32Value;
+                BD = ( byte )( ( e.Response.Length == 1 ) ? e.Response[ 0 ] : unit32Value );
             } else if ( cmd.Equals( "SM" ) && status == ATResponseStatus.OK ) {
-                SM = ( byte )unit32Value;
+                SM = ( byte )( ( e.Response.Length == 1 ) ? e.Response[ 0 ] : unit32Value );
             }
         }
         public void ParseRx16Messages ( XBeeRx16EventArgs e ) {
