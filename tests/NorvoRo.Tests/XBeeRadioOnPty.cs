@@ -16,7 +16,7 @@ namespace NorvoRo.Tests
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "xbee-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> started = new List<Process>();
-        public readonly string RadioEnd;
+        public readonly string AppEnd, RadioEnd;
         public readonly XBeeAPIDevice XBee;
         public readonly Form Gui;
         public readonly List<string> Faults = new List<string>();
@@ -24,7 +24,7 @@ namespace NorvoRo.Tests
         public XBeeRadioOnPty(string layout = "a6", bool gui = false)
         {
             Directory.CreateDirectory(dir);
-            string appEnd = Path.Combine(dir, "app");
+            string appEnd = AppEnd = Path.Combine(dir, "app");
             RadioEnd = Path.Combine(dir, "radio");
             Start("socat", "pty,raw,echo=0,link=" + appEnd + " pty,raw,echo=0,link=" + RadioEnd);
             Assert.True(WaitFor(() => File.Exists(appEnd) && File.Exists(RadioEnd), 5000), "socat made no pty pair");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -68,6 +69,22 @@ namespace NorvoRo.Tests
                 Assert.Equal("e4098", Encoding.ASCII.GetString(dmRx.Single().Message));
                 Assert.Equal(Probe64, dmRx.Single().Address64);
                 Assert.Empty(r.Faults);
+            }
+        }
+
+        [Fact]
+        public void SendRightAfterInitIsQueued()
+        {
+            using (var r = new XBeeRadioOnPty())
+            {
+                for (int i = 0; i < 10; i++)                // each start races its worker thread
+                {
+                    var x = new XBeeAPIDevice(new SerialPort(r.AppEnd, 9600)) { AutoToggleLED = false };
+                    x.OpenSerialPort();
+                    x.Init();
+                    x.SendAT('N', 'I', new byte[0]);         // before the worker thread has run
+                    x.Stop();
+                }
             }
         }
 

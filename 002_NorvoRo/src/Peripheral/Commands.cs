@@ -315,7 +315,7 @@ namespace NorvoRo.Peripheral
         {
             string retValue = "";
 
-            if (xbad != null)
+            if (probe != null && probe.SerialNumber != 0 && xbad != null)
             {
                 byte WhichChannel = 0x00;
                 retValue = "XI STATUS_eFLAGS ?";

@@ -298,6 +298,7 @@ namespace NorvoRo.XBee
                     {
                     autore.Reset();
                     ThreadCanKeepGoing = true;
+                    myQueue = Queue.Synchronized(new Queue());
                     myT = new Thread(new ThreadStart(BackThread));
                     myT.IsBackground = true;
 
@@ -323,8 +324,6 @@ namespace NorvoRo.XBee
                 autore.Set();
                 autore.Set();
 
-                CloseSerialPort();
-
                 bool aliveness = false;
                 aliveness = myT.Join(3000);
                 while (aliveness == false)
@@ -341,6 +340,7 @@ namespace NorvoRo.XBee
                         }
                     }
 
+                CloseSerialPort();
                 myT = null;
                 }
             }
@@ -371,8 +371,6 @@ namespace NorvoRo.XBee
             {
             if (sp != null && sp.IsOpen)
                 {
-                myQueue = Queue.Synchronized(new Queue());
-
                 for (int itempick = 0; itempick < 10 && ThreadCanKeepGoing; itempick++)
                     {
                     Thread.Sleep(100);
@@ -557,6 +555,7 @@ namespace NorvoRo.XBee
 
                                 count = 0;
                                 size = 0;
+                                msg.Clear();
                                 break;
                                 }
 
@@ -632,6 +631,7 @@ namespace NorvoRo.XBee
                     case 0x89://XBee.ZIG_TX_STATUS:
                     {
                         XBeeTxStatusEventArgs txstatus = new XBeeTxStatusEventArgs(payload);
+                        lock (FrameHashMap)
                         if (FrameHashMap.ContainsKey(txstatus.Frame))
                             txstatus.OutboundMessage = FrameHashMap[txstatus.Frame];
                         Helpers.InvokeEvent<XBeeTxStatusEventArgs>(_invokerControl, txStatusHandler, this, txstatus);
@@ -769,7 +769,7 @@ namespace NorvoRo.XBee
                             listbytes.ToArray()
                             );
 
-            FrameHashMap[framenum] = txsend;
+            lock (FrameHashMap) FrameHashMap[framenum] = txsend;
             PacketizeAndSendMessage(txsend);
             }
         public void SendRemoteAT(ushort address, char a, char b)
@@ -791,7 +791,7 @@ namespace NorvoRo.XBee
                                 listbytes.ToArray()
                                 );
 
-            FrameHashMap[framenum] = txsend;
+            lock (FrameHashMap) FrameHashMap[framenum] = txsend;
             PacketizeAndSendMessage(txsend);
             }
 
@@ -897,7 +897,7 @@ namespace NorvoRo.XBee
                 payload[11 + i] = msg[i];
                 }
 
-            FrameHashMap[payload[1]] = payload;
+            lock (FrameHashMap) FrameHashMap[payload[1]] = payload;
             return payload;
             }
 
@@ -914,7 +914,7 @@ namespace NorvoRo.XBee
                 payload[5 + i] = msg[i];
                 }
 
-            FrameHashMap[payload[1]] = payload;
+            lock (FrameHashMap) FrameHashMap[payload[1]] = payload;
             return payload;
             }
 
@@ -929,7 +929,7 @@ namespace NorvoRo.XBee
                 {
                 payload[4 + i] = msg[i];
                 }
-            FrameHashMap[payload[1]] = payload;
+            lock (FrameHashMap) FrameHashMap[payload[1]] = payload;
             return payload;
             }
 
@@ -944,7 +944,7 @@ namespace NorvoRo.XBee
                 {
                 payload[4 + i] = msg[i];
                 }
-            FrameHashMap[payload[1]] = payload;
+            lock (FrameHashMap) FrameHashMap[payload[1]] = payload;
             return payload;
             }
 
@@ -1014,7 +1014,7 @@ namespace NorvoRo.XBee
                 payload[14 + i] = msg[i];
                 }
 
-            FrameHashMap[payload[1]] = payload;
+            lock (FrameHashMap) FrameHashMap[payload[1]] = payload;
             return payload;
             }
 
@@ -1054,16 +1054,19 @@ namespace NorvoRo.XBee
                 payload[20 + i] = msg[i];
                 }
 
-            FrameHashMap[payload[1]] = payload;
+            lock (FrameHashMap) FrameHashMap[payload[1]] = payload;
             return payload;
             }
 
         private byte GetFrameNum()
             {
-            curframe++;
-            if (curframe == 0) curframe++;
-            FrameHashMap[curframe] = new byte[0];
-            return curframe;
+            lock (FrameHashMap)
+                {
+                curframe++;
+                if (curframe == 0) curframe++;
+                FrameHashMap[curframe] = new byte[0];
+                return curframe;
+                }
             }
 
         public override String ToString()
