@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using NorvoRo.EXSS;
 using Xunit;
 
@@ -132,6 +136,55 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
+        public void SetAndReadUnderOtherCultures()
+        {
+            CultureInfo before = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");   // 9,5 and 04.03.2021; the device speaks 9.5 and 03/04/2021
+                EXSSTCPIP ex = Open();
+                DateTime clock = new DateTime(2021, 3, 4, 10, 11, 12);
+                ex.SetValue(EXSSCommand.SetRTC, clock);
+                ex.SetValue(EXSSCommand.SetFanSpeed, 55.5);
+                ex.SetDeltaTSetting(9.5, DeltaTFanSetting.AUTO, 0);
+                Assert.InRange((DateTime)ex.GetValue(EXSSCommand.GetRTC), clock, clock.AddSeconds(3));
+                Assert.Equal(22.5, ex.GetValue(EXSSCommand.GetInlet));
+                Assert.Equal(55.5, ex.GetValue(EXSSCommand.GetFanSpeed));
+                Assert.Equal(9.5, ex.GetValue(EXSSCommand.GetDeltaT));
+                Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("th-TH");   // Buddhist era years
+                Assert.InRange((DateTime)ex.GetValue(EXSSCommand.GetRTC), clock, clock.AddSeconds(3));
+                ex.Disconnect();
+            }
+            finally { Thread.CurrentThread.CurrentCulture = before; }
+        }
+
+        [Fact]
+        public void AReplyInTwoSegmentsIsReadWhole()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Thread device = new Thread(() =>
+            {
+                using (Socket s = l.AcceptSocket())
+                {
+                    byte[] b = new byte[64];
+                    s.Receive(b);                                   // VER?
+                    s.Send(Encoding.ASCII.GetBytes("1."));
+                    Thread.Sleep(200);
+                    s.Send(Encoding.ASCII.GetBytes("01\r\n"));
+                    s.Receive(b);                                   // until the client closes
+                }
+            });
+            device.Start();
+            EXSSTCPIP ex = new EXSSTCPIP("127.0.0.1", (ushort)((IPEndPoint)l.LocalEndpoint).Port);
+            Assert.True(ex.Connect());
+            Assert.Equal("1.01", ex.GetVersion());
+            ex.Disconnect();
+            device.Join();
+            l.Stop();
+        }
+
+        [Fact]
         public void UpdaterPollsAllValues()
         {
             EXSSTCPIP ex = Open();
@@ -159,8 +212,8 @@ namespace NorvoRo.Tests
             DateTime clock = new DateTime(2020, 1, 2, 3, 4, 5);
             Assert.True(ex.SetValue(EXSSCommand.SetRTC, clock));
             Assert.True(ex.SetValue(EXSSCommand.SetHostname, "OFFLINE"));
-            ex.SetValue(EXSSCommand.SetFanSpeed, 65.0);
-            ex.SetValue(EXSSCommand.SetPowerLevel, 15.0);
+            Assert.True(ex.SetValue(EXSSCommand.SetFanSpeed, 65.0));
+            Assert.True(ex.SetValue(EXSSCommand.SetPowerLevel, 15.0));
             Assert.Equal(clock, ex.GetValue(EXSSCommand.GetRTC));
             Assert.Equal("OFFLINE", ex.GetValue(EXSSCommand.GetHostname));
             Assert.Equal(65.0, ex.GetValue(EXSSCommand.GetFanSpeed));
@@ -170,6 +223,18 @@ namespace NorvoRo.Tests
             Assert.Equal("1.01", ex.GetVersion());
             ex.Disconnect();
             Assert.False(ex.Connected);
+        }
+
+        [Fact]
+        public void CachedConnectionsCompareByAddressAndPort()
+        {
+            EXSSConnectionCached a = new EXSSConnectionCached("10.0.0.1", 9760), b = new EXSSConnectionCached("10.0.0.2", 9760);
+            Assert.NotEqual(0, a.CompareTo(b));
+            Assert.Equal(-Math.Sign(a.CompareTo(b)), Math.Sign(b.CompareTo(a)));
+            EXSSConnectionCached again = new EXSSConnectionCached("10.0.0.1", 9760);
+            Assert.Equal(1, new List<EXSSConnectionCached> { b, a }.IndexOf(again));
+            Assert.Single(new HashSet<EXSSConnectionCached> { a, again });
+            Assert.False(a.Equals(b));
         }
     }
 }

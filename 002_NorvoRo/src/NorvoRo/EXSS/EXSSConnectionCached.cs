@@ -418,6 +418,7 @@ namespace NorvoRo.EXSS
         {
             Boolean ret = false;
             this.CachedFanSpeed = percent;
+            ret = true;
 
             return ret;
         }
@@ -438,6 +439,7 @@ namespace NorvoRo.EXSS
         {
             Boolean ret = false;
             this.CachedPowerLevel = percent;
+            ret = true;
 
             return ret;
         }
@@ -472,6 +474,8 @@ namespace NorvoRo.EXSS
             bool ipcomp = this.IPAddress.Equals(other.IPAddress);
             if (portcomp && ipcomp)
                 ret = 0;
+            else if (portcomp)
+                ret = string.CompareOrdinal(this.IPAddress.ToString(), other.IPAddress.ToString());
             if (this.Port < other.Port)
                 ret = 1;
             return ret;
@@ -481,7 +485,7 @@ namespace NorvoRo.EXSS
         #region IComparable Members
 
 
-        public bool Equals(object obj)
+        public override bool Equals(object obj)
         {
             bool ret = false;
 
@@ -490,6 +494,11 @@ namespace NorvoRo.EXSS
                 ret = this.CompareTo(ex) == 0;
             
             return ret;
+        }
+
+        public override int GetHashCode()
+        {
+            return this.IPAddress.GetHashCode() ^ this.Port;
         }
 
         #endregion

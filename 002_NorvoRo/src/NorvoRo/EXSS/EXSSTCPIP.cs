@@ -3,6 +3,7 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
+using System.Globalization;
 using System.IO.Ports;
 using static NorvoRo.Helpers.Helpers;
 
@@ -310,7 +311,7 @@ namespace NorvoRo.EXSS
         {
             string ret = "";
             byte[] oneByte = new byte[1];
-            while (s.Available > 0)
+            while (s.Available > 0 || WaitSocket(s, DefaultWaitTime))
             {
                 s.Receive(oneByte);
                 ret = ret + (char)oneByte[0];
@@ -376,7 +377,7 @@ namespace NorvoRo.EXSS
         private Boolean SetTime(DateTime dt)
         {
             Boolean ret = false;
-            string cmdString = "RTC " + dt.ToString(SetDateFormat);
+            string cmdString = "RTC " + dt.ToString(SetDateFormat, CultureInfo.InvariantCulture);
 
             this.SendCommandForNoResponse(cmdString);
 
@@ -390,7 +391,7 @@ namespace NorvoRo.EXSS
             string str = "16:56:09 12/31/2010";
             str = this.SendCommandForSingleResponse(cmdString);
 
-            if (!DateTime.TryParseExact(str, EXSSTCPIP.GetDateFormat, null, System.Globalization.DateTimeStyles.None, out ret))
+            if (!DateTime.TryParseExact(str, EXSSTCPIP.GetDateFormat, CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out ret))
                 ret = EXSSTCPIP.FakeEpoch;
 
             return ret;
@@ -557,7 +558,7 @@ namespace NorvoRo.EXSS
             string cmdString = "ITEMP?";
             string response = "22.5";
             response = SendCommandForSingleResponse(cmdString);
-            if (!double.TryParse(response, out ret))
+            if (!double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out ret))
                 ret = FailureDouble;
 
             return ret;
@@ -569,7 +570,7 @@ namespace NorvoRo.EXSS
             string cmdString = "ETEMP?";
             string response = "30.5";
             response = this.SendCommandForSingleResponse(cmdString);
-            if (!double.TryParse(response, out ret))
+            if (!double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out ret))
                 ret = FailureDouble;
 
             return ret;
@@ -581,7 +582,7 @@ namespace NorvoRo.EXSS
             string cmdString = "STEMP?";
             string response = "30.5";
             response = this.SendCommandForSingleResponse(cmdString);
-            if (!double.TryParse(response, out ret))
+            if (!double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out ret))
                 ret = FailureDouble;
 
             return ret;
@@ -594,7 +595,7 @@ namespace NorvoRo.EXSS
 
             string response = "90";
             response = this.SendCommandForSingleResponse(cmdString);
-            if (!double.TryParse(response, out ret))
+            if (!double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out ret))
                 ret = FailureDouble;
 
             return ret;
@@ -603,7 +604,7 @@ namespace NorvoRo.EXSS
         private Boolean SetFanPercent(double percent)
         {
             Boolean ret = false;
-            string cmdString = "FAN " + percent;
+            string cmdString = "FAN " + percent.ToString(CultureInfo.InvariantCulture);
 
             this.SendCommandForNoResponse(cmdString);
 
@@ -617,7 +618,7 @@ namespace NorvoRo.EXSS
             string response = "90";
 
             response = this.SendCommandForSingleResponse(cmdString);
-            if (!double.TryParse(response, out ret))
+            if (!double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out ret))
                 ret = FailureDouble;
 
             return ret;
@@ -626,7 +627,7 @@ namespace NorvoRo.EXSS
         private Boolean SetPowerLevelPercent(double percent)
         {
             Boolean ret = false;
-            string cmdString = "HTR " + percent;
+            string cmdString = "HTR " + percent.ToString(CultureInfo.InvariantCulture);
 
             this.SendCommandForNoResponse(cmdString);
 
@@ -640,7 +641,7 @@ namespace NorvoRo.EXSS
             string response = "8";
 
             response = this.SendCommandForSingleResponse(cmdString);
-            if (!double.TryParse(response, out deltatemp))
+            if (!double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out deltatemp))
                 deltatemp = FailureDouble;
 
             return deltatemp;
@@ -649,10 +650,10 @@ namespace NorvoRo.EXSS
         public Boolean SetDeltaTSetting(double deltatemp, NorvoRo.EXSS.DeltaTFanSetting fs, double CustomFanPercent)
         {
             Boolean ret = false;
-            string cmdString = "DELTAT " + deltatemp + ",";
+            string cmdString = "DELTAT " + deltatemp.ToString(CultureInfo.InvariantCulture) + ",";
             if (fs == DeltaTFanSetting.CUSTOM)
             {
-                cmdString = cmdString + CustomFanPercent;
+                cmdString = cmdString + CustomFanPercent.ToString(CultureInfo.InvariantCulture);
             }
             else
             {
