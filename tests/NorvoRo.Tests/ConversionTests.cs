@@ -70,47 +70,19 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
-        public void WorkbookKeepsAmpersandsQuotesAndBracketsAsText()
-        {
-            ExcelWorkbook wb = new ExcelWorkbook { LastAuthor = "Smith & Sons" };
-            for (int s = 1; s <= 4; s++)
-            {
-                ExcelWorksheet ws = new ExcelWorksheet("Site \"A&B\" " + s);
-                DataTable dt = new DataTable();
-                dt.Columns.Add("L1<N>");
-                dt.Rows.Add("sag & swell");
-                ws.Data.Add(dt);
-                wb.Sheets.Add(ws);
-            }
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(wb.ToString());
-            XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
-            ns.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
-            ns.AddNamespace("o", "urn:schemas-microsoft-com:office:office");
-            Assert.Equal("Smith & Sons", doc.SelectSingleNode("//o:LastAuthor", ns).InnerText);
-            string[] site1 = doc.SelectNodes("//ss:Worksheet[@ss:Name='Site \"A&B\" 1']//ss:Data", ns).Cast<XmlNode>().Select(n => n.InnerText).ToArray();
-            Assert.Equal(new[] { "L1<N>", "sag & swell" }, site1);
-            Assert.Equal("Site \"A&B\" 1", doc.SelectNodes("//ss:Worksheet[@ss:Name='TOC']//ss:Data", ns)[2].InnerText);
-
-            DocumentProperties dp = new DocumentProperties { Author = "Smith & Sons", Company = "<Rx> Services" };
-            doc.LoadXml(dp.CreateXMLString());
-            Assert.Equal(new[] { "Smith & Sons", "<Rx> Services" }, new[] { doc.DocumentElement["Author"].InnerText, doc.DocumentElement["Company"].InnerText });
-        }
-
-        [Fact]
-        public void WorkbookWidthsAndMarginsUseAPointUnderACommaCulture()
+        public void WorkbookKeepsSpecialCharactersAsTextAndPointsUnderACommaCulture()
         {
             CultureInfo before = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
             try
             {
-                ExcelWorkbook wb = new ExcelWorkbook();
+                ExcelWorkbook wb = new ExcelWorkbook { LastAuthor = "Smith & Sons" };
                 for (int s = 1; s <= 4; s++)
                 {
-                    ExcelWorksheet ws = new ExcelWorksheet("Site " + s);
+                    ExcelWorksheet ws = new ExcelWorksheet("Site \"A&B\" " + s);
                     DataTable dt = new DataTable();
-                    dt.Columns.Add("Channel");
-                    dt.Columns.Add("Note");
+                    dt.Columns.Add("L1<N>");
+                    dt.Rows.Add("sag & swell");
                     ws.Data.Add(dt);
                     wb.Sheets.Add(ws);
                 }
@@ -118,12 +90,21 @@ namespace NorvoRo.Tests
                 doc.LoadXml(wb.ToString());
                 XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
                 ns.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
+                ns.AddNamespace("o", "urn:schemas-microsoft-com:office:office");
                 ns.AddNamespace("x", "urn:schemas-microsoft-com:office:excel");
+                Assert.Equal("Smith & Sons", doc.SelectSingleNode("//o:LastAuthor", ns).InnerText);
+                string[] site1 = doc.SelectNodes("//ss:Worksheet[@ss:Name='Site \"A&B\" 1']//ss:Data", ns).Cast<XmlNode>().Select(n => n.InnerText).ToArray();
+                Assert.Equal(new[] { "L1<N>", "sag & swell" }, site1);
+                Assert.Equal("Site \"A&B\" 1", doc.SelectNodes("//ss:Worksheet[@ss:Name='TOC']//ss:Data", ns)[2].InnerText);
                 string[] widths = doc.SelectNodes("//ss:Column/@ss:Width", ns).Cast<XmlNode>().Select(n => n.Value).ToArray();
-                Assert.Equal(10, widths.Length);
+                Assert.Equal(6, widths.Length);
                 Assert.All(widths, w => XmlConvert.ToDouble(w));
-                string[] margins = doc.SelectNodes("//ss:Worksheet[@ss:Name='Site 1']//x:PageSetup/*/@*", ns).Cast<XmlNode>().Select(n => n.Value).ToArray();
+                string[] margins = doc.SelectNodes("//ss:Worksheet[@ss:Name='Site \"A&B\" 1']//x:PageSetup/*/@*", ns).Cast<XmlNode>().Select(n => n.Value).ToArray();
                 Assert.Equal(new[] { "0.3", "0.3", "0.75", "0.7", "0.7", "0.75" }, margins);
+
+                DocumentProperties dp = new DocumentProperties { Author = "Smith & Sons", Company = "<Rx> Services" };
+                doc.LoadXml(dp.CreateXMLString());
+                Assert.Equal(new[] { "Smith & Sons", "<Rx> Services" }, new[] { doc.DocumentElement["Author"].InnerText, doc.DocumentElement["Company"].InnerText });
             }
             finally { Thread.CurrentThread.CurrentCulture = before; }
         }
