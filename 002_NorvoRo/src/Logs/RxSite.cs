@@ -262,6 +262,7 @@ namespace NorvoRo.Logs
 
         private int RunAll(string TheDirectory, ParsedRxSiteTypes prst)
         {
+            int rtr = 0;
             if(Directory.Exists(TheDirectory))
             {
                 try
@@ -334,10 +335,11 @@ namespace NorvoRo.Logs
                 catch (UnauthorizedAccessException UAEx)
                 {
                     bool isvirus = UAEx == null;
+                    rtr = -1;
                 }
                 GC.Collect();
             }
-            return 0;
+            return rtr;
         }
 
         public bool CalibrationCertificateAvailable

@@ -157,7 +157,7 @@ namespace NorvoRo.Cx
 		{
 			bool b = false;
 			int idx = 0;
-			if (data.Length > 4)
+			if (data.Length >= 76 + (toemailsaddr.Length + 5) * STRING_FIELD_LENGTH) // the fixed record: 19 four-byte fields and 15 strings
 			{
 				AllData = data;
 				ver = BitConverter.ToInt32(data, idx);
