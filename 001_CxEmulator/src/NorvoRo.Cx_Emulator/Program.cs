@@ -50,7 +50,3 @@ namespace NorvoRo.Cx_Emulator
         }
     }
 }
-
-// imported by Emulator.cs, nothing in them is used (an empty namespace of another assembly is not seen)
-namespace NorvoRo.SystemInformation { }
-namespace NorvoRo.Helpers.NetworkHandlers { }
