@@ -58,9 +58,9 @@ namespace NorvoRo.Cx_Emulator
             get { return SettingsHandler.LogsDirectory; }
         }
         #region Thread Variables
-        private System.Threading.Thread myt = null;
+        private System.Threading.Thread serverThread = null;
         private System.Net.Sockets.Socket _sock = null;
-        private AutoResetEvent autore = new AutoResetEvent(false);
+        private AutoResetEvent wakeEvent = new AutoResetEvent(false);
         public bool ThreadRunning { get { return ThreadCanKeepGoing; } }
         private bool ThreadCanKeepGoing = false;
         #endregion
@@ -165,12 +165,12 @@ namespace NorvoRo.Cx_Emulator
         {
             PrepForDataDirectoryUsage(CurrentLogDirectory); GC.Collect(); ResetMinMaxVals(); TriggerValuesUpdate();
             tzi = Helpers.Helpers.GetTimeZone();
-            this.myt.Start(new object());
+            this.serverThread.Start(new object());
         }
         public void Stop()
         {
-            ThreadCanKeepGoing = false; Thread.Sleep(10); autore.Set(); autore.Set(); if (this.myt.ThreadState != System.Threading.ThreadState.Unstarted) { var ret = this.myt.Join(10000); }
-            myt.Abort();
+            ThreadCanKeepGoing = false; Thread.Sleep(10); wakeEvent.Set(); wakeEvent.Set(); if (this.serverThread.ThreadState != System.Threading.ThreadState.Unstarted) { var ret = this.serverThread.Join(10000); }
+            serverThread.Abort();
         }
 
         #endregion
@@ -197,7 +197,7 @@ namespace NorvoRo.Cx_Emulator
                         }
                         snap = SnapData.AdjustForMediumVoltage(snap, vvmult, vcmult);
 
-                        SetXDispValsToSnapshot(snap);
+                        SetDispValsToSnapshot(snap);
                     }
                     else
                     {
@@ -483,9 +483,9 @@ namespace NorvoRo.Cx_Emulator
         private void SetupThread()
         {
             ParameterizedThreadStart pts = new ParameterizedThreadStart(ThreadFunction);
-            myt = new System.Threading.Thread(pts);
-            myt.IsBackground = true;
-            myt.Name = "Emulator Server Thread";
+            serverThread = new System.Threading.Thread(pts);
+            serverThread.IsBackground = true;
+            serverThread.Name = "Emulator Server Thread";
         }
         private void SetupServerSocket()
         {
@@ -498,21 +498,21 @@ namespace NorvoRo.Cx_Emulator
         private BackgroundWorker SetupBW()
         {
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += new DoWorkEventHandler(retval_DoWork);
+            bw.DoWork += new DoWorkEventHandler(ClientWorker_DoWork);
             bw.WorkerSupportsCancellation = true;
             bw.WorkerReportsProgress = true;
             return bw;
         }
-        void retval_DoWork(object sender, DoWorkEventArgs e)
+        void ClientWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             Socket s = e.Argument as Socket;
             if (s != null) { handleSocket(s); }
         }
         void ThreadFunction(object ThreadData)
         {
-            var mydad = myt.ManagedThreadId;
-            var kore = Thread.CurrentThread.ManagedThreadId;
-            Console.WriteLine("myt: [" + mydad + "] ThreadFunction: [" + kore + "]");
+            var serverThreadId = serverThread.ManagedThreadId;
+            var currentThreadId = Thread.CurrentThread.ManagedThreadId;
+            Console.WriteLine("myt: [" + serverThreadId + "] ThreadFunction: [" + currentThreadId + "]");
             try {
                 SetupServerSocket();
                 _sock.Listen(10);
@@ -546,7 +546,7 @@ namespace NorvoRo.Cx_Emulator
                     {
                         ThreadCanKeepGoing = false;
                     }
-                    var eventFired = autore.WaitOne(1);
+                    var eventFired = wakeEvent.WaitOne(1);
                 }
                 catch (Exception e) { MonitorError(this, new MonitorErrorEventArgs(e, "ThreadFunction")); }
             }
@@ -582,8 +582,7 @@ namespace NorvoRo.Cx_Emulator
         {
             List<byte> ReturnMessage = new List<byte>();
             byte[] Message = new byte[0];
-            var tt = true;
-            if (Program.isDebug & tt)
+            if (Program.isDebug)
             {
                 if (inCMD != MsgCmds.CMD_GET_TEMPHUM_CACHE && inCMD != MsgCmds.CMD_GET_SAMPLE_STATE && inCMD != MsgCmds.CMD_GET_DISP_VALS && inCMD != MsgCmds.CMD_GET_POWER_DISP_VALS && inCMD != MsgCmds.CMD_GET_POWER_DISP_VALS2 && inCMD != MsgCmds.CMD_GET_PHASE_ROT && inCMD != MsgCmds.CMD_GET_CURRLOGDIR && inCMD != MsgCmds.CMD_GET_SAT_TYPE && inCMD != MsgCmds.CMD_GET_DUST_CACHE && inCMD != MsgCmds.CMD_GET_AIRP_CACHE && inCMD != MsgCmds.CMD_GET_DCV_CACHE && inCMD != MsgCmds.CMD_GET_HIGHTEMP_CACHE && inCMD != MsgCmds.CMD_GET_DCAMPS_CACHE && inCMD != MsgCmds.CMD_GET_DCVX_CACHE && inCMD != MsgCmds.CMD_GET_DCW_CACHE && inCMD != MsgCmds.CMD_GET_DCV_CACHE2 && inCMD != MsgCmds.CMD_GET_PERIPHCONFIG2 && inCMD != MsgCmds.CMD_GET_PERIPHNOTES2 && inCMD != MsgCmds.CMD_GET_LOGSFREE && inCMD != MsgCmds.CMD_GET_SWELL_STATE)
                 {
@@ -830,11 +829,11 @@ namespace NorvoRo.Cx_Emulator
             }
             else if (inCMD == MsgCmds.CMD_GET_SD_STATUS)
             {
-                uint emjunk = (uint)(SettingsHandler.Settings.SD_Size_Bytes == 0 ? 0 : 1);
-                uint emjunk2 = (uint)this.WhichStorageDevice;
-                if (emjunk == 0) emjunk2 = 0;
+                uint sdPresent = (uint)(SettingsHandler.Settings.SD_Size_Bytes == 0 ? 0 : 1);
+                uint storageDevice = (uint)this.WhichStorageDevice;
+                if (sdPresent == 0) storageDevice = 0;
                 var lst = new List<byte>();
-                lst.AddRange(BitConverter.GetBytes(emjunk)); lst.AddRange(BitConverter.GetBytes(emjunk2));
+                lst.AddRange(BitConverter.GetBytes(sdPresent)); lst.AddRange(BitConverter.GetBytes(storageDevice));
                 Message = lst.ToArray();
             }
             else if (inCMD == MsgCmds.CMD_SET_LOGSDIR)
@@ -1696,7 +1695,7 @@ namespace NorvoRo.Cx_Emulator
             FundDispVals.mag = new float[] { 300, 301, 302, 303, 304, 305, 306, 307, 308 };
             FundDispVals.angle = new float[] { 310, 311, 312, 313, 314, 315, 316, 317, 318 };
         }
-        private bool SetXDispValsToSnapshot(SnapData snap)
+        private bool SetDispValsToSnapshot(SnapData snap)
         {
             bool validated = true;
             var r = new Random();
@@ -1882,8 +1881,8 @@ namespace NorvoRo.Cx_Emulator
                 var Dirs = Directory.GetDirectories(SitesPath);
                 foreach (var Dir in Dirs)
                 {
-                    var DirInfo = Path.GetFileName(Dir);
-                    var newArray = Helpers.Helpers.StringToFixedSizeByteArray(DirInfo, sitenamelength, true);
+                    var siteName = Path.GetFileName(Dir);
+                    var newArray = Helpers.Helpers.StringToFixedSizeByteArray(siteName, sitenamelength, true);
                     m.AddRange(newArray);
                 }
             }
@@ -1915,9 +1914,9 @@ namespace NorvoRo.Cx_Emulator
             byte[] ret = new byte[0];
             PeriphTempHumType pth = new PeriphTempHumType();
             var pcs = new PeriphConfigStruct(); pcs.pid = pid; pcs.ptype = (uint)ptype;
-            var sct = GetPeriphValue(pcs, useVersion2);
-            if (sct != null)
-                ret = Helpers.Helpers.GetBytesFromStructure(sct);
+            var periphValue = GetPeriphValue(pcs, useVersion2);
+            if (periphValue != null)
+                ret = Helpers.Helpers.GetBytesFromStructure(periphValue);
             else
                 ret = Helpers.Helpers.GetBytesFromStructure(pth);
             return ret;
@@ -1981,7 +1980,7 @@ namespace NorvoRo.Cx_Emulator
             return ret;
         }
 
-        private static bool VerifyMasterSnapshotFile_MOD(string SiteDirectory)
+        private static bool VerifyMasterSnapshotFile(string SiteDirectory)
         {
             bool retval = false;
             string SnapShotsPath = Path.Combine(SiteDirectory, "Snapshots.lgd");
@@ -2061,7 +2060,7 @@ namespace NorvoRo.Cx_Emulator
                         byte[] snapData = new byte[(int)length - 4];
                         int readcount = b.Read(snapData, 0, snapData.Length);
                         SnapData sd = new SnapData();
-                        int idkph = sd.ParseBytesNoHeader(snapData, 0);
+                        sd.ParseBytesNoHeader(snapData, 0);
                         byte[] sdbytes = sd.ToBytesNoHeader();
                         int temp = 0;
                         for (int x = 0; x < sdbytes.Length; x++)
