@@ -292,21 +292,21 @@ namespace NorvoRo.Cx_Emulator
         public static void ForcePopulate()
         {
             MethodBase mb = MethodInfo.GetCurrentMethod();
-            Type T = mb.DeclaringType;
-            GetSetProperties(T);
+            Type settingsType = mb.DeclaringType;
+            GetSetProperties(settingsType);
         }
 
         public static void ForcePopulateChildClasses()
         {
             MethodBase mb = MethodInfo.GetCurrentMethod();
-            Type T = mb.DeclaringType;
-            Type[] childtypes = T.GetNestedTypes();
+            Type settingsType = mb.DeclaringType;
+            Type[] childtypes = settingsType.GetNestedTypes();
             foreach (Type tc in childtypes) { GetSetProperties(tc); }
         }
 
-        private static void GetSetProperties(Type T)
+        private static void GetSetProperties(Type settingsType)
         {
-            PropertyInfo[] properties = T.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.Static);
+            PropertyInfo[] properties = settingsType.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.Static);
             foreach (PropertyInfo pi in properties)
             {
                 object Getter = pi.GetGetMethod();
@@ -321,39 +321,39 @@ namespace NorvoRo.Cx_Emulator
         #endregion 
         #region Registry HKCU access
 
-        private static bool sHKCU<T>(string key, string value, T data)
+        private static bool sHKCU<T>(string key, string valueName, T data)
         {
-            return SetRegistryEntry<T>(@"HKEY_CURRENT_USER\" + key, value, data);
+            return SetRegistryEntry<T>(@"HKEY_CURRENT_USER\" + key, valueName, data);
         }
 
-        private static T gHKCU<T>(string key, string value, T DefaultValue)
+        private static T gHKCU<T>(string key, string valueName, T DefaultValue)
         {
-            return GetRegistryEntry<T>(@"HKEY_CURRENT_USER\" + key, value, DefaultValue);
+            return GetRegistryEntry<T>(@"HKEY_CURRENT_USER\" + key, valueName, DefaultValue);
         }
 
         #endregion 
         #region LOCAL_MACHINE Registry
-        private static bool SetRegistryEntry<T>(string key, string value, T data)
+        private static bool SetRegistryEntry<T>(string key, string valueName, T data)
         {
             bool retval = false;
             try
             {
-                Registry.SetValue(key, value, data);
+                Registry.SetValue(key, valueName, data);
                 retval = true;
             }
             catch (Exception ee)
             {
-                LogHandler.LogError("SetRegistryString<" + typeof(T).Name + ">('" + value + "','" + (data != null ? data.ToString() : null) + "')", ee);
+                LogHandler.LogError("SetRegistryString<" + typeof(T).Name + ">('" + valueName + "','" + (data != null ? data.ToString() : null) + "')", ee);
             }
             return retval;
         }
 
-        private static T GetRegistryEntry<T>(string key, string value, T DefaultValue)
+        private static T GetRegistryEntry<T>(string key, string valueName, T DefaultValue)
         {
             T retval = DefaultValue;
             try
             {
-                object o = Registry.GetValue(key, value, (object)DefaultValue);
+                object o = Registry.GetValue(key, valueName, (object)DefaultValue);
                 if (o == null)
                 {
                     retval = DefaultValue;
@@ -400,7 +400,7 @@ namespace NorvoRo.Cx_Emulator
             }
             catch (Exception ee)
             {
-                Logging.LogError("GetRegistryEntry<" + typeof(T).Name + ">('" + key + "','" + value + "')", ee);
+                Logging.LogError("GetRegistryEntry<" + typeof(T).Name + ">('" + key + "','" + valueName + "')", ee);
             }
             return retval;
         }
