@@ -95,9 +95,8 @@ namespace NorvoRo.Cx_Emulator
           }
         }
       }
-      catch( Exception esx )
+      catch( Exception )
       {
-        bool isExists = (esx.Message == ""); // Just a cheeky way around the Warning CS168 stuff
       }
 
       return payload;
@@ -128,7 +127,7 @@ namespace NorvoRo.Cx_Emulator
     }
 
     //-----------------------------
-    private static string PrettyItUp( ulong value )
+    private static string FormatByteSize( ulong value )
     {
       string result = "";
       string[] units = new string[]{ "bytes", "KB", "MB", "GB", "TB", "PB", "EB", "ZB" };
@@ -153,8 +152,8 @@ namespace NorvoRo.Cx_Emulator
       {
         string[] dirlist = f.GetDirectoryNames( "*" );
         string[] filelist = f.GetFileNames( "*" );
-        string AvailableStorageSpace = PrettyItUp( (ulong)(f.UsedSize + 24) );
-        string AllocatedStorageSpace = PrettyItUp( (ulong)(f.Quota) );
+        string UsedStorageSpace = FormatByteSize( (ulong)(f.UsedSize + 24) );
+        string AllocatedStorageSpace = FormatByteSize( (ulong)(f.Quota) );
         IsolatedStorageScope curScope = f.Scope;
       }
     }
