@@ -40,28 +40,28 @@ namespace NorvoRo.Cx_Emulator
                 if (SN_VERSION == 2)
                 {
                     int index = 84;
-                    int fullsampleIdx = 0;
-                    int ivSampleIdx = 0;
-                    while (index + 4 <= FullSnap.Length && fullsampleIdx < 768)
+                    int sampleSetIdx = 0;
+                    int channelIdx = 0;
+                    while (index + 4 <= FullSnap.Length && sampleSetIdx < 768)
                     {
                         float fp = BitConverter.ToSingle(FullSnap, index);
                         index += 4;
 
-                        if (fullsampleIdx < 384 || ivSampleIdx < 10)
+                        if (sampleSetIdx < 384 || channelIdx < 10)
                         {
-                            Data[ivSampleIdx].Add(fp); // AC Voltage/Current
+                            Data[channelIdx].Add(fp); // AC Voltage/Current
 
-                            if (ivSampleIdx >= 10)
+                            if (channelIdx >= 10)
                             {
-                                Data[ivSampleIdx].Add(fp);
+                                Data[channelIdx].Add(fp);
                             }
                         }
 
-                        ivSampleIdx++;
-                        if (ivSampleIdx >= 15)
+                        channelIdx++;
+                        if (channelIdx >= 15)
                         {
-                            fullsampleIdx++;
-                            ivSampleIdx = 0;
+                            sampleSetIdx++;
+                            channelIdx = 0;
                         }
                     }
                 }
@@ -80,28 +80,28 @@ namespace NorvoRo.Cx_Emulator
             if (dataSnap.Length > DataStartIDX + 4)
             {
                 int index = DataStartIDX;
-                int fullsampleIdx = 0;
-                int ivSampleIdx = 0;
-                while (index + 4 <= dataSnap.Length && fullsampleIdx < 768)
+                int sampleSetIdx = 0;
+                int channelIdx = 0;
+                while (index + 4 <= dataSnap.Length && sampleSetIdx < 768)
                 {
                     float fp = BitConverter.ToSingle(dataSnap, index);
                     index += 4;
 
-                    if (fullsampleIdx < 384 || ivSampleIdx < 10)
+                    if (sampleSetIdx < 384 || channelIdx < 10)
                     {
-                        Data[ivSampleIdx].Add(fp); // AC Voltage/Current
+                        Data[channelIdx].Add(fp); // AC Voltage/Current
 
-                        if (ivSampleIdx >= 10)
+                        if (channelIdx >= 10)
                         {
-                            Data[ivSampleIdx].Add(fp);
+                            Data[channelIdx].Add(fp);
                         }
                     }
 
-                    ivSampleIdx++;
-                    if (ivSampleIdx >= 15)
+                    channelIdx++;
+                    if (channelIdx >= 15)
                     {
-                        fullsampleIdx++;
-                        ivSampleIdx = 0;
+                        sampleSetIdx++;
+                        channelIdx = 0;
                     }
                 }
 

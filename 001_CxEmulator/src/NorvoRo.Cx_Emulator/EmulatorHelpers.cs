@@ -359,13 +359,13 @@ namespace NorvoRo.Cx_Emulator
             double[] TwentyFourTwentyPhaseB = CreateSineWave(Amplitude, 60, 512, 120);
             double[] TwentyFourTwentyPhaseC = CreateSineWave(Amplitude, 60, 512, 240);
 
-            double[] AddingPoints = SubtractArray(TwentyFourTwentyPhaseA, TwentyFourTwentyPhaseB);
+            double[] aMinusB = SubtractArray(TwentyFourTwentyPhaseA, TwentyFourTwentyPhaseB);
 
            
             var teststr1a = StringifyArray(TwentyFourTwentyPhaseA);
             var teststr1b = StringifyArray(TwentyFourTwentyPhaseB);
             var teststr1c = StringifyArray(TwentyFourTwentyPhaseC);
-            var teststr1e = StringifyArray(AddingPoints);
+            var teststr1e = StringifyArray(aMinusB);
         
             VoltageSimulationType vst = VoltageSimulationType.SinglePhase277;
 

@@ -12,11 +12,11 @@ namespace NorvoRo.Cx_Emulator
 
             private static T[] ShiftLeft<T>(T[] vals, int ShiftPoint)
             {
-                T[] T2 = new T[vals.Length];
-                Array.Copy(vals, ShiftPoint, T2, 0, T2.Length - ShiftPoint);
-                Array.Copy(vals, 0, T2, T2.Length - ShiftPoint, ShiftPoint);
+                T[] shifted = new T[vals.Length];
+                Array.Copy(vals, ShiftPoint, shifted, 0, shifted.Length - ShiftPoint);
+                Array.Copy(vals, 0, shifted, shifted.Length - ShiftPoint, ShiftPoint);
 
-                return T2;
+                return shifted;
             }
             private static T[] ShiftLeftDegrees<T>(T[] vals, double DegreesToShift)
             {
@@ -30,7 +30,7 @@ namespace NorvoRo.Cx_Emulator
             {
                 IList<float> retvals = new List<float>();
                 float Omega = 0;
-                float Period = 0;
+                float SampleRate = 0;
 
                 float Y = 0;
                 float Amp = 0;
@@ -40,11 +40,11 @@ namespace NorvoRo.Cx_Emulator
                 double ApproxPI = Math.PI;
 
                 Amp = Amplitude;
-                Period = 1 / ((1 / FreqHz) / NumSamples);
+                SampleRate = 1 / ((1 / FreqHz) / NumSamples);
                 Freq = FreqHz;
                 Time = NumSamples;
 
-               Omega = (float)(2 * ApproxPI * Freq  / Period);
+               Omega = (float)(2 * ApproxPI * Freq  / SampleRate);
 
                for (int i = 0; i < Time; i++)
                {
@@ -83,9 +83,9 @@ namespace NorvoRo.Cx_Emulator
                     CreatedData.Add(data);
                 }
 
-                List<byte> datetimeBytes = new List<byte>();
-                datetimeBytes.AddRange(BitConverter.GetBytes((UInt16)0x1234));
-                datetimeBytes.AddRange(BitConverter.GetBytes((UInt16)0x0002));
+                List<byte> snapBytes = new List<byte>();
+                snapBytes.AddRange(BitConverter.GetBytes((UInt16)0x1234));
+                snapBytes.AddRange(BitConverter.GetBytes((UInt16)0x0002));
                 //convert to file format for writing
                 for (int dp = 0; dp < 256 * 3; dp++)
                 {
@@ -94,7 +94,7 @@ namespace NorvoRo.Cx_Emulator
                         float fVal = (float)1.0f;
                         fVal = dp < CreatedData[ch].Length ? (float)CreatedData[ch][dp] : float.NaN;
                         
-                        datetimeBytes.AddRange(BitConverter.GetBytes(fVal));
+                        snapBytes.AddRange(BitConverter.GetBytes(fVal));
                     }
                 }
                 
@@ -107,13 +107,13 @@ namespace NorvoRo.Cx_Emulator
                 writer.Write(Helpers.Helpers.StringToFixedSizeByteArray("Cx", 20,true));
                 writer.Flush();
                
-                writer.Write(datetimeBytes.ToArray());
+                writer.Write(snapBytes.ToArray());
                
                 writer.Flush();
                 writer.Close();
                 stream.Dispose();
 
-                return datetimeBytes.ToArray();
+                return snapBytes.ToArray();
             }
         }
     }
