@@ -148,7 +148,7 @@ namespace NorvoRo.Cx_Emulator
             for (int x = 1; Enum.IsDefined(typeof(PeriphType), x) && Enum.IsDefined(typeof(PeriphType), x + 1); x++) {
                 var idx = x; var pid = (uint)x; var ptype = (PeriphType)(x + 1);
                 if (ptype == PeriphType.PTYPE_DXVOLTS) { pid = 50000; }
-                _PeriphConfig[x - 1].pid = (uint)pid; _PeriphConfig[x - 1].ptype = (uint)(int)ptype;
+                _PeriphConfig[x - 1].pid = pid; _PeriphConfig[x - 1].ptype = (uint)ptype;
                 if (ptype == PeriphType.PTYPE_DXVOLTS) {
                     for (int y = 0; y < 10; y++) { var p = new PeriphNoteType2() { pid = pid, chan = y, note = new string('\0', 32).ToCharArray(), }; lst.Add(p); }
                 } else { var p = new PeriphNoteType2() { pid = pid, chan = 0, note = new string('\0', 32).ToCharArray(), }; lst.Add(p); }
@@ -1529,30 +1529,30 @@ namespace NorvoRo.Cx_Emulator
                 DispVals.temp = Helpers.Helpers.RandomVal(r, aTemp - .2, aTemp + .2);
                 DispVals.hum = Helpers.Helpers.RandomVal(r, aHumd - .4, aHumd + .4);
             }
-            DispVals.volts[0] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 207, 209));           //V1
-            DispVals.volts[1] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 207, 209));           //V1.2
-            DispVals.volts[2] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 119, 121));           //V2
-            DispVals.volts[3] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 119, 121));           //V2.2
-            DispVals.volts[4] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 207, 209));           //V3
-            DispVals.volts[5] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 119, 121));           //V3.2
-            DispVals.volts[6] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 119, 121));           //V2.3
-            DispVals.volts[7] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 119, 121));           //V4
-            DispVals.volts[8] = (float)(vvmult * Helpers.Helpers.RandomVal(r, 119, 121));           //V4.2
-            DispVals.volts[9] = (float)(Helpers.Helpers.RandomVal(r, 0, 1));//userin
+            DispVals.volts[0] = vvmult * Helpers.Helpers.RandomVal(r, 207, 209);           //V1
+            DispVals.volts[1] = vvmult * Helpers.Helpers.RandomVal(r, 207, 209);           //V1.2
+            DispVals.volts[2] = vvmult * Helpers.Helpers.RandomVal(r, 119, 121);           //V2
+            DispVals.volts[3] = vvmult * Helpers.Helpers.RandomVal(r, 119, 121);           //V2.2
+            DispVals.volts[4] = vvmult * Helpers.Helpers.RandomVal(r, 207, 209);           //V3
+            DispVals.volts[5] = vvmult * Helpers.Helpers.RandomVal(r, 119, 121);           //V3.2
+            DispVals.volts[6] = vvmult * Helpers.Helpers.RandomVal(r, 119, 121);           //V2.3
+            DispVals.volts[7] = vvmult * Helpers.Helpers.RandomVal(r, 119, 121);           //V4
+            DispVals.volts[8] = vvmult * Helpers.Helpers.RandomVal(r, 119, 121);           //V4.2
+            DispVals.volts[9] = Helpers.Helpers.RandomVal(r, 0, 1);//userin
 
-            DispVals.curr[0] = (float)(vcmult * Helpers.Helpers.RandomVal(r, 2, 9));                //I1
-            DispVals.curr[1] = (float)(vcmult * Helpers.Helpers.RandomVal(r, 11, 27));              //I2
-            DispVals.curr[2] = (float)(vcmult * Helpers.Helpers.RandomVal(r, 6, 16));               //I3
-            DispVals.curr[3] = (float)(vcmult * Helpers.Helpers.RandomVal(r, 0, 0.5));              //IN
-            DispVals.curr[4] = (float)(Helpers.Helpers.RandomVal(r, 0, 0.2));//userin
-            DispVals.phaseangle[0] = (float)Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[0] == -1.0f ? 180 : 0);//PA_ph1 //hack for actual monitor
-            DispVals.phaseangle[1] = (float)Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[1] == -1.0f ? 180 : 0);//PA_ph2 //hack for actual monitor
-            DispVals.phaseangle[2] = (float)Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[2] == -1.0f ? 180 : 0);//PA_ph3 //hack for actual monitor
-            DispVals.phaseangle[3] = (float)Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[3] == -1.0f ? 180 : 0);//PA_phn //hack for actual monitor
-            DispVals.voltsangle[0] = (float)Helpers.Helpers.RandomVal(r, 239.5, 240.5);                 //va1
-            DispVals.voltsangle[1] = (float)Helpers.Helpers.RandomVal(r, 119.5, 120.5);                 //va2
+            DispVals.curr[0] = vcmult * Helpers.Helpers.RandomVal(r, 2, 9);                //I1
+            DispVals.curr[1] = vcmult * Helpers.Helpers.RandomVal(r, 11, 27);              //I2
+            DispVals.curr[2] = vcmult * Helpers.Helpers.RandomVal(r, 6, 16);               //I3
+            DispVals.curr[3] = vcmult * Helpers.Helpers.RandomVal(r, 0, 0.5);              //IN
+            DispVals.curr[4] = Helpers.Helpers.RandomVal(r, 0, 0.2);//userin
+            DispVals.phaseangle[0] = Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[0] == -1.0f ? 180 : 0);//PA_ph1 //hack for actual monitor
+            DispVals.phaseangle[1] = Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[1] == -1.0f ? 180 : 0);//PA_ph2 //hack for actual monitor
+            DispVals.phaseangle[2] = Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[2] == -1.0f ? 180 : 0);//PA_ph3 //hack for actual monitor
+            DispVals.phaseangle[3] = Helpers.Helpers.RandomVal(r, -0.5, 0.5) - (_SysConfig.invertcurr[3] == -1.0f ? 180 : 0);//PA_phn //hack for actual monitor
+            DispVals.voltsangle[0] = Helpers.Helpers.RandomVal(r, 239.5, 240.5);                 //va1
+            DispVals.voltsangle[1] = Helpers.Helpers.RandomVal(r, 119.5, 120.5);                 //va2
             DispVals.masteracfreq = (float)60;                                                          //masteracfreq
-            for (int x = 0; x < DispVals.acfreqchans.Length; x++) { DispVals.acfreqchans[x] = (float)Helpers.Helpers.RandomVal(r, 59.99f, 60.01f); }
+            for (int x = 0; x < DispVals.acfreqchans.Length; x++) { DispVals.acfreqchans[x] = Helpers.Helpers.RandomVal(r, 59.99f, 60.01f); }
 
             for (int x = 0; x < DispVals.minvolts.Length; x++) { if (DispVals.volts[x] < DispVals.minvolts[x]) DispVals.minvolts[x] = DispVals.volts[x]; }
             for (int x = 0; x < DispVals.maxvolts.Length; x++) { if (DispVals.volts[x] > DispVals.maxvolts[x]) DispVals.maxvolts[x] = DispVals.volts[x]; }
@@ -1565,37 +1565,37 @@ namespace NorvoRo.Cx_Emulator
             for (int x = 0; x < PowerDispVals2.fundpf.Length; x++) { PowerDispVals2.fundpf[x] = (float)Math.Cos(Math.PI * PowerDispVals2.phaseangle[x > 3 ? x - 4 : x] / 180); }
             for (int x = 0; x < PowerDispVals2.fundrealpower.Length; x++) { PowerDispVals2.fundrealpower[x] = (float)0; }
             for (int x = 0; x < PowerDispVals2.fundapppower.Length; x++) { PowerDispVals2.fundapppower[x] = (float)0; }
-            PowerDispVals2.realpower[0] = (float)Helpers.Helpers.RandomVal(r, .243f, .906f);
-            PowerDispVals2.realpower[1] = (float)Helpers.Helpers.RandomVal(r, 1.28f, 3.11f);
-            PowerDispVals2.realpower[2] = (float)Helpers.Helpers.RandomVal(r, .606f, 1.81f);
-            PowerDispVals.realpower[3] = (float)Helpers.Helpers.RandomVal(r, 0, 0);
-            PowerDispVals2.realpower[4] = (float)Helpers.Helpers.RandomVal(r, .243f, .906f);
-            PowerDispVals2.realpower[5] = (float)Helpers.Helpers.RandomVal(r, 1.28f, 3.11f);
-            PowerDispVals2.realpower[6] = (float)Helpers.Helpers.RandomVal(r, .606f, 1.81f);
-            PowerDispVals2.apppower[0] = (float)Helpers.Helpers.RandomVal(r, .284f, 1.12f);
-            PowerDispVals2.apppower[1] = (float)Helpers.Helpers.RandomVal(r, 1.36f, 3.21f);
-            PowerDispVals2.apppower[2] = (float)Helpers.Helpers.RandomVal(r, .701f, 1.97f);
-            PowerDispVals.apppower[3] = (float)Helpers.Helpers.RandomVal(r, 0, 0);
-            PowerDispVals2.apppower[4] = (float)Helpers.Helpers.RandomVal(r, .284f, 1.12f);
-            PowerDispVals2.apppower[5] = (float)Helpers.Helpers.RandomVal(r, 1.36f, 3.21f);
-            PowerDispVals2.apppower[6] = (float)Helpers.Helpers.RandomVal(r, .701f, 1.97f);
+            PowerDispVals2.realpower[0] = Helpers.Helpers.RandomVal(r, .243f, .906f);
+            PowerDispVals2.realpower[1] = Helpers.Helpers.RandomVal(r, 1.28f, 3.11f);
+            PowerDispVals2.realpower[2] = Helpers.Helpers.RandomVal(r, .606f, 1.81f);
+            PowerDispVals.realpower[3] = Helpers.Helpers.RandomVal(r, 0, 0);
+            PowerDispVals2.realpower[4] = Helpers.Helpers.RandomVal(r, .243f, .906f);
+            PowerDispVals2.realpower[5] = Helpers.Helpers.RandomVal(r, 1.28f, 3.11f);
+            PowerDispVals2.realpower[6] = Helpers.Helpers.RandomVal(r, .606f, 1.81f);
+            PowerDispVals2.apppower[0] = Helpers.Helpers.RandomVal(r, .284f, 1.12f);
+            PowerDispVals2.apppower[1] = Helpers.Helpers.RandomVal(r, 1.36f, 3.21f);
+            PowerDispVals2.apppower[2] = Helpers.Helpers.RandomVal(r, .701f, 1.97f);
+            PowerDispVals.apppower[3] = Helpers.Helpers.RandomVal(r, 0, 0);
+            PowerDispVals2.apppower[4] = Helpers.Helpers.RandomVal(r, .284f, 1.12f);
+            PowerDispVals2.apppower[5] = Helpers.Helpers.RandomVal(r, 1.36f, 3.21f);
+            PowerDispVals2.apppower[6] = Helpers.Helpers.RandomVal(r, .701f, 1.97f);
             for (int x = 0; x < PowerDispVals2.pf.Length; x++) { PowerDispVals2.pf[x] = PowerDispVals2.realpower[x] / PowerDispVals2.apppower[x]; }
-            PowerDispVals2.reacpower[0] = (float)Helpers.Helpers.RandomVal(r, .146f, .654f);
-            PowerDispVals2.reacpower[1] = (float)Helpers.Helpers.RandomVal(r, -.8f, -.466f);
-            PowerDispVals2.reacpower[2] = (float)Helpers.Helpers.RandomVal(r, -.352f, .78f);
-            PowerDispVals2.reacpower[3] = (float)Helpers.Helpers.RandomVal(r, -.352f, .78f);
-            PowerDispVals2.reacpower[4] = (float)Helpers.Helpers.RandomVal(r, .146f, .654f);
-            PowerDispVals2.reacpower[5] = (float)Helpers.Helpers.RandomVal(r, -.8f, -.466f);
-            PowerDispVals2.reacpower[6] = (float)Helpers.Helpers.RandomVal(r, -.352f, .78f);
-            PowerDispVals2.thd[0] = (float)Helpers.Helpers.RandomVal(r, 1.56f, 1.59f);
-            PowerDispVals2.thd[1] = (float)Helpers.Helpers.RandomVal(r, 1.72f, 1.76f);
-            PowerDispVals2.thd[2] = (float)Helpers.Helpers.RandomVal(r, 1.55f, 1.65f);
-            PowerDispVals2.thd[3] = (float)Helpers.Helpers.RandomVal(r, 0, 0);
-            PowerDispVals2.thd[4] = (float)Helpers.Helpers.RandomVal(r, 0, 0);
-            PowerDispVals2.thd[5] = (float)Helpers.Helpers.RandomVal(r, 0, 0);
-            PowerDispVals2.thd[6] = (float)Helpers.Helpers.RandomVal(r, 13.4f, 50.9f);
-            PowerDispVals2.thd[7] = (float)Helpers.Helpers.RandomVal(r, 15.1f, 31);
-            PowerDispVals2.thd[8] = (float)Helpers.Helpers.RandomVal(r, 18.7f, 51.7f);
+            PowerDispVals2.reacpower[0] = Helpers.Helpers.RandomVal(r, .146f, .654f);
+            PowerDispVals2.reacpower[1] = Helpers.Helpers.RandomVal(r, -.8f, -.466f);
+            PowerDispVals2.reacpower[2] = Helpers.Helpers.RandomVal(r, -.352f, .78f);
+            PowerDispVals2.reacpower[3] = Helpers.Helpers.RandomVal(r, -.352f, .78f);
+            PowerDispVals2.reacpower[4] = Helpers.Helpers.RandomVal(r, .146f, .654f);
+            PowerDispVals2.reacpower[5] = Helpers.Helpers.RandomVal(r, -.8f, -.466f);
+            PowerDispVals2.reacpower[6] = Helpers.Helpers.RandomVal(r, -.352f, .78f);
+            PowerDispVals2.thd[0] = Helpers.Helpers.RandomVal(r, 1.56f, 1.59f);
+            PowerDispVals2.thd[1] = Helpers.Helpers.RandomVal(r, 1.72f, 1.76f);
+            PowerDispVals2.thd[2] = Helpers.Helpers.RandomVal(r, 1.55f, 1.65f);
+            PowerDispVals2.thd[3] = Helpers.Helpers.RandomVal(r, 0, 0);
+            PowerDispVals2.thd[4] = Helpers.Helpers.RandomVal(r, 0, 0);
+            PowerDispVals2.thd[5] = Helpers.Helpers.RandomVal(r, 0, 0);
+            PowerDispVals2.thd[6] = Helpers.Helpers.RandomVal(r, 13.4f, 50.9f);
+            PowerDispVals2.thd[7] = Helpers.Helpers.RandomVal(r, 15.1f, 31);
+            PowerDispVals2.thd[8] = Helpers.Helpers.RandomVal(r, 18.7f, 51.7f);
 
             for (int x = 0; x < PowerDispVals2.realpower.Length; x++) { PowerDispVals2.realpower[x] *= 1000; }
             for (int x = 0; x < PowerDispVals2.apppower.Length; x++) { PowerDispVals2.apppower[x] *= 1000; }
@@ -1704,9 +1704,9 @@ namespace NorvoRo.Cx_Emulator
             //Compute the Harmonic data for the snapshot voltages and currents
             for (int x = 0; x < snap.Data.Count; x++) { lst.Add(PowerMath.ComputeHarmData(snap.Data, x, DispVals.masteracfreq)); }
             //Compute the Fund Magnitude Values and Fund Angle Values for the FundDispVals
-            for (uint x = 0; x < 9/*9 FE BE Rotations*/; x++) { FundDispVals.mag[x] = (float)PowerMath.ComputePhaseRotationMagnitude(lst, x) * (x < 6/*in Volts*/ ? ver29vvmult : ver29vcmult); FundDispVals.angle[x] = (float)PowerMath.ComputePhaseRotationAngle(lst, x); }
+            for (uint x = 0; x < 9/*9 FE BE Rotations*/; x++) { FundDispVals.mag[x] = PowerMath.ComputePhaseRotationMagnitude(lst, x) * (x < 6/*in Volts*/ ? ver29vvmult : ver29vcmult); FundDispVals.angle[x] = PowerMath.ComputePhaseRotationAngle(lst, x); }
             //Invert Angles
-            for (int x = 0; x < 3; x++) { FundDispVals.angle[6 + x] = (float)FundDispVals.angle[6 + x] - (_SysConfig.invertcurr[x] == -1.0f ? 180 : 0); }
+            for (int x = 0; x < 3; x++) { FundDispVals.angle[6 + x] = FundDispVals.angle[6 + x] - (_SysConfig.invertcurr[x] == -1.0f ? 180 : 0); }
 
             //Compute the Power Display Vals 2
             //Compute PowerDispValsTypePhaseAngle -- 6 of these
@@ -1726,18 +1726,18 @@ namespace NorvoRo.Cx_Emulator
                 var FundPowerFactor = (float)Math.Cos(Math.PI * PhaseAngle / 180);
                 var PowerFactor = PowerMath.ComputePowerFactor(AppPower, RealPower, PhaseAngle);
                 var ReactPower = PowerMath.ComputeReactivePower(AppPower, RealPower, PhaseAngle);
-                PowerDispVals2.apppower[x] = (float)AppPower; PowerDispVals2.fundapppower[x] = (float)FundAppPower;
-                PowerDispVals2.realpower[x] = (float)RealPower; PowerDispVals2.fundrealpower[x] = (float)FundRealPower;
-                PowerDispVals2.fundpf[x] = (float)FundPowerFactor; PowerDispVals2.pf[x] = (float)PowerFactor;
-                PowerDispVals2.reacpower[x] = (float)ReactPower;
+                PowerDispVals2.apppower[x] = AppPower; PowerDispVals2.fundapppower[x] = FundAppPower;
+                PowerDispVals2.realpower[x] = RealPower; PowerDispVals2.fundrealpower[x] = FundRealPower;
+                PowerDispVals2.fundpf[x] = FundPowerFactor; PowerDispVals2.pf[x] = PowerFactor;
+                PowerDispVals2.reacpower[x] = ReactPower;
             }
 
             //Do 9 ComputePowerDispValsTHD
             for (uint x = 0; x < 9; x++)
             {
                 var thd = PowerMath.ComputePowerDispValsTHD(lst, x);
-                this.PowerDispVals2.thd[x] = (float)thd;
-                if (thd > this.PowerDispVals2.maxthd[x]) { this.PowerDispVals2.maxthd[x] = (float)thd; }
+                this.PowerDispVals2.thd[x] = thd;
+                if (thd > this.PowerDispVals2.maxthd[x]) { this.PowerDispVals2.maxthd[x] = thd; }
             }
 
 
@@ -1752,7 +1752,7 @@ namespace NorvoRo.Cx_Emulator
             for (int x = 0; x < PowerDisplayValues.thd.Length; x++) { PowerDisplayValues.thd[x] = PowerDisplayValues2.thd[x]; }
             for (int x = 0; x < PowerDisplayValues.maxthd.Length; x++) { PowerDisplayValues.maxthd[x] = PowerDisplayValues2.maxthd[x]; }
 
-            DispVals.masteracfreq = (float)SysConfig.acfreq;                                                          //masteracfreq
+            DispVals.masteracfreq = SysConfig.acfreq;                                                          //masteracfreq
             if (DispValRandomizeCount == 0 || DispValRandomizeCount % 5 == 0)
             {
                 var aTemp = SettingsHandler.Settings.AmbientTemperature; var aHumd = SettingsHandler.Settings.AmbientHumidity;
@@ -1764,31 +1764,31 @@ namespace NorvoRo.Cx_Emulator
 
             for (int x = 0; x < DispVals.volts.Length; x++)
             {
-                DispVals.volts[x] = (float)(lst[x].fundval * ver29vvmult);
+                DispVals.volts[x] = lst[x].fundval * ver29vvmult;
                 if (DispVals.volts[x] < DispVals.minvolts[x]) { DispVals.minvolts[x] = DispVals.volts[x]; }
                 if (DispVals.volts[x] > DispVals.maxvolts[x]) { DispVals.maxvolts[x] = DispVals.volts[x]; }
             }
             for (int x = 0; x < DispVals.curr.Length; x++)
             {
-                DispVals.curr[x] = (float)(lst[x + DispVals.volts.Length].fundval * ver29vcmult);
+                DispVals.curr[x] = lst[x + DispVals.volts.Length].fundval * ver29vcmult;
                 if (DispVals.curr[x] < DispVals.mincurr[x]) { DispVals.mincurr[x] = DispVals.curr[x]; }
                 if (DispVals.curr[x] > DispVals.maxcurr[x]) { DispVals.maxcurr[x] = DispVals.curr[x]; }
             }
             for (uint x = 0; x < DispVals.acfreqchans.Length; x++)
             {
-                DispVals.acfreqchans[x] = (float)PowerMath.ComputeACFrequency(snap, x, DispVals.masteracfreq);
+                DispVals.acfreqchans[x] = PowerMath.ComputeACFrequency(snap, x, DispVals.masteracfreq);
                 if (DispVals.acfreqchans[x] < DispVals.minacfreq[x]) { DispVals.minacfreq[x] = DispVals.acfreqchans[x]; }
                 if (DispVals.acfreqchans[x] > DispVals.maxacfreq[x]) { DispVals.maxacfreq[x] = DispVals.acfreqchans[x]; }
             }
             for (uint x = 0; x < DispVals.phaseangle.Length; x++)
             {
                 var ret = PowerMath.ComputeDispValsPhaseAngle(lst, x);
-                DispVals.phaseangle[x] = (float)ret - (_SysConfig.invertcurr[x < 3 ? x : x - 3] == -1.0f ? 180 : 0);
+                DispVals.phaseangle[x] = ret - (_SysConfig.invertcurr[x < 3 ? x : x - 3] == -1.0f ? 180 : 0);
             }
             for (uint x = 0; x < DispVals.voltsangle.Length; x++)
             {
                 var ret = PowerMath.ComputeDispValsVoltsAngle(lst, x + 1/*skip vref*/);
-                DispVals.voltsangle[x] = (float)ret;
+                DispVals.voltsangle[x] = ret;
             }
             return validated;
         }
@@ -1857,7 +1857,7 @@ namespace NorvoRo.Cx_Emulator
             { retidx = FileExists ? 0 : -1; }
             else if (fileChunk.Length < 61440)
             {
-                retidx = (int)0;
+                retidx = 0;
             }
             else
             {
@@ -2014,7 +2014,7 @@ namespace NorvoRo.Cx_Emulator
                         break;
                     }
                     short version = b.ReadInt16();
-                    uint calculated_size = (uint)((uint)length / 60);
+                    uint calculated_size = length / 60;
                     Console.WriteLine("Found ver[" + version.ToString() + "] Snap EventID: [" + snapEventID.ToString() + "] @ pos=" + snapEventIdOffset.ToString() + " with NumVals=" + calculated_size.ToString());
                     b.BaseStream.Seek(length - 4, SeekOrigin.Current);
                     movingIDX += length - 2;
@@ -2053,7 +2053,7 @@ namespace NorvoRo.Cx_Emulator
                     length = b.ReadUInt32();
                     id_value = b.ReadInt16();
                     version = b.ReadInt16();
-                    uint calculated_size = (uint)((uint)length / 60);
+                    uint calculated_size = length / 60;
                     Console.WriteLine("Found ver[" + version.ToString() + "] Snap EventID: [" + snapEventID.ToString() + "] @ pos=" + fstIdx.ToString() + " with NumVals=" + calculated_size.ToString());
                     if (length > 0 && length < fi.Length)
                     {
