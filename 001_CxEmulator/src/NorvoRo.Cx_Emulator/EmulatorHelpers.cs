@@ -16,23 +16,23 @@ namespace NorvoRo.Cx_Emulator
         /// <returns></returns>
         public static double ReverseRMS(double DesiredRMSValue)
         {
-            return (double)DesiredRMSValue * sqrtofTwo;
+            return DesiredRMSValue * sqrtofTwo;
         }
         public static double ComputeRMS(double PeakValue)
         {
             double retData = 0;
-            double x = (double)PeakValue;
-            retData = (double)(Math.Round(((double)x / sqrtofTwo) * 1000) / 1000);
+            double x = PeakValue;
+            retData = Math.Round((x / sqrtofTwo) * 1000) / 1000;
             return retData;
         }
 
         public static double GetCelciusFromFahrenheit(double F)
         {
-            return ((double)F - 32) * 5 / 9;
+            return (F - 32) * 5 / 9;
         }
         public static double GetFahrenheitFromCelcius(double C)
         {
-            return (double)C * 9 / 5 + 32;
+            return C * 9 / 5 + 32;
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace NorvoRo.Cx_Emulator
 
             double firstadjust = (inputvalue + shiftA) / rangeA;
             double secondAdjust = (firstadjust) * rangeB - shiftB;
-            retvalue = (double)secondAdjust;
+            retvalue = secondAdjust;
 
             return retvalue;
         }
@@ -83,7 +83,7 @@ namespace NorvoRo.Cx_Emulator
             {
                 double t = ((1 * (1 / SamplesPerCycle) * i) - phaseShift); // period = 1; 
                 double trianglewave = 1 - 4 * Math.Abs(Math.Round(t - 0.25) - (t - 0.25));
-                dataPoints.Add((double)(Amplitude * trianglewave));
+                dataPoints.Add(Amplitude * trianglewave);
             }
             return dataPoints.ToArray();
         }
@@ -100,7 +100,7 @@ namespace NorvoRo.Cx_Emulator
             for (int i = 0; i < SamplesPerCycle; i++)
             {
                 double y = Math.Sin(TimeIncrement * i - phaseShift);
-                dataPoints.Add((double)(Amplitude * Math.Sign(y)));
+                dataPoints.Add(Amplitude * Math.Sign(y));
             }
             return dataPoints.ToArray();
         }
@@ -117,7 +117,7 @@ namespace NorvoRo.Cx_Emulator
             double deltax = (2 * Math.PI) / SamplesPerCycle;
             for (int i = 0; i < SamplesPerCycle; i++)
             {
-                dataPoints.Add((double)(Amplitude * Math.Sin(2 * Math.PI * (1 / SamplesPerCycle) * i - phaseShift)));
+                dataPoints.Add(Amplitude * Math.Sin(2 * Math.PI * (1 / SamplesPerCycle) * i - phaseShift));
             }
             return dataPoints.ToArray();
         }

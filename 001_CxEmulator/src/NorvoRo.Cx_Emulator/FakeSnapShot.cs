@@ -91,8 +91,8 @@ namespace NorvoRo.Cx_Emulator
                 {
                     for (int ch = 0; ch < 15; ch++)
                     {
-                        float fVal = (float)1.0f;
-                        fVal = dp < CreatedData[ch].Length ? (float)CreatedData[ch][dp] : float.NaN;
+                        float fVal = 1.0f;
+                        fVal = dp < CreatedData[ch].Length ? CreatedData[ch][dp] : float.NaN;
                         
                         snapBytes.AddRange(BitConverter.GetBytes(fVal));
                     }
