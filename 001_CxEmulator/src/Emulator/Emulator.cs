@@ -146,7 +146,7 @@ namespace NorvoRo.Cx_Emulator
             //set the default periph types
             var lst = new List<PeriphNoteType2>();
             for (int x = 1; Enum.IsDefined(typeof(PeriphType), x) && Enum.IsDefined(typeof(PeriphType), x + 1); x++) {
-                var idx = x; var pid = (uint)x; var ptype = (PeriphType)(x + 1);
+                var pid = (uint)x; var ptype = (PeriphType)(x + 1);
                 if (ptype == PeriphType.PTYPE_DXVOLTS) { pid = 50000; }
                 _PeriphConfig[x - 1].pid = pid; _PeriphConfig[x - 1].ptype = (uint)ptype;
                 if (ptype == PeriphType.PTYPE_DXVOLTS) {
@@ -169,7 +169,7 @@ namespace NorvoRo.Cx_Emulator
         }
         public void Stop()
         {
-            ThreadCanKeepGoing = false; Thread.Sleep(10); wakeEvent.Set(); wakeEvent.Set(); if (this.serverThread.ThreadState != System.Threading.ThreadState.Unstarted) { var ret = this.serverThread.Join(10000); }
+            ThreadCanKeepGoing = false; Thread.Sleep(10); wakeEvent.Set(); wakeEvent.Set(); if (this.serverThread.ThreadState != System.Threading.ThreadState.Unstarted) { this.serverThread.Join(10000); }
             serverThread.Abort();
         }
 
@@ -530,7 +530,7 @@ namespace NorvoRo.Cx_Emulator
                 try
                 {
                     var state = Helpers.Helpers.ConnectedState(_sock);
-                    var isConnected = Helpers.Helpers.isConnected(_sock);
+                    Helpers.Helpers.isConnected(_sock);
                     if (state == Helpers.Helpers.SocketConnectedState.Listening)
                     {
                         Socket newsock = _sock.Accept();
@@ -546,7 +546,7 @@ namespace NorvoRo.Cx_Emulator
                     {
                         ThreadCanKeepGoing = false;
                     }
-                    var eventFired = wakeEvent.WaitOne(1);
+                    wakeEvent.WaitOne(1);
                 }
                 catch (Exception e) { MonitorError(this, new MonitorErrorEventArgs(e, "ThreadFunction")); }
             }
@@ -570,7 +570,7 @@ namespace NorvoRo.Cx_Emulator
                     byte[] payload = new byte[0];
                     if (paylen > 0) payload = Helpers.Helpers.ReadExact(s, (int)paylen, new TimeSpan(0, 0, 0, TimeoutSeconds, 0));
                     var RetMsg = SwitchCommand((MsgCmds)cmdidx, payload);
-                    int SentBytes = Helpers.Helpers.SendExact(s, RetMsg, new TimeSpan(0, 0, 0, TimeoutSeconds + 1, 0));
+                    Helpers.Helpers.SendExact(s, RetMsg, new TimeSpan(0, 0, 0, TimeoutSeconds + 1, 0));
                 }
                 System.Threading.Thread.Sleep(1);
             }
@@ -795,8 +795,7 @@ namespace NorvoRo.Cx_Emulator
             }
             else if (inCMD == MsgCmds.CMD_SET_NETCONFIG)
             {
-                var NCfg = new NetConfigType(inPayload);
-                _NetConfig = NCfg;
+                _NetConfig = new NetConfigType(inPayload);
                 if (SettingsHandler.Settings.PersistentConfigs) SaveNetConfig();
                 Message = BitConverter.GetBytes(0);
             }
@@ -806,8 +805,7 @@ namespace NorvoRo.Cx_Emulator
             }
             else if (inCMD == MsgCmds.CMD_SET_WIFICONFIG)
             {
-                var WCfg = new WifiConfigType(inPayload);
-                _WifiConfig = WCfg;
+                _WifiConfig = new WifiConfigType(inPayload);
                 if (SettingsHandler.Settings.PersistentConfigs) SaveWifiConfig();
                 Message = BitConverter.GetBytes(0);
             }
@@ -1176,8 +1174,7 @@ namespace NorvoRo.Cx_Emulator
             }
             else if (inCMD == MsgCmds.CMD_SET_SAMPLE_STATE)
             {
-                var state = (MonitorSampleState)BitConverter.ToUInt16(inPayload, 0);
-                _SampleState = state;
+                _SampleState = (MonitorSampleState)BitConverter.ToUInt16(inPayload, 0);
                 Message = new byte[0];
             }
             else if (inCMD == MsgCmds.CMD_GET_SAMPLE_STATE)
@@ -1710,7 +1707,7 @@ namespace NorvoRo.Cx_Emulator
 
             //Compute the Power Display Vals 2
             //Compute PowerDispValsTypePhaseAngle -- 6 of these
-            for (uint x = 0; x < 6; x++) { float retval2 = PowerMath.ComputeDispValsPhaseAngle(lst, x); PowerDispVals2.phaseangle[x] = retval2; }
+            for (uint x = 0; x < 6; x++) { PowerDispVals2.phaseangle[x] = PowerMath.ComputeDispValsPhaseAngle(lst, x); }
             //Do 7 ComputeApparentPower, ComputeRealPower, and ComputePowerFactor
 
 
@@ -1782,13 +1779,11 @@ namespace NorvoRo.Cx_Emulator
             }
             for (uint x = 0; x < DispVals.phaseangle.Length; x++)
             {
-                var ret = PowerMath.ComputeDispValsPhaseAngle(lst, x);
-                DispVals.phaseangle[x] = ret - (_SysConfig.invertcurr[x < 3 ? x : x - 3] == -1.0f ? 180 : 0);
+                DispVals.phaseangle[x] = PowerMath.ComputeDispValsPhaseAngle(lst, x) - (_SysConfig.invertcurr[x < 3 ? x : x - 3] == -1.0f ? 180 : 0);
             }
             for (uint x = 0; x < DispVals.voltsangle.Length; x++)
             {
-                var ret = PowerMath.ComputeDispValsVoltsAngle(lst, x + 1/*skip vref*/);
-                DispVals.voltsangle[x] = ret;
+                DispVals.voltsangle[x] = PowerMath.ComputeDispValsVoltsAngle(lst, x + 1/*skip vref*/);
             }
             return validated;
         }
@@ -1875,7 +1870,6 @@ namespace NorvoRo.Cx_Emulator
         {
             System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
             string SitesPath = Path.Combine(baseLOGSDIR, "");
-            List<string> SiteNames = new List<string>();
             if (Directory.Exists(SitesPath))
             {
                 var Dirs = Directory.GetDirectories(SitesPath);
