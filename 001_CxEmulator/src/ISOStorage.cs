@@ -22,8 +22,7 @@ namespace NorvoRo.Cx_Emulator
         {
           Type it = f.GetType();
           FieldInfo fi = it.GetField("m_RootDir", BindingFlags.NonPublic | BindingFlags.Instance);
-          string s = fi.GetValue( f )?.ToString() ?? "";
-          rPath = s ?? "";
+          rPath = fi.GetValue( f )?.ToString() ?? "";
         }
         catch( Exception esx ) { Logging.LogError("GetRealPath()", esx); }
       }

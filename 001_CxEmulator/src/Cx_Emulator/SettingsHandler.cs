@@ -23,7 +23,7 @@ namespace NorvoRo.Cx_Emulator
         public static class Settings
         {
             public static int ServerPortNumber { get { return gHKCU<int>(SettingsHandler.SettingsSubKey, "ServerPortNumber", 6606); } }
-            public static bool AlwaysUseEmulatorTest { get { return ((gHKCU<int>(SettingsHandler.SettingsSubKey, "AlwaysUseEmulatorTest", 1) == 1) ? true : false); } }
+            public static bool AlwaysUseEmulatorTest { get { return gHKCU<int>(SettingsHandler.SettingsSubKey, "AlwaysUseEmulatorTest", 1) == 1; } }
 
             public static uint Max_Snap_Load
             {

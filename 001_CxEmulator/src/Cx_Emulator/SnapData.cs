@@ -24,7 +24,6 @@ namespace NorvoRo.Cx_Emulator
             SN_VERSION = 0;
             for (int x = 0; x < Data.Count; x++) { Data[x].Clear(); }
             Data.Clear();
-            const uint NumChannels = 15;
             for (int i = 0; i < NumChannels; i++) { Data.Add(new List<float>()); }
         }
 
@@ -175,7 +174,7 @@ namespace NorvoRo.Cx_Emulator
             {
                 FileStream fs = fi.OpenRead();
                 byte[] buf = new byte[fs.Length];
-                int cnt = fs.Read(buf, 0, buf.Length);
+                fs.Read(buf, 0, buf.Length);
                 snap.ParseBytes(buf);
 
                 fs.Close();

@@ -22,13 +22,10 @@ namespace NorvoRo.Cx_Emulator
 
         public static double WikiSine(double t, double A, double f, double theta)
         {
-            double retval = 0;
             double w = 2 * Math.PI * f;
             double y = A * Math.Sin(w * t + theta);
 
-            retval = y;
-
-            return retval;
+            return y;
         }
 
 
@@ -37,7 +34,6 @@ namespace NorvoRo.Cx_Emulator
             double PhaseStep = ((Frequency) * TimeSpot + PhaseOffset);
 
             double PhaseAdjusted = Amplitude * (Math.Sin(2 * Math.PI * PhaseStep));
-            double PointValue = Amplitude * Math.Sin(2 * Math.PI * Frequency * TimeSpot + PhaseOffset);
             return PhaseAdjusted;
         }
 

@@ -113,8 +113,6 @@ namespace NorvoRo.Cx_Emulator
 
             //Convert frequency to the samplepercycle
             double SamplesPerCycle = EmulatorHelpers.ConvertScales(60, 0, FreqHz, 0, 256);
-            double TimeIncrement = ConvertScales(1, 0, SamplesPerCycle, 0, 2 * Math.PI);
-            double deltax = (2 * Math.PI) / SamplesPerCycle;
             for (int i = 0; i < SamplesPerCycle; i++)
             {
                 dataPoints.Add(Amplitude * Math.Sin(2 * Math.PI * (1 / SamplesPerCycle) * i - phaseShift));
@@ -352,8 +350,6 @@ namespace NorvoRo.Cx_Emulator
             IList<double> NewPoints = new List<double>();
             double[] testData = CreateTriangleWave(Amplitude, 60, 512, 420);
             double[] testData2 = CreateTriangleWave(Amplitude, 60, 512, 780); //creates 2 cycles
-            var test = StringifyArray(testData);
-            var test2 = StringifyArray(testData2);
 
             double[] TwentyFourTwentyPhaseA = CreateSineWave(Amplitude, 60, 512, 0);
             double[] TwentyFourTwentyPhaseB = CreateSineWave(Amplitude, 60, 512, 120);
@@ -362,10 +358,6 @@ namespace NorvoRo.Cx_Emulator
             double[] aMinusB = SubtractArray(TwentyFourTwentyPhaseA, TwentyFourTwentyPhaseB);
 
            
-            var teststr1a = StringifyArray(TwentyFourTwentyPhaseA);
-            var teststr1b = StringifyArray(TwentyFourTwentyPhaseB);
-            var teststr1c = StringifyArray(TwentyFourTwentyPhaseC);
-            var teststr1e = StringifyArray(aMinusB);
         
             VoltageSimulationType vst = VoltageSimulationType.SinglePhase277;
 

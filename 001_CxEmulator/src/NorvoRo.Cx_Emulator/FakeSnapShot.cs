@@ -33,24 +33,16 @@ namespace NorvoRo.Cx_Emulator
                 float SampleRate = 0;
 
                 float Y = 0;
-                float Amp = 0;
-                float Freq = 0;
-                float Time = 0;
 
-                double ApproxPI = Math.PI;
-
-                Amp = Amplitude;
                 SampleRate = 1 / ((1 / FreqHz) / NumSamples);
-                Freq = FreqHz;
-                Time = NumSamples;
 
-               Omega = (float)(2 * ApproxPI * Freq  / SampleRate);
+               Omega = (float)(2 * Math.PI * FreqHz  / SampleRate);
 
-               for (int i = 0; i < Time; i++)
+               for (int i = 0; i < NumSamples; i++)
                {
                    var OmegaT = Omega * i;
-                   float yValue = 0;
-                   Y = (float)(Amp * Math.Sin(OmegaT));
+                   float yValue;
+                   Y = (float)(Amplitude * Math.Sin(OmegaT));
                    yValue = Y;
                    retvals.Add(yValue);
                }
