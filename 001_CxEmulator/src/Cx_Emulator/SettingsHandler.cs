@@ -22,14 +22,14 @@ namespace NorvoRo.Cx_Emulator
         /// </summary>
         public static class Settings
         {
-            public static int ServerPortNumber { get { return gHKCU<int>(SettingsHandler.SettingsSubKey, "ServerPortNumber", 6606); } }
+            public static int ServerPortNumber { get { return gHKCU<int>(SettingsHandler.SettingsSubKey, "ServerPortNumber", Cx.MonitorConnection.MON_SOFTWARE_PORT); } }
             public static bool AlwaysUseEmulatorTest { get { return gHKCU<int>(SettingsHandler.SettingsSubKey, "AlwaysUseEmulatorTest", 1) == 1; } }
 
             public static uint Max_Snap_Load
             {
                 get
                 {
-                    uint retval = gHKCU<uint>(SettingsHandler.SettingsSubKey, "Max_Snap_Load", 10);
+                    uint retval = gHKCU<uint>(SettingsHandler.SettingsSubKey, "Max_Snap_Load", Emulator.Default_Max_Snap_Load);
                     if (retval < 1) { retval = 1; }
                     if (retval > 500) { retval = 500; }
                     return retval;
@@ -39,20 +39,20 @@ namespace NorvoRo.Cx_Emulator
 
             public static ulong NAND_Size_Bytes
             {
-                get { return gHKCU<ulong>(SettingsHandler.SettingsSubKey, "NAND_Size_Bytes", (1 * 1024 * 1024 * 1024)); }
+                get { return gHKCU<ulong>(SettingsHandler.SettingsSubKey, "NAND_Size_Bytes", Emulator.Default_NAND_Size_Bytes); }
                 set { sHKCU<ulong>(SettingsHandler.SettingsSubKey, "NAND_Size_Bytes", value); }
             }
             public static ulong SD_Size_Bytes
             {
-                get { return gHKCU<ulong>(SettingsHandler.SettingsSubKey, "SD_Size_Bytes", 0); }
+                get { return gHKCU<ulong>(SettingsHandler.SettingsSubKey, "SD_Size_Bytes", Emulator.Default_SD_Size_bytes); }
                 set { sHKCU<ulong>(SettingsHandler.SettingsSubKey, "SD_Size_Bytes", value); }
             }
             public static int SysConfigVersion
             {
                 get
                 {
-                    int retval = gHKCU<int>(SettingsHandler.SettingsSubKey, "SysConfigVersion", 47);
-                    if (retval > 47) retval = 47;
+                    int retval = gHKCU<int>(SettingsHandler.SettingsSubKey, "SysConfigVersion", Emulator.Default_SysConfigVersion);
+                    if (retval > Emulator.Default_SysConfigVersion) retval = Emulator.Default_SysConfigVersion;
                     return retval;
                 }
                 set
@@ -62,24 +62,24 @@ namespace NorvoRo.Cx_Emulator
             }
             public static string StartupSiteID
             {
-                get { return gHKCU<string>(SettingsHandler.SettingsSubKey, "StartupSiteID", "EmulatorTest"); }
+                get { return gHKCU<string>(SettingsHandler.SettingsSubKey, "StartupSiteID", Emulator.Default_StartupSiteID); }
                 set { sHKCU<string>(SettingsHandler.SettingsSubKey, "StartupSiteID", value); }
             }
 
             public static bool PersistentConfigs
             {
-                get { return gHKCU<bool>(SettingsHandler.SettingsSubKey, "PersistentConfigs", false); }
+                get { return gHKCU<bool>(SettingsHandler.SettingsSubKey, "PersistentConfigs", Emulator.Default_PersistentConfigs); }
                 set { sHKCU<bool>(SettingsHandler.SettingsSubKey, "PersistentConfigs", value); }
             }
 
             public static float AmbientTemperature
             {
-                get { return gHKCU<float>(SettingsHandler.SettingsSubKey, "AmbientTemperature", 72.0F); }
+                get { return gHKCU<float>(SettingsHandler.SettingsSubKey, "AmbientTemperature", Emulator.Default_AmbientTemperature); }
                 set { sHKCU<float>(SettingsHandler.SettingsSubKey, "AmbientTemperature", value); }
             }
             public static float AmbientHumidity
             {
-                get { return gHKCU<float>(SettingsHandler.SettingsSubKey, "AmbientHumidity", 35.0F); }
+                get { return gHKCU<float>(SettingsHandler.SettingsSubKey, "AmbientHumidity", Emulator.Default_AmbientHumidity); }
                 set { sHKCU<float>(SettingsHandler.SettingsSubKey, "AmbientHumidity", value); }
             }
 
