@@ -40,7 +40,7 @@ namespace NorvoRo.Cx_Emulator
                 return SettingsHandler.Settings.StartupSiteID;
             }
         }
-        private int ServerPortNumber = 6606;
+        private int ServerPortNumber = MonitorConnection.MON_SOFTWARE_PORT;
         private bool AlwaysUseStartupSiteID = true;
         public LogsFreeEnum CurrentStorageDevice {
             get { return WhichStorageDevice; }
@@ -1648,7 +1648,7 @@ namespace NorvoRo.Cx_Emulator
             DispVals.minacfreq = new float[] { 50, 51, 52 };
             DispVals.volts = new float[] { 90, 91, 92, 93, 94, 95, 96, 97, 98, 99 };
             DispVals.maxvolts = new float[] { 40, 41, 42, 43, 44, 45, 46, 47, 48, 49 };
-            DispVals.minvolts = new float[] { 70, 71, Default_AmbientTemperature, 73, 74, 75, 76, 77, 78, 79 };
+            DispVals.minvolts = new float[] { 70, 71, 72, 73, 74, 75, 76, 77, 78, 79 };
             DispVals.curr = new float[] { 10, 11, 12, 13, 14 };
             DispVals.maxcurr = new float[] { 30, 31, 32, 33, 34 };
             DispVals.mincurr = new float[] { 60, 61, 62, 63, 64 };
@@ -1661,7 +1661,7 @@ namespace NorvoRo.Cx_Emulator
             PowerDispVals.maxthd = new float[] { 90, 91, 92, 93, 94, 95, 96 };
             PowerDispVals.pf = new float[] { 50, 51, 52, 53 };
             PowerDispVals.phaseangle = new float[] { 60, 61, 62, 63 };
-            PowerDispVals.reacpower = new float[] { 70, 71, Default_AmbientTemperature, 73 };
+            PowerDispVals.reacpower = new float[] { 70, 71, 72, 73 };
             PowerDispVals.realpower = new float[] { 80, 81, 82, 83 };
             PowerDispVals.thd = new float[] { 40, 41, 42, 43, 44, 45, 46 };
 
