@@ -36,28 +36,28 @@ namespace NorvoRo.Cx_Emulator
             {
                 SN_VERSION = BitConverter.ToUInt16(FullSnap, 82);
 
-                if (SN_VERSION == 2)
+                if (SN_VERSION == MonitorDefines.SNAPSHOT_VERSION)
                 {
                     int index = 84;
                     int sampleSetIdx = 0;
                     int channelIdx = 0;
-                    while (index + 4 <= FullSnap.Length && sampleSetIdx < 768)
+                    while (index + 4 <= FullSnap.Length && sampleSetIdx < MonitorDefines.SNAPSHOT_NUM_SAMPLES)
                     {
                         float fp = BitConverter.ToSingle(FullSnap, index);
                         index += 4;
 
-                        if (sampleSetIdx < 384 || channelIdx < 10)
+                        if (sampleSetIdx < 384 || channelIdx < MonitorDefines.NUM_VOLT_CHANNELS)
                         {
                             Data[channelIdx].Add(fp); // AC Voltage/Current
 
-                            if (channelIdx >= 10)
+                            if (channelIdx >= MonitorDefines.NUM_VOLT_CHANNELS)
                             {
                                 Data[channelIdx].Add(fp);
                             }
                         }
 
                         channelIdx++;
-                        if (channelIdx >= 15)
+                        if (channelIdx >= NumChannels)
                         {
                             sampleSetIdx++;
                             channelIdx = 0;
@@ -81,23 +81,23 @@ namespace NorvoRo.Cx_Emulator
                 int index = DataStartIDX;
                 int sampleSetIdx = 0;
                 int channelIdx = 0;
-                while (index + 4 <= dataSnap.Length && sampleSetIdx < 768)
+                while (index + 4 <= dataSnap.Length && sampleSetIdx < MonitorDefines.SNAPSHOT_NUM_SAMPLES)
                 {
                     float fp = BitConverter.ToSingle(dataSnap, index);
                     index += 4;
 
-                    if (sampleSetIdx < 384 || channelIdx < 10)
+                    if (sampleSetIdx < 384 || channelIdx < MonitorDefines.NUM_VOLT_CHANNELS)
                     {
                         Data[channelIdx].Add(fp); // AC Voltage/Current
 
-                        if (channelIdx >= 10)
+                        if (channelIdx >= MonitorDefines.NUM_VOLT_CHANNELS)
                         {
                             Data[channelIdx].Add(fp);
                         }
                     }
 
                     channelIdx++;
-                    if (channelIdx >= 15)
+                    if (channelIdx >= NumChannels)
                     {
                         sampleSetIdx++;
                         channelIdx = 0;
@@ -118,10 +118,9 @@ namespace NorvoRo.Cx_Emulator
         {
             List<byte> retval = new List<byte>();
 
-            int numchannels = 15;
             for (int nsample = 0; nsample < Data[0].Count; nsample++)
             {
-                for (int channel = 0; channel < numchannels; channel++)
+                for (int channel = 0; channel < NumChannels; channel++)
                 {
                     if ((nsample >= 384) && (channel > 9))
                     {
@@ -145,8 +144,7 @@ namespace NorvoRo.Cx_Emulator
             SnapData retval = new SnapData();
             retval.SN_VERSION = start.SN_VERSION;
 
-            int numchannels = 15;
-            for (int channel = 0; channel < numchannels; channel++)
+            for (int channel = 0; channel < NumChannels; channel++)
             {
                 List<float> data = start.Data[channel];
                 for (int nsample = 0; nsample < data.Count; nsample++)

@@ -1840,7 +1840,7 @@ namespace NorvoRo.Cx_Emulator
                     List<byte> lst = new List<byte>();
                     var him = GetHeaderInfo();
                     byte[] hitba = Helpers.Helpers.GetBytesFromStructure(him);
-                    lst.AddRange(hitba); lst.AddRange(BitConverter.GetBytes((ushort)4660)); lst.AddRange(BitConverter.GetBytes((ushort)(2)));
+                    lst.AddRange(hitba); lst.AddRange(BitConverter.GetBytes(MonitorDefines.SNAPSHOT_MARKER)); lst.AddRange(BitConverter.GetBytes(MonitorDefines.SNAPSHOT_VERSION));
                     lst.AddRange(tempbytear); lst.AddRange(BitConverter.GetBytes((uint)0)); fileChunk = lst.ToArray();
                 }
 
@@ -2002,7 +2002,7 @@ namespace NorvoRo.Cx_Emulator
                     movingIDX += 4;
                     id_value = b.ReadUInt16();
                     movingIDX += 2;
-                    if (id_value != 4660)
+                    if (id_value != MonitorDefines.SNAPSHOT_MARKER)
                     {
                         retval = false;
                         break;

@@ -67,7 +67,7 @@ namespace NorvoRo.Cx_Emulator
                 double[] PeakAmplitudes = new double[15] { 294.156, 294.156, 169.705, 169.705, 294.156, 169.705, 169.705, 169.705, 169.705, 0, 10, 8, 7, 3, 0 };
                 double[] Phases = new double[15] { 0, 240, 0, 0, 120, 120, 120, 240, 240, 0, 0, 120, 240, 0, 0 };
 
-                for (int x = 0; x < 15; x++)
+                for (int x = 0; x < MonitorDefines.SNAPSHOT_NUM_CHANNELS; x++)
                 {
                     float[] data = CreateSineWaves((float)PeakAmplitudes[x], 60, x < 10 ? 256 : 128, 3);
                     data = ShiftLeftDegrees(data, Phases[x]);
@@ -76,12 +76,12 @@ namespace NorvoRo.Cx_Emulator
                 }
 
                 List<byte> snapBytes = new List<byte>();
-                snapBytes.AddRange(BitConverter.GetBytes((UInt16)0x1234));
-                snapBytes.AddRange(BitConverter.GetBytes((UInt16)0x0002));
+                snapBytes.AddRange(BitConverter.GetBytes(MonitorDefines.SNAPSHOT_MARKER));
+                snapBytes.AddRange(BitConverter.GetBytes(MonitorDefines.SNAPSHOT_VERSION));
                 //convert to file format for writing
-                for (int dp = 0; dp < 256 * 3; dp++)
+                for (int dp = 0; dp < MonitorDefines.SNAPSHOT_NUM_SAMPLES; dp++)
                 {
-                    for (int ch = 0; ch < 15; ch++)
+                    for (int ch = 0; ch < MonitorDefines.SNAPSHOT_NUM_CHANNELS; ch++)
                     {
                         float fVal = 1.0f;
                         fVal = dp < CreatedData[ch].Length ? CreatedData[ch][dp] : float.NaN;
