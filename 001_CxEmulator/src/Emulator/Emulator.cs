@@ -81,8 +81,8 @@ namespace NorvoRo.Cx_Emulator
         private NetConfigType _NetConfig = new NetConfigType();
         private WifiConfigType _WifiConfig = new WifiConfigType();
         private TIME_ZONE_INFORMATION tzi = default(TIME_ZONE_INFORMATION);
-        private PeriphConfigStruct[] _PeriphConfig = new PeriphConfigStruct[100];
-        private PeriphNoteType[] PeriphNotes = new PeriphNoteType[100];
+        private PeriphConfigStruct[] _PeriphConfig = new PeriphConfigStruct[MonitorDefines.GEN2_MAX_PERIPHS];
+        private PeriphNoteType[] PeriphNotes = new PeriphNoteType[MonitorDefines.GEN2_MAX_PERIPHS];
         private PeriphNoteType2[] PeriphNotes2 = new PeriphNoteType2[0];
 
         private PowerDispValsType PowerDispVals = new PowerDispValsType();
@@ -137,7 +137,7 @@ namespace NorvoRo.Cx_Emulator
             DefaultTheConfig(); DefaultAnalogConfig(); DefaultAlarmConfig(); DefaultNetConfig(); DefaultWifiConfig(); DefaultThePeriphConfig(); if (SettingsHandler.Settings.PersistentConfigs) { LoadConfigs(); SaveConfigs(); } SetupThread();
         }
         private void DefaultTheConfig() { _SysConfig.ver = SettingsHandler.Settings.SysConfigVersion; _SysConfig = MonitorExtendedFunctions.DefaultSysConfigForNewSite(_SysConfig); _SysConfig.SystemID = "EPA00000"; _SysConfig.SiteID = Default_StartupSiteID; _SysConfig.LogsPath = "\\NAND_Flash"; _SysConfig.acfreq = 60; _SysConfig.autostart = 60; _SysConfig.csamprate = 128; _SysConfig.currmax = 2; _SysConfig.dcvsamprate = 1000; _SysConfig.dustsamprate = 100; _SysConfig.gaintestlimit = 4; _SysConfig.hfmaxevts = 5; _SysConfig.hfminevts = 2; _SysConfig.hftimelimit = 60; _SysConfig.isdst = DateTime.Now.IsDaylightSavingTime() ? (byte)1 : (byte)0; _SysConfig.pfailquiettime = 3000; _SysConfig.rmsclograte = 300; _SysConfig.rtcoffset = -4.4f; _SysConfig.sagsurgequiettime = 1000; _SysConfig.snapshottime = 36000; _SysConfig.thsamprate = 1; _SysConfig.vsamprate = 256; _SysConfig.weeklylogslimit = 26; _SysConfig.dspclockadj = -0.1f; _SysConfig.rtcoffset = 0.1f; }
-        private void DefaultAnalogConfig() { var config = _AnalogConfig; config.lfcal = new ChanCalType[16]; config.hfcal = new ChanCalType[10]; for (int x = 0; x < config.lfcal.Length; x++) { config.lfcal[x] = new ChanCalType() { gain = 0, offset = -32768, }; } for (int x = 0; x < config.hfcal.Length; x++) { config.hfcal[x] = new ChanCalType() { gain = 0, offset = -2048, }; } _AnalogConfig = config; }
+        private void DefaultAnalogConfig() { var config = _AnalogConfig; config.lfcal = new ChanCalType[MonitorDefines.NUM_LF_CHANNELS]; config.hfcal = new ChanCalType[MonitorDefines.NUM_HF_CHANNELS]; for (int x = 0; x < config.lfcal.Length; x++) { config.lfcal[x] = new ChanCalType() { gain = 0, offset = -32768, }; } for (int x = 0; x < config.hfcal.Length; x++) { config.hfcal[x] = new ChanCalType() { gain = 0, offset = -2048, }; } _AnalogConfig = config; }
         private void DefaultAlarmConfig() { _AlarmConfig = MonitorExtendedFunctions.DefaultAlarmConfigForNewSite(_AlarmConfig); _AlarmConfig.ver = 1; }
         private void DefaultNetConfig() { var New = new NetConfigType(); New.autoip = 1; _NetConfig.Parse(New.ToBytes()); }
         private void DefaultWifiConfig() { var New = new WifiConfigType(); New.Gateway = "169.254.1.1"; New.IPAddress = "169.254.147.1"; New.Key = ""; New.mode = 1; New.retstat = 0; New.SSID = "EPAWireless"; New.SubnetMask = "255.255.0.0"; _WifiConfig.Parse(New.ToBytes()); }
@@ -150,10 +150,10 @@ namespace NorvoRo.Cx_Emulator
                 if (ptype == PeriphType.PTYPE_DXVOLTS) { pid = 50000; }
                 _PeriphConfig[x - 1].pid = pid; _PeriphConfig[x - 1].ptype = (uint)ptype;
                 if (ptype == PeriphType.PTYPE_DXVOLTS) {
-                    for (int y = 0; y < 10; y++) { var p = new PeriphNoteType2() { pid = pid, chan = y, note = new string('\0', 32).ToCharArray(), }; lst.Add(p); }
-                } else { var p = new PeriphNoteType2() { pid = pid, chan = 0, note = new string('\0', 32).ToCharArray(), }; lst.Add(p); }
+                    for (int y = 0; y < 10; y++) { var p = new PeriphNoteType2() { pid = pid, chan = y, note = new string('\0', MonitorDefines.PERIPH_NOTE_LEN).ToCharArray(), }; lst.Add(p); }
+                } else { var p = new PeriphNoteType2() { pid = pid, chan = 0, note = new string('\0', MonitorDefines.PERIPH_NOTE_LEN).ToCharArray(), }; lst.Add(p); }
             }
-            for (int x = 0; x < lst.Count && x < 100; x++) { PeriphNotes[x] = new PeriphNoteType() { pid = lst[x].pid, note = lst[x].note }; }
+            for (int x = 0; x < lst.Count && x < MonitorDefines.GEN2_MAX_PERIPHS; x++) { PeriphNotes[x] = new PeriphNoteType() { pid = lst[x].pid, note = lst[x].note }; }
             PeriphNotes2 = lst.ToArray();
         }
         private void Emulator_MonitorError(object sender, MonitorErrorEventArgs e)
@@ -465,13 +465,13 @@ namespace NorvoRo.Cx_Emulator
             {
                 var lst = new List<byte>();
                 for (int x = 0; x < PeriphNotes.Length; x++) {
-                    if (PeriphNotes[x].note == null || PeriphNotes[x].note.Length < 32) { PeriphNotes[x].note = new string('\0', 32).ToCharArray(); }
+                    if (PeriphNotes[x].note == null || PeriphNotes[x].note.Length < MonitorDefines.PERIPH_NOTE_LEN) { PeriphNotes[x].note = new string('\0', MonitorDefines.PERIPH_NOTE_LEN).ToCharArray(); }
                     lst.AddRange(Helpers.Helpers.GetBytesFromStructure(PeriphNotes[x]));
                 }
                 var retval1 = ISOStorage.WriteISOFile("PeriphNotes", lst.ToArray());
                 lst = new List<byte>();
                 for (int x = 0; x < PeriphNotes2.Length; x++) {
-                    if (PeriphNotes2[x].note == null || PeriphNotes2[x].note.Length < 32) { PeriphNotes2[x].note = new string('\0', 32).ToCharArray(); }
+                    if (PeriphNotes2[x].note == null || PeriphNotes2[x].note.Length < MonitorDefines.PERIPH_NOTE_LEN) { PeriphNotes2[x].note = new string('\0', MonitorDefines.PERIPH_NOTE_LEN).ToCharArray(); }
                     lst.AddRange(Helpers.Helpers.GetBytesFromStructure(PeriphNotes2[x]));
                 }
                 var retval2 = ISOStorage.WriteISOFile("PeriphNotes2", lst.ToArray());
@@ -961,7 +961,7 @@ namespace NorvoRo.Cx_Emulator
                 m.AddRange(BitConverter.GetBytes(status));
                 for (int x = 0; x < PeriphNotes.Length; x++)
                 {
-                    if (PeriphNotes[x].note == null) PeriphNotes[x].note = new char[32];
+                    if (PeriphNotes[x].note == null) PeriphNotes[x].note = new char[MonitorDefines.PERIPH_NOTE_LEN];
                     m.AddRange(BitConverter.GetBytes(PeriphNotes[x].pid));
                     m.AddRange(Encoding.ASCII.GetBytes(PeriphNotes[x].note));
                 }
@@ -969,14 +969,14 @@ namespace NorvoRo.Cx_Emulator
             }
             else if (inCMD == MsgCmds.CMD_SET_PERIPHNOTES)
             {
-                int cmditemsize = (32 + 4/*char + int matrix*/) * PeriphNotes.Length;
+                int cmditemsize = (MonitorDefines.PERIPH_NOTE_LEN + 4/*char + int matrix*/) * PeriphNotes.Length;
                 if (inPayload.Length >= cmditemsize)
                 {
                     int payloadidx = 4;//start with 4, first 4 bytes is the byte packed 1
                     for (int x = 0; x < PeriphNotes.Length; x++)
                     {
                         PeriphNotes[x].pid = BitConverter.ToUInt32(inPayload, payloadidx); payloadidx += 4;
-                        PeriphNotes[x].note = Encoding.ASCII.GetChars(inPayload, payloadidx, 32); payloadidx += 32;
+                        PeriphNotes[x].note = Encoding.ASCII.GetChars(inPayload, payloadidx, MonitorDefines.PERIPH_NOTE_LEN); payloadidx += MonitorDefines.PERIPH_NOTE_LEN;
                     }
                     if (SettingsHandler.Settings.PersistentConfigs) SavePeriphNotes();
                 }
@@ -1045,7 +1045,7 @@ namespace NorvoRo.Cx_Emulator
                     {
                         var p = new PeriphNoteType2();
                         p.pid = BitConverter.ToUInt32(inPayload, payloadidx); payloadidx += 4;
-                        p.note = Encoding.ASCII.GetChars(inPayload, payloadidx, 32); payloadidx += 32;
+                        p.note = Encoding.ASCII.GetChars(inPayload, payloadidx, MonitorDefines.PERIPH_NOTE_LEN); payloadidx += MonitorDefines.PERIPH_NOTE_LEN;
                         p.chan = -1;
                         if (lst.Count > 0)
                         {
@@ -1082,7 +1082,7 @@ namespace NorvoRo.Cx_Emulator
             {
                 if (inPayload.Length >= 8)
                 {
-                    _PeriphConfig = new PeriphConfigStruct[100];
+                    _PeriphConfig = new PeriphConfigStruct[MonitorDefines.GEN2_MAX_PERIPHS];
                     for (int x = 4, y = 0; y < _PeriphConfig.Length && x <= inPayload.Length - 8; y++)
                     {
                         _PeriphConfig[y].pid = BitConverter.ToUInt32(inPayload, x); x += 4;
@@ -1165,7 +1165,7 @@ namespace NorvoRo.Cx_Emulator
             else if (inCMD == MsgCmds.CMD_ERASE_DSP_PROG)
             {
                 uint chan = BitConverter.ToUInt32(inPayload, 0);
-                int nextchan = chan < 6 ? (int)chan + 1 : 0;
+                int nextchan = chan < MonitorDefines.DSP_SECTORS ? (int)chan + 1 : 0;
                 Message = BitConverter.GetBytes(nextchan);
             }
             else if (inCMD == MsgCmds.CMD_PC_BOOT_COMPLETE)
@@ -1189,9 +1189,9 @@ namespace NorvoRo.Cx_Emulator
             {
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes((ushort)0));
-                for (int x = 0; x < 16; x++)
+                for (int x = 0; x < MonitorDefines.NUM_LF_CHANNELS; x++)
                 {
-                    lst.AddRange(BitConverter.GetBytes((ushort)32768));//64k in range, center value at 32k
+                    lst.AddRange(BitConverter.GetBytes((ushort)MonitorDefines.FLEX_NORMAL_OFFSET));//64k in range, center value at 32k
                 }
                 lst.AddRange(BitConverter.GetBytes((ulong)0));
                 Message = lst.ToArray();
@@ -1260,13 +1260,13 @@ namespace NorvoRo.Cx_Emulator
             {
                 int offset = BitConverter.ToInt32(inPayload, 0);
                 List<byte> lst = new List<byte>();
-                if (offset >= 3840)
+                if (offset >= MonitorDefines.GAINTEST_SIZE)
                 {
                     lst.AddRange(BitConverter.GetBytes(0));
                 }
                 else
                 {
-                    int remaining = 3840 - offset;
+                    int remaining = MonitorDefines.GAINTEST_SIZE - offset;
                     lst.AddRange(BitConverter.GetBytes(offset + remaining));
                     for (int x = 0; x < remaining; x++) { lst.AddRange(BitConverter.GetBytes(0f)); }
                 }
@@ -1276,9 +1276,9 @@ namespace NorvoRo.Cx_Emulator
             {
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes((ushort)0));//this is the start of chunk
-                for (int x = 0; x < 16; x++)
+                for (int x = 0; x < MonitorDefines.NUM_LF_CHANNELS; x++)
                 {
-                    lst.AddRange(BitConverter.GetBytes((ushort)32768));//64k in range, center value at 32k
+                    lst.AddRange(BitConverter.GetBytes((ushort)MonitorDefines.FLEX_NORMAL_OFFSET));//64k in range, center value at 32k
                 }
                 Message = lst.ToArray();
             }
@@ -1312,7 +1312,7 @@ namespace NorvoRo.Cx_Emulator
                 int return_code = 0;
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(return_code));
-                for (int x = 0; x < 10; x++)
+                for (int x = 0; x < MonitorDefines.NUM_IMPED_CHANNELS; x++)
                     lst.AddRange(Helpers.Helpers.GetBytesFromStructure(new LineImpedValsType()));
                 Message = lst.ToArray();
             }
@@ -1430,8 +1430,8 @@ namespace NorvoRo.Cx_Emulator
                 int grpidx = BitConverter.ToInt32(inPayload, 0);
                 List<byte> lst = new List<byte>();
                 lst.AddRange(BitConverter.GetBytes(1));
-                for (int x = 0; x < 512; x++)
-                    lst.AddRange(BitConverter.GetBytes((ushort)2048));
+                for (int x = 0; x < MonitorDefines.HF_BUFF_SIZE; x++)
+                    lst.AddRange(BitConverter.GetBytes((ushort)MonitorDefines.FLEX_NORMAL_HF_OFFSET));
                 Message = lst.ToArray();
             }
             else if (inCMD == MsgCmds.CMD_SET_HF_TRIG)
@@ -1847,10 +1847,10 @@ namespace NorvoRo.Cx_Emulator
                 FileExists = true;
             }
             else
-                fileChunk = GetFileChunk(FullFilename, fidx, 61440);
+                fileChunk = GetFileChunk(FullFilename, fidx, MonitorDefines.MAX_BLOCK_SIZE);
             if (fileChunk.Length == 0)
             { retidx = FileExists ? 0 : -1; }
-            else if (fileChunk.Length < 61440)
+            else if (fileChunk.Length < MonitorDefines.MAX_BLOCK_SIZE)
             {
                 retidx = 0;
             }
