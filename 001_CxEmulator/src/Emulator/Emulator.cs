@@ -311,43 +311,43 @@ namespace NorvoRo.Cx_Emulator
                 }
             }
             ret = pth;
-            if (pcs.ptype == 0)//none
+            if (pcs.ptype == (uint)PeriphType.PTYPE_NONE)//none
             {
                 ret = null;
             }
-            else if (pcs.ptype == 1)//emu id
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_HOST)//emu id
             {
                 ret = null;
             }
-            else if (pcs.ptype == 2)//temp, hum
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_TEMPHUM)//temp, hum
             {
                 ret = pth;
             }
-            else if (pcs.ptype == 4)//airpressure
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_AIRPRESS)//airpressure
             {
                 ret = pap;
             }
-            else if (pcs.ptype == 5)//DC_voltage
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_DCVOLTS)//DC_voltage
             {
                 ret = useVersion2 ? dc2 : (object)dc;
             }
-            else if (pcs.ptype == 3)//dust
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_DUST)//dust
             {
                 ret = pdt;
             }
-            else if (pcs.ptype == 6)//high temp
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_HIGHTEMP)//high temp
             {
                 ret = pht;
             }
-            else if (pcs.ptype == 7)//dca
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_DCAMPS)//dca
             {
                 ret = dct;
             }
-            else if (pcs.ptype == 8)//dxp
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_DXVOLTS)//dxp
             {
                 ret = pdx;
             }
-            else if (pcs.ptype == 9)//DW
+            else if (pcs.ptype == (uint)PeriphType.PTYPE_DCWATTS)//DW
             {
                 ret = pdw;
             }
@@ -837,13 +837,13 @@ namespace NorvoRo.Cx_Emulator
             else if (inCMD == MsgCmds.CMD_SET_LOGSDIR)
             {
                 uint value = BitConverter.ToUInt16(inPayload, 0);
-                if (value == 0) { this.WhichStorageDevice = LogsFreeEnum.NAND; } else if (value == 1) { this.WhichStorageDevice = LogsFreeEnum.SD; }
+                if (value == (uint)LogsDirEnum.DEFAULT_LOGS_DIR) { this.WhichStorageDevice = LogsFreeEnum.NAND; } else if (value == (uint)LogsDirEnum.SD_LOGS_DIR) { this.WhichStorageDevice = LogsFreeEnum.SD; }
                 Message = new byte[0];
             }
             else if (inCMD == MsgCmds.CMD_GET_LOGSFREE2)
             {
                 int whichstoragedevice = inPayload.Length >= 4 ? BitConverter.ToInt32(inPayload, 0) : 0;
-                ulong tot = SettingsHandler.Settings.NAND_Size_Bytes; if (whichstoragedevice == 1) { tot = SettingsHandler.Settings.SD_Size_Bytes; }
+                ulong tot = SettingsHandler.Settings.NAND_Size_Bytes; if (whichstoragedevice == (int)LogsFreeEnum.SD) { tot = SettingsHandler.Settings.SD_Size_Bytes; }
                 ulong free = tot - this.LogsSize;
                 System.Collections.Generic.List<byte> m = new System.Collections.Generic.List<byte>();
                 m.AddRange(BitConverter.GetBytes(free)); m.AddRange(BitConverter.GetBytes(tot)); Message = m.ToArray();
