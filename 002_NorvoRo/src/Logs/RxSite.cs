@@ -332,9 +332,8 @@ namespace NorvoRo.Logs
                     }
 
                 }
-                catch (UnauthorizedAccessException UAEx)
+                catch (UnauthorizedAccessException)
                 {
-                    bool isvirus = UAEx == null;
                     rtr = -1;
                 }
                 GC.Collect();

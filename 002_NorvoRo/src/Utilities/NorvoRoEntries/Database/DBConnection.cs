@@ -158,9 +158,8 @@ namespace NorvoRo.Database
                                             new System.Net.NetworkInformation.PingOptions(5, true)
                                         );
             }
-            catch(Exception ee)
+            catch(Exception)
             {
-                bool b = ee.Message == "";
             }
             Pinger.Dispose();
             return (reply != null) && (reply.Status == System.Net.NetworkInformation.IPStatus.Success);

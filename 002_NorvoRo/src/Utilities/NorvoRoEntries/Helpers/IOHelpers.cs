@@ -77,9 +77,8 @@ namespace NorvoRo
                     //something happended
                 }
             }
-            catch (Exception ee)
+            catch (Exception)
             {
-                bool b = ee.Message=="";
             }
             return sucessfulopen;
         }
