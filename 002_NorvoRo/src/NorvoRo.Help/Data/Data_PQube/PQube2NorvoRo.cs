@@ -742,9 +742,9 @@ namespace NorvoRo.Data.PQube
             string[] VariableSets = new string[] { "VA Min", "VA Max", "VA Sum", "W Min", "W Max", "W Sum", "Var Min", "Var Max", "Var Sum", "PF Min", "PF Max", "PF Sum", "Count" };
             for (int r = 0; r < PowerTable.Rows.Count; r++)
             {
-                foreach(string red in VariableSets)
+                foreach(string columnName in VariableSets)
                 {
-                    PowerTable.Rows[r][red] = PowerTable.Columns[red].DefaultValue;
+                    PowerTable.Rows[r][columnName] = PowerTable.Columns[columnName].DefaultValue;
                 }
             }
         }
@@ -755,13 +755,13 @@ namespace NorvoRo.Data.PQube
                 string Prefix1 = PeriphTable.Rows[i]["PreNameT"].ToString();
                 string Prefix2 = PeriphTable.Rows[i]["PreNameH"].ToString();
                 double AvgOut = (double)ndr[Prefix1 + "Avg"];
-                double AHV_AvgOut = (double)ndr[Prefix2 + "Avg"];
+                double AvgOutH = (double)ndr[Prefix2 + "Avg"];
                 double SumT = (double)PeriphTable.Rows[i]["SumT"];
                 double CountT = (double)PeriphTable.Rows[i]["CountT"];
                 double SumH = (double)PeriphTable.Rows[i]["SumH"];
                 double CountH = (double)PeriphTable.Rows[i]["CountH"];
                 SumT += AvgOut;
-                SumH += AHV_AvgOut;
+                SumH += AvgOutH;
                 CountT++;
                 CountH++;
                 PeriphTable.Rows[i]["SumT"] = SumT;
