@@ -192,12 +192,12 @@ namespace NorvoRo.Logs
 			//Re-Initialize this object
 			ClearSite();
 
-			C1.C1Zip.C1ZipFile fn = new C1.C1Zip.C1ZipFile(ZipFilename);
+			C1.C1Zip.C1ZipFile zipFile = new C1.C1Zip.C1ZipFile(ZipFilename);
 			try
 			{
-				for (int i = 0; i < fn.Entries.Count; i++)
+				for (int i = 0; i < zipFile.Entries.Count; i++)
 				{
-					C1.C1Zip.C1ZipEntry ze = fn.Entries[i];
+					C1.C1Zip.C1ZipEntry ze = zipFile.Entries[i];
 
 					bool CheckCRC = ze.CheckCRC32();
 					bool Useful = true;
@@ -325,13 +325,13 @@ namespace NorvoRo.Logs
 			}
 			finally
 			{
-				fn.Close();
+				zipFile.Close();
 			}
 
 			return ret;
 		}
 
-		private static string C1ZipFile_ToString(C1.C1Zip.C1ZipEntry ze)
+		private static string ZipEntryToString(C1.C1Zip.C1ZipEntry ze)
 		{
 			double SpaceSaved = (double)ze.SizeUncompressed - (double)ze.SizeCompressed;
 			double Percentage = SpaceSaved / ze.SizeUncompressed;
@@ -382,10 +382,10 @@ namespace NorvoRo.Logs
 
 		private static RxFile<T> CreateFileFromZip<T>(C1.C1Zip.C1ZipEntry ze) where T : RxEntryType
 		{
-			RxFile<T> Fi = new RxFile<T>();
+			RxFile<T> rxFile = new RxFile<T>();
 
 			if (ze != null && ze.CheckCRC32()) {
-				Fi.OriginalFilename = ze.FileName;
+				rxFile.OriginalFilename = ze.FileName;
 				//Read the Contents into a Byte-String
 				byte[] TheBytes = new byte[0];
 				int ReadSize;
@@ -395,23 +395,23 @@ namespace NorvoRo.Logs
 
 				if (ze.FileName.EndsWith(".log")) {
 					LogHeaderEntry TempHeader = new LogHeaderEntry(typeof(T));
-					Fi.ParseASCIIData(System.Text.Encoding.ASCII.GetString(TheBytes), TempHeader, 0);
+					rxFile.ParseASCIIData(System.Text.Encoding.ASCII.GetString(TheBytes), TempHeader, 0);
 
 				} else {
 					int HeaderSize = LogHelpers.GetHeaderSize<T>();
 
 					System.Type HeaderType = typeof(T);
 
-					LogHeaderEntry Test = new LogHeaderEntry(typeof(T));
-					Test.ParseByteData(TheBytes, 0);
+					LogHeaderEntry header = new LogHeaderEntry(typeof(T));
+					header.ParseByteData(TheBytes, 0);
 
-					if (Test.m_Model == "Flex") {
+					if (header.m_Model == "Flex") {
 						if (HeaderType == typeof(PerTHEntry) || HeaderType == typeof(ACFreqEntry)) {
 							HeaderSize += 4;
 						}
 					}
 
-					Fi.ParseByteData(TheBytes, HeaderSize, 0);
+					rxFile.ParseByteData(TheBytes, HeaderSize, 0);
 
 				}
 
@@ -426,7 +426,7 @@ namespace NorvoRo.Logs
 				}
 			}
 
-			return Fi;
+			return rxFile;
 		}
 
 		private static byte[] ReadEntryBytes(C1.C1Zip.C1ZipEntry ze)

@@ -760,25 +760,25 @@ namespace NorvoRo.Logs
         public static int GetHeaderSizeWithVersion<T>(int PeripheralVersion) where T : RxEntryType
         {
             int retVal = 80;
-            Type tGetType = typeof(T);
-            if (tGetType.Equals(typeof(SnapshotIDEntry))) retVal+=4;
-            if (tGetType.Equals(typeof(SnapshotEntry))) retVal += 4;
-            if (tGetType.Equals(typeof(EventLogEntry))) retVal += 3;
+            Type entryType = typeof(T);
+            if (entryType.Equals(typeof(SnapshotIDEntry))) retVal+=4;
+            if (entryType.Equals(typeof(SnapshotEntry))) retVal += 4;
+            if (entryType.Equals(typeof(EventLogEntry))) retVal += 3;
             int ExtraBytesWithVersion1 = 4;
             if (PeripheralVersion > 0) ExtraBytesWithVersion1 += 32;
-            if (tGetType.Equals(typeof(PerTHEntry))) retVal+=ExtraBytesWithVersion1;
-            if (tGetType.Equals(typeof(PerAPEntry))) retVal+=ExtraBytesWithVersion1;
-            if (tGetType.Equals(typeof(PerDCEntry))) retVal+=ExtraBytesWithVersion1;
-            if (tGetType.Equals(typeof(PerHTEntry))) retVal+=ExtraBytesWithVersion1;
-            if (tGetType.Equals(typeof(PerDAEntry))) retVal+=ExtraBytesWithVersion1;
-            if (tGetType.Equals(typeof(PerDXEntry))) retVal += 324;
-            if (tGetType.Equals(typeof(FundamentalVectorEntry))) retVal += 4;
-            if (tGetType.Equals(typeof(SymmetricalComponentEntry))) retVal += 4;
-            if (tGetType.Equals(typeof(FieldNoteEntry))) retVal += 4;
-            if (tGetType.Equals(typeof(ACFreqEntry))) retVal += 4;
-            if (tGetType.Equals(typeof(HFECEntry))) retVal = 62;
-            if (tGetType.Equals(typeof(HFEHEntry))) retVal = 62;
-            if (tGetType.Equals(typeof(HFELEntry))) retVal = 62;
+            if (entryType.Equals(typeof(PerTHEntry))) retVal+=ExtraBytesWithVersion1;
+            if (entryType.Equals(typeof(PerAPEntry))) retVal+=ExtraBytesWithVersion1;
+            if (entryType.Equals(typeof(PerDCEntry))) retVal+=ExtraBytesWithVersion1;
+            if (entryType.Equals(typeof(PerHTEntry))) retVal+=ExtraBytesWithVersion1;
+            if (entryType.Equals(typeof(PerDAEntry))) retVal+=ExtraBytesWithVersion1;
+            if (entryType.Equals(typeof(PerDXEntry))) retVal += 324;
+            if (entryType.Equals(typeof(FundamentalVectorEntry))) retVal += 4;
+            if (entryType.Equals(typeof(SymmetricalComponentEntry))) retVal += 4;
+            if (entryType.Equals(typeof(FieldNoteEntry))) retVal += 4;
+            if (entryType.Equals(typeof(ACFreqEntry))) retVal += 4;
+            if (entryType.Equals(typeof(HFECEntry))) retVal = 62;
+            if (entryType.Equals(typeof(HFEHEntry))) retVal = 62;
+            if (entryType.Equals(typeof(HFELEntry))) retVal = 62;
             return (retVal);
         }
 

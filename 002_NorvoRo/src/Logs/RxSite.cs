@@ -248,12 +248,12 @@ namespace NorvoRo.Logs
         public static Type GetTypeFromFileName(string Filename)
         {
             Type rtr = null;
-            Dictionary<string, Type> d2t = FilePatternToEntryType;
-            foreach (string FN in d2t.Keys)
+            Dictionary<string, Type> patternToType = FilePatternToEntryType;
+            foreach (string FN in patternToType.Keys)
             {
                 if (Filename.StartsWith(FN, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    rtr = d2t[FN];
+                    rtr = patternToType[FN];
                     break;
                 }
             }

@@ -87,15 +87,15 @@ namespace NorvoRo.Logs
 		/// <returns>A filled header entry</returns>
 		public U GetHeadersAsObject<U>() where U : RxEntryType
 		{
-			U item1 = default(U);
-			Type itemType1 = typeof(U);
-			ConstructorInfo ctor1 = itemType1.GetConstructor(new Type[] {});
-			if (ctor1 != null)
+			U item = default(U);
+			Type itemType = typeof(U);
+			ConstructorInfo ctor = itemType.GetConstructor(new Type[] {});
+			if (ctor != null)
 			{
-				item1 = (U)ctor1.Invoke(new object[] { });
-				item1.ParseByteData(this.Header, 0);
+				item = (U)ctor.Invoke(new object[] { });
+				item.ParseByteData(this.Header, 0);
 			}
-			return (item1);
+			return (item);
 		}
 
 
@@ -120,10 +120,10 @@ namespace NorvoRo.Logs
 		{
 			if (data.Length > startingIDX + HeaderEntry.MinimumSize)
 			{
-				int nnum = HeaderEntry.ParseASCIIData(data, startingIDX);
-				if (nnum > 0)
+				int headerLength = HeaderEntry.ParseASCIIData(data, startingIDX);
+				if (headerLength > 0)
 					this.Header = HeaderEntry.ToBytes();
-				ParseEntryASCIIData(data, startingIDX + nnum);
+				ParseEntryASCIIData(data, startingIDX + headerLength);
 			}
 		}
 

@@ -1,6 +1,4 @@
 using System;
-//additional namespace mapping to simplify the enumeration
-using s = NorvoRo.Logs.Entries;
 
 namespace NorvoRo.Logs
 {
