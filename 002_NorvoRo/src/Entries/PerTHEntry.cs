@@ -93,30 +93,30 @@ namespace NorvoRo.Logs.Entries
             if (data.Length >= startingIDX + 15)
             {
 
-                string TempData = data.Substring(startingIDX);
+                string line = data.Substring(startingIDX);
 
-                string[] datafixed = TempData.Split("\n".ToCharArray());
-                TempData = datafixed[0];
-                if (TempData.StartsWith(",,LogInterval:"))
+                string[] lines = line.Split("\n".ToCharArray());
+                line = lines[0];
+                if (line.StartsWith(",,LogInterval:"))
                 {
                     LogDate = UInt32.MaxValue;
-                    temp = LogHelpers.LogIntervalFloatFromString(TempData);
-                    NumBytes = TempData.Length + 1;
+                    temp = LogHelpers.LogIntervalFloatFromString(line);
+                    NumBytes = line.Length + 1;
                 }
                 else
                 {
-                    string[] array = TempData.Split("\t".ToCharArray());
-                    if (array.Length == 3)
+                    string[] pieces = line.Split("\t".ToCharArray());
+                    if (pieces.Length == 3)
                     {
                         DateTime dt;
-                        bool parsesOk = DateTime.TryParse(array[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt);
+                        bool parsesOk = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt);
                         if (parsesOk)
                             EntryDateTime = dt;
-                        LogHelpers.GetFloatFromStringArray(array, 1, ref temp);
-                        LogHelpers.GetFloatFromStringArray(array, 2, ref hum);
+                        LogHelpers.GetFloatFromStringArray(pieces, 1, ref temp);
+                        LogHelpers.GetFloatFromStringArray(pieces, 2, ref hum);
 
                         if (parsesOk)
-                            NumBytes = TempData.Length + 1;
+                            NumBytes = line.Length + 1;
                     }
                 }
             }

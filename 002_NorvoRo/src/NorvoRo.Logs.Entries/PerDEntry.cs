@@ -91,15 +91,15 @@ namespace NorvoRo.Logs.Entries
 			if (data.Length >= startingIDX + 15)
 			{
 				string all = data.Substring(startingIDX);
-				string header = all.Split('\n')[0];
-				if (header.StartsWith(",,LogInterval:"))
+				string line = all.Split('\n')[0];
+				if (line.StartsWith(",,LogInterval:"))
 				{
 					this.LogDate = uint.MaxValue;
 					if (_mmavals[0] == null) _mmavals[0] = new fMMAType();
-					_mmavals[0].minval = LogHelpers.LogIntervalFloatFromString(header);
-					used = header.Length + 1;
+					_mmavals[0].minval = LogHelpers.LogIntervalFloatFromString(line);
+					used = line.Length + 1;
 				}
-				string[] parts = header.Split('\t');
+				string[] parts = line.Split('\t');
 				if (parts.Length == NumASCIIPieces)
 				{
 					DateTime dtLogDate;
@@ -119,7 +119,7 @@ namespace NorvoRo.Logs.Entries
 					}
 
 					if (handled)
-						used = header.Length + 1;
+						used = line.Length + 1;
 				}
 			}
 			return used;

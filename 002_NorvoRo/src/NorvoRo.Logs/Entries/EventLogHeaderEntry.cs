@@ -126,10 +126,10 @@ namespace NorvoRo.Logs.Entries
 			m_LicRequired = 0;
 			m_NewPeakDur = 0;
 
-			retVal = ParseASCIIData2(data, startingIDX);
+			retVal = ParseASCIIHeaderLines(data, startingIDX);
 			return retVal;
 		}
-		private int ParseASCIIData2(string data, int startingIDX)
+		private int ParseASCIIHeaderLines(string data, int startingIDX)
 		{
 			StringComparison comp = StringComparison.InvariantCultureIgnoreCase;
 			int startpos = startingIDX;

@@ -115,10 +115,10 @@ namespace NorvoRo.Logs.Entries
 			m_SiteID = "";
 			m_EPAVersion = "";
 			m_Model = "EPA-2000";
-			retVal = ParseASCIIData2(data, startingIDX);
+			retVal = ParseASCIIHeaderLines(data, startingIDX);
 			return retVal;
 		}
-		private int ParseASCIIData2(string data, int startingIDX)
+		private int ParseASCIIHeaderLines(string data, int startingIDX)
 		{
 			StringComparison comp = StringComparison.InvariantCultureIgnoreCase;
 			int startpos = startingIDX;

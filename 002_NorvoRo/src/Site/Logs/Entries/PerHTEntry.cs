@@ -147,7 +147,7 @@ namespace NorvoRo.Logs.Entries
 		/// </summary>
 		public int ParseByteData(byte[] data, int startingIDX)
 		{
-			int numSent = 0;
+			int numParsed = 0;
 			if (!(data.Length < startingIDX + MinimumSize))
 			{
 				// entry is the date followed by the temperature
@@ -156,10 +156,10 @@ namespace NorvoRo.Logs.Entries
 				i += 4;
 				this.temp = BitConverter.ToSingle(data, i);
 				i += 4;
-                numSent = i - startingIDX;
+                numParsed = i - startingIDX;
 			}
 
-			return numSent;
+			return numParsed;
 		}
 
 
@@ -169,7 +169,7 @@ namespace NorvoRo.Logs.Entries
 		/// </summary>
 		public int ParseASCIIData(String data, int startingIDX)
 		{
-			int numSent = 0;
+			int numParsed = 0;
 			if (!(data.Length < startingIDX + 15))
 			{
 				// The ASCII packet is these two pieces placed here together
@@ -180,7 +180,7 @@ namespace NorvoRo.Logs.Entries
 				{
 					this.LogDate = 0xffffffff;
 					this.temp = LogHelpers.LogIntervalFloatFromString(tmpline);
-					numSent = tmpline.Length + 1;
+					numParsed = tmpline.Length + 1;
 				}
 
 				String[] tmparr = tmpline.Split("\t".ToCharArray(), NumASCIIPieces);
@@ -194,10 +194,10 @@ namespace NorvoRo.Logs.Entries
 					LogHelpers.GetFloatFromStringArray(tmparr, 1, ref temp);
 
 					if (parseres)
-						numSent = tmpline.Length + 1;
+						numParsed = tmpline.Length + 1;
 				}
 			}
-			return numSent;
+			return numParsed;
 		}
 
 

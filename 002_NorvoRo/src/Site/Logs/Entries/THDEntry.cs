@@ -68,7 +68,7 @@ namespace NorvoRo.Logs.Entries
 		/// </summary>
 		public int ParseByteData(byte[] data, int startingIDX)
 		{
-			int numSent = 0;
+			int numParsed = 0;
 			if (!(data.Length < startingIDX + MinimumSize))
 			{
 				// entry is the date followed by six float values
@@ -87,10 +87,10 @@ namespace NorvoRo.Logs.Entries
 				i += 4;
 				this.maxperc = BitConverter.ToSingle(data, i);
 				i += 4;
-				numSent = i - startingIDX;
+				numParsed = i - startingIDX;
 			}
 
-			return numSent;
+			return numParsed;
 		}
 
 
@@ -100,7 +100,7 @@ namespace NorvoRo.Logs.Entries
 		/// </summary>
 		public int ParseASCIIData(String data, int startingIDX)
 		{
-			int numSent = 0;
+			int numParsed = 0;
 			if (!(data.Length < startingIDX + 15))
 			{
 				// THD ASCII packet is these 7 pieces placed here together
@@ -111,7 +111,7 @@ namespace NorvoRo.Logs.Entries
 				{
 					this.LogDate = 0xffffffff;
 					this.fundrms = LogHelpers.LogIntervalFloatFromString(tmpline);
-					numSent = tmpline.Length + 1;
+					numParsed = tmpline.Length + 1;
 				}
 
 				String[] tmparr = tmpline.Split("\t".ToCharArray());
@@ -130,10 +130,10 @@ namespace NorvoRo.Logs.Entries
 					LogHelpers.GetFloatFromStringArray(tmparr, 6, ref maxperc);
 
 					if (parseres)
-						numSent = tmpline.Length + 1;
+						numParsed = tmpline.Length + 1;
 				}
 			}
-			return numSent;
+			return numParsed;
 		}
 
 
