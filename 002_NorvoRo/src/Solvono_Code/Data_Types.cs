@@ -214,7 +214,7 @@ namespace NorvoRo.Solvono
             for (int idx=0;idx<(20-temp.Length);idx++)
                 m_bw.Write((byte)0);
             
-            m_bw.Write((UInt16)filever);
+            m_bw.Write(filever);
             m_FileVer = filever;
 
             return(0);
@@ -284,9 +284,9 @@ namespace NorvoRo.Solvono
                 m_bw.Write(evid);
             }
             else
-                m_bw.Write((int)hfdat.EventID);
+                m_bw.Write(hfdat.EventID);
 
-            m_bw.Write((ushort)hfdat.ChanNum);
+            m_bw.Write(hfdat.ChanNum);
 
             for (int idx=0;idx<hfdat.HFData.Length;idx++)
                 m_bw.Write((ushort)hfdat.HFData[idx]);
@@ -448,7 +448,7 @@ namespace NorvoRo.Solvono
             m_bw.Write(hfdat.ChanNum);
 
             for (int idx=0;idx<hfdat.HFData.Length;idx++)
-                m_bw.Write((float)hfdat.HFData[idx]);
+                m_bw.Write(hfdat.HFData[idx]);
 
             return(0);
         } // WriteHFData

@@ -8,7 +8,7 @@ namespace NorvoRo.Logs.Entries
     public class FieldNoteEntry : RxEntryType
     {
         public UInt32 notedate = 0;
-        public DateTime NoteDate { get { return Helpers.ConvertToNET(notedate); } set { notedate = (UInt32)Helpers.ConvertFromNET(value)[0]; } }
+        public DateTime NoteDate { get { return Helpers.ConvertToNET(notedate); } set { notedate = Helpers.ConvertFromNET(value)[0]; } }
         public Int32 EventID = BitConverter.ToInt32(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, 0);
         public string Note = "";
         public int Size { get { return 4 + 4 + 4 + Note.Length; } }

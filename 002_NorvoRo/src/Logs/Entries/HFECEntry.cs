@@ -19,7 +19,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseByteData(byte[] data, int startingIDX)
         {
             int retValue = 0;
-            m_ver = (Int16)BitConverter.ToInt16(data, 60);
+            m_ver = BitConverter.ToInt16(data, 60);
 
             if (data.Length >= (startingIDX + MinimumSize))
             {
