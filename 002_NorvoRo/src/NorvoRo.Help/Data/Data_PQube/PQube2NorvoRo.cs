@@ -215,13 +215,13 @@ namespace NorvoRo.Data.PQube
                 }
             }
             if (_RxTable == null) _RxTable = PQubeFunctions.CreateRxTable();
-            int RetVal = DoDailyLogTableCreation();
+            DoDailyLogTableCreation();
             if (bwFullBuild.CancellationPending)
             {
                 e.Cancel = true;
                 return;
             }
-            int RetVal2 = DoCreateEventLog(OtherEvents);
+            DoCreateEventLog(OtherEvents);
             if (bwFullBuild.CancellationPending)
             {
                 e.Cancel = true;
@@ -531,7 +531,6 @@ namespace NorvoRo.Data.PQube
             {
                 RetVal = PQubeFunctions.CreateRxSnapshotDataTable(numSampTotal);
                 DataTable dtData = dsTemp.Tables["Data"];
-                DataTable dtHeader = dsTemp.Tables["Header"];
                 if (dtData.Rows.Count > 0)
                 {
                     FirstTimeStampMS = double.Parse(dtData.Rows[0]["Milliseconds"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
@@ -619,9 +618,8 @@ namespace NorvoRo.Data.PQube
                                     DataTable[] ESTables = Create_RxESDataTable(f, true, out Samp1Offset);
                                     foreach (DataTable ESTable in ESTables)
                                     {
-                                        DataTable dtCurL = ESTable;
                                         ESOutFile = Path.Combine(_outputNorvoRoDirectory, "ES" + EventID + ".dat");
-                                        wroteAFile = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, dtCurL);
+                                        wroteAFile = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, ESTable);
                                         string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture) + "\t" + EventID + "\tSwell Snapshot";
                                         RetVals.Add(eventinfo);
                                         EventID++;
@@ -661,9 +659,8 @@ namespace NorvoRo.Data.PQube
                             dtEntry = dtEntry.AddMilliseconds(Samp1Offset);
                             foreach (DataTable ESTable in ESTables)
                             {
-                                DataTable dtCurL = ESTable;
                                 ESOutFile = Path.Combine(_outputNorvoRoDirectory, "ES" + EventID + ".dat");
-                                bool FoundSnapshot = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, dtCurL);
+                                bool FoundSnapshot = PQubeFunctions.WriteESFile(new FileInfo(ESOutFile), _PQSerialNumber, _SiteID, ESTable);
                                 string eventinfo = dtEntry.ToString("MMM dd, yy HH:mm:ss", NorvoRo.Logs.LogHelpers.RxCulture) + "\t" + EventID + "\tSnapshot";
                                 RetVals.Add(eventinfo);
                                 EventID++;
