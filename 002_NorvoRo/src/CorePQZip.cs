@@ -352,10 +352,8 @@ namespace NorvoRo.Logs
 				elf.OriginalFilename = ze.FileName;
 				//Read the Contents into a Byte-String
 				byte[] TheBytes = new byte[0];
-				int ReadSize;
 
 				TheBytes = ReadEntryBytes(ze);
-				ReadSize = TheBytes.Length;
 
 				if (ze.FileName.EndsWith(".log")) {
 					LogHeaderEntry TempHeader = new LogHeaderEntry(typeof(EventLogEntry));
@@ -388,10 +386,8 @@ namespace NorvoRo.Logs
 				rxFile.OriginalFilename = ze.FileName;
 				//Read the Contents into a Byte-String
 				byte[] TheBytes = new byte[0];
-				int ReadSize;
 
 				TheBytes = ReadEntryBytes(ze);
-				ReadSize = TheBytes.Length;
 
 				if (ze.FileName.EndsWith(".log")) {
 					LogHeaderEntry TempHeader = new LogHeaderEntry(typeof(T));

@@ -162,8 +162,7 @@ namespace NorvoRo.Logs
         {
             get
             {
-                ParsedRxSiteTypes prst = (ParsedRxSiteTypes)ulong.MaxValue;
-                return prst;
+                return (ParsedRxSiteTypes)ulong.MaxValue;
             }
         }
 
@@ -489,8 +488,7 @@ namespace NorvoRo.Logs
                         MethodInfo myToArrayMethod =  myEntriesFieldType_IListType.GetMethod("ToArray", BindingFlags.Instance | BindingFlags.Public);
                         if (myToArrayMethod != null)
                         {
-                            object myTheArray = myToArrayMethod.Invoke(myEntriesObject, null);
-                            rtr_object = myTheArray;
+                            rtr_object = myToArrayMethod.Invoke(myEntriesObject, null);
                         }
                     }
                 }
@@ -543,7 +541,7 @@ namespace NorvoRo.Logs
             using (FileStream fs = File.OpenRead(filename))
             {
                 rtr = new byte[fs.Length];
-                int BytesRead = fs.Read(rtr, 0, (int)fs.Length);
+                fs.Read(rtr, 0, (int)fs.Length);
                 fs.Close();
                 fs.Dispose();
             }
