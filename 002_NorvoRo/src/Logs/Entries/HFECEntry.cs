@@ -25,9 +25,6 @@ namespace NorvoRo.Logs.Entries
             {
                 int idx = startingIDX;
 
-                // The first 60 bytes are the file name
-                string Filename = Encoding.ASCII.GetString(data, 0, 60);
-
                 if (m_ver == 1)
                 {
                     EventID = BitConverter.ToInt16(data, idx); idx += 2;
