@@ -365,7 +365,7 @@ namespace NorvoRo.Logs
 				}
 
 				int FinalGeneration = GC.GetGeneration(TheBytes);
-				bool LargeObjectHeap = (TheBytes.Length >= 1024 * 1024 * 10);
+				bool LargeObjectHeap = (TheBytes.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
 				TheBytes = null;
 
 				//Cleanup the Large Object Heap
@@ -412,7 +412,7 @@ namespace NorvoRo.Logs
 				}
 
 				int FinalGeneration = GC.GetGeneration(TheBytes);
-				bool LargeObjectHeap = (TheBytes.Length >= 1024 * 1024 * 10);
+				bool LargeObjectHeap = (TheBytes.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
 				TheBytes = null;
 
 				//Cleanup the Large Object Heap

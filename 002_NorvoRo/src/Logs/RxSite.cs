@@ -410,7 +410,7 @@ namespace NorvoRo.Logs
                         if ((ele.EventType == EventType.EVT_SNAPSHOT) || (ele.EventType == EventType.EVT_START))
                         {
                             SnapshotIDEntry sid = new SnapshotIDEntry();
-                            sid.MarkerValue = 0x1234;
+                            sid.MarkerValue = aSnapshotBase.SNAPSHOT_MARKER;
                             sid.EventID = ele.eventid;
                             sid.DataSize = 0;
                             FileInfo fi = new FileInfo(Path.Combine(rs.FromDirectory, "ES" + sid.EventID + ".lgd"));
@@ -424,7 +424,7 @@ namespace NorvoRo.Logs
                         else if (ele.EventType == EventType.EVT_SWELL_SNAPSHOT)
                         {
                             SnapshotIDEntry sid = new SnapshotIDEntry();
-                            sid.MarkerValue = 0x1234;
+                            sid.MarkerValue = aSnapshotBase.SNAPSHOT_MARKER;
                             sid.EventID = ele.eventid;
                             sid.DataSize = 0;
                             FileInfo fi = new FileInfo(Path.Combine(rs.FromDirectory, "ES" + sid.EventID + ".lgd"));
@@ -575,7 +575,7 @@ namespace NorvoRo.Logs
                     LogHeaderEntry lhe = new LogHeaderEntry(typeof(T));
                     rf.ParseASCIIData(file_data, lhe, 0);
                     MyGeneration = GC.GetGeneration(file_data);
-                    ForceGC = (file_data.Length >= 10485760);
+                    ForceGC = (file_data.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
                     file_data = null;
                     UsefullFileCount++;
                 }
@@ -588,7 +588,7 @@ namespace NorvoRo.Logs
                     lhe.ParseByteData(file_data, 0);
                     rf.Header = lhe.ToBytes();
                     MyGeneration = GC.GetGeneration(file_data);
-                    ForceGC = (file_data.Length >= 10485760);
+                    ForceGC = (file_data.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
                     file_data = null;
                     UsefullFileCount++;
                 }
@@ -620,7 +620,7 @@ namespace NorvoRo.Logs
                     LogHeaderEntry lhe = new LogHeaderEntry(typeof(T));
                     rFile.ParseASCIIData(file_data, lhe, 0);
                     MyGeneration = GC.GetGeneration(file_data);
-                    ForceGC = (file_data.Length >= 10485760);
+                    ForceGC = (file_data.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
                     file_data = null;
                     UsefullFileCount++;
                 }
@@ -633,7 +633,7 @@ namespace NorvoRo.Logs
                     lhe.ParseByteData(file_data, 0);
                     rFile.Header = lhe.ToBytes();
                     MyGeneration = GC.GetGeneration(file_data);
-                    ForceGC = (file_data.Length >= 10485760);
+                    ForceGC = (file_data.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
                     file_data = null;
                     UsefullFileCount++;
                 }
@@ -661,7 +661,7 @@ namespace NorvoRo.Logs
                 int HeaderSize = LogHelpers.GetHeaderSize<EventLogEntry>();
                 rFile.ParseByteData(file_data, HeaderSize, 0);
                 int MyGeneration = GC.GetGeneration(file_data);
-                bool ForceGC = (file_data.Length >= 10485760);
+                bool ForceGC = (file_data.Length >= LogHelpers.MIN_SIZE_FOR_COLLECTION);
                 file_data = null;
                 if (ForceGC)
                 {
