@@ -106,7 +106,7 @@ namespace NorvoRo.Logs.Entries
                 else
                 {
                     string[] pieces = line.Split("\t".ToCharArray());
-                    if (pieces.Length == 3)
+                    if (pieces.Length == NumASCIIPieces)
                     {
                         DateTime dt;
                         bool parsesOk = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dt);

@@ -154,9 +154,9 @@ namespace NorvoRo.Logs.Entries
 				{
 					if (_mmavals[ix] == null) _mmavals[ix] = new fMMAType();
 					fMMAType tmp = _mmavals[ix];
-					retStr += LogHelpers.StringFromFloat(Math.Abs(tmp.minval) > 0.001 ? tmp.minval : 0, 3) + "\t";
-					retStr += LogHelpers.StringFromFloat(Math.Abs(tmp.maxval) > 0.001 ? tmp.maxval : 0, 3) + "\t";
-					retStr += LogHelpers.StringFromFloat(Math.Abs(tmp.avgval) > 0.001 ? tmp.avgval : 0, 3) + "\t";
+					retStr += LogHelpers.StringFromFloat(Math.Abs(tmp.minval) > 0.001 ? tmp.minval : 0, NumDecimals) + "\t";
+					retStr += LogHelpers.StringFromFloat(Math.Abs(tmp.maxval) > 0.001 ? tmp.maxval : 0, NumDecimals) + "\t";
+					retStr += LogHelpers.StringFromFloat(Math.Abs(tmp.avgval) > 0.001 ? tmp.avgval : 0, NumDecimals) + "\t";
 				}
 				if (retStr.EndsWith("\t"))
 					retStr = retStr.TrimEnd('\t');

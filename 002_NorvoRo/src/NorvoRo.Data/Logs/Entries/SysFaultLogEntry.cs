@@ -38,7 +38,7 @@ namespace NorvoRo.Logs.Entries
 
             string line = data.Substring(startingIDX).Split("\n".ToCharArray(), 2)[0];
             string[] pieces = line.Split("\t".ToCharArray());
-            if (pieces.Length == 2)
+            if (pieces.Length == NumASCIIPieces)
             {
                 DateTime dttm;
                 bool success = DateTime.TryParse(pieces[0], LogHelpers.RxCulture, System.Globalization.DateTimeStyles.None, out dttm);

@@ -60,7 +60,7 @@ namespace NorvoRo.Logs.Entries
                 //format is  "time, value"
 
                 string[] components = entry.Split("\t".ToCharArray());
-                if (components.Length == 2)
+                if (components.Length == NumASCIIPieces)
                 {
                     bool sucessParse = false;
                     //parse datetime
