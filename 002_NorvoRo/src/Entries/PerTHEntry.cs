@@ -90,7 +90,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int NumBytes = 0;
-            if (data.Length >= startingIDX + 15)
+            if (data.Length >= startingIDX + LogHelpers.MinimumASCIILine)
             {
 
                 string line = data.Substring(startingIDX);

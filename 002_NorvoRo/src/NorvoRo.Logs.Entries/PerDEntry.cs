@@ -88,7 +88,7 @@ namespace NorvoRo.Logs.Entries
 		public int ParseASCIIData(string data, int startingIDX)
 		{
 			int used = 0;
-			if (data.Length >= startingIDX + 15)
+			if (data.Length >= startingIDX + LogHelpers.MinimumASCIILine)
 			{
 				string all = data.Substring(startingIDX);
 				string line = all.Split('\n')[0];

@@ -50,7 +50,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int retValue = 0;
-            if (data.Length >= (startingIDX + 15))
+            if (data.Length >= (startingIDX + LogHelpers.MinimumASCIILine))
             {
             }
             return retValue;

@@ -78,7 +78,7 @@ namespace NorvoRo.Logs.Entries
             int rvalue = 0;
 
             //make sure there's enough room for at least the first part. 
-            if (data.Length >= (startingIDX + 15)) //a decent guess, lazy but effective.
+            if (data.Length >= (startingIDX + LogHelpers.MinimumASCIILine)) //a decent guess, lazy but effective.
             {
                 string srep = data.Substring(startingIDX);
                 string firstLine = srep.Split('\n')[0];

@@ -146,7 +146,7 @@ namespace NorvoRo.Logs
 				// be a set of zeroes at the end of each file (which don't
 				// count as an entry
 				int idx = startingIDX;
-				for (idx = startingIDX; idx + 15 <= data.Length; )
+				for (idx = startingIDX; idx + LogHelpers.MinimumASCIILine <= data.Length; )
 				{
 					item = (T)itemType.GetConstructor(new Type[] { }).Invoke(new object[] { });
 					int parsedBytes = item.ParseASCIIData(data, idx);

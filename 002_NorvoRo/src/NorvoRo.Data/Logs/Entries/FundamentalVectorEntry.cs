@@ -38,7 +38,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int ret = 0;
-            if (data.Length < startingIDX + 15)
+            if (data.Length < startingIDX + LogHelpers.MinimumASCIILine)
                 return 0;
 
             string line = data.Substring(startingIDX).Split("\n".ToCharArray()[0])[0];

@@ -62,7 +62,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int idx = 0;
-            if (data.Length >= (startingIDX + 15))
+            if (data.Length >= (startingIDX + LogHelpers.MinimumASCIILine))
             {
 
             }

@@ -70,7 +70,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int bytesParsed = 0;
-            if (data.Length >= (startingIDX + 15))
+            if (data.Length >= (startingIDX + LogHelpers.MinimumASCIILine))
             {
                 string TheLine = data.Substring(startingIDX);
                 string TheFirstLine = TheLine.Split('\n')[0];

@@ -66,7 +66,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int Processed = 0;
-            if (data.Length >= startingIDX + 15)  // 15 = Smallest Packet size found in a log...
+            if (data.Length >= startingIDX + LogHelpers.MinimumASCIILine)  // 15 = Smallest Packet size found in a log...
             {
                 string StringData = data.Substring(startingIDX);
                 string line = StringData.Split("\n".ToCharArray())[0];

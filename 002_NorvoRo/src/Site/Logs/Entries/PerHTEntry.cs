@@ -170,7 +170,7 @@ namespace NorvoRo.Logs.Entries
 		public int ParseASCIIData(String data, int startingIDX)
 		{
 			int numParsed = 0;
-			if (!(data.Length < startingIDX + 15))
+			if (!(data.Length < startingIDX + LogHelpers.MinimumASCIILine))
 			{
 				// The ASCII packet is these two pieces placed here together
 				// delimited by tabs. Seems nice to put the breaks here.

@@ -43,7 +43,7 @@ namespace NorvoRo.Logs.Entries
         public int ParseASCIIData(string data, int startingIDX)
         {
             int dataparsed = 0;
-            if (data.Length >= startingIDX + 15)//this string would have to be at least this long
+            if (data.Length >= startingIDX + LogHelpers.MinimumASCIILine)//this string would have to be at least this long
             {
                 string dataset = data.Substring(startingIDX);
                 string entry = dataset.Split('\n')[0];
