@@ -8,7 +8,7 @@ namespace NorvoRo.Logs.Entries
     {
         public int EventID = 0;
         public ushort ChanNum = 0;
-        public float[] HFData = new float[256];
+        public float[] HFData = new float[LogHelpers.NUM_HFT_LFC_SAMPLES];
 
         private short m_ver = 1;
 

@@ -8,7 +8,7 @@ namespace NorvoRo.Logs.Entries
     {
         public Int32 EventID = 0;
         public UInt16 ChanNum = 0;
-        public Int16[] HFData = new Int16[500];
+        public Int16[] HFData = new Int16[LogHelpers.NUM_HFT_HFV_SAMPLES];
 
         private Int16 m_ver = 1;
 

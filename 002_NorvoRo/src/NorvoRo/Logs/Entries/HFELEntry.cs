@@ -11,7 +11,7 @@ namespace NorvoRo.Logs.Entries
         #region Member Variables
         public int EventID = 0;
         public ushort ChanNum = 0;
-        public float[] HFData = new float[512];
+        public float[] HFData = new float[LogHelpers.NUM_HFT_LFV_SAMPLES];
         private short m_ver = 1;
         #endregion
 
