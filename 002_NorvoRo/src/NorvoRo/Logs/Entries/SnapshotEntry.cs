@@ -240,34 +240,32 @@ namespace NorvoRo.Logs.Entries
         }
         private static float getFloat32(byte[] data, int idx, int WhatSNVersion)
         {
-            float stupidNumber = 0f;
+            float value = 0f;
 
             if (WhatSNVersion == 3)
             {
                 //EPA - 1000 style bytes
-                byte[] tmpE2 = new byte[4];
-                byte[] tmpFoo = new byte[tmpE2.Length];
+                byte[] swapped = new byte[4];
+                byte[] reversed = new byte[swapped.Length];
                 //Reverse them real quick
-                tmpE2[0] = data[idx + 1];
-                tmpE2[1] = data[idx + 0];
-                tmpE2[2] = data[idx + 3];
-                tmpE2[3] = data[idx + 2];
+                swapped[0] = data[idx + 1];
+                swapped[1] = data[idx + 0];
+                swapped[2] = data[idx + 3];
+                swapped[3] = data[idx + 2];
 
                 //Turn the swapped bytes around
-                Array.Copy(tmpE2, tmpFoo, tmpFoo.Length);
-                Array.Reverse(tmpFoo);
+                Array.Copy(swapped, reversed, reversed.Length);
+                Array.Reverse(reversed);
 
-                float bigWee = BitConverter.ToSingle(tmpFoo, 0);
-
-                stupidNumber = bigWee;
+                value = BitConverter.ToSingle(reversed, 0);
             }
             else if (WhatSNVersion == 2)
             {
                 //G3 style bytes
-                stupidNumber = BitConverter.ToSingle(data, idx);
+                value = BitConverter.ToSingle(data, idx);
             }
 
-            return stupidNumber;
+            return value;
         }
         private void PopulateChannels(byte[] data, int WantSPC, bool DoubleTheAmps, int sIDX)
         {
@@ -289,7 +287,7 @@ namespace NorvoRo.Logs.Entries
             }
 
             double NumSamples = 3.0 * VoltsSPC;//(SnapshotCycles * SampsPerCycle);
-            double L1L2SumMax = AmpsSPC * 3.0;
+            double currentSampleCount = AmpsSPC * 3.0;
             int voltSkip = WantSPC == -1 ? 1 : WantSPC >= VoltsSPC ? 1 : VoltsSPC / WantSPC;
             int currSkip = WantSPC == -1 ? 1 : WantSPC >= AmpsSPC ? 1 : AmpsSPC / WantSPC;
 
@@ -298,7 +296,7 @@ namespace NorvoRo.Logs.Entries
             for (i = 0; i < NumSamples; i++)
             {
                 bool VoltFlag = ((i % voltSkip) == 0);
-                bool CurrFlag = ((i % currSkip) == 0) && (i < L1L2SumMax);
+                bool CurrFlag = ((i % currSkip) == 0) && (i < currentSampleCount);
 
                 //Voltage
                 for (int ch = 0; ch < SNAPSHOT_NUM_VOLT_CHANS; ch++)
@@ -369,7 +367,7 @@ namespace NorvoRo.Logs.Entries
                 bool goodVer = false;
                 UInt16 VoltsSPCloc = 256;
                 UInt16 AmpsSPCloc = 128;
-                bool DoubleMahCurrent = true;
+                bool doubleCurrent = true;
 
                 int DataStart = 4;
                 if (returner.SN_VERSION == 2)
@@ -377,7 +375,7 @@ namespace NorvoRo.Logs.Entries
                     returner.SnapshotSPC = 0;
                     VoltsSPCloc = 256;
                     AmpsSPCloc = 128;
-                    DoubleMahCurrent = true;
+                    doubleCurrent = true;
                     goodVer = true;
                 }
                 else if (returner.SN_VERSION == 3)
@@ -386,13 +384,13 @@ namespace NorvoRo.Logs.Entries
 
                     VoltsSPCloc = returner.SnapshotSPC;
                     AmpsSPCloc = returner.SnapshotSPC;
-                    DoubleMahCurrent = false;
+                    doubleCurrent = false;
 
                     if (returner.SnapshotSPC == 0)
                     {
                         VoltsSPCloc = 256;
                         AmpsSPCloc = 128;
-                        DoubleMahCurrent = true;
+                        doubleCurrent = true;
                     }
                     goodVer = true;
                     DataStart = 4 + sizeof ( uint );
@@ -403,7 +401,7 @@ namespace NorvoRo.Logs.Entries
                     int IDX = myIDX + DataStart;
                     returner.VoltsSPC = VoltsSPCloc;
                     returner.AmpsSPC = AmpsSPCloc;
-                    returner.PopulateChannels(data, WantSPC, DoubleMahCurrent, IDX);
+                    returner.PopulateChannels(data, WantSPC, doubleCurrent, IDX);
                 }
             }
             return returner;
