@@ -41,7 +41,7 @@ namespace NorvoRo.Logs.Entries
         }
         public bool MarkerMatch 
         { 
-            get { return this.SN_MARKER == 4660; } 
+            get { return this.SN_MARKER == SNAPSHOT_MARKER; } 
         }
 
         public int ParseByteData(byte[] data, int startingIDX)
@@ -66,7 +66,7 @@ namespace NorvoRo.Logs.Entries
                 }
                 else
                 {
-                    this.MarkerValue = 4661;
+                    this.MarkerValue = SNAPSHOT_MARKER + 1;
                 }
             }
             
@@ -332,10 +332,10 @@ namespace NorvoRo.Logs.Entries
                 }
                 if (CurrFlag)
                 {
-                    CurrValList[5].Add(ZSeq);
+                    CurrValList[SNAPSHOT_NUM_CURRENT_CHANS].Add(ZSeq);
                     if (DoubleTheAmps)
                     {
-                        CurrValList[5].Add(ZSeq);
+                        CurrValList[SNAPSHOT_NUM_CURRENT_CHANS].Add(ZSeq);
                     }
                 }
             }

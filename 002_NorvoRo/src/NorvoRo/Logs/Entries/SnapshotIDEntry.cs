@@ -43,7 +43,7 @@ namespace NorvoRo.Logs.Entries
                 }
                 else
                 {
-                    this.MarkerValue = 4661;
+                    this.MarkerValue = SNAPSHOT_MARKER + 1;
                 }
             }
 
