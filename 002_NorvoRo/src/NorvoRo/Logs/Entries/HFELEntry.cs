@@ -33,7 +33,6 @@ namespace NorvoRo.Logs.Entries
             if (data.Length >= (startingIDX + MinimumSize))
             {
                 int currIDX = startingIDX;
-                string ver = Encoding.ASCII.GetString(data, 0, 60);
                 if(m_ver == 1)
                 {
                     EventID = BitConverter.ToInt16(data, currIDX);
@@ -88,9 +87,7 @@ namespace NorvoRo.Logs.Entries
 
         public string ToASCII()
         {
-            string sText = "";
-            sText = "[EventID: " + EventID + "]\t[Chan: " + ChanNum + "]";
-            return sText;
+            return "[EventID: " + EventID + "]\t[Chan: " + ChanNum + "]";
         }
 
         public override string ToString()

@@ -37,10 +37,8 @@ namespace NorvoRo.Logs.Entries
 
         public int GetNumberOfSamples()
         {
-            int retVal = -1;
             // rounds down
-            retVal = DataSize/60;
-            return retVal;
+            return DataSize/60;
         }
         public string ToShortString
         {
