@@ -133,10 +133,10 @@ namespace NorvoRo.Data.CyneRia
                      if (e.FirstSet.Count != 0)
                      {
                          if (OutDirectory != null)
-                         using (System.IO.StreamWriter useSnapshot = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, ("ES" + lastLogEventIDX + ".dat")), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, id))
+                         using (System.IO.StreamWriter snapshotWriter = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, ("ES" + lastLogEventIDX + ".dat")), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, id))
                          {
-                             e.WriteToRxESFile(useSnapshot, true, !useSwellDat);
-                             useSnapshot.Flush();
+                             e.WriteToRxESFile(snapshotWriter, true, !useSwellDat);
+                             snapshotWriter.Flush();
                          }
                          // write an event log entry for this snapshot
                          eventLog.WriteLine("{0}\t{1}\tSwell Snapshot", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
@@ -145,10 +145,10 @@ namespace NorvoRo.Data.CyneRia
                      if (useSwellDat && (e.SecondSet.Count != 0))
                      {
                          if (OutDirectory != null)
-                         using (System.IO.StreamWriter useSnapshot = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, ("ES" + lastLogEventIDX + ".dat")), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, id))
+                         using (System.IO.StreamWriter snapshotWriter = CreateRxFileWithHeader(System.IO.Path.Combine(OutDirectory, ("ES" + lastLogEventIDX + ".dat")), td.Header.SerialNumber, td.Header.LocationID, td.Header.DeviceName, id))
                          {
-                             e.WriteToRxESFile(useSnapshot, false, true);
-                             useSnapshot.Flush();
+                             e.WriteToRxESFile(snapshotWriter, false, true);
+                             snapshotWriter.Flush();
                          }
                          // write an event log entry for this snapshot
                          eventLog.WriteLine("{0}\t{1}\tSwell Snapshot", e.EventDateTime.ToString("MMM dd, yy HH:mm:ss.fff", NorvoRo.Logs.LogHelpers.RxCulture), lastLogEventIDX);
@@ -162,7 +162,7 @@ namespace NorvoRo.Data.CyneRia
                       {
                           // add entrys to the event.log
                           double duration = 1.0;
-                          double tperMs = 60.0;
+                          double cyclesPerSecond = 60.0;
                           string durString = e.Duration;
                           int pos = 0;
                           string [] temp = durString.Split('\t');
@@ -174,7 +174,7 @@ namespace NorvoRo.Data.CyneRia
                           }
                           else  if ((temp.Length > 1) && (temp[1].Equals("cycle")))
                           {// time is cycles, convert to ms
-                              duration = duration / tperMs * 1000;
+                              duration = duration / cyclesPerSecond * 1000;
                           }
                           else
                               pos = 1;
@@ -219,8 +219,7 @@ namespace NorvoRo.Data.CyneRia
         public static Logs.Entries.EventLogHeaderEntry CreateRxHeader(string FullFilename, string EPAID, string SiteID, string Version, string Model)
         {
             var headerEvent = new Logs.Entries.EventLogHeaderEntry();
-            string tempFileName = System.IO.Path.GetFileName(FullFilename);
-            headerEvent.m_Filename = tempFileName;
+            headerEvent.m_Filename = System.IO.Path.GetFileName(FullFilename);
             headerEvent.m_EPAID = EPAID;
             headerEvent.m_SiteID = SiteID;
             headerEvent.m_EPAVersion = Version;
