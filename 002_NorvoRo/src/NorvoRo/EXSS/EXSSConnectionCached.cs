@@ -93,7 +93,7 @@ namespace NorvoRo.EXSS
         }
         #endregion
 
-        #region MisterPublic
+        #region PUBLIC
         public Object GetValue(EXSS.EXSSCommand cmd)
         {
             Object ret = null;

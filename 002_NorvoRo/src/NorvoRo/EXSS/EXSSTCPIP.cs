@@ -105,7 +105,7 @@ namespace NorvoRo.EXSS
         }
         #endregion
 
-        #region MisterPublic
+        #region PUBLIC
         public Object GetValue(EXSS.EXSSCommand cmd)
         {
             Object ret = null;
@@ -226,7 +226,7 @@ namespace NorvoRo.EXSS
             return ret;
         }
         #endregion
-        #region MisterPrivate
+        #region PRIVATE
         private string SendCommandForSingleResponse(string cmdString)
         {
             return this.SendCommandForSingleResponse(cmdString, DefaultWaitTime);
