@@ -59,7 +59,7 @@ namespace NorvoRo.EXSS
                 this._ipaddress = IPAddress.None;
 
             this._port = port;
-            this._sock = Helpers.CreateSocket((int)SockProtocolTypes.TCP);
+            this._sock = Helpers.CreateSocket(0);
         }
 
         public Boolean Connect()
@@ -76,7 +76,7 @@ namespace NorvoRo.EXSS
                 if (reply.Status == IPStatus.Success)
                 {
                     if (_sock == null)
-                        _sock = Helpers.CreateSocket((int)SockProtocolTypes.TCP);
+                        _sock = Helpers.CreateSocket(0);
 
                     _sock.Connect(this._ipaddress, (int)this._port);
                     ret = true;
