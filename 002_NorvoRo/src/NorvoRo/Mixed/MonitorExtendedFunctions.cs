@@ -90,7 +90,7 @@ namespace NorvoRo.Mixed
 
         public MonitorExtendedFunctions(MonitorConnection mc)
         {
-            if (g_SaveFile == null) g_SaveFile = QDefaultSaveFile;
+            if (g_SaveFile == null) g_SaveFile = DefaultSaveFile;
             this.m_SaveFile = g_SaveFile;
             _mc = mc;
             _mc.MonitorError += new EventHandler<MonitorErrorEventArgs>(_mc_MonitorError);
@@ -981,18 +981,18 @@ namespace NorvoRo.Mixed
                 SnapshotMode mode = SnapshotMode.SnapshotAndEvent;
 
                 // Trigger the snapshot.
-                uint[] PatchTimeSecs = _mc.TriggerSnapShot(mode);
+                uint[] snapshotReply = _mc.TriggerSnapShot(mode);
 
                 // Error Situation.
-                if (PatchTimeSecs[0] == uint.MaxValue)
+                if (snapshotReply[0] == uint.MaxValue)
                 {
-                    _mc.TriggerMonitorError(new MonitorErrorEventArgs(null, "Snapshot failed with: " + PatchTimeSecs[1]));
+                    _mc.TriggerMonitorError(new MonitorErrorEventArgs(null, "Snapshot failed with: " + snapshotReply[1]));
                 }
                 else
                 {
-                    uint EventID = PatchTimeSecs[0];
-                    uint SizeOfFile = PatchTimeSecs[1];
-                    DateTime DT = Helpers.ConvertToNET(PatchTimeSecs[2], 0);
+                    uint EventID = snapshotReply[0];
+                    uint SizeOfFile = snapshotReply[1];
+                    DateTime DT = Helpers.ConvertToNET(snapshotReply[2], 0);
 
                     // Can we connect?
                     Socket s = _mc.GetNewConnectedSocket();
@@ -1050,8 +1050,8 @@ namespace NorvoRo.Mixed
                     Array.Copy(filename, 0, payload, 50, filename.Length);
 
                     // Keep retrying this, so we can do other stuff...
-                    bool FileFoundandisNow = false;
-                    while (!FileFoundandisNow)
+                    bool snapshotFound = false;
+                    while (!snapshotFound)
                     {
                         // Write the name of the directory to switch to.
                         EPAMonHelpers.WriteMessage(s, CMDvalue, payload);
@@ -1078,7 +1078,7 @@ namespace NorvoRo.Mixed
                             {
                                 MyWorker.ReportProgress(0, "Snapshot found.");
                                 // File is ready for download.
-                                FileFoundandisNow = true;
+                                snapshotFound = true;
                                 // Grr and read the file.
 
                                 Helpers.ReadExact(s, 4, new TimeSpan(0, 0, 0, 5)); // Knock off the next offset.
@@ -1344,7 +1344,7 @@ namespace NorvoRo.Mixed
 
         #endregion
 
-        private static bool QDefaultSaveFile(object sender, ref FileDialogEventArgs e)
+        private static bool DefaultSaveFile(object sender, ref FileDialogEventArgs e)
         {
             return false;
         }
