@@ -33,7 +33,7 @@ namespace NorvoRo.XBee
 
         public bool isRunning
             {
-            get { return myT != null && ThreadCanKeepGoing; }
+            get { return backThread != null && ThreadCanKeepGoing; }
             }
 
         // Data
@@ -91,10 +91,10 @@ namespace NorvoRo.XBee
 
         private System.Windows.Forms.Control _invokerControl = null;
         private SerialPort sp = null;
-        private Thread myT = null;
-        private Queue myQueue = null;
+        private Thread backThread = null;
+        private Queue sendQueue = null;
 
-        AutoResetEvent autore = new AutoResetEvent(false);
+        AutoResetEvent wakeEvent = new AutoResetEvent(false);
 
         private bool ThreadCanKeepGoing = true;
         private bool _autotoggleled = true;
@@ -228,10 +228,10 @@ namespace NorvoRo.XBee
             var at = e.ATCommand;
             var status = e.Status;
             var rawdata = e.MessageData;
-            var ellen = (ushort)( (e.MessageData[0x1]<<8) + (e.MessageData[0x2]) );
-            var data = ellen >= 7 ? (ushort)((e.Response[0] <<8) + (e.Response[1]) ) : (ushort)0;
+            var frameLength = (ushort)( (e.MessageData[0x1]<<8) + (e.MessageData[0x2]) );
+            var data = frameLength >= 7 ? (ushort)((e.Response[0] <<8) + (e.Response[1]) ) : (ushort)0;
 
-            if (at.Equals("MY") && status == ATResponseStatus.OK && ellen > 0)
+            if (at.Equals("MY") && status == ATResponseStatus.OK && frameLength > 0)
                 {
                 localSN = data;
                 }
@@ -292,21 +292,21 @@ namespace NorvoRo.XBee
 
         public void Init()
             {
-            if (myT == null)
+            if (backThread == null)
                 {
                 if (sp != null && sp.IsOpen)
                     {
-                    autore.Reset();
+                    wakeEvent.Reset();
                     ThreadCanKeepGoing = true;
-                    myQueue = Queue.Synchronized(new Queue());
-                    myT = new Thread(new ThreadStart(BackThread));
-                    myT.IsBackground = true;
+                    sendQueue = Queue.Synchronized(new Queue());
+                    backThread = new Thread(new ThreadStart(BackThread));
+                    backThread.IsBackground = true;
 
                     bool useThread = true;
 
                     ReportMessage("Start Message");
                     if (useThread)
-                        myT.Start();
+                        backThread.Start();
                     else
                         BackThread();
                     }
@@ -315,33 +315,33 @@ namespace NorvoRo.XBee
 
         public void Stop()
             {
-            if (myT != null)
+            if (backThread != null)
                 {
                 DateTime dt = System.DateTime.Now;
                 ReportMessage("Stop Message");
                 ThreadCanKeepGoing = false;
 
-                autore.Set();
-                autore.Set();
+                wakeEvent.Set();
+                wakeEvent.Set();
 
-                bool aliveness = false;
-                aliveness = myT.Join(3000);
-                while (aliveness == false)
+                bool threadEnded = false;
+                threadEnded = backThread.Join(3000);
+                while (threadEnded == false)
                     {
-                    autore.Set();
-                    autore.Set();
-                    aliveness = myT.Join(1000);
+                    wakeEvent.Set();
+                    wakeEvent.Set();
+                    threadEnded = backThread.Join(1000);
                     ThreadReport();
 
                     if ((System.DateTime.Now - dt).TotalSeconds > 25.0)
                         {
-                        myT.Abort("I told you to quit nicely, jerk!");
+                        backThread.Abort("I told you to quit nicely, jerk!");
                         Thread.Sleep(XBEETHREADSLEEPTIME);
                         }
                     }
 
                 CloseSerialPort();
-                myT = null;
+                backThread = null;
                 }
             }
         #endregion Public Methods
@@ -350,8 +350,8 @@ namespace NorvoRo.XBee
             {
             Console.WriteLine(
                 System.DateTime.Now + 
-                " [" + myT.ThreadState + 
-                "] - " + myT.IsAlive);
+                " [" + backThread.ThreadState + 
+                "] - " + backThread.IsAlive);
             }
 
         public bool TriggerNodeDiscover()
@@ -397,11 +397,11 @@ namespace NorvoRo.XBee
 
                     byte[] toSend = new byte[0];
 
-                    lock (myQueue.SyncRoot)
+                    lock (sendQueue.SyncRoot)
                         {
-                        if (myQueue.Count > 0)
+                        if (sendQueue.Count > 0)
                             {
-                            toSend = (byte[])myQueue.Dequeue();
+                            toSend = (byte[])sendQueue.Dequeue();
                             }
                         }
 
@@ -420,7 +420,7 @@ namespace NorvoRo.XBee
                     if (!ThreadCanKeepGoing)
                         break;
 
-                    bool handleTime = autore.WaitOne(XBEETHREADSLEEPTIME);
+                    bool handleTime = wakeEvent.WaitOne(XBEETHREADSLEEPTIME);
                     }
                 }
             if (ThreadCanKeepGoing)
@@ -434,9 +434,9 @@ namespace NorvoRo.XBee
             bool retval = false;
             if (XBeeMess.Length >= 4)
                 {
-                ushort hibit = (ushort)(XBeeMess[1] & 0xFF);
-                ushort lobit = (ushort)(XBeeMess[2] & 0xFF);
-                int length = (hibit << 8) + lobit;
+                ushort hiByte = (ushort)(XBeeMess[1] & 0xFF);
+                ushort loByte = (ushort)(XBeeMess[2] & 0xFF);
+                int length = (hiByte << 8) + loByte;
                 if (XBeeMess.Length > length + 3)
                     {
                     int last = length + 3;
@@ -447,8 +447,8 @@ namespace NorvoRo.XBee
                         }
                     byte cb = (byte) (0xFF - chksum);
 
-                    byte cb_from_meth = XBeeMess[last];
-                    retval = cb == cb_from_meth;
+                    byte checksumFromMessage = XBeeMess[last];
+                    retval = cb == checksumFromMessage;
                     }
                 }
             return retval;
@@ -709,12 +709,10 @@ namespace NorvoRo.XBee
 
             data[3] = WhichPin;
 
-            byte[] low = data;
-
             if (PinHigh)
-                low[7] = 0x05;
+                data[7] = 0x05;
 
-            PacketizeAndSendMessage(low);
+            PacketizeAndSendMessage(data);
             }
 
         private void PacketizeAndSendMessage(byte[] msg)
@@ -725,9 +723,9 @@ namespace NorvoRo.XBee
 
         private void SendBytesOrEnqueue(byte[] data)
             {
-            if (myT != null) // if THIS thread is not alive; then "toggle-led" thread is not alive
+            if (backThread != null) // if THIS thread is not alive; then "toggle-led" thread is not alive
                 {
-                if (Thread.CurrentThread == myT)
+                if (Thread.CurrentThread == backThread)
                     {
                     if (sp != null && sp.IsOpen)
                         {
@@ -744,9 +742,9 @@ namespace NorvoRo.XBee
                     }
                 else
                     {
-                    lock (myQueue.SyncRoot)
+                    lock (sendQueue.SyncRoot)
                         {
-                        myQueue.Enqueue(data);
+                        sendQueue.Enqueue(data);
                         }
                     }
                 }
@@ -857,8 +855,8 @@ namespace NorvoRo.XBee
 
         private static byte[] CreateAPIPacket(byte[] msg)
             {
-            ushort bob = (ushort)msg.Length;
-            byte[] payload = new byte[bob + 4];
+            ushort msgLength = (ushort)msg.Length;
+            byte[] payload = new byte[msgLength + 4];
 
             byte checksum = 0;
             

@@ -42,33 +42,33 @@ namespace NorvoRo.XBee {
         #endregion
         #region Send Messages
         public void SendATMessages ( XBeeAPIDevice xbai ) {
-            SentATMY( xbai );
-            SentATSH( xbai );
-            SentATSL( xbai );
-            SentATVR( xbai );
-            SentATHV( xbai );
-            SentATBD( xbai );
-            SentATSM( xbai );
+            SendATMY( xbai );
+            SendATSH( xbai );
+            SendATSL( xbai );
+            SendATVR( xbai );
+            SendATHV( xbai );
+            SendATBD( xbai );
+            SendATSM( xbai );
         }
-        private void SentATMY ( XBeeAPIDevice xbai ) {
+        private void SendATMY ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'M', 'Y' );
         }
-        private void SentATSH ( XBeeAPIDevice xbai ) {
+        private void SendATSH ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'S', 'H' );
         }
-        private void SentATSL ( XBeeAPIDevice xbai ) {
+        private void SendATSL ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'S', 'L' );
         }
-        private void SentATVR ( XBeeAPIDevice xbai ) {
+        private void SendATVR ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'V', 'R' );
         }
-        private void SentATHV ( XBeeAPIDevice xbai ) {
+        private void SendATHV ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'H', 'V' );
         }
-        private void SentATBD ( XBeeAPIDevice xbai ) {
+        private void SendATBD ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'B', 'D' );
         }
-        private void SentATSM ( XBeeAPIDevice xbai ) {
+        private void SendATSM ( XBeeAPIDevice xbai ) {
             xbai.SendRemoteAT( MY, 'S', 'M' );
         }
         public void SendRxMessages ( XBeeAPIDevice xbai ) {
@@ -147,7 +147,7 @@ namespace NorvoRo.XBee {
             byte[] data = e.MessageData;
             ushort len = ( ushort )( ( e.MessageData[ 1 ] << 8 ) + e.MessageData[ 2 ] );
             ushort value = ( e.Response.Length >= 2 ) ? ( ushort )( ( e.Response[ 0 ] << 8 ) + e.Response[ 1 ] ) : ( ushort )0;
-            UInt32 unit32Value = ( UInt32 )( ( e.Response.Length >= 4 ) ? IPAddress.HostToNetworkOrder( BitConverter.ToInt32( e.Response, 0 ) ) : 0 );
+            UInt32 uint32Value = ( UInt32 )( ( e.Response.Length >= 4 ) ? IPAddress.HostToNetworkOrder( BitConverter.ToInt32( e.Response, 0 ) ) : 0 );
             if ( cmd.Equals( "MY" ) && status == ATResponseStatus.OK ) {
                 MY = value;
             } else if ( cmd.Equals( "HV" ) && status == ATResponseStatus.OK ) {
@@ -155,13 +155,13 @@ namespace NorvoRo.XBee {
             } else if ( cmd.Equals( "VR" ) && status == ATResponseStatus.OK ) {
                 VR = value;
             } else if ( cmd.Equals( "SH" ) && status == ATResponseStatus.OK ) {
-                SH = unit32Value;
+                SH = uint32Value;
             } else if ( cmd.Equals( "SL" ) && status == ATResponseStatus.OK ) {
-                SL = unit32Value;
+                SL = uint32Value;
             } else if ( cmd.Equals( "BD" ) && status == ATResponseStatus.OK ) {
-                BD = ( byte )( ( e.Response.Length == 1 ) ? e.Response[ 0 ] : unit32Value );
+                BD = ( byte )( ( e.Response.Length == 1 ) ? e.Response[ 0 ] : uint32Value );
             } else if ( cmd.Equals( "SM" ) && status == ATResponseStatus.OK ) {
-                SM = ( byte )( ( e.Response.Length == 1 ) ? e.Response[ 0 ] : unit32Value );
+                SM = ( byte )( ( e.Response.Length == 1 ) ? e.Response[ 0 ] : uint32Value );
             }
         }
         public void ParseRx16Messages ( XBeeRx16EventArgs e ) {

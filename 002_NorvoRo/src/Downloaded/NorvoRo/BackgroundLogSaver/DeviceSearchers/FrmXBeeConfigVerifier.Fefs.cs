@@ -121,13 +121,13 @@ namespace NorvoRo.XBee
 
 		private byte[] GetResponse(int MsgStartIDX)
 		{
-			byte[] xx = new byte[0];
+			byte[] response = new byte[0];
 			if (MessageData.Length > MsgStartIDX)
 			{
-				xx = new byte[(MessageData.Length - (MsgStartIDX + 1))];
-				Array.Copy(MessageData, MsgStartIDX, xx, 0, xx.Length);
+				response = new byte[(MessageData.Length - (MsgStartIDX + 1))];
+				Array.Copy(MessageData, MsgStartIDX, response, 0, response.Length);
 			}
-			return xx;
+			return response;
 		}
 
 		public XBeeDigiMeshRx64EventArgs(byte[] data)
@@ -206,13 +206,13 @@ namespace NorvoRo.XBee
 
 		private byte[] GetResponse(int MsgStartIDX)
 		{
-			byte[] xx = new byte[0];
+			byte[] response = new byte[0];
 			if (MessageData.Length > MsgStartIDX)
 			{
-				xx = new byte[(MessageData.Length - (MsgStartIDX + 1))];
-				Array.Copy(MessageData, MsgStartIDX, xx, 0, xx.Length);
+				response = new byte[(MessageData.Length - (MsgStartIDX + 1))];
+				Array.Copy(MessageData, MsgStartIDX, response, 0, response.Length);
 			}
-			return xx;
+			return response;
 		}
 
 		public XBeeDigiMeshExRx64EventArgs(byte[] data)
