@@ -80,12 +80,12 @@ namespace NorvoRo.Peripheral
                 #endregion
 
                 #region Get the Time Value
-                UInt32 tHour = BitConverter.ToUInt32(MsgData, oiTime);
+                UInt32 tSeconds = BitConverter.ToUInt32(MsgData, oiTime);
                 UInt32 tFraction = BitConverter.ToUInt32(MsgData, oiTimeFraction);                
 
-                DateTime now = new DateTime(1970, 1, 1);
-                now = now.AddSeconds(tHour);
-                now = now.AddMilliseconds(tFraction);
+                DateTime timestamp = new DateTime(1970, 1, 1);
+                timestamp = timestamp.AddSeconds(tSeconds);
+                timestamp = timestamp.AddMilliseconds(tFraction);
                 #endregion
 
                 Byte bb = MsgData[oiBatteryBinary];
@@ -99,7 +99,7 @@ namespace NorvoRo.Peripheral
                 #endregion
 
                 #region Move to Class Vars
-                WhenItHappenedPICC = now;
+                WhenItHappenedPICC = timestamp;
                 _BatteryVolts = bv;
                 _BatteryBinary = bb;
                 #endregion
@@ -136,7 +136,7 @@ namespace NorvoRo.Peripheral
                 ib++;
                 NumBDigits = (Message[ib] & 0xFF);
                 ib++;
-                int NumFloatingPointDigits = (int)RxXBeeDevice.pow(10, NumBDigits);
+                int scaleDivisor = (int)RxXBeeDevice.pow(10, NumBDigits);
 
                 // Clear this out
                 Values.Clear();
@@ -151,7 +151,7 @@ namespace NorvoRo.Peripheral
                     ib += 4;
                     // Indicator of overrange precision here
                     if (NumBDigits != 0xFF)
-                        curv = (((float)tv) / ((float)NumFloatingPointDigits));
+                        curv = (((float)tv) / ((float)scaleDivisor));
 
                     // Handle battery here
                     if (ii == 0)

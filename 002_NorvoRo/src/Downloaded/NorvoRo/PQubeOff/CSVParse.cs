@@ -218,12 +218,12 @@ namespace NorvoRo.Data.PQube
             return iRet;
         }
 
-        private int AddRowFromCSVDataLine(DataTable dt, string strHeaderLine)
+        private int AddRowFromCSVDataLine(DataTable dt, string strDataLine)
         {
             int iRet = -1;
-            if (dt != null && (!string.IsNullOrEmpty(strHeaderLine) || AllowEmptyRows))
+            if (dt != null && (!string.IsNullOrEmpty(strDataLine) || AllowEmptyRows))
             {
-                string[] srPieces = CSVParse.ParseLine(strHeaderLine, this.delim, this.quote, this._sc);
+                string[] srPieces = CSVParse.ParseLine(strDataLine, this.delim, this.quote, this._sc);
 
                 if (srPieces.Length > dt.Columns.Count && AllowAddingsColumnsFromData)
                 {

@@ -65,15 +65,15 @@ namespace NorvoRo.Solvono
 		{
 			int numels = dat1.Length;
 			float[] allzeroes = new float[numels];
-			float[] magnitude_out = new float[numels];
+			float[] realOut = new float[numels];
 			float[] imOut = new float[numels];
-			Solvono.Harmonics.FourierTransform((uint)numels, dat1, allzeroes, out magnitude_out, out imOut, false);
-			float tmpAngle = (float)Math.Atan2(imOut[1], magnitude_out[1]);
+			Solvono.Harmonics.FourierTransform((uint)numels, dat1, allzeroes, out realOut, out imOut, false);
+			float tmpAngle = (float)Math.Atan2(imOut[1], realOut[1]);
 
 			vec.angle = (float)(Math.PI / 2 - tmpAngle);
 			int numnqist = numels / 2;
 
-			vec.mag = (float)(Math.Sqrt(magnitude_out[1] * magnitude_out[1] + imOut[1] * imOut[1]) / numnqist / Math.Sqrt(2));
+			vec.mag = (float)(Math.Sqrt(realOut[1] * realOut[1] + imOut[1] * imOut[1]) / numnqist / Math.Sqrt(2));
 		}
 
 		public static float CalcRMS(float[] vals)
@@ -123,18 +123,18 @@ namespace NorvoRo.Solvono
 		{
 			float rv = float.NaN;
 			float[] allzeroes = new float[sz];
-			float[] magnitude_out = new float[sz];
+			float[] realOut = new float[sz];
 			float[] imOut = new float[sz];
 
 			if (dat1.Length > 1)
 			{
-				Solvono.Harmonics.FourierTransform((uint)sz, dat1, allzeroes, out magnitude_out, out imOut, false);
+				Solvono.Harmonics.FourierTransform((uint)sz, dat1, allzeroes, out realOut, out imOut, false);
 				float tmpAngle1 = 0;
-				tmpAngle1 = (float)Math.Atan2(imOut[1], magnitude_out[1]);
+				tmpAngle1 = (float)Math.Atan2(imOut[1], realOut[1]);
 
-				Solvono.Harmonics.FourierTransform((uint)sz, dat2, allzeroes, out magnitude_out, out imOut, false);
+				Solvono.Harmonics.FourierTransform((uint)sz, dat2, allzeroes, out realOut, out imOut, false);
 				float tmpAngle2 = 0;
-				tmpAngle2 = (float)Math.Atan2(imOut[1], magnitude_out[1]);
+				tmpAngle2 = (float)Math.Atan2(imOut[1], realOut[1]);
 
 				rv = tmpAngle2 - tmpAngle1;
 				if (Math.Abs(rv) > Math.PI)
