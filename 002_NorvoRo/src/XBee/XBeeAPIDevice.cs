@@ -502,7 +502,7 @@ namespace NorvoRo.XBee
 
         private int ReadMessage(ref byte[] XBeeMess)
             {
-            int error = XBEETHREADSLEEPTIME;
+            int error = (int)ReturnCodes.RET_INCOMPLETE;
             List<byte> msg = new List<byte>();
 
             int maxBytes = 128;
@@ -531,7 +531,7 @@ namespace NorvoRo.XBee
                         if (rxed > 0)
                             {
                             tempbyte = rx1[0];
-                            if ((count == 0 && tempbyte == 0x7E) || count > 0)
+                            if ((count == 0 && tempbyte == XBeeAPI.API_MESS_DELIM) || count > 0)
                                 {
                                 msg.Add(tempbyte);
                                 XBeeMess[count] = tempbyte;
@@ -589,7 +589,7 @@ namespace NorvoRo.XBee
                 }
 
             if (count == (size + 4))
-                error = 0;
+                error = (int)ReturnCodes.RET_SUCCESS;
 
             XBeeMess = msg.ToArray();
             return error;
@@ -602,23 +602,23 @@ namespace NorvoRo.XBee
                 Byte messagetype = payload[3];
                 switch (messagetype)
                     {
-                    case 0x8A://XBee.ZIG_MODEMSTAT:
+                    case XBeeAPI.APIID_MODEM_STAT:
                         Helpers.InvokeEvent<XBeeModemStatusEventArgs>(_invokerControl, modemStatusHandler, this, new XBeeModemStatusEventArgs(payload));
                         break;
 
-                    case 0x88://XBee.ZIG_ATRESP:
+                    case XBeeAPI.APIID_ATCOMM_RESP:
                         Helpers.InvokeEvent<XBeeATResponseEventArgs>(_invokerControl, atResponseHandler, this, new XBeeATResponseEventArgs(payload));
                         break;
 
-                    case 0x97://XBee.ZIG_RAT_RESP:
+                    case XBeeAPI.APIID_REM_ATCOMM_RESP:
                         Helpers.InvokeEvent<XBeeRemoteATResponseEventArgs>(_invokerControl, remoteATResponseHandler, this, new XBeeRemoteATResponseEventArgs(payload));
                         break;
 
-                    case 0x80://XBee.ZIG_RXPKT64:
+                    case XBeeAPI.APIID_RX64:
                         Helpers.InvokeEvent<XBeeRx64EventArgs>(_invokerControl, rx64Handler, this, new XBeeRx64EventArgs(payload));
                         break;
 
-                    case 0x81://XBee.ZIG_RXPKT16:
+                    case XBeeAPI.APIID_RX16:
                         #region queue Slot_Rx16
                         {
                         Delegate handler = (Delegate)rx16Handler ?? Slot_Rx16;
@@ -628,7 +628,7 @@ namespace NorvoRo.XBee
                         #endregion queue Slot_Rx16
                         break;
 
-                    case 0x89://XBee.ZIG_TX_STATUS:
+                    case XBeeAPI.APIID_TX_STAT:
                     {
                         XBeeTxStatusEventArgs txstatus = new XBeeTxStatusEventArgs(payload);
                         lock (FrameHashMap)
@@ -638,15 +638,15 @@ namespace NorvoRo.XBee
                     }
                         break;
 
-                    case 0x8B://XBee.ZIG_DIGIMESH_TX_STATUS:
+                    case XBeeAPI.APIID_TX_STAT_DIGI:
                         Helpers.InvokeEvent<XBeeDigiMeshTxStatusEventArgs>(_invokerControl, digiMeshTxStatusHandler, this, new XBeeDigiMeshTxStatusEventArgs(payload));
                         break;
 
-                    case 0x90://XBee.ZIG_DIGIMESH_RXPKT64:
+                    case XBeeAPI.APIID_RX_DIGI:
                         Helpers.InvokeEvent<XBeeDigiMeshRx64EventArgs>(_invokerControl, digiMeshRx64Handler, this, new XBeeDigiMeshRx64EventArgs(payload));
                         break;
 
-                    case 0x91://XBee.ZIG_DIGIMESH_EX_RXPKT64:
+                    case XBeeAPI.APIID_EX_RX_DIGI:
                         Helpers.InvokeEvent<XBeeDigiMeshExRx64EventArgs>(_invokerControl, digiMeshExRx64Handler, this, new XBeeDigiMeshExRx64EventArgs(payload));
                         break;
 
@@ -705,7 +705,7 @@ namespace NorvoRo.XBee
 
         private void SetXBeePinState(byte WhichPin, bool PinHigh)
             {
-            byte[] data = new byte[] { 0x08, 0x01, 0x44, 0x00, 0x00, 0x00, 0x00, 0x04 };
+            byte[] data = new byte[] { XBeeAPI.APIID_ATCOMM, 0x01, 0x44, 0x00, 0x00, 0x00, 0x00, 0x04 };
 
             data[3] = WhichPin;
 
@@ -860,7 +860,7 @@ namespace NorvoRo.XBee
 
             byte checksum = 0;
             
-            payload[0] = 0x7E;
+            payload[0] = XBeeAPI.API_MESS_DELIM;
             payload[1] = (byte)((msg.Length >> 8) & 0xFF);
             payload[2] = (byte)((msg.Length) & 0xFF);
 
@@ -878,7 +878,7 @@ namespace NorvoRo.XBee
             {
             byte[] payload = new byte[msg.Length + 11];
 
-            payload[0] = 0x00;
+            payload[0] = XBeeAPI.APIID_TX64;
             payload[1] = GetFrameNum();
             payload[2] = (byte)((whoto >> 56) & 0xFF);
             payload[3] = (byte)((whoto >> 48) & 0xFF);
@@ -902,7 +902,7 @@ namespace NorvoRo.XBee
         private byte[] CreateTx16DataPacket(ushort whoto, TxOptions options, byte[] msg)
             {
             byte[] payload = new byte[msg.Length + 5];
-            payload[0] = 0x01;
+            payload[0] = XBeeAPI.APIID_TX16;
             payload[1] = GetFrameNum();
             payload[2] = (byte)((whoto >> 8) & 0xFF);
             payload[3] = (byte)((whoto & 0xFF));
@@ -919,7 +919,7 @@ namespace NorvoRo.XBee
         private byte[] CreateATCommand(ATCommands ATCommand, byte[] msg)
             {
             byte[] payload = new byte[4 + msg.Length];
-            payload[0] = 0x08;
+            payload[0] = XBeeAPI.APIID_ATCOMM;
             payload[1] = GetFrameNum();
             payload[2] = (byte)(((ushort)ATCommand >> 8) & 0xFF);
             payload[3] = (byte)(((ushort)ATCommand) & 0xFF);
@@ -934,7 +934,7 @@ namespace NorvoRo.XBee
         private byte[] CreateATQueueCommand(ATCommands ATCommand, byte[] msg)
             {
             byte[] payload = new byte[4 + msg.Length];
-            payload[0] = 0x09;
+            payload[0] = XBeeAPI.APIID_ATCOMM_QUE;
             payload[1] = GetFrameNum();
             payload[2] = (byte)(((ushort)ATCommand >> 8) & 0xFF);
             payload[3] = (byte)(((ushort)ATCommand) & 0xFF);
@@ -949,7 +949,7 @@ namespace NorvoRo.XBee
         private static byte[] CreateLocalATDataPacket(byte framenum, byte[] msg)
             {
             byte[] payload = new byte[2 + msg.Length];
-            payload[0] = 0x08;
+            payload[0] = XBeeAPI.APIID_ATCOMM;
             payload[1] = framenum;
             for (int i = 0; i < msg.Length; i++)
                 {
@@ -964,7 +964,7 @@ namespace NorvoRo.XBee
             byte[] msg)
             {
             byte[] payload = new byte[13 + msg.Length];
-            payload[0] = 0x17;
+            payload[0] = XBeeAPI.APIID_REM_ATCOMM;
             payload[1] = framenum;
             payload[2] = 0x00;
             payload[3] = 0x00;
@@ -992,7 +992,7 @@ namespace NorvoRo.XBee
             {
             byte[] payload = new byte[msg.Length + 14];
 
-            payload[0] = 0x10;
+            payload[0] = XBeeAPI.APIID_TX_DIGI;
             payload[1] = GetFrameNum();
             payload[2] = (byte)((whoto >> 56) & 0xFF);
             payload[3] = (byte)((whoto >> 48) & 0xFF);
@@ -1023,7 +1023,7 @@ namespace NorvoRo.XBee
             {
             byte[] payload = new byte[msg.Length + 20];
 
-            payload[0] = 0x11;
+            payload[0] = XBeeAPI.APIID_EX_TX_DIGI;
             payload[1] = GetFrameNum();
             payload[2] = (byte)((whoto >> 56) & 0xFF);
             payload[3] = (byte)((whoto >> 48) & 0xFF);
