@@ -1002,8 +1002,8 @@ namespace NorvoRo.XBee
             payload[7] = (byte)((whoto >> 16) & 0xFF);
             payload[8] = (byte)((whoto >> 8) & 0xFF);
             payload[9] = (byte)((whoto & 0xFF));
-            payload[0xA] = (byte)(0xFF);
-            payload[0xB] = (byte)(0xFE);
+            payload[0xA] = 0xFF;
+            payload[0xB] = 0xFE;
             payload[0xC] = 0;
             payload[0xD] = (byte)options;
 
@@ -1033,10 +1033,10 @@ namespace NorvoRo.XBee
             payload[7] = (byte)((whoto >> 16) & 0xFF);
             payload[8] = (byte)((whoto >> 8) & 0xFF);
             payload[9] = (byte)((whoto & 0xFF));
-            payload[0xA] = (byte)(0xFF);
-            payload[0xB] = (byte)(0xFE);
-            payload[0xC] = (byte)(SourceEndpoint);
-            payload[0xD] = (byte)(DestinationEndpoint);
+            payload[0xA] = 0xFF;
+            payload[0xB] = 0xFE;
+            payload[0xC] = SourceEndpoint;
+            payload[0xD] = DestinationEndpoint;
 
             payload[0xE] = (byte)((ClusterID >> 8) & 0xFF);
             payload[0xF] = (byte)((ClusterID & 0xFF));

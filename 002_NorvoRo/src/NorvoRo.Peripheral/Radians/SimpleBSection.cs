@@ -219,7 +219,7 @@ namespace NorvoRo.Peripheral
             ToRet.AppendFormat("   b[{0}] ", WhenItHappenedPICC.ToString("MM/dd/yyyy HH:mm:ss.fff"));
 
             foreach (float f in Values)
-                ToRet.Append(((float)f).ToString("N" + NumBDigits) + " ");
+                ToRet.Append(f.ToString("N" + NumBDigits) + " ");
 
             ToRet.Append(_ExtraBVal1 + " " + _ExtraBVal2);
 

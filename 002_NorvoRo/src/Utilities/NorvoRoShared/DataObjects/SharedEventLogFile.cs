@@ -298,7 +298,7 @@ namespace NorvoRo.Solvono
 
             int dlen = hfeldat.HFData.Length;
 
-            double phasestart = (double)((phaseangle / 360.0) * (dlen / 2.0));
+            double phasestart = ((phaseangle / 360.0) * (dlen / 2.0));
 
             float rmsval = ComputeRMS(hfeldat.HFData);
 
