@@ -145,9 +145,7 @@ namespace NorvoRo.Peripheral
     {
         public static UInt16 ToUInt16(byte[] value, int startIndex)
         {
-            UInt16 ret = 0;
-            ret = (UInt16)IPAddress.HostToNetworkOrder(BitConverter.ToInt16(value, startIndex));
-            return ret;
+            return (UInt16)IPAddress.HostToNetworkOrder(BitConverter.ToInt16(value, startIndex));
         }
 
         private static string SendStringBinary(XBeeAPIDevice xbad, UInt16 addy16, string strToSend, int? WhichChannel)

@@ -455,14 +455,12 @@ namespace NorvoRo.XBee
             }
         private bool CheckSumPassedAPI(byte[] XBeeMess)
             {
-            bool retval = false;
             byte chksum = 0;
             for (int i = 3; i < XBeeMess.Length; i++)
                 {
                 chksum += XBeeMess[i];
                 }
-            retval = chksum == 0xFF;
-            return retval;
+            return chksum == 0xFF;
             }
 
         private bool ProcMessage()
@@ -1069,8 +1067,7 @@ namespace NorvoRo.XBee
 
         public override String ToString()
             {
-            String s = "{MY:" + localSN + ", HV:" + localHardware + ", SV:" + localVersion.ToString("X2") + "}";
-            return s;
+            return "{MY:" + localSN + ", HV:" + localHardware + ", SV:" + localVersion.ToString("X2") + "}";
             }
         }
     }
