@@ -60,17 +60,17 @@ namespace NorvoRo
         static IPAddress[] GetMinMaxForIPRange(IPAddress ipa, int maskbits)
         {
             // LAZY VERSION: use built-in stuff 
-            uint notmaskbits = ~(uint.MaxValue >> maskbits);
-            uint hostorderednotmaskbits = (uint)IPAddress.HostToNetworkOrder((int)notmaskbits);
-            byte[] stuff = BitConverter.GetBytes(hostorderednotmaskbits);
-            return GetMinMaxForIPRange(ipa, stuff);
+            uint mask = ~(uint.MaxValue >> maskbits);
+            uint networkOrderMask = (uint)IPAddress.HostToNetworkOrder((int)mask);
+            byte[] maskBytes = BitConverter.GetBytes(networkOrderMask);
+            return GetMinMaxForIPRange(ipa, maskBytes);
         }
 
         public static IPAddress[] GetMinMaxForIPRange(IPAddress ipa, IPAddress ipmask)
         {
             // LAZY VERSION: use built-in stuff 
-            byte[] stuff = ipmask.GetAddressBytes();
-            return GetMinMaxForIPRange(ipa, stuff);
+            byte[] maskBytes = ipmask.GetAddressBytes();
+            return GetMinMaxForIPRange(ipa, maskBytes);
         }
 
         static IPAddress[] GetMinMaxForIPRange(IPAddress ipa, byte[] maskBytes)
@@ -188,15 +188,15 @@ namespace NorvoRo
             pingstart = DateTime.Now;
 
             //initialize pool
-            Ping[] ps = new Ping[PoolCount];
-            bool[] poolinuse = new bool[ps.Length];
+            Ping[] pingPool = new Ping[PoolCount];
+            bool[] poolinuse = new bool[pingPool.Length];
 
             //prepare pool components
-            for (int i = 0; i < ps.Length; i++)
+            for (int i = 0; i < pingPool.Length; i++)
             {
                 poolinuse[i] = false;
-                ps[i] = new Ping();
-                ps[i].PingCompleted += new PingCompletedEventHandler(ps_PingCompleted);
+                pingPool[i] = new Ping();
+                pingPool[i].PingCompleted += new PingCompletedEventHandler(ps_PingCompleted);
             }
 
             //get IP address range
@@ -212,12 +212,12 @@ namespace NorvoRo
                     if (poolinuse[Ps_Index] == false)
                     {
                         //get Ping from pool
-                        Ping p = ps[Ps_Index];
+                        Ping p = pingPool[Ps_Index];
 
                         poolinuse[Ps_Index] = true;
                         p.SendAsync(ipList[IP_Index], 200, new byte[] { 0xA5, 0xA5 }, new PingPayload(ips, poolinuse, Ps_Index, RunOnSuccess));
                         Ps_Index += 1;
-                        if (Ps_Index >= ps.Length)
+                        if (Ps_Index >= pingPool.Length)
                             Ps_Index = 0;
                         IP_Index++;
                     }

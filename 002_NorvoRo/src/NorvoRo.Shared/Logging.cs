@@ -173,11 +173,11 @@ namespace NorvoRo
     /// Just another tricky way to log things... This one attempts to write to a file on the 
     /// c: drive to see if that even works.  This shouldnt be used anymore, but exists here for legacy.
     /// </summary>
-    /// <param name="superdupererror"></param>
-    private static void TempWriteFailure(string superdupererror)
+    /// <param name="message"></param>
+    private static void TempWriteFailure(string message)
     {
       StreamWriter sr = File.AppendText(TempLogFail);
-      sr.Write(DateTime.Now.ToString() + ": " + superdupererror);
+      sr.Write(DateTime.Now.ToString() + ": " + message);
       sr.Close(); sr.Dispose();
     }
 

@@ -105,7 +105,7 @@ namespace NorvoRo
       //here the hard part begins....precisely inject our control
 
       int addedheight = 0;
-      Control uvall = null;
+      Control toolStripControl = null;
       if (mf != null)
       {
         RxParentForm = mf;
@@ -121,21 +121,21 @@ namespace NorvoRo
             foreach (Control ff in AllTabPages.Controls)
             {
               // we are in a group of toolbars
-              ToolStrip fft = ff as ToolStrip;
-              if (fft != null)
+              ToolStrip toolStrip = ff as ToolStrip;
+              if (toolStrip != null)
               {
                 // we found the toolstrip, create a new toolstrip item based on an existing one                
                 ToolStripButton newTsb = new ToolStripButton(this.TabName);
                 newTsb.Click += new EventHandler(tsb_Click);
-                newTsb.Font = fft.Items[0].Font;
-                fft.Items.Insert(2, newTsb);
+                newTsb.Font = toolStrip.Items[0].Font;
+                toolStrip.Items.Insert(2, newTsb);
 
                 // how big are we?
                 addedheight = newTsb.Height + 1;
-                fft.Height += addedheight;
+                toolStrip.Height += addedheight;
 
                 //no continue the scanning, do not add an UserControl again if already added
-                uvall = ff;
+                toolStripControl = ff;
 
                 break;
               }
@@ -145,7 +145,7 @@ namespace NorvoRo
             foreach (Control ff in AllTabPages.Controls)
             {
               // we encountered an upper userControl ?
-              if (ff == uvall)
+              if (ff == toolStripControl)
                 // + we have to leave this loop (not to add an additional space for the rest of the usercontrols)
                 break;
               //we have to add some extra space

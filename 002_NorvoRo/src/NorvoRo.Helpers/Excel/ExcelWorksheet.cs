@@ -23,7 +23,7 @@ namespace NorvoRo.Excel
         /// <summary>
         /// The bitmap used for measuring the width of a string.
         /// </summary>
-        private static Bitmap bm = new Bitmap(1, 1);
+        private static Bitmap measureBitmap = new Bitmap(1, 1);
         #endregion
 
         #region Private Variables
@@ -116,8 +116,8 @@ namespace NorvoRo.Excel
             // This has to be done before writing rows apparently, else they don't size properly, and just assume a default size from the DefaultColumnHeight
             for (int x = 0; x < cwidths.Count; x++)
             {
-                string ttdl = ((hide.Count >= x) && hide[x]) ? " ss:Hidden=\"1\"" : "";
-                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<Column{0} ss:AutoFitWidth=\"1\" ss:Width=\"{1}\"/>", ttdl, cwidths[x]));
+                string hiddenAttribute = ((hide.Count >= x) && hide[x]) ? " ss:Hidden=\"1\"" : "";
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<Column{0} ss:AutoFitWidth=\"1\" ss:Width=\"{1}\"/>", hiddenAttribute, cwidths[x]));
             }
             #endregion
 
@@ -254,7 +254,7 @@ namespace NorvoRo.Excel
 
             // In Excel. Measure a string, then:
             // 1 pixel = 0.75 points
-            Graphics g = Graphics.FromImage(bm);
+            Graphics g = Graphics.FromImage(measureBitmap);
             Font fnt = new Font("Calibri", 11, FontStyle.Bold);
 
             w = (int)g.MeasureString(str, fnt).Width;

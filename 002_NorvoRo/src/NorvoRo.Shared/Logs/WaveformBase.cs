@@ -166,17 +166,17 @@ namespace NorvoRo.Logs
       _VoltVars = new float[SNAPSHOT_NUM_VOLT_CHANS][];
       _CurVars = new float[SNAPSHOT_NUM_CURRENT_CHANS + 1][];
 
-      List<List<float>> val = new List<List<float>>();
-      List<List<float>> val2 = new List<List<float>>();
+      List<List<float>> voltValues = new List<List<float>>();
+      List<List<float>> currentValues = new List<List<float>>();
 
       for (int z = 0; z < SNAPSHOT_NUM_VOLT_CHANS; z++)
       {
-        val.Add(new List<float>());
+        voltValues.Add(new List<float>());
       }
 
       for (int z = 0; z < SNAPSHOT_NUM_CURRENT_CHANS + 1; z++)
       {
-        val2.Add(new List<float>());
+        currentValues.Add(new List<float>());
       }
 
       double totalvolts = 3.0 * VoltsSPC;
@@ -198,7 +198,7 @@ namespace NorvoRo.Logs
           (outputSPC >= AmpsSPC) ? 1 : (AmpsSPC / outputSPC);
       }
       
-      int bytecount = 0, voltsage_count = 0, a_counter = 0;
+      int bytecount = 0, voltageSampleCount = 0, a_counter = 0;
 
       #region new code reads the file into memory... does the file reading once instead of per-sample
       for (bytecount = 0; bytecount < totalvolts; bytecount++)
@@ -212,7 +212,7 @@ namespace NorvoRo.Logs
           readidx += sizeof(Single);
           if (getThisVoltageData)
           {
-            val[j].Add(ddtemp);
+            voltValues[j].Add(ddtemp);
           }
         }
         a_counter++;
@@ -236,42 +236,42 @@ namespace NorvoRo.Logs
               totalcur -= ddtemp;
             }
 
-            val2[j].Add(ddtemp);
+            currentValues[j].Add(ddtemp);
 
             if (DoubleTheAmps)
             {
-              val2[j].Add(ddtemp);
+              currentValues[j].Add(ddtemp);
             }
           }
         }
 
         if (getThisCurrentData)
         {
-          val2[SNAPSHOT_NUM_CURRENT_CHANS].Add(totalcur);
+          currentValues[SNAPSHOT_NUM_CURRENT_CHANS].Add(totalcur);
           if (DoubleTheAmps)
           {
-            val2[SNAPSHOT_NUM_CURRENT_CHANS].Add(totalcur);
+            currentValues[SNAPSHOT_NUM_CURRENT_CHANS].Add(totalcur);
           }
         }
 
-        ++voltsage_count;
+        ++voltageSampleCount;
 
 
         if (DoubleTheAmps)
         {
-          ++voltsage_count;
+          ++voltageSampleCount;
         }
       }
       #endregion
 
       for (int j = 0; j < _VoltVars.Length; j++)
       {
-        _VoltVars[j] = val[j].ToArray();
+        _VoltVars[j] = voltValues[j].ToArray();
       }
 
       for (int j = 0; j < _CurVars.Length; j++)
       {
-        _CurVars[j] = val2[j].ToArray();
+        _CurVars[j] = currentValues[j].ToArray();
       }
     }
     #endregion

@@ -199,17 +199,17 @@ namespace NorvoRo.Data.CyneRia
         public void ParseEventDataFrom(StreamReader sr, List<EventDataEntry> dset)
         {
             int i = 0;
-            string LastLine = "";
+            string line = "";
             while (!sr.EndOfStream && i < NumberOfDataPoints)
             {
-                LastLine = sr.ReadLine();
-                if (LastLine != "")
+                line = sr.ReadLine();
+                if (line != "")
                 {
                     i++;
 
                     EventDataEntry ede = new EventDataEntry();
-                    bool WorkOrNo = ede.ParseLine(LastLine);
-                    if (!WorkOrNo)
+                    bool parsed = ede.ParseLine(line);
+                    if (!parsed)
                     {
                         Helpers.SomethingWentWrong("EventEntry.ParseEventDataFrom", "Failed to parse the EventDataEntry line");
                     }
@@ -226,7 +226,7 @@ namespace NorvoRo.Data.CyneRia
             bool b_OutputPadding = false;
             bool b_Set2 = IncludeSecondSet;
 
-            double hemangoose = 0.0;
+            double zero = 0.0;
             int WhenRxSitePrintsNewLine = 2;
             int PrintCounter = 0;
             if (b_OutputSet1)
@@ -236,21 +236,21 @@ namespace NorvoRo.Data.CyneRia
                     EventDataEntry ed = FirstSet[t];
 
                     string towrite = "";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.A.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.B.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.C.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1");
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1");
                     sw.WriteLine(towrite);
                     PrintCounter++;
                 }
@@ -263,21 +263,21 @@ namespace NorvoRo.Data.CyneRia
                     EventDataEntry ed = FirstSet[FirstSet.Count - 1];
 
                     string towrite = "";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.A.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.B.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.C.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1");
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1");
                     sw.WriteLine(towrite);
                     PrintCounter++;
                 }
@@ -289,21 +289,21 @@ namespace NorvoRo.Data.CyneRia
                         EventDataEntry ed = SecondSet[0];
 
                         string towrite = "";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
                         towrite += ed.A.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
                         towrite += ed.B.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
                         towrite += ed.C.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1") + "\t";
-                        towrite += hemangoose.ToString("N1");
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1") + "\t";
+                        towrite += zero.ToString("N1");
                         sw.WriteLine(towrite);
                         PrintCounter++;
                     }
@@ -317,21 +317,21 @@ namespace NorvoRo.Data.CyneRia
                     EventDataEntry ed = SecondSet[t];
 
                     string towrite = "";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.A.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.B.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
                     towrite += ed.C.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1") + "\t";
-                    towrite += hemangoose.ToString("N1");
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1") + "\t";
+                    towrite += zero.ToString("N1");
                     sw.WriteLine(towrite);
                     PrintCounter++;
                 }

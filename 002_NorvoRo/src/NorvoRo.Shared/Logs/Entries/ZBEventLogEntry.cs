@@ -130,7 +130,7 @@ namespace NorvoRo.Logs.Entries
       }
       txt.Trim(new char[] { '\t' });
 
-      txt = ToASCII2();
+      txt = ToASCIILine();
       return txt;
     }
 
@@ -143,7 +143,7 @@ namespace NorvoRo.Logs.Entries
     /// </summary>
     protected bool isBlankLine = false;
 
-    private string ToASCII2()
+    private string ToASCIILine()
     {
       StringBuilder txt = new StringBuilder("");
 

@@ -415,11 +415,11 @@ namespace NorvoRo.Data.PQube
 					string RxColName = col.ColumnName;
 					string PqColName = ColumnMap[RxColName];
 
-					bool bKeepGoing = TransferColumn(drPQ, PqColName, dr, RxColName);
+					bool transferred = TransferColumn(drPQ, PqColName, dr, RxColName);
 
 					//	Because the PQube Trends files have different column names than the Original BNG Binner, 
 					//		we also support this...
-					if (!bKeepGoing && AltColumnMap.ContainsKey(RxColName))
+					if (!transferred && AltColumnMap.ContainsKey(RxColName))
 					{
 						PqColName = AltColumnMap[col.ColumnName];
 						bool wasSueccess = TransferColumn(drPQ, PqColName, dr, RxColName);
