@@ -143,7 +143,7 @@ namespace NorvoRo.Common
             MMAextended mma = new MMAextended();
             for (int i = 0; i < vals.Length; i++)
             {
-                ((MMA)mma).AddValue((ushort)(vals[i] & 0x1fff));
+                mma.AddValue((ushort)(vals[i] & 0x1fff));
             }
             return (mma);
         }

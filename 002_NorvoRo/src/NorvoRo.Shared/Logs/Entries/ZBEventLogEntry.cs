@@ -172,14 +172,14 @@ namespace NorvoRo.Logs.Entries
 
         if (evtype == EventType.EVT_MASTER_ACFREQ) //use Channel
         {
-          the_channel = ((Single)((float)args[0] / 1000.0f)).ToString("F3").PadLeft(7, ' ');
+          the_channel = ((float)args[0] / 1000.0f).ToString("F3").PadLeft(7, ' ');
         }
         else if (evtype == EventType.EVT_LINE_IMPED) // use Channel
         {
-          arg1 = ((Single)((float)args[0] / 10000.0f)).ToString("F4").PadLeft(8, ' ');
-          arg2 = ((Single)((float)args[1] / 1000.0f)).ToString("F3").PadLeft(8, ' ');
-          arg3 = ((Single)((float)args[2] / 1000.0f)).ToString("F3").PadLeft(8, ' ');
-          arg4 = ((Single)((float)args[3] / 1000.0f)).ToString("F3").PadLeft(8, ' ');
+          arg1 = ((float)args[0] / 10000.0f).ToString("F4").PadLeft(8, ' ');
+          arg2 = ((float)args[1] / 1000.0f).ToString("F3").PadLeft(8, ' ');
+          arg3 = ((float)args[2] / 1000.0f).ToString("F3").PadLeft(8, ' ');
+          arg4 = ((float)args[3] / 1000.0f).ToString("F3").PadLeft(8, ' ');
         }
         else if (evtype == EventType.EVT_RMS_VOLT_SURGE) // use Channel
         {
