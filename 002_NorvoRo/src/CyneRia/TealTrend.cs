@@ -39,21 +39,18 @@ namespace NorvoRo.Data.CyneRia
 							"(It already is, did i mean type(RxSite) ?? 06/04/2012)")]
 		public bool WriteToRMSLogs(String OutDirectory)
 		{
-			List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>> V = new List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>>();
-			List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>> T = new List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>>();
+			List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>> rmsvFiles = new List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>>();
+			List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>> rmscFiles = new List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>>();
 
-			bool Reval = false;
+			bool retval = false;
 			if (!Directory.Exists(OutDirectory)) Directory.CreateDirectory(OutDirectory);
 
 			if (Directory.Exists(OutDirectory))
 			{
-				AddRMSFiles(T, V);
+				AddRMSFiles(rmscFiles, rmsvFiles);
 
-                var RMSC_files = from TLogs in T select TLogs;
-                foreach (var RxF in RMSC_files)
+                foreach (var R in rmscFiles)
 				{
-					var R = RxF;
-					
 					String FullFile = Path.Combine(OutDirectory, R.OriginalFilename);
 					using (StreamWriter sw = new StreamWriter(FullFile))
 					{
@@ -62,11 +59,8 @@ namespace NorvoRo.Data.CyneRia
 					}
 				}
 
-				var RMSV_files = from RMSV in V select RMSV;
-                foreach (var RxF in RMSV_files)
+                foreach (var R in rmsvFiles)
 				{
-					var R = RxF;
-
 					String FullFile = Path.Combine(OutDirectory, R.OriginalFilename);
 					using (StreamWriter sw = new StreamWriter(FullFile))
 					{
@@ -74,16 +68,16 @@ namespace NorvoRo.Data.CyneRia
 						sw.Flush();
 					}
 				}
-				Reval = true;
+				retval = true;
 			}
 
-			return Reval;
+			return retval;
 		}
 
 		/// <summary>
 		/// Creates the RMSC1-5 and RMSV1-10 logs of the trend into the lists (files or an RxSite)
 		/// </summary>
-		private void AddRMSFiles(List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>> T, List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>> V)
+		private void AddRMSFiles(List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>> rmscFiles, List<NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>> rmsvFiles)
 		{
 			NorvoRo.Logs.Entries.EventLogHeaderEntry S = new NorvoRo.Logs.Entries.EventLogHeaderEntry();
 
@@ -91,18 +85,17 @@ namespace NorvoRo.Data.CyneRia
 			for (int i = 1; i < 6; i++)
 			{
 				String FileN = "RMSC" + i + ".log";
-				String FullFile = FileN;
 
 				NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry> R = new NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSCEntry>();
 				R.OriginalFilename = FileN;
 				
-				S = Teal2NorvoRo.CreateRxHeader(FullFile, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
+				S = Teal2NorvoRo.CreateRxHeader(FileN, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
 				R.Header = S.ToBytes();
 
 				float adjSampPer = (float)(LogSample * 60);
 				R.Entries.Add(NorvoRo.Logs.LogHelpers.CreateLogInterval<NorvoRo.Logs.Entries.RMSCEntry>((uint)adjSampPer));
 
-				T.Add(R);
+				rmscFiles.Add(R);
 			}
 
 			S = new NorvoRo.Logs.Entries.EventLogHeaderEntry();
@@ -111,13 +104,12 @@ namespace NorvoRo.Data.CyneRia
 			for (int i = 1; i < 11; i++)
 			{
 				String FileN = "RMSV" + i + ".log";
-				String FullFile = FileN;
 
 
 				NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry> R = new NorvoRo.Logs.RxFile<NorvoRo.Logs.Entries.RMSVEntry>();
 				R.OriginalFilename = FileN;
 
-				S = Teal2NorvoRo.CreateRxHeader(FullFile, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
+				S = Teal2NorvoRo.CreateRxHeader(FileN, Header.SerialNumber, Header.LocationID, Header.DeviceName, "CyneRia");
 				R.Header = S.ToBytes();
 
 				float adjSampPer = (float)(LogSample * 60);
@@ -129,20 +121,20 @@ namespace NorvoRo.Data.CyneRia
 				{
 					try
 					{
-						MMA T_ = new MMA(0, 0, 0);
+						MMA channelValues = new MMA(0, 0, 0);
 
-						if (i == 3 && A.ContainsKey(d)) T_ = A[d];
-						if (i == 6 && B.ContainsKey(d)) T_ = B[d];
-						if (i == 8 && C.ContainsKey(d)) T_ = C[d];
+						if (i == 3 && A.ContainsKey(d)) channelValues = A[d];
+						if (i == 6 && B.ContainsKey(d)) channelValues = B[d];
+						if (i == 8 && C.ContainsKey(d)) channelValues = C[d];
 
-						R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(d, (float)T_.Min, (float)T_.Max, (float)T_.Avg));
+						R.Entries.Add(new NorvoRo.Logs.Entries.RMSVEntry(d, (float)channelValues.Min, (float)channelValues.Max, (float)channelValues.Avg));
 					}
 					catch (Exception)
 					{
 					}
 				}
 
-				V.Add(R);
+				rmsvFiles.Add(R);
 			}
 		}
 
