@@ -296,7 +296,7 @@ namespace NorvoRo
             }
             else
             {
-                Helpers.Helpers.SomethingWentWrong("Pinger.ps_PingCompleted", "payload="+(e.UserState!=null?e.UserState.GetType().Name.ToString():"null"));
+                Helpers.Helpers.SomethingWentWrong("Pinger.ps_PingCompleted", "payload="+(e.UserState!=null?e.UserState.GetType().Name:"null"));
             }
         } //ps_pingCompleted
     }

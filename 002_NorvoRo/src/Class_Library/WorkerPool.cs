@@ -23,10 +23,8 @@ namespace NorvoRo
             get
             {
                 bool ret = _isBusy;
-                BackgroundWorker bw;
-                foreach (BackgroundWorker w in _pool)
+                foreach (BackgroundWorker bw in _pool)
                 {
-                    bw = w;
                     if (bw == null) { continue; }
                     if (bw.IsBusy)
                     {

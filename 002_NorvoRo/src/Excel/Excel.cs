@@ -121,7 +121,7 @@ namespace NorvoRo.Excel
             sb.AppendLine("		<Cell ss:StyleID=\"sHeader\"><Data ss:Type=\"String\">Page Name</Data></Cell>");
             sb.AppendLine("		<Cell ss:StyleID=\"sHeader\"><Data ss:Type=\"String\">#Events</Data></Cell>");
             sb.AppendLine("	</Row>");
-            int totalEvents = new int();
+            int totalEvents = 0;
             foreach (ExcelWorksheet es in _Sheets)
             {
                 sb.AppendLine("	<Row ss:AutoFitHeight=\"0\">");

@@ -88,7 +88,7 @@ namespace NorvoRo
       this.TabName = TheTabName;
       this.DoUView = TheDoUView;
 
-      Form mainFormPossibilities = GetLiveViewForm(DoUView);
+      GetLiveViewForm(DoUView);
       this.InjectTab(RxParentForm);
     }
 

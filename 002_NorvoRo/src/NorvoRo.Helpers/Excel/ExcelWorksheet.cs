@@ -86,12 +86,10 @@ namespace NorvoRo.Excel
             List<double> cwidths = new List<double>();
             List<bool> hide = new List<bool>();
             // Get needed column widths: These depend on the column & header name (based on first row of table) and column ordinals specifically
-            foreach (DataTable dt in _Data)
+            foreach (DataTable table in _Data)
             {
-                DataTable table = dt;
-                foreach (DataColumn dc in table.Columns)
+                foreach (DataColumn col in table.Columns)
                 {
-                    DataColumn col = dc;
                     string wtomeasure = (table.Rows.Count > 0 && table.Rows[0][col].ToString().Length > col.ColumnName.Length) ? table.Rows[0][col].ToString() : col.ColumnName;
 
                     int ordinal = col.Ordinal;                // In a strange twist, the item with ordianl 0, counts starting from 1
@@ -122,15 +120,12 @@ namespace NorvoRo.Excel
             #endregion
 
             #region Write out the table
-            foreach (DataTable dt in _Data)
+            foreach (DataTable table in _Data)
             {
-                DataTable table = dt;
-
                 // Header Row
                 sb.AppendLine("\t<Row>");
-                foreach (DataColumn dc in table.Columns)
+                foreach (DataColumn col in table.Columns)
                 {
-                    DataColumn col = dc;
                     sb.AppendFormat("\t\t<Cell ss:StyleID=\"sHeader\"><Data ss:Type=\"String\">{0}</Data></Cell>", System.Security.SecurityElement.Escape(col.ColumnName));
                     sb.AppendLine();
                 }
@@ -140,9 +135,8 @@ namespace NorvoRo.Excel
                 foreach (DataRow dr in table.Rows)
                 {
                     sb.AppendLine("\t<Row>");
-                    foreach (DataColumn dc in table.Columns)
+                    foreach (DataColumn col in table.Columns)
                     {
-                        DataColumn col = dc;
                         string towrite = dr[col].ToString();
                         if (dr[col].GetType() == typeof(DateTime))
                             towrite = ((DateTime)dr[col]).ToString(OutputDateFormat);

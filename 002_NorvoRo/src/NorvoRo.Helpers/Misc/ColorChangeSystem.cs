@@ -194,9 +194,8 @@ namespace NorvoRo.Misc
             DateTime Now = DateTime.Now;
             List<iColorChangeHolder > ToRemove = new List<iColorChangeHolder>();
 
-            foreach (iColorChangeHolder c in ColorChanged)
+            foreach (iColorChangeHolder cch in ColorChanged)
             {
-                iColorChangeHolder cch = c;
                 if (Now >= cch.TheDateTime)
                 {
                     cch.SetColor(cch.ReturnColor);
@@ -204,9 +203,8 @@ namespace NorvoRo.Misc
                 }
             }
 
-            foreach (iColorChangeHolder c in ToRemove)
+            foreach (iColorChangeHolder cch in ToRemove)
             {
-                iColorChangeHolder cch = c;
                 ColorChanged.Remove(cch);
             }
         }

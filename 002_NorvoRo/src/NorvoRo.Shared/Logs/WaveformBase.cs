@@ -142,8 +142,7 @@ namespace NorvoRo.Logs
         temp[3] = data[idx + 2];
         Array.Copy(temp, arr, arr.Length);
         Array.Reverse(arr);
-        float dd = BitConverter.ToSingle(arr, 0);
-        ret = dd;
+        ret = BitConverter.ToSingle(arr, 0);
       }
       else if (WhatSNVersion == 2)
       {

@@ -41,8 +41,7 @@ namespace NorvoRo.Logs.Entries
 
         public string ToASCII()
         {
-            string ret = this.Line;
-            return ret;
+            return this.Line;
         }
 
         public override string ToString()

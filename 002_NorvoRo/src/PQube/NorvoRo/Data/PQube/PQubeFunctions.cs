@@ -385,8 +385,7 @@ namespace NorvoRo.Data.PQube
 							if (strFromColumn.IndexOf("°C", StringComparison.InvariantCultureIgnoreCase) != -1
 								|| strFromColumn.IndexOf("deg C", StringComparison.InvariantCultureIgnoreCase) != -1)
 							{
-								double dValF = 1.8 * dVal + 32;
-								dVal = dValF;
+								dVal = 1.8 * dVal + 32;
 							}
 						}
 						drTo[strToColumn] = dVal;
