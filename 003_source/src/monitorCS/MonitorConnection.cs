@@ -517,8 +517,8 @@ namespace NorvoRo.Cx
                 ushort ResponseCmd = BitConverter.ToUInt16(Response, 0);
                 if (ResponseCmd == Command + 1)
                 {
-                    int DateWritten = BitConverter.ToInt32(Response, 4);
-                    retval = (DateWritten == 0);
+                    int result = BitConverter.ToInt32(Response, 4);
+                    retval = (result == 0);
                 }
                 else
                 {
@@ -720,8 +720,8 @@ namespace NorvoRo.Cx
                 retval = true;
                 if (data.Length >= 8)
                 {
-                    int DateWritten = BitConverter.ToInt32(data, 4);
-                    retval = (DateWritten == 0);
+                    int result = BitConverter.ToInt32(data, 4);
+                    retval = (result == 0);
                 }
             }
             else
@@ -791,11 +791,11 @@ namespace NorvoRo.Cx
         public string[] GetFileList(string LogDir)
         {
             List<string> retlist = new List<string>();
-            int count = 50; //the entries are only 50 bytes long
-            int thereturned = 20;
+            int siteidlen = 50; //the entries are only 50 bytes long
+            int filenamelen = 20;
             if (string.IsNullOrEmpty(LogDir))
                 LogDir = GetCurrentLogDir();
-            byte[] dir = Helpers.Helpers.StringToFixedSizeByteArray(LogDir, count, true);
+            byte[] dir = Helpers.Helpers.StringToFixedSizeByteArray(LogDir, siteidlen, true);
             ushort Command = (ushort)MsgCmds.CMD_GET_FILELIST;
             byte[] cmd = new byte[2 + 50];
             ushort StartingPos = 0;
@@ -815,7 +815,7 @@ namespace NorvoRo.Cx
                 }
                 NextAddress = BitConverter.ToUInt16(data, 4);
                 StartingPos = NextAddress;
-                retlist.AddRange(Helpers.Helpers.ByteArrayToStrings(data, 6, thereturned));
+                retlist.AddRange(Helpers.Helpers.ByteArrayToStrings(data, 6, filenamelen));
             }
             retlist.Sort();
             return retlist.ToArray();
@@ -909,8 +909,8 @@ namespace NorvoRo.Cx
                 ushort Response = BitConverter.ToUInt16(data, 0);
                 if (Response == Command + 1)
                 {
-                    uint DateWritten = BitConverter.ToUInt32(data, 4);
-                    retval = (DateWritten == 1);
+                    uint result = BitConverter.ToUInt32(data, 4);
+                    retval = (result == 1);
                 }
                 else
                 {
@@ -974,8 +974,8 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int DateWritten = BitConverter.ToInt32(data, 4);
-                retval = (DateWritten == 0);
+                int result = BitConverter.ToInt32(data, 4);
+                retval = (result == 0);
             }
             else
             {
@@ -1185,19 +1185,19 @@ namespace NorvoRo.Cx
         public int FixtureGainEnable(int state)
         {
             int retval = -1;
-            ushort CMD_SET_G6FIXTURE = (ushort)MsgCmds.CMD_SETUPFIXTURE_ENABLE;
+            ushort Command = (ushort)MsgCmds.CMD_SETUPFIXTURE_ENABLE;
 
             byte[] cmd = BitConverter.GetBytes(state);
-            byte[] data = this.SendForBytes(this._sock, CMD_SET_G6FIXTURE, cmd);
+            byte[] data = this.SendForBytes(this._sock, Command, cmd);
 
             ushort Response = BitConverter.ToUInt16(data, 0);
-            if (Response == CMD_SET_G6FIXTURE + 1)
+            if (Response == Command + 1)
             {
                 retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
-                this._MonitorError(this, MonitorErrorEventArgs.CreateWrongCmd(MethodBase.GetCurrentMethod().Name + "()", (ushort)(CMD_SET_G6FIXTURE + 1), Response));
+                this._MonitorError(this, MonitorErrorEventArgs.CreateWrongCmd(MethodBase.GetCurrentMethod().Name + "()", (ushort)(Command + 1), Response));
             }
 
 
@@ -1668,10 +1668,10 @@ namespace NorvoRo.Cx
                     int startpos = 0;
                     int readcnt = 0;
                     bool completed = false;
-                    bool completed2 = true;
-                    while (!completed && completed2)
+                    bool replyOk = true;
+                    while (!completed && replyOk)
                     {
-                        completed2 = false;
+                        replyOk = false;
                         List<byte> dt = new List<byte>();
                         dt.AddRange(BitConverter.GetBytes(readcnt));
                         dt.AddRange(NorvoRo.Helpers.Helpers.StringToFixedSizeByteArray(RemoteFileName, 128, true));
@@ -1681,7 +1681,7 @@ namespace NorvoRo.Cx
                         ushort Response = BitConverter.ToUInt16(Fetchreturn, 0);
                         if (Response == Command + 1)
                         {
-                            completed2 = true;
+                            replyOk = true;
                             int retstat = BitConverter.ToInt32(Fetchreturn, 4);
                             if (retstat < 0) //the monitor did not return data let's try this 3 more times
                             {
@@ -1689,7 +1689,7 @@ namespace NorvoRo.Cx
                                 if (FailCount > 3)
                                 {
                                     //bad - terminate
-                                    completed2 = false;
+                                    replyOk = false;
                                     break;
                                 }
                                 else
@@ -1714,7 +1714,7 @@ namespace NorvoRo.Cx
                             this._MonitorError(this, MonitorErrorEventArgs.CreateWrongCmd(MethodBase.GetCurrentMethod().Name + "()", (ushort)(Command+1),Response));
                         }
                     }
-                    if (completed && completed2)
+                    if (completed && replyOk)
                         retval = true;
 
 
@@ -3248,9 +3248,9 @@ namespace NorvoRo.Cx
                 uint dt = BitConverter.ToUInt32(dsplog, i);
                 i += 4;
                 DateTime dtt = Helpers.Helpers.ConvertToNET(dt, 0);
-                string thm = Encoding.ASCII.GetString(dsplog, i, 80).Split((char)0x0)[0];
+                string text = Encoding.ASCII.GetString(dsplog, i, 80).Split((char)0x0)[0];
                 i += 80;
-                retval.AppendLine(dtt.ToString("MMM dd, yy HH:mm:ss") + " " + thm);
+                retval.AppendLine(dtt.ToString("MMM dd, yy HH:mm:ss") + " " + text);
             }
 
             return retval.ToString();
@@ -3317,9 +3317,9 @@ namespace NorvoRo.Cx
                 uint dt = BitConverter.ToUInt32(dsplog, i);
                 i += 4;
                 DateTime dtt = Helpers.Helpers.ConvertToNET(dt, 0);
-                string thm = Encoding.ASCII.GetString(dsplog, i, 80).Split((char)0x0)[0];
+                string text = Encoding.ASCII.GetString(dsplog, i, 80).Split((char)0x0)[0];
                 i += 80;
-                retval.AppendLine(dtt.ToString("MMM dd, yy HH:mm:ss") + " " + thm);
+                retval.AppendLine(dtt.ToString("MMM dd, yy HH:mm:ss") + " " + text);
             }
             return retval.ToString();
         }
@@ -3539,9 +3539,9 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                byte[] DevValsType = new byte[data.Length - 4];
-                Array.Copy(data, 4, DevValsType, 0, DevValsType.Length);
-                bool successful = retval.Populate(DevValsType);
+                byte[] dispvals = new byte[data.Length - 4];
+                Array.Copy(data, 4, dispvals, 0, dispvals.Length);
+                bool successful = retval.Populate(dispvals);
 
                 if (!successful)
                     this._MonitorError(this, new MonitorErrorEventArgs(null, "Could not populate DispValsType"));
@@ -4156,7 +4156,7 @@ namespace NorvoRo.Cx
         /// <returns></returns>
         public SwellStateType GetSwellState()
         {
-            SwellStateType tosct = new SwellStateType();
+            SwellStateType retval = new SwellStateType();
             ushort Command = (ushort)MsgCmds.CMD_GET_SWELL_STATE;
             byte[] cmd = new byte[0];
 
@@ -4164,14 +4164,14 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                tosct.State = BitConverter.ToInt32(data, 4);
-                tosct.ElapsedTime = BitConverter.ToInt32(data, 8);
+                retval.State = BitConverter.ToInt32(data, 4);
+                retval.ElapsedTime = BitConverter.ToInt32(data, 8);
             }
             else
             {
                 this._MonitorError(this, MonitorErrorEventArgs.CreateWrongCmd(MethodBase.GetCurrentMethod().Name + "()", (ushort)(Command + 1), Response));
             }
-            return tosct;
+            return retval;
         }
 
 
