@@ -112,7 +112,7 @@ namespace NorvoRo.Cx
         /// Establishes the TCP port and address inforamtion to use to communiccate with the S100/S200 monitor
         /// </summary>
         /// <param name="ipaddress">The value of the S100/S200 unit</param>
-        /// <param name="port">The port to use - defaults to 6606 value of (NorvoRo.S100.MonitorConnection.MON_SOFTWARE_PORT)</param>
+        /// <param name="port">The port to use - defaults to 6606 value of (NorvoRo.Cx.MonitorConnection.MON_SOFTWARE_PORT)</param>
         public MonitorConnection(string ipaddress, ushort port)
         {
             if (!IPAddress.TryParse(ipaddress, out _ipaddress))
@@ -1504,7 +1504,7 @@ namespace NorvoRo.Cx
         /// <summary>
         /// Specifies if the report whcih are downloaded should casome from the NAND Flash or SD Card
         /// </summary>
-        /// <param name="ldtype"> Either LogsDirEnum.SDCard or LogsDirEnum.NAND_Flash</param>
+        /// <param name="ldtype"> Either LogsDirEnum.SD_LOGS_DIR or LogsDirEnum.DEFAULT_LOGS_DIR</param>
         /// <returns></returns>
         [RestrictSampleState(MonitorSampleState.LogsFull)]
         [RestrictSampleState(MonitorSampleState.Halted)]
