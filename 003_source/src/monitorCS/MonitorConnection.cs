@@ -223,7 +223,7 @@ namespace NorvoRo.Cx
             newlist.AddRange(BitConverter.GetBytes(Convert.ToUInt32(On_Off)));
             newlist.AddRange(BitConverter.GetBytes(KeepAliveTimeMS));
             newlist.AddRange(BitConverter.GetBytes(KeepAliveIntervalMS));
-            byte[] KeepAlive = (byte[])newlist.ToArray();
+            byte[] KeepAlive = newlist.ToArray();
             int startttl = this._sock.Ttl;
             retval = this._sock.IOControl(IOControlCode.KeepAliveValues,KeepAlive,null);
             int endttl = this._sock.Ttl;
@@ -2306,7 +2306,7 @@ namespace NorvoRo.Cx
 
                 List<byte> payload = new List<byte>();
                 //4 bytes retstat must be 0 when setting notes column.
-                payload.AddRange(BitConverter.GetBytes((int)0));
+                payload.AddRange(BitConverter.GetBytes(0));
 
                 //Send All the notes in the 100 structures
                 foreach (PeriphNoteType pnt in Notes)
@@ -2755,7 +2755,7 @@ namespace NorvoRo.Cx
                 List<PeriphConfigStruct> pconfig = new List<PeriphConfigStruct>();
                 while(offset <= data.Length - packetsize)
                 {
-                    PeriphConfigStruct pc = (PeriphConfigStruct)Helpers.Helpers.GetStructureFromBytes<PeriphConfigStruct>(data, offset);
+                    PeriphConfigStruct pc = Helpers.Helpers.GetStructureFromBytes<PeriphConfigStruct>(data, offset);
                     offset += 8;//sizeof everything in this structure 8bytes
                     pconfig.Add(pc);
                 }
@@ -3383,7 +3383,7 @@ namespace NorvoRo.Cx
         {
             List<float> retval = new List<float>();
             ushort Command = (ushort)MsgCmds.CMD_GET_GAINTEST;
-            byte[] cmd = BitConverter.GetBytes((int)0);
+            byte[] cmd = BitConverter.GetBytes(0);
 
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3396,7 +3396,7 @@ namespace NorvoRo.Cx
                     {
                         for (int i = 8; i + 2 < data.Length; i += 2)
                         {
-                            retval.Add((float)(BitConverter.ToInt16(data, i) / 10f));//this has the lowest precrsion of all the cals in the system 20.4-> 204
+                            retval.Add(BitConverter.ToInt16(data, i) / 10f);//this has the lowest precrsion of all the cals in the system 20.4-> 204
                         }
                     }
                     else
@@ -3585,7 +3585,7 @@ namespace NorvoRo.Cx
         {
             List<float> results = new List<float>();
             ushort Command = (ushort)MsgCmds.CMD_GET_LINE_IMPED;
-            byte[] cmd = BitConverter.GetBytes((int)0);
+            byte[] cmd = BitConverter.GetBytes(0);
 
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3873,7 +3873,7 @@ namespace NorvoRo.Cx
         {
             List<float> retval = new List<float>();
             ushort Command = (ushort)MsgCmds.CMD_GET_INVERTCURR;
-            byte[] cmd = BitConverter.GetBytes((int)0);
+            byte[] cmd = BitConverter.GetBytes(0);
             byte[] data = this.SendForBytes(_sock,Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
@@ -3963,7 +3963,7 @@ namespace NorvoRo.Cx
         {
             bool retval = false;
             ushort Command = (ushort)MsgCmds.CMD_SET_ZBRICKCAL;
-            byte[] cmd = BitConverter.GetBytes((float)CurrTrigger);
+            byte[] cmd = BitConverter.GetBytes(CurrTrigger);
             byte[] data = this.SendForBytes(_sock, Command, cmd);
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)

@@ -125,11 +125,11 @@ namespace NorvoRo.Cx
         public byte[] ToBytes()
         {
             List<byte> l = new List<byte>();
-            l.AddRange(BitConverter.GetBytes((Int32)retstat));
-            l.AddRange(BitConverter.GetBytes((Int32)mode));
+            l.AddRange(BitConverter.GetBytes(retstat));
+            l.AddRange(BitConverter.GetBytes(mode));
             l.AddRange(System.Text.Encoding.ASCII.GetBytes(_network));
             l.AddRange(System.Text.Encoding.ASCII.GetBytes(_key));
-            l.AddRange(BitConverter.GetBytes((Int32)autoip));
+            l.AddRange(BitConverter.GetBytes(autoip));
             l.AddRange(System.Text.Encoding.ASCII.GetBytes(_ipaddress));
             l.AddRange(System.Text.Encoding.ASCII.GetBytes(_subnetmask));
             l.AddRange(System.Text.Encoding.ASCII.GetBytes(_gateway));
