@@ -27,7 +27,6 @@ namespace NorvoRo.Cx
 
         public bool Populate(byte[] data)
         {
-            bool bSuccess = false;
             int ix = 0;
             if (data.Length >= 220)
             {
@@ -102,8 +101,7 @@ namespace NorvoRo.Cx
                     }
                 }
             }
-            bSuccess = (data.Length >= 220);
-            return bSuccess;
+            return (data.Length >= 220);
         }
         public void Parse(byte[] data)
         {

@@ -195,7 +195,7 @@ namespace NorvoRo.Cx
                 newsock.Close();
             if (!newsock.Connected)
             {
-                bool isgood = TimeoutConnect(newsock, _ipaddress, _port, _ConnectTimeout);
+                TimeoutConnect(newsock, _ipaddress, _port, _ConnectTimeout);
             }
             return newsock;
         }
@@ -252,7 +252,6 @@ namespace NorvoRo.Cx
                     byte[] prefix = Helpers.Helpers.ReadExact(sock, 4, new TimeSpan(0,0,this._SecondsWaitTime));
                     if (prefix.Length == 4)
                     {
-                        int Response = (prefix[1] << 8) + prefix[0];
                         int bufferLength = (prefix[3] << 8) + prefix[2];
                         buffer = new byte[4 + bufferLength];
                         Array.Copy(prefix, buffer, 4);
@@ -670,7 +669,6 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                UInt16 cnt = BitConverter.ToUInt16(data, 2);
                 uint epa_seconds = BitConverter.ToUInt32(data,4);
                 uint millis = BitConverter.ToUInt32(data,12);
                 uint epa_seconds2 = BitConverter.ToUInt32(data, 8);
@@ -1166,7 +1164,6 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int Size = BitConverter.ToInt32(data, 4);
                 retval = BitConverter.ToUInt32(data, 4);
             }
             else
@@ -1759,8 +1756,7 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int status = BitConverter.ToInt32(data, 4);
-                retval = status;
+                retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
@@ -1784,8 +1780,7 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int status = BitConverter.ToInt32(data, 4);
-                retval = status;
+                retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
@@ -1811,8 +1806,7 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int status = BitConverter.ToInt32(data, 4);
-                retval = status;
+                retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
@@ -1836,8 +1830,7 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int status = BitConverter.ToInt32(data, 4);
-                retval = status;
+                retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
@@ -1861,8 +1854,7 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int status = BitConverter.ToInt32(data, 4);
-                retval = status;
+                retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
@@ -1918,8 +1910,7 @@ namespace NorvoRo.Cx
             ushort Response = BitConverter.ToUInt16(data, 0);
             if (Response == Command + 1)
             {
-                int status = BitConverter.ToInt32(data, 4);
-                retval = status;
+                retval = BitConverter.ToInt32(data, 4);
             }
             else
             {
