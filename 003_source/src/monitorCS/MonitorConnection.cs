@@ -2273,7 +2273,7 @@ namespace NorvoRo.Cx
                 for (int i = 0; i < retval.Length && offset < data.Length; i++)
                 {
                     retval[i] = Helpers.Helpers.GetStructureFromBytes<PeriphNoteType>(data, offset);
-                    offset += (32 + 4);
+                    offset += (PERIPH_NOTE_LEN + 4);
                 }
             }
             else
@@ -2644,7 +2644,7 @@ namespace NorvoRo.Cx
             if (Response == Command + 1)
             {
                 int offset = 4;
-                int packetsize = 32 + 4;
+                int packetsize = PERIPH_NOTE_LEN + 4;
                 int retCode = BitConverter.ToInt32(data, offset);
                 offset += 4;
                 while(offset <= data.Length - packetsize)
@@ -2950,7 +2950,7 @@ namespace NorvoRo.Cx
             bool retval = false;
             ushort Command = (ushort)MsgCmds.CMD_SET_SAMPLE_STATE;
             byte[] cmd = BitConverter.GetBytes((short)state);
-            if((short)state == 0 || state == MonitorSampleState.Logging)
+            if(state == MonitorSampleState.Halted || state == MonitorSampleState.Logging)
             {
                 byte[] data = this.SendForBytes(sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
@@ -3034,7 +3034,7 @@ namespace NorvoRo.Cx
             ushort Command = (ushort)MsgCmds.CMD_ADD_SYSLOG;
             byte[] cmd = System.Text.Encoding.ASCII.GetBytes(Entry);
             MonitorSampleState ss = this.GetSampleState();
-            if ((short)ss == 0 || ss == MonitorSampleState.LogsFull)
+            if (ss == MonitorSampleState.Halted || ss == MonitorSampleState.LogsFull)
             {
                 byte[] data = this.SendForBytes(_sock, Command, cmd);
                 ushort Response = BitConverter.ToUInt16(data, 0);
