@@ -204,7 +204,7 @@ namespace NorvoRo.Cx
     public struct _GEN2PeriphNotes
     {
         public int retstat;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 100)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MonitorConnection.GEN2_MAX_PERIPHS)]
         public PeriphNoteType[] pnotes;
     }
 

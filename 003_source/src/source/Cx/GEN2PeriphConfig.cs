@@ -5,7 +5,7 @@ namespace NorvoRo.Cx
 	public struct GEN2PeriphConfig
 	{
 		public int retstat;
-		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 100)]
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = MonitorConnection.GEN2_MAX_PERIPHS)]
 		public PeriphConfigStruct[] pconfig;
 	};
 }

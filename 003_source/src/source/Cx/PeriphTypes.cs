@@ -15,7 +15,7 @@ namespace NorvoRo.Cx
     public struct PeriphNoteType
     {
         public uint pid;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MonitorConnection.PERIPH_NOTE_LEN)]
         public char[] note;
     }
 
@@ -24,7 +24,7 @@ namespace NorvoRo.Cx
     public struct PeriphNoteType2
     {
         public uint pid;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MonitorConnection.PERIPH_NOTE_LEN)]
         public char[] note;
         public int chan;
     }
